@@ -1,0 +1,271 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Entity;
+using System.Linq;
+using Gartetix.GartetixX.Data;
+using Gartetix.GartetixX.Log;
+
+namespace Gartetix.GartetixX.DataIO
+{
+    public static partial class XControllerOfflineModeImport
+    {
+        /// <summary>
+        /// Copies attribute values that the laptop created or changed into the writing context,
+        /// translating image, attribute, option and user IDs to the central numbering. Both sets
+        /// are saved in one SaveChanges call at the end.
+        /// </summary>
+        static void Import_LaptopMode_ImageAttributeValues(CurrentUserEnvironment aEnvironment, Entities aReadingContext, Entities aWritingContext)
+        {
+            try
+            {
+                aEnvironment.Log(ErrorLogLevel.DebugMode, "GartetixXExport.Import_LaptopMode_ImageAttributeValues",
+                                 "Started", null);
+                // AsNoTracking leaves these entities unowned by the reading context, so the
+                // writing context can take them over. The Include is needed because the option
+                // step reads Attribute.AttributeDataType before the attribute ID is remapped.
+                List<ImageAttributeValue> CreatedImageAttributeValues = aReadingContext.ImageAttributeValues.AsNoTracking().Include(s => s.Attribute).Where(x => x.CreatedInLaptopMode== true).ToList();
+                // Rows created on the laptop are excluded here, so a row that is both created and
+                // changed is only inserted, never also updated.
+                List<ImageAttributeValue> ModifiedImageAttributeValues = aReadingContext.ImageAttributeValues.AsNoTracking().Include(s => s.Attribute).Where(x => x.ChangedInLaptopMode==true && x.CreatedInLaptopMode==false).ToList();
+                var DeletedImageAttributeValuesIDs = CreatedImageAttributeValues.Select(x => x.ImageAttributeValueID).ToArray();
+                foreach (ImageAttributeValue b in CreatedImageAttributeValues)
+                {
+                    // An ID with no mapping entry is kept unchanged, on the basis that it already
+                    // exists centrally.
+                    if (ImageMapping.Any() && ImageMapping.ContainsKey(b.ImageID))
+                    {
+                        b.ImageID = ImageMapping[b.ImageID];
+                    }
+
+                    // Because && binds tighter than ||, the AttributeOptionMapping.Any() test
+                    // applies only to Relationship. ControlledList and Integer values always enter
+                    // this block.
+                    if (b.Attribute.AttributeDataType == AttributeDataType.ControlledList || b.Attribute.AttributeDataType == AttributeDataType.Integer || b.Attribute.AttributeDataType == AttributeDataType.Relationship && AttributeOptionMapping.Any())
+                    {
+                        Int32 result = 0;
+                        // For example, Value "12" with a mapping of 12 to 340 becomes Value "340"
+                        // and AttributeOptionID 340. A value that does not parse or has no mapping
+                        // keeps its text, but its option link is cleared.
+                        if (Int32.TryParse(b.Value, out result) && AttributeOptionMapping.ContainsKey(result))
+                        {
+                            b.Value = AttributeOptionMapping[result].ToString();
+                            b.AttributeOptionID = AttributeOptionMapping[result];
+                        }
+                        else
+                        {
+                            b.AttributeOptionID = null;
+                        }
+                    }
+
+                    // Each of the three user references is optional and is remapped only when it
+                    // is set and known to the mapping.
+                    if (b.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.CreatedByID.Value))
+                    {
+                        b.CreatedByID = UserMapping[b.CreatedByID.Value];
+                    }
+                    if (b.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.LastModifiedByID.Value))
+                    {
+                        b.LastModifiedByID = UserMapping[b.LastModifiedByID.Value];
+                    }
+                    if (b.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.DeletedByID.Value))
+                    {
+                        b.DeletedByID = UserMapping[b.DeletedByID.Value];
+                    }
+                    // This must stay before Add. Otherwise EF6 would also add the laptop's
+                    // Attribute row reachable through this navigation, and the navigation could
+                    // override the remapped AttributeID.
+                    b.Attribute = null;
+                    if (AttributeMapping.Any() && AttributeMapping.ContainsKey(b.AttributeID))
+                    {
+                        b.AttributeID = AttributeMapping[b.AttributeID];
+                    }
+
+                    aWritingContext.ImageAttributeValues.Add(b);
+                    // The state is set explicitly so the row is inserted even if EF's graph
+                    // handling would have marked it otherwise. Its primary key is the laptop's.
+                    aWritingContext.Entry(b).State = EntityState.Added;
+                }
+                foreach (ImageAttributeValue b in ModifiedImageAttributeValues)
+                {
+                    if (ImageMapping.Any() && ImageMapping.ContainsKey(b.ImageID))
+                    {
+                        b.ImageID = ImageMapping[b.ImageID];
+                    }
+
+                    if (b.Attribute.AttributeDataType == AttributeDataType.ControlledList || b.Attribute.AttributeDataType == AttributeDataType.Integer || b.Attribute.AttributeDataType == AttributeDataType.Relationship && AttributeOptionMapping.Any())
+                    {
+                        Int32 result = 0;
+                        if (Int32.TryParse(b.Value, out result) && AttributeOptionMapping.ContainsKey(result))
+                        {
+                            b.Value = AttributeOptionMapping[result].ToString();
+                            b.AttributeOptionID = AttributeOptionMapping[result];
+                        }
+                        else
+                        {
+                            b.AttributeOptionID = null;
+                        }
+                    }
+
+                    if (b.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.CreatedByID.Value))
+                    {
+                        b.CreatedByID = UserMapping[b.CreatedByID.Value];
+                    }
+                    if (b.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.LastModifiedByID.Value))
+                    {
+                        b.LastModifiedByID = UserMapping[b.LastModifiedByID.Value];
+                    }
+                    if (b.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.DeletedByID.Value))
+                    {
+                        b.DeletedByID = UserMapping[b.DeletedByID.Value];
+                    }
+                    // This must stay before Attach. Otherwise the laptop's Attribute entity would
+                    // be attached to the writing context as well.
+                    b.Attribute = null;
+                    if (AttributeMapping.Any() && AttributeMapping.ContainsKey(b.AttributeID))
+                    {
+                        b.AttributeID = AttributeMapping[b.AttributeID];
+                    }
+
+                    // Attach followed by Modified writes every column, matched on the row's
+                    // primary key. That key is never translated here, so it must already match the
+                    // central row.
+                    aWritingContext.ImageAttributeValues.Attach(b);
+                    aWritingContext.Entry(b).State = EntityState.Modified;
+                }
+                // If this fails, none of the inserts or updates from either loop are stored.
+                aWritingContext.SaveChanges();
+            }
+            catch (Exception)
+            {
+                aEnvironment.Log(ErrorLogLevel.Error, "XControllerLaptopImport.Import_LaptopMode_ImageAttributeValues",
+                                 "Error handling ImageAttributeValues.", null);
+                // Rethrows with the original stack, so the caller still decides whether the whole
+                // import stops. The log entry only records which table failed.
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Does the same for attribute values of image collections. The only difference is that
+        /// ImageCollectionID, rather than ImageID, is translated with ImageCollectionMapping.
+        /// </summary>
+        static void Import_LaptopMode_ImageCollectionAttributeValues(CurrentUserEnvironment aEnvironment, Entities aReadingContext, Entities aWritingContext)
+        {
+            try
+            {
+                aEnvironment.Log(ErrorLogLevel.DebugMode, "GartetixXExport.Import_LaptopMode_ImageCollectionAttributeValues",
+                                 "Started", null);
+                // The Include is needed because the option step reads Attribute.AttributeDataType
+                // before the attribute ID is remapped.
+                List<ImageCollectionAttributeValue> CreatedImageCollectionAttributeValues = aReadingContext.ImageCollectionAttributeValues.AsNoTracking().Include(s => s.Attribute).Where(x => x.CreatedInLaptopMode== true).ToList();
+                // Rows created on the laptop are excluded here, so they are only inserted, never
+                // also updated.
+                List<ImageCollectionAttributeValue> ModifiedImageCollectionAttributeValues = aReadingContext.ImageCollectionAttributeValues.AsNoTracking().Include(s => s.Attribute).Where(x => x.ChangedInLaptopMode==true && x.CreatedInLaptopMode==false).ToList();
+                var DeletedImageCollectionAttributeValuesIDs = CreatedImageCollectionAttributeValues.Select(x => x.ImageCollectionAttributeValueID).ToArray();
+                foreach (ImageCollectionAttributeValue b in CreatedImageCollectionAttributeValues)
+                {
+                    // An ID without a mapping entry is kept unchanged.
+                    if (ImageCollectionMapping.Any() && ImageCollectionMapping.ContainsKey(b.ImageCollectionID))
+                    {
+                        b.ImageCollectionID = ImageCollectionMapping[b.ImageCollectionID];
+                    }
+
+                    // Because && binds tighter than ||, the Any() test guards only Relationship.
+                    // ControlledList and Integer always enter this block.
+                    if (b.Attribute.AttributeDataType == AttributeDataType.ControlledList || b.Attribute.AttributeDataType == AttributeDataType.Integer || b.Attribute.AttributeDataType == AttributeDataType.Relationship && AttributeOptionMapping.Any())
+                    {
+                        Int32 result = 0;
+                        // The mapped option ID replaces both Value and AttributeOptionID.
+                        // Otherwise only the link is cleared and Value keeps its text.
+                        if (Int32.TryParse(b.Value, out result) && AttributeOptionMapping.ContainsKey(result))
+                        {
+                            b.Value = AttributeOptionMapping[result].ToString();
+                            b.AttributeOptionID = AttributeOptionMapping[result];
+                        }
+                        else
+                        {
+                            b.AttributeOptionID = null;
+                        }
+                    }
+
+                    if (b.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.CreatedByID.Value))
+                    {
+                        b.CreatedByID = UserMapping[b.CreatedByID.Value];
+                    }
+                    if (b.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.LastModifiedByID.Value))
+                    {
+                        b.LastModifiedByID = UserMapping[b.LastModifiedByID.Value];
+                    }
+                    if (b.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.DeletedByID.Value))
+                    {
+                        b.DeletedByID = UserMapping[b.DeletedByID.Value];
+                    }
+                    // This must stay before Add, so the laptop's Attribute is not added along with
+                    // the value and does not override the remapped AttributeID.
+                    b.Attribute = null;
+                    if (AttributeMapping.Any() && AttributeMapping.ContainsKey(b.AttributeID))
+                    {
+                        b.AttributeID = AttributeMapping[b.AttributeID];
+                    }
+
+                    aWritingContext.ImageCollectionAttributeValues.Add(b);
+                    aWritingContext.Entry(b).State = EntityState.Added;
+                }
+                foreach (ImageCollectionAttributeValue b in ModifiedImageCollectionAttributeValues)
+                {
+                    if (ImageCollectionMapping.Any() && ImageCollectionMapping.ContainsKey(b.ImageCollectionID))
+                    {
+                        b.ImageCollectionID = ImageCollectionMapping[b.ImageCollectionID];
+                    }
+
+                    if (b.Attribute.AttributeDataType == AttributeDataType.ControlledList || b.Attribute.AttributeDataType == AttributeDataType.Integer || b.Attribute.AttributeDataType == AttributeDataType.Relationship && AttributeOptionMapping.Any())
+                    {
+                        Int32 result = 0;
+                        if (Int32.TryParse(b.Value, out result) && AttributeOptionMapping.ContainsKey(result))
+                        {
+                            b.Value = AttributeOptionMapping[result].ToString();
+                            b.AttributeOptionID = AttributeOptionMapping[result];
+                        }
+                        else
+                        {
+                            b.AttributeOptionID = null;
+                        }
+                    }
+
+                    if (b.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.CreatedByID.Value))
+                    {
+                        b.CreatedByID = UserMapping[b.CreatedByID.Value];
+                    }
+                    if (b.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.LastModifiedByID.Value))
+                    {
+                        b.LastModifiedByID = UserMapping[b.LastModifiedByID.Value];
+                    }
+                    if (b.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.DeletedByID.Value))
+                    {
+                        b.DeletedByID = UserMapping[b.DeletedByID.Value];
+                    }
+                    // This must stay before Attach, so the Attribute navigation does not pull the
+                    // laptop's attribute into the writing context.
+                    b.Attribute = null;
+                    if (AttributeMapping.Any() && AttributeMapping.ContainsKey(b.AttributeID))
+                    {
+                        b.AttributeID = AttributeMapping[b.AttributeID];
+                    }
+
+                    // The update is matched on the untranslated primary key and overwrites all
+                    // columns.
+                    aWritingContext.ImageCollectionAttributeValues.Attach(b);
+                    aWritingContext.Entry(b).State = EntityState.Modified;
+                }
+                // A failure here leaves none of this table's inserts or updates stored.
+                aWritingContext.SaveChanges();
+            }
+            catch (Exception)
+            {
+                aEnvironment.Log(ErrorLogLevel.Error, "XControllerLaptopImport.Import_LaptopMode_ImageCollectionAttributeValues",
+                                 "Error handling ImageCollectionAttributeValues.", null);
+                throw;
+            }
+        }
+    }
+}
