@@ -6,7 +6,6 @@ using System.Drawing;
 using System.Linq;
 using DevExpress.XtraRichEdit;
 using DevExpress.XtraRichEdit.API.Native;
-using Gartetix.GartetixX.Tools;
 using Gartetix.GartetixX.Data;
 using Gartetix.GartetixX.Log;
 using Gartetix.GartetixX.Localization;

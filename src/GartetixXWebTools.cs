@@ -3,7 +3,7 @@ using Gartetix.GartetixX.Data;
 using Gartetix.GartetixX.Crypto;
 using Gartetix.GartetixX.Localization;
 using Gartetix.GartetixX.Log;
-using Gartetix.GartetixX.Log.ErrorLogger;
+using static Gartetix.GartetixX.Log.ErrorLogger;
 using System;
 using System.Data;
 using System.Data.Common;

@@ -767,10 +767,10 @@ group by CollectionLong, CollectionShort, FolderShort, FolderLong, ProjectShort,
         /// <summary>
         /// Gets the required Data from the DB for the Site Inspection Report
         /// </summary>
-        public static SELRAZOSiteInspectionData GetSELRAZOSiteInspectionData(CurrentUserEnvironment aEnvironment, Entities aContext, int aReportCollectionId) {
+        public static GartetixXdata.DataInterface.MIG.MIGSiteInspectionData GetSELRAZOSiteInspectionData(CurrentUserEnvironment aEnvironment, Entities aContext, int aReportCollectionId) {
             // Fields that no matching report item supplies stay at whatever default
             // SELRAZOSiteInspectionData gives them.
-            SELRAZOSiteInspectionData lReturn = new SELRAZOSiteInspectionData();
+            GartetixXdata.DataInterface.MIG.MIGSiteInspectionData lReturn = new GartetixXdata.DataInterface.MIG.MIGSiteInspectionData();
             try {
                 // Reports and Folder.Project are loaded eagerly because both are read directly
                 // below.
@@ -1024,7 +1024,7 @@ group by CollectionLong, CollectionShort, FolderShort, FolderLong, ProjectShort,
                                             }
                                             #endregion Eigentuemer ("Eigentümer (ET)", "ET Anschrift")
                                             #region Ansprechpartner_SELRAZO ("Bearbeiter")
-                                            if (string.IsNullOrWhiteSpace(lReturn.Ansprechpartner_SELRAZO)) {
+                                            if (string.IsNullOrWhiteSpace(lReturn.Ansprechpartner_MIG)) {
                                                 // Only the first involved entity of the item is used
                                                 // for the contact.
                                                 InvolvedEntity  lInvolvedEntity     =  aContext.InvolvedEntities
@@ -1040,7 +1040,7 @@ group by CollectionLong, CollectionShort, FolderShort, FolderLong, ProjectShort,
                                                     // before it is non-blank and some later part is
                                                     // non-blank, so there are no leading, trailing or
                                                     // doubled line breaks.
-                                                    lReturn.Ansprechpartner_SELRAZO = string.Format("{0}{1}{2}{3}{4}{5}{6}",
+                                                    lReturn.Ansprechpartner_MIG = string.Format("{0}{1}{2}{3}{4}{5}{6}",
                                                         lInvolvedEntity.InvolvedCompanyLong,
                                                         (!string.IsNullOrWhiteSpace(lInvolvedEntity.InvolvedCompanyLong) && 
                                                             (!string.IsNullOrWhiteSpace(lInvolvedEntity.InvolvedLongName) || 

@@ -1,9 +1,5 @@
-using Gartetix.GartetixX.Computation;
 using Gartetix.GartetixX.Data;
-using Gartetix.GartetixX.DataIO.ExportImport;
-using Gartetix.GartetixX.Device;
 using Gartetix.GartetixX.Log;
-using Gartetix.GartetixX.Tools;
 using System;
 using System.Data;
 using System.Data.Entity;

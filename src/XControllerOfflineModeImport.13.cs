@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.Entity;
 using System.Linq;
 using System.Transactions;
-using Gartetix.GartetixX.Cooperative;
 using Gartetix.GartetixX.Data;
 using Gartetix.GartetixX.Localization;
 using Gartetix.GartetixX.Log;

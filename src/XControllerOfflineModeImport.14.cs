@@ -4,8 +4,6 @@ using System.Data.Entity;
 using System.Linq;
 using System.Transactions;
 using Gartetix.GartetixX.Data;
-using Gartetix.GartetixX.Data.Entities.Enums;
-using Gartetix.GartetixX.Data.Entities.SP;
 using Gartetix.GartetixX.Localization;
 using Gartetix.GartetixX.Log;
 using Newtonsoft.Json;

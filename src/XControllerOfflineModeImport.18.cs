@@ -9,12 +9,6 @@ using System.Threading;
 using Microsoft.Office.Interop.Excel;
 
 using Gartetix.GartetixX.Data;
-using Gartetix.GartetixX.Workflow.Controller;
-using Gartetix.GartetixX.Workflow.Controller.Cache;
-using Gartetix.GartetixX.View;
-using Gartetix.GartetixX.Component;
-using DevExpress.XtraRichEdit;
-using DevExpress.XtraRichEdit.API.Native;
 
 namespace Gartetix.GartetixX.DataIO
 {

@@ -1,8 +1,3 @@
-using Foundation.Localization.Log;
-using MixERP.Net.VCards.Models;
-using Gartetix.Localization;
-using Gartetix.GartetixX.CoopGlobalInterface;
-using Gartetix.GartetixX.CoopShared;
 using Gartetix.GartetixX.Data;
 using Gartetix.GartetixX.Log;
 using System;
@@ -13,7 +8,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Net.Security;
 using System.Runtime.CompilerServices;
-using static Gartetix.Localization.GartetixXLocalizationCHMMessages;
 
 namespace Gartetix.GartetixX.DataIO
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Immutable;
 using System.Data;
 using System.Data.Entity;
 using System.Diagnostics;
@@ -11,15 +10,14 @@ using Gartetix.GartetixX.Log;
 
 namespace Gartetix.GartetixX.DataIO
 {
-    public static class XControllerOfflineModeImport
+    public static partial class XControllerOfflineModeImport
     {
-        private static Dictionary<int, int> ChapterMapping;
-        private static Dictionary<int, int> ReportItemMapping;
-        private static Dictionary<int, int> ReportItemStatusMapping;
-        private static Dictionary<int, int> ReportMapping;
-        private static Dictionary<int, int> UserMapping;
+        private static Dictionary<int, int> ChapterMapping = new Dictionary<int, int>();
+        private static Dictionary<int, int> ReportItemMapping = new Dictionary<int, int>();
+        private static Dictionary<int, int> ReportItemStatusMapping = new Dictionary<int, int>();
+        private static Dictionary<int, int> ReportMapping = new Dictionary<int, int>();
 
-        private static Dictionary<int, int> TaskItemMapping;
+        private static Dictionary<int, int> TaskItemMapping = new Dictionary<int, int>();
 
         /// <summary>
         /// Copies report items flagged as laptop-created or laptop-changed from the reading context

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Gartetix.GartetixX.Tools;
 using Gartetix.GartetixX.Data;
-using MixERP.Net.VCards.Serializer;
-using MixERP.Net.VCards;
-using MixERP.Net.VCards.Types;
 using Gartetix.GartetixX.Log;
 
 namespace Gartetix.GartetixX.DataIO

@@ -1,4 +1,3 @@
-using Gartetix.GartetixX.CloudAPI.Converter;
 using Gartetix.GartetixX.Data;
 using System;
 using System.Collections.Generic;
@@ -9,10 +8,6 @@ using Gartetix.GartetixX.Log;
 using Gartetix.GartetixX.Localization;
 using System.Data.SqlServerCe;
 using System.Data.Common;
-using Gartetix.GartetixX.Data.Compat;
-using Gartetix.GartetixX.CloudAPI.Model.GartetixSite;
-using DevExpress.Utils.Export.Internal;
-using DevExpress.XtraRichEdit;
 
 namespace Gartetix.GartetixX.DataIO
 {

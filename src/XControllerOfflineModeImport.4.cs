@@ -10,7 +10,6 @@ using System.Linq;
 
 using System.Transactions;
 
-using Engineering.Tools;
 
 using Gartetix.GartetixX.Data;
 

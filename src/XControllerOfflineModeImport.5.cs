@@ -1,6 +1,5 @@
 using Gartetix.GartetixX.Data;
 using Gartetix.GartetixX.Log;
-using Gartetix.GartetixX.Tools.XNETExtensions;
 using System;
 using System.Collections.Generic;
 using System.Data;

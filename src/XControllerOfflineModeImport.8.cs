@@ -1,9 +1,5 @@
-using MixERP.Net.VCards;
 using Gartetix.GartetixX.Log;
 using Gartetix.GartetixX.Data;
-using Gartetix.GartetixX.DataIO.Core;
-using Gartetix.GartetixX.Tools;
-using Gartetix.GartetixX.Tools.Json;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;

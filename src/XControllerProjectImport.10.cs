@@ -1,11 +1,6 @@
 using Microsoft.Data.SqlClient;
-using GarteTix.BimForm.BAL.Controllers;
-using Gartetix.Lib.GartetixXLocalization.Localization;
 using Gartetix.GartetixX.Data;
 using Gartetix.GartetixX.Log;
-using Gartetix.GartetixX.LogEntity.Models;
-using Gartetix.GartetixX.Model;
-using Gartetix.GartetixX.Model.DataSets;
 using System;
 using System.Collections.Generic;
 using System.Data;

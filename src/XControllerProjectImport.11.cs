@@ -13,15 +13,15 @@ namespace Gartetix.GartetixX.DataIO
         /// must be initialised before any import here runs, and they are filled by the earlier
         /// import steps. When an ID is not in a map, the source ID is usually kept unchanged.
         /// </summary>
-        private static Dictionary<int, int> AttributeMapping;
-        private static Dictionary<int, int> AttributeOptionMapping;
-        private static Dictionary<int, int> CompanyProjectDataMapping;
-        private static Dictionary<int, int> EmployeeProjectDataMapping;
-        private static Dictionary<int, int> ReportCollectionMapping;
-        private static Dictionary<int, int> ReportMapping;
-        private static Dictionary<int, int> TextBlockTemplateMapping;
-        private static Dictionary<int, int> TaskItemMapping;
-        private static Dictionary<int, int> _reportStatusMapping;
+        private static Dictionary<int, int> AttributeMapping = new Dictionary<int, int>();
+        private static Dictionary<int, int> AttributeOptionMapping = new Dictionary<int, int>();
+        private static Dictionary<int, int> CompanyProjectDataMapping = new Dictionary<int, int>();
+        private static Dictionary<int, int> EmployeeProjectDataMapping = new Dictionary<int, int>();
+        private static Dictionary<int, int> ReportCollectionMapping = new Dictionary<int, int>();
+        private static Dictionary<int, int> ReportMapping = new Dictionary<int, int>();
+        private static Dictionary<int, int> TextBlockTemplateMapping = new Dictionary<int, int>();
+        private static Dictionary<int, int> TaskItemMapping = new Dictionary<int, int>();
+        private static Dictionary<int, int> _reportStatusMapping = new Dictionary<int, int>();
 
         /// <summary>
         /// Runs in three stages. First the reports are inserted without predecessors, which gives

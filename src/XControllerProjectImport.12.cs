@@ -6,8 +6,6 @@ using Microsoft.Office.Interop.Excel;
 using Gartetix.GartetixX.Data;
 using Gartetix.GartetixX.DataIO;
 using Gartetix.GartetixX.Log;
-using Gartetix.GartetixX.Resources;
-using Gartetix.GartetixX.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Data;

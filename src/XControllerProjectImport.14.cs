@@ -4,13 +4,8 @@ using System.Data.Entity;
 using System.IO.Compression;
 using System.Linq;
 
-using MixERP.Net.VCards;
-using MixERP.Net.VCards.Types;
 
 using Gartetix.GartetixX.Data;
-using Gartetix.GartetixX.DataIO.Mail;
-using Gartetix.GartetixX.DataIO.Messaging;
-using Gartetix.GartetixX.Exception;
 using Gartetix.GartetixX.Localization;
 using Gartetix.GartetixX.Log;
 

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using System.Data.Entity;
 using Gartetix.GartetixX.Data;
 using System.Data;
-using MixERP.Net.VCards;
 
 #endregion
 

@@ -17,7 +17,7 @@ namespace Gartetix.GartetixX.DataIO
         {
             try
             {
-                aEnvironment.Log(ErrorLogLevel.Debug, nameof(GartetixXProjectImport), $"Importing CompanyProjectData.");
+                aEnvironment.Log(ErrorLogLevel.Debug, nameof(XControllerProjectImport), $"Importing CompanyProjectData.");
 
                 // The source IDs are captured before the loop empties
                 // lSourceCompanyProjectDataList. The dependent imports below select their source
@@ -251,7 +251,7 @@ namespace Gartetix.GartetixX.DataIO
             {
                 // Logs where the failure happened, then rethrows so the caller still receives the
                 // original exception.
-                aEnvironment.Log(ErrorLogLevel.Error, $"{nameof(GartetixXProjectImport)}.Import_Project_CompanyProjectData", "Error while importing CompanyProjectData.");
+                aEnvironment.Log(ErrorLogLevel.Error, $"{nameof(XControllerProjectImport)}.Import_Project_CompanyProjectData", "Error while importing CompanyProjectData.");
                 throw;
             }
         }
@@ -264,7 +264,7 @@ namespace Gartetix.GartetixX.DataIO
         {
             try
             {
-                aEnvironment.Log(ErrorLogLevel.Debug, nameof(GartetixXProjectImport), $"Importing CompanyProjectData MailAddresses.");
+                aEnvironment.Log(ErrorLogLevel.Debug, nameof(XControllerProjectImport), $"Importing CompanyProjectData MailAddresses.");
 
                 //Get source CompanyProjectData data
                 List<CompanyProjectDataMailAddress> lSourceCompanyProjectDataMailAddressList = aReadingContext.CompanyProjectDataMailAddresses
@@ -321,7 +321,7 @@ namespace Gartetix.GartetixX.DataIO
             }
             catch (Exception)
             {
-                aEnvironment.Log(ErrorLogLevel.Error, $"{nameof(GartetixXProjectImport)}.Import_Project_CompanyProjectDataMailAddresses", "Error while importing CompanyProjectData-MailAddresses.");
+                aEnvironment.Log(ErrorLogLevel.Error, $"{nameof(XControllerProjectImport)}.Import_Project_CompanyProjectDataMailAddresses", "Error while importing CompanyProjectData-MailAddresses.");
                 throw;
             }
         }
@@ -334,7 +334,7 @@ namespace Gartetix.GartetixX.DataIO
         {
             try
             {
-                aEnvironment.Log(ErrorLogLevel.Debug, nameof(GartetixXProjectImport), $"Importing CompanyProjectData TelephoneNumbers.");
+                aEnvironment.Log(ErrorLogLevel.Debug, nameof(XControllerProjectImport), $"Importing CompanyProjectData TelephoneNumbers.");
 
                 //Get source CompanyProjectData data
                 List<CompanyProjectDataTelephone> lSourceCompanyProjectDataTelephoneList = aReadingContext.CompanyProjectDataTelephones
@@ -387,7 +387,7 @@ namespace Gartetix.GartetixX.DataIO
             catch (Exception)
             {
                 // Logs this step's name, then rethrows the original exception to the caller.
-                aEnvironment.Log(ErrorLogLevel.Error, $"{nameof(GartetixXProjectImport)}.Import_Project_CompanyProjectDataTelephones", "Error while importing CompanyProjectData-Telephones.");
+                aEnvironment.Log(ErrorLogLevel.Error, $"{nameof(XControllerProjectImport)}.Import_Project_CompanyProjectDataTelephones", "Error while importing CompanyProjectData-Telephones.");
                 throw;
             }
         }

@@ -1,11 +1,6 @@
-using MixERP.Net.VCards.Models;
 using Newtonsoft.Json;
 using Gartetix.GartetixX.Data;
-using Gartetix.GartetixX.Data.Entity;
-using Gartetix.GartetixX.DataIO.ExcelHandling;
-using Gartetix.GartetixX.LocalizationNew;
 using Gartetix.GartetixX.Log;
-using Gartetix.GartetixX.Tools;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -5,7 +5,6 @@ using System.Data.Entity;
 using System.Data.Entity.Core.Objects;
 using Gartetix.GartetixX.Log;
 using Gartetix.GartetixX.Data;
-using Gartetix.GartetixX.DataHelpers;
 using Microsoft.Data.SqlClient;
 
 namespace Gartetix.GartetixX.DataIO

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 
-using Gartetix.GartetixX.CoopConnect.CoopVersion;
 using Gartetix.GartetixX.Data;
 using Gartetix.GartetixX.Log;
-using Gartetix.GartetixX.Tools;
 using Attribute = Gartetix.GartetixX.Data.Attribute;
 
 namespace Gartetix.GartetixX.DataIO

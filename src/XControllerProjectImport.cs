@@ -9,7 +9,6 @@ using EntityFramework.DynamicFilters;
 using Gartetix.GartetixX.Data;
 using Gartetix.GartetixX.Localization;
 using Gartetix.GartetixX.Log;
-using Gartetix.GartetixX.Tools;
 
 namespace Gartetix.GartetixX.DataIO
 {

@@ -11,7 +11,7 @@ namespace Gartetix.GartetixX.DataIO
     /// Imports laptop-mode data into the central database, translating laptop-side IDs through
     /// static mapping tables that earlier steps fill.
     /// </summary>
-    public static class XControllerOfflineModeImport
+    public static partial class XControllerOfflineModeImport
     {
         #region Members
         /// <summary>
@@ -19,16 +19,16 @@ namespace Gartetix.GartetixX.DataIO
         /// be non-null before any import runs, since every access calls Any() or ContainsKey
         /// directly.
         /// </summary>
-        private static Dictionary<int, int> AttributeMapping;
-        private static Dictionary<int, int> AttributeOptionMapping;
-        private static Dictionary<int, int> ProjectMapping;
+        private static Dictionary<int, int> AttributeMapping = new Dictionary<int, int>();
+        private static Dictionary<int, int> AttributeOptionMapping = new Dictionary<int, int>();
+        private static Dictionary<int, int> ProjectMapping = new Dictionary<int, int>();
         /// <summary>
         /// QRCodeMapping is filled by Import_LaptopMode_QRCodes and read by
         /// Import_LaptopMode_QRCodeAttributeValues, so codes must be imported first or attribute
         /// values keep their laptop-side QRCodeID.
         /// </summary>
-        private static Dictionary<int, int> QRCodeMapping;
-        private static Dictionary<int, int> UserMapping;
+        private static Dictionary<int, int> QRCodeMapping = new Dictionary<int, int>();
+        private static Dictionary<int, int> UserMapping = new Dictionary<int, int>();
         #endregion
 
         #region Functions

@@ -4,18 +4,9 @@ using System.Linq;
 
 using Gartetix;
 using Gartetix.GartetixX;
-using Gartetix.Windows;
-using Gartetix.Collections;
-using Gartetix.Graphics;
-using Gartetix.Xml;
-using Gartetix.ExceptionHandler;
 using Gartetix.GartetixX.Data;
 using Gartetix.GartetixX.Log;
-using Gartetix.DataAccess;
-using Gartetix.Compression;
 using Gartetix.GartetixX.Crypto;
-using Gartetix.Utilities;
-using Gartetix.GartetixX.Coop;
 
 namespace Gartetix.GartetixX.DataIO
 {
