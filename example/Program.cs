@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Gartetix.GartetixX.Data;
 using Gartetix.GartetixX.DataIO;
@@ -24,10 +25,11 @@ namespace Gartetix.GartetixX.Example
             SettingsManager.SettingsFilePath = args[0];
             using (Entities lContext = CurrentState.GetDefaultEntities(true))
             {
-                User lUser = lContext.Users.FirstOrDefault(s => s.UserName == args[1]);
+                string lUserName = args[1];
+                User lUser = lContext.Users.FirstOrDefault(s => s.UserName == lUserName);
                 if (lUser == null)
                 {
-                    lUser = new User { UserName = args[1] };
+                    lUser = new User { UserName = lUserName };
                     lContext.Users.Add(lUser);
                     lContext.SaveChanges();
                 }
@@ -38,7 +40,7 @@ namespace Gartetix.GartetixX.Example
             switch (args[2])
             {
                 case "offline-import":
-                    Tuple<OfflineModeImportReturnValue, int[]> lResult = XControllerOfflineModeImport.Import_OfflineMode_Start(lEnvironment, args[3]);
+                    Tuple<OfflineModeImportReturnValue, int[]> lResult = XControllerOfflineModeImport.Import_OfflineMode_Start(lEnvironment, Path.GetFullPath(args[3]));
                     Console.WriteLine($"{lResult.Item1}: {string.Join(", ", lResult.Item2 ?? new int[0])}");
                     return 0;
                 default:

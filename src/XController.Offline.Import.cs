@@ -56,14 +56,14 @@ namespace Gartetix.GartetixX.DataIO
                         TargetFileName = $"GartetixX_{DateToday}({Index.ToString("d2")}).pmxbak";
                     }
                 }
-                // Only an exact count of three backups triggers a deletion, so one new backup
-                // brings the count to three again. With more than three files nothing is removed.
+                // Only an exact count of three backups triggers a deletion of the oldest, so one new
+                // backup brings the count to three again. With more than three files nothing is removed.
                 if (Directory.GetFiles(ImportFilesPath, "*.pmxbak").Length == 3)
                 {
                     //1. existierende Datei löschen
                     File.Delete(new DirectoryInfo(ImportFilesPath)
                       .GetFileSystemInfos().Where(s => s.FullName.Contains(@".pmxbak"))
-                      .OrderByDescending(fi => fi.CreationTime).First().FullName);
+                      .OrderBy(fi => fi.CreationTime).First().FullName);
                 }
                 // File.Move throws if the target already exists; the catch block below logs that
                 // case and rethrows it.

@@ -50,21 +50,21 @@ namespace Gartetix.GartetixX.DataIO
 				lConnection.Close();
 				if (lDataTable.Rows.Count > 0)
 				{
+					// 1. delete all ImageCollectionPlans with the IDs of the imported ImageCollections/Plans
+					for (int i = 0; i < Math.Max(lImageCollectionIDs.Length, lPlanIDs.Length); i++)
+					{
+						string lSQL =
+							"DELETE FROM ImageCollectionPlans WHERE ImageCollection_ImageCollectionID={0} OR Plan_PlanID={1}";
+
+						// When one ID list is shorter, 0 is passed for that side. The OR then
+						// matches only by the other column, unless a stored row uses ID 0.
+						aWritingContext.Database.ExecuteSqlCommand(lSQL,
+							i < lImageCollectionIDs.Length ? lImageCollectionIDs[i] : 0,
+							i < lPlanIDs.Length ? lPlanIDs[i] : 0);
+					}
+
 					foreach (System.Data.DataRow lRow in lDataTable.AsEnumerable())
 					{
-						// 1. delete all ImageCollectionPlans with the IDs of the imported ImageCollections/Plans
-						for (int i = 0; i < Math.Max(lImageCollectionIDs.Length, lPlanIDs.Length); i++)
-						{
-							string lSQL =
-								"DELETE FROM ImageCollectionPlans WHERE ImageCollection_ImageCollectionID={0} OR Plan_PlanID={1}";
-
-							// When one ID list is shorter, 0 is passed for that side. The OR then
-							// matches only by the other column, unless a stored row uses ID 0.
-							aWritingContext.Database.ExecuteSqlCommand(lSQL,
-								i < lImageCollectionIDs.Length ? lImageCollectionIDs[i] : 0,
-								i < lPlanIDs.Length ? lPlanIDs[i] : 0);
-						}
-
 						// 2. insert all ImageCollectionPlans anew
 						if (lRow != null)
 						{

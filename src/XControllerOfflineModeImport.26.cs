@@ -230,6 +230,9 @@ namespace Gartetix.GartetixX.DataIO
                         // Dictionary.Add throws if a laptop ID is already mapped.
                         ReportItemMapping.Add(lTempReportItemToAddIds[i], lNewReportItemIds[i]);
                     }
+                    // Their crossed-through involved IDs are mapped once the involved entities
+                    // are imported.
+                    CreatedReportItemIDsWithCrossedInvolved.AddRange(lTempReportItemsToAdd.Where(x => !string.IsNullOrWhiteSpace(x.HistoricInvolvedIdsToBeCrossedThroughDateTimeAsString)).Select(x => x.ReportItemID));
                 }
 
                 // Changed items are handled only after all created items are in, so their

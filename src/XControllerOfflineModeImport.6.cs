@@ -193,14 +193,13 @@ namespace Gartetix.GartetixX.DataIO
                             item.EmployeeProjectDataID = EmployeeProjectDataMapping[item.EmployeeProjectDataID.Value];
                         }
                     }
-                    // Changed items only get Value rewritten. Their AttributeOptionID is left as
-                    // read from the laptop.
                     if (item.Attribute.AttributeDataType == AttributeDataType.IntegerPicklist || item.Attribute.AttributeDataType == AttributeDataType.TextPicklist || (item.Attribute.AttributeDataType == AttributeDataType.Any && AttributeOptionMapping.Any()))
                     {
                         int tValue = 0;
                         if (int.TryParse(item.Value, out tValue) && AttributeOptionMapping.ContainsKey(tValue))
                         {
                             item.Value = AttributeOptionMapping[tValue].ToString();
+                            item.AttributeOptionID = AttributeOptionMapping[tValue];
                         }
                     }
                     if (item.CreatedByID != null && UserMapping.Any())

@@ -130,6 +130,8 @@ namespace Gartetix.GartetixX.DataIO
 
                 var lCreatedInLaptopMode = aReadingContext.Employees.AsNoTracking().Where(x => x.CreatedInLaptopMode).ToList();
                 var lChangedInLaptopMode = aReadingContext.Employees.AsNoTracking().Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
+                // The laptop ids are read before SaveChanges replaces them with the new ones.
+                int[] lOldIDs = lCreatedInLaptopMode.Select(x => x.EmployeeID).ToArray();
                 foreach (Employee xEntity in lCreatedInLaptopMode)
                 {
                     // DepartmentID and CompanyID are not nullable, so they are always looked up;
@@ -170,8 +172,6 @@ namespace Gartetix.GartetixX.DataIO
                             xEntity.DeletedByID = UserMapping[xEntity.DeletedByID.Value];
                         }
                     }
-                    // The inserted employee keeps its laptop id here; the shown code does not
-                    // record an old-to-new pair in EmployeeMapping.
                     aWritingContext.Employees.Add(xEntity);
                     aWritingContext.Entry(xEntity).State = EntityState.Added;
                 }
@@ -220,6 +220,10 @@ namespace Gartetix.GartetixX.DataIO
                     aWritingContext.Entry(xEntity).State = EntityState.Modified;
                 }
                 aWritingContext.SaveChanges();
+                for (int i = 0; i < lOldIDs.Length; i++)
+                {
+                    EmployeeMapping.Add(lOldIDs[i], lCreatedInLaptopMode[i].EmployeeID);
+                }
             }
             catch (Exception)
             {

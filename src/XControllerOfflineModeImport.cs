@@ -86,13 +86,12 @@ namespace Gartetix.GartetixX.DataIO
 
                             // A laptop Guid of Guid.Empty means the laptop carries no lock owner,
                             // so the check switches from "any lock exists for this owner" to "the
-                            // laptop's lock IDs are a subset of the server's". The three subset
-                            // tests are joined with OR, so one fully matching kind is enough to
-                            // pass; for example project IDs {4,7} against server {4,7,9} pass even
-                            // if a folder lock is gone.
+                            // laptop's lock IDs are a subset of the server's". All three subset
+                            // tests must pass; for example project IDs {4,7} against server
+                            // {4,7,9} fail if a folder lock is gone.
                             if (lLaptopGuid == Guid.Empty)
-                                lAllProjectsAMatch = !lReportCollectionLockIdsToCheck.Except(lLaptopReportCollectionLockIds).Any() || 
-                                                     !lFolderLockIdsToCheck.Except(lLaptopFolderLockIds).Any() || 
+                                lAllProjectsAMatch = !lReportCollectionLockIdsToCheck.Except(lLaptopReportCollectionLockIds).Any() && 
+                                                     !lFolderLockIdsToCheck.Except(lLaptopFolderLockIds).Any() && 
                                                     !lProjectLockIdsToCheck.Except(lLaptopProjectLockIds).Any();
 
                             // On a mismatch the laptop context is closed before the files are
@@ -221,10 +220,6 @@ namespace Gartetix.GartetixX.DataIO
 
                                 lEntitiesLaptop.DetachAll(true);
                                 lEntitiesDefault.DetachAll(true);
-                                Import_LaptopMode_ProjectAttributeValues(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
-
-                                lEntitiesLaptop.DetachAll(true);
-                                lEntitiesDefault.DetachAll(true);
                                 Import_LaptopMode_ProjectHeaderFooterImages(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
 
                                 lEntitiesLaptop.DetachAll(true);
@@ -234,6 +229,10 @@ namespace Gartetix.GartetixX.DataIO
                                 lEntitiesLaptop.DetachAll(true);
                                 lEntitiesDefault.DetachAll(true);
                                 Import_LaptopMode_AttributeOptions(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
+
+                                lEntitiesLaptop.DetachAll(true);
+                                lEntitiesDefault.DetachAll(true);
+                                Import_LaptopMode_ProjectAttributeValues(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
 
                                 lEntitiesLaptop.DetachAll(true);
                                 lEntitiesDefault.DetachAll(true);
@@ -555,8 +554,10 @@ namespace Gartetix.GartetixX.DataIO
                             lImportedProjects = lEntitiesLaptop.Projects.AsNoTracking().Where(x => !x.CreatedInLaptopMode).Select(s => s.ProjectID).ToList();
                             // Deleting the ProjectNormalizationCompleted marker for these projects
                             // lets that normalization run again on the imported data. This runs
-                            // after commit and is not part of the import transaction.
-                            IQueryable<TableUpgrade> lProjectCleanup = lEntitiesDefault.TableUpgrades.Where(s => s.TableUpgradeKey == "ProjectNormalizationCompleted" && s.EntityId.HasValue && lImportedProjects.Contains(s.EntityId.Value));
+                            // after commit and is not part of the import transaction. The markers
+                            // are keyed by ProjectNumber.
+                            List<Int32> lImportedProjectNumbers = lEntitiesLaptop.Projects.AsNoTracking().Where(x => !x.CreatedInLaptopMode).Select(s => s.ProjectNumber).ToList();
+                            IQueryable<TableUpgrade> lProjectCleanup = lEntitiesDefault.TableUpgrades.Where(s => s.TableUpgradeKey == "ProjectNormalizationCompleted" && s.EntityId.HasValue && lImportedProjectNumbers.Contains(s.EntityId.Value));
                             lEntitiesDefault.TableUpgrades.RemoveRange(lProjectCleanup);
                             lEntitiesDefault.SaveChanges();
 
@@ -649,6 +650,8 @@ namespace Gartetix.GartetixX.DataIO
                 TaskItemTypeMapping = new Dictionary<int, int>();
                 TaskItemMapping = new Dictionary<int, int>();
                 TaskCommentMapping = new Dictionary<int, int>();
+                InvolvedMapping = new Dictionary<int, int>();
+                CreatedReportItemIDsWithCrossedInvolved = new List<int>();
                 // Cleared last, after the mappings are reset, so nothing sees ImportInProgress as
                 // false while old mappings remain.
                 ImportInProgress = false;

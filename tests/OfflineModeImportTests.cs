@@ -1,0 +1,289 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Entity;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Gartetix.GartetixX.Data;
+using Xunit;
+using Attribute = Gartetix.GartetixX.Data.Attribute;
+
+namespace Gartetix.GartetixX.DataIO.Tests
+{
+    public class OfflineModeImportTests
+    {
+        private static readonly Guid LaptopGuid = new Guid("6f1a3c52-7d0e-4a5b-9c1d-2e8f4b7a9d10");
+
+        /// <summary>
+        /// A stationary database with one project holding a folder, a report collection, a report
+        /// and an item, locked by the laptop, and what aCentral adds; the laptop file is a copy of
+        /// it carrying the lock lists. aOnLaptop then works offline, and aOnStationary adds rows
+        /// centrally meanwhile, so the laptop's new rows get other IDs centrally.
+        /// </summary>
+        private static string PrepareLaptop(TestDatabase aDb, Action<Entities, Project> aOnLaptop, Action<Entities> aOnStationary = null, string aFolderLocks = null, Guid? aGuid = null, Action<Entities, Project> aCentral = null)
+        {
+            Project lProject = new Project { ProjectShort = "P", ProjectNumber = 10 };
+            using (Entities lContext = aDb.Stationary())
+            {
+                lContext.Projects.Add(lProject);
+                lContext.SaveChanges();
+                Folder lFolder = new Folder { ProjectID = lProject.ProjectID, FolderShort = "F" };
+                lContext.Folders.Add(lFolder);
+                lContext.SaveChanges();
+                ReportCollection lCollection = new ReportCollection { FolderID = lFolder.FolderID, CollectionShort = "RC" };
+                lContext.ReportCollections.Add(lCollection);
+                lContext.SaveChanges();
+                Report lReport = new Report { ReportCollectionID = lCollection.ReportCollectionID };
+                lContext.Reports.Add(lReport);
+                lContext.SaveChanges();
+                lContext.ReportItems.Add(new ReportItem { ReportID = lReport.ReportID, IsRoot = true, ReportItemShort = "I" });
+                lContext.ProjectLocks.Add(new ProjectLock { LockID = lProject.ProjectID, Guid = aGuid ?? LaptopGuid });
+                lContext.SaveChanges();
+                aCentral?.Invoke(lContext, lProject);
+            }
+
+            string lLaptopPath = Path.Combine(aDb.Folder, "laptop", "GartetixX.sdf");
+            Directory.CreateDirectory(Path.GetDirectoryName(lLaptopPath));
+            File.Copy(aDb.StationaryPath, lLaptopPath);
+            using (Entities lLaptop = XDatabaseGenerator.Get_Entities(lLaptopPath, DataStore.GartetixXDatabasePasswordForSdf))
+            {
+                lLaptop.Settings.Add(new Setting { SettingKey = "ProjectLocks", Value = $"[{lProject.ProjectID}]" });
+                if (aFolderLocks != null)
+                    lLaptop.Settings.Add(new Setting { SettingKey = "FolderLocks", Value = aFolderLocks });
+                lLaptop.Settings.Add(new Setting { SettingKey = "LocksGuid", Value = (aGuid ?? LaptopGuid).ToString() });
+                lLaptop.SaveChanges();
+                aOnLaptop(lLaptop, lProject);
+            }
+
+            using (Entities lContext = aDb.Stationary())
+            {
+                Folder lOther = new Folder { ProjectID = lProject.ProjectID, FolderShort = "central" };
+                lContext.Folders.Add(lOther);
+                lContext.SaveChanges();
+                lContext.ReportCollections.Add(new ReportCollection { FolderID = lOther.FolderID, CollectionShort = "central" });
+                lContext.Companies.Add(new Company { CompanyShort = "central" });
+                lContext.InvolvedEntities.Add(new InvolvedEntity { InvolvedLongName = "central" });
+                Attribute lAttribute = new Attribute { AttributeShort = "central", IsProject = true };
+                lContext.Attributes.Add(lAttribute);
+                lContext.SaveChanges();
+                lContext.AttributeOptions.Add(new AttributeOption { AttributeID = lAttribute.AttributeID, AttributeOptionShort = "central" });
+                lContext.SaveChanges();
+                aOnStationary?.Invoke(lContext);
+            }
+            return lLaptopPath;
+        }
+
+        [Fact]
+        public void ImportCopiesLaptopRecordsWithNewIdsReleasesLocksAndBacksUpTheFile()
+        {
+            using (TestDatabase lDb = new TestDatabase())
+            {
+                string lLaptopPath = PrepareLaptop(lDb, (lLaptop, lProject) =>
+                {
+                    Folder lFolder = new Folder { ProjectID = lProject.ProjectID, FolderShort = "F2", CreatedInLaptopMode = true };
+                    lLaptop.Folders.Add(lFolder);
+                    Company lCompany = new Company { CompanyShort = "C2", CreatedInLaptopMode = true };
+                    lLaptop.Companies.Add(lCompany);
+                    Attribute lAttribute = new Attribute { AttributeShort = "A2", AttributeDataType = AttributeDataType.Option, IsProject = true, CreatedInLaptopMode = true };
+                    lLaptop.Attributes.Add(lAttribute);
+                    lLaptop.SaveChanges();
+                    AttributeOption lOption = new AttributeOption { AttributeID = lAttribute.AttributeID, AttributeOptionShort = "O2", CreatedInLaptopMode = true };
+                    lLaptop.AttributeOptions.Add(lOption);
+                    ReportCollection lCollection = new ReportCollection { FolderID = lFolder.FolderID, CollectionShort = "RC2", CreatedInLaptopMode = true };
+                    lLaptop.ReportCollections.Add(lCollection);
+                    lLaptop.CompanyProjectData.Add(new CompanyProjectData { CompanyID = lCompany.CompanyID, ProjectID = lProject.ProjectID, CompanyShort = "C2", CreatedInLaptopMode = true });
+                    lLaptop.SaveChanges();
+                    lLaptop.ProjectAttributeValues.Add(new ProjectAttributeValue { ProjectID = lProject.ProjectID, AttributeID = lAttribute.AttributeID, AttributeOptionID = lOption.AttributeOptionID, Value = lOption.AttributeOptionID.ToString(), CreatedInLaptopMode = true });
+                    Report lReport = new Report { ReportCollectionID = lCollection.ReportCollectionID, CreatedInLaptopMode = true };
+                    lLaptop.Reports.Add(lReport);
+                    lLaptop.SaveChanges();
+                    ReportItem lItem = new ReportItem { ReportID = lReport.ReportID, IsRoot = true, ReportItemShort = "I2", CreatedInLaptopMode = true };
+                    lLaptop.ReportItems.Add(lItem);
+                    lLaptop.SaveChanges();
+                    InvolvedEntity lInvolved = new InvolvedEntity { ReportItemID = lItem.ReportItemID, InvolvedLongName = "crossed", CreatedInLaptopMode = true };
+                    lLaptop.InvolvedEntities.Add(lInvolved);
+                    lLaptop.SaveChanges();
+                    lItem.HistoricInvolvedIdsToBeCrossedThroughDateTime = new HashSet<int> { lInvolved.InvolvedEntityID };
+                    ReportItem lChanged = lLaptop.ReportItems.Single(s => s.ReportItemShort == "I");
+                    lChanged.ReportItemShort = "I changed";
+                    lChanged.ChangedInLaptopMode = true;
+                    lLaptop.SaveChanges();
+                }, lContext =>
+                {
+                    // Another project whose number is the imported project's ID.
+                    lContext.Projects.Add(new Project { ProjectShort = "Q", ProjectNumber = 1 });
+                    lContext.TableUpgrades.Add(new TableUpgrade { TableUpgradeKey = XControllerFixes.ProjectNormalizationCompleted, EntityId = 1, IsGartetixXUpgrade = true });
+                    lContext.SaveChanges();
+                });
+
+                Tuple<OfflineModeImportReturnValue, int[]> lResult = XControllerOfflineModeImport.Import_OfflineMode_Start(lDb.Environment, lLaptopPath);
+
+                using (Entities lContext = lDb.Stationary())
+                {
+                    Project lProject = lContext.Projects.Single(s => s.ProjectShort == "P");
+                    Assert.Equal(OfflineModeImportReturnValue.Imported, lResult.Item1);
+                    Assert.Equal(new[] { lProject.ProjectID }, lResult.Item2);
+
+                    Folder lFolder = lContext.Folders.Single(s => s.FolderShort == "F2");
+                    ReportCollection lCollection = lContext.ReportCollections.Single(s => s.CollectionShort == "RC2");
+                    Report lReport = lContext.Reports.Single(s => s.ReportCollectionID == lCollection.ReportCollectionID);
+                    Assert.Equal(lProject.ProjectID, lFolder.ProjectID);
+                    Assert.Equal(lFolder.FolderID, lCollection.FolderID);
+                    ReportItem lItem = lContext.ReportItems.Single(s => s.ReportID == lReport.ReportID);
+                    Assert.Equal("I2", lItem.ReportItemShort);
+                    InvolvedEntity lInvolved = lContext.InvolvedEntities.Single(s => s.InvolvedLongName == "crossed");
+                    Assert.Equal(lItem.ReportItemID, lInvolved.ReportItemID);
+                    Assert.Equal(new[] { lInvolved.InvolvedEntityID }, lItem.HistoricInvolvedIdsToBeCrossedThroughDateTime);
+                    Assert.Equal(1, lContext.ReportItems.Count(s => s.ReportItemShort == "I changed"));
+
+                    Company lCompany = lContext.Companies.Single(s => s.CompanyShort == "C2");
+                    Assert.Equal(lCompany.CompanyID, lContext.CompanyProjectData.Single(s => s.CompanyShort == "C2").CompanyID);
+
+                    Attribute lAttribute = lContext.Attributes.Single(s => s.AttributeShort == "A2");
+                    AttributeOption lOption = lContext.AttributeOptions.Single(s => s.AttributeOptionShort == "O2");
+                    ProjectAttributeValue lValue = lContext.ProjectAttributeValues.Single();
+                    Assert.Equal(lAttribute.AttributeID, lOption.AttributeID);
+                    Assert.Equal(lAttribute.AttributeID, lValue.AttributeID);
+                    Assert.Equal(lOption.AttributeOptionID, lValue.AttributeOptionID);
+                    Assert.Equal(lOption.AttributeOptionID.ToString(), lValue.Value);
+
+                    Assert.Empty(lContext.ProjectLocks);
+                    // The normalization marker is dropped for the imported project only.
+                    Assert.Equal(new int?[] { 1 }, lContext.TableUpgrades.Select(s => s.EntityId).ToArray());
+                }
+                Assert.False(File.Exists(lLaptopPath));
+                Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(lLaptopPath), $"GartetixX_{DateTime.Today.Year}_{DateTime.Today.Month}_{DateTime.Today.Day}(01).pmxbak")));
+            }
+        }
+            [Fact]
+        public void ContactsAndLinksCreatedOfflineKeepTheirReferences()
+        {
+            using (TestDatabase lDb = new TestDatabase())
+            {
+                string lLaptopPath = PrepareLaptop(lDb, (lLaptop, lProject) =>
+                {
+                    // A child of the central company data, an employee with project data, a new
+                    // option chosen in a central employee value, and a collection linked to two plans.
+                    CompanyProjectData lMother = lLaptop.CompanyProjectData.Single();
+                    lLaptop.CompanyProjectData.Add(new CompanyProjectData { CompanyID = lMother.CompanyID, ProjectID = lProject.ProjectID, MotherCompanyID = lMother.CompanyProjectDataID, CompanyShort = "child", CreatedInLaptopMode = true });
+                    Employee lEmployee = new Employee { CompanyID = lMother.CompanyID.Value, EmployeeShort = "E2", CreatedInLaptopMode = true };
+                    lLaptop.Employees.Add(lEmployee);
+                    AttributeOption lOption = new AttributeOption { AttributeID = lLaptop.Attributes.Single().AttributeID, AttributeOptionShort = "O2", CreatedInLaptopMode = true };
+                    lLaptop.AttributeOptions.Add(lOption);
+                    PlanCollection lPlans = new PlanCollection { FolderID = lLaptop.Folders.Single().FolderID, CollectionShort = "PC", CreatedInLaptopMode = true };
+                    lLaptop.PlanCollections.Add(lPlans);
+                    lLaptop.SaveChanges();
+                    lLaptop.EmployeeProjectData.Add(new EmployeeProjectData { EmployeeID = lEmployee.EmployeeID, CompanyProjectDataID = lMother.CompanyProjectDataID, ProjectID = lProject.ProjectID, EmployeeShort = "E2", CreatedInLaptopMode = true });
+                    EmployeeAttributeValue lValue = lLaptop.EmployeeAttributeValues.Single();
+                    lValue.Value = lOption.AttributeOptionID.ToString();
+                    lValue.AttributeOptionID = lOption.AttributeOptionID;
+                    lValue.ChangedInLaptopMode = true;
+                    lLaptop.ImageCollections.Add(new ImageCollection
+                    {
+                        FolderID = lPlans.FolderID, CollectionShort = "IC", CreatedInLaptopMode = true,
+                        Plans = { new Plan { PlanCollectionID = lPlans.PlanCollectionID, CreatedInLaptopMode = true }, new Plan { PlanCollectionID = lPlans.PlanCollectionID, CreatedInLaptopMode = true } },
+                    });
+                    lLaptop.SaveChanges();
+                }, lContext =>
+                {
+                    lContext.Employees.Add(new Employee { EmployeeShort = "central" });
+                    lContext.AttributeOptions.Add(new AttributeOption { AttributeID = lContext.Attributes.First().AttributeID, AttributeOptionShort = "central 2" });
+                    lContext.SaveChanges();
+                }, aCentral: (lContext, lProject) =>
+                {
+                    // Company IDs differ from company data IDs, so a mother found by CompanyID
+                    // would be missed.
+                    lContext.Companies.Add(new Company { CompanyShort = "X" });
+                    Company lCompany = new Company { CompanyShort = "C" };
+                    lContext.Companies.Add(lCompany);
+                    Attribute lAttribute = new Attribute { AttributeShort = "AE", AttributeDataType = AttributeDataType.IntegerPicklist, IsEmployee = true };
+                    lContext.Attributes.Add(lAttribute);
+                    lContext.SaveChanges();
+                    CompanyProjectData lMother = new CompanyProjectData { CompanyID = lCompany.CompanyID, ProjectID = lProject.ProjectID, CompanyShort = "C" };
+                    lContext.CompanyProjectData.Add(lMother);
+                    Employee lEmployee = new Employee { CompanyID = lCompany.CompanyID, EmployeeShort = "E" };
+                    lContext.Employees.Add(lEmployee);
+                    lContext.SaveChanges();
+                    lContext.EmployeeAttributeValues.Add(new EmployeeAttributeValue { EmployeeID = lEmployee.EmployeeID, AttributeID = lAttribute.AttributeID, Value = "" });
+                    lContext.SaveChanges();
+                });
+
+                // A mother that is never found would keep the import waiting forever.
+                Assert.True(Task.Run(() => XControllerOfflineModeImport.Import_OfflineMode_Start(lDb.Environment, lLaptopPath)).Wait(TimeSpan.FromMinutes(2)));
+
+                using (Entities lContext = lDb.Stationary())
+                {
+                    Assert.Equal(lContext.CompanyProjectData.Single(s => s.CompanyShort == "C").CompanyProjectDataID, lContext.CompanyProjectData.Single(s => s.CompanyShort == "child").MotherCompanyID);
+                    Assert.Equal(lContext.Employees.Single(s => s.EmployeeShort == "E2").EmployeeID, lContext.EmployeeProjectData.Single().EmployeeID);
+                    AttributeOption lOption = lContext.AttributeOptions.Single(s => s.AttributeOptionShort == "O2");
+                    EmployeeAttributeValue lValue = lContext.EmployeeAttributeValues.Single();
+                    Assert.Equal(lOption.AttributeOptionID.ToString(), lValue.Value);
+                    Assert.Equal(lOption.AttributeOptionID, lValue.AttributeOptionID);
+                    Assert.Equal(2, lContext.ImageCollections.Include(s => s.Plans).Single().Plans.Count);
+                }
+            }
+        }
+
+        [Fact]
+        public void LaptopWithoutLocksIsOnlyBackedUpAndTheOldestOfThreeBackupsGoes()
+        {
+            using (TestDatabase lDb = new TestDatabase())
+            {
+                string lLaptopPath = lDb.CreateDatabase("GartetixX.sdf", DataStore.GartetixXDatabasePasswordForSdf);
+                foreach (string lName in new[] { "GartetixX_2020_1_1(01).pmxbak", "GartetixX_2020_1_2(01).pmxbak", "GartetixX_2020_1_3(01).pmxbak" })
+                {
+                    File.WriteAllText(Path.Combine(lDb.Folder, lName), "");
+                    Thread.Sleep(50);
+                }
+
+                Tuple<OfflineModeImportReturnValue, int[]> lResult = XControllerOfflineModeImport.Import_OfflineMode_Start(lDb.Environment, lLaptopPath);
+
+                Assert.Equal(OfflineModeImportReturnValue.Imported, lResult.Item1);
+                Assert.Empty(lResult.Item2);
+                Assert.False(File.Exists(lLaptopPath));
+                Assert.False(File.Exists(Path.Combine(lDb.Folder, "GartetixX_2020_1_1(01).pmxbak")));
+                Assert.True(File.Exists(Path.Combine(lDb.Folder, "GartetixX_2020_1_3(01).pmxbak")));
+                Assert.True(File.Exists(Path.Combine(lDb.Folder, $"GartetixX_{DateTime.Today.Year}_{DateTime.Today.Month}_{DateTime.Today.Day}(01).pmxbak")));
+            }
+        }
+
+        [Fact]
+        public void MissingLaptopFileIsReportedWithoutImporting()
+        {
+            using (TestDatabase lDb = new TestDatabase())
+            {
+                Tuple<OfflineModeImportReturnValue, int[]> lResult = XControllerOfflineModeImport.Import_OfflineMode_Start(lDb.Environment, Path.Combine(lDb.Folder, "laptop.sdf"));
+                Assert.Equal(OfflineModeImportReturnValue.NoLaptopDatabaseFound, lResult.Item1);
+                Assert.Null(lResult.Item2);
+            }
+        }
+
+        [Fact]
+        public void LocksTheServerNoLongerHoldsStopTheImport()
+        {
+            // The server released the lock held under the laptop's Guid.
+            using (TestDatabase lDb = new TestDatabase())
+            {
+                string lLaptopPath = PrepareLaptop(lDb, (lLaptop, lProject) =>
+                {
+                    lLaptop.Folders.Add(new Folder { ProjectID = lProject.ProjectID, FolderShort = "F2", CreatedInLaptopMode = true });
+                    lLaptop.SaveChanges();
+                }, lContext => { lContext.ProjectLocks.RemoveRange(lContext.ProjectLocks); lContext.SaveChanges(); });
+
+                Assert.Equal(OfflineModeImportReturnValue.LocksNotFound, XControllerOfflineModeImport.Import_OfflineMode_Start(lDb.Environment, lLaptopPath).Item1);
+                using (Entities lContext = lDb.Stationary())
+                    Assert.False(lContext.Folders.Any(s => s.FolderShort == "F2"));
+                Assert.False(File.Exists(lLaptopPath));
+            }
+
+            // Without an owner Guid every locked ID must still be locked on the server: the project
+            // lock is, the folder lock is not.
+            using (TestDatabase lDb = new TestDatabase())
+            {
+                string lLaptopPath = PrepareLaptop(lDb, (lLaptop, lProject) => { }, aFolderLocks: "[1]", aGuid: Guid.Empty);
+                Assert.Equal(OfflineModeImportReturnValue.LocksNotFound, XControllerOfflineModeImport.Import_OfflineMode_Start(lDb.Environment, lLaptopPath).Item1);
+            }
+        }
+    }
+}
