@@ -120,9 +120,11 @@ namespace Gartetix.GartetixX.Data
 
         public int? TaskItemID { get; set; }
 
-        public virtual Report Predecessor { get; set; }
+        // Not virtual here, in ReportItem and in Chapter: project import adds these entities to the
+        // main database while the export file's context tracks them, which a proxy would refuse.
+        public Report Predecessor { get; set; }
 
-        public virtual ICollection<ReportItem> ReportItems { get; set; } = new List<ReportItem>();
+        public ICollection<ReportItem> ReportItems { get; set; } = new List<ReportItem>();
 
         /// <summary>
         /// Adds the next report of the collection to the context, as the successor of its latest
@@ -230,11 +232,11 @@ namespace Gartetix.GartetixX.Data
 
         public bool UseDayFormat { get; set; }
 
-        public virtual ReportItem Predecessor { get; set; }
+        public ReportItem Predecessor { get; set; }
 
-        public virtual ICollection<ReportItemAttributeValue> ReportItemAttributeValues { get; set; } = new List<ReportItemAttributeValue>();
+        public ICollection<ReportItemAttributeValue> ReportItemAttributeValues { get; set; } = new List<ReportItemAttributeValue>();
 
-        public virtual ICollection<User> Users { get; set; } = new List<User>();
+        public ICollection<User> Users { get; set; } = new List<User>();
 
         /// <summary>
         /// Reads a comma-separated list of IDs as stored in the ...AsString columns.
@@ -335,9 +337,9 @@ namespace Gartetix.GartetixX.Data
 
         public int SortingNumber { get; set; }
 
-        public virtual ICollection<Chapter> ChildChapters { get; set; } = new List<Chapter>();
+        public ICollection<Chapter> ChildChapters { get; set; } = new List<Chapter>();
 
-        public virtual Chapter ParentChapter { get; set; }
+        public Chapter ParentChapter { get; set; }
     }
 
     public class InvolvedEntity : EntityBase
