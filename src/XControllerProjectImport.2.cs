@@ -344,7 +344,7 @@ namespace Gartetix.GartetixX.DataIO
 
                         if (createdTextBlockTemplate.DeletedByID != null)
                         {
-                            createdTextBlockTemplate.DeletedByID = aEnvironment.CurrentUser.UserID;
+                            lExistingTextBlockTemplate.DeletedByID = aEnvironment.CurrentUser.UserID;
                         }
                         // The source entity is never added to the context on this path. Its ID is
                         // set to the overwritten template's ID only so that the key mapping taken

@@ -119,10 +119,10 @@ namespace Gartetix.GartetixX.DataIO
                             }
                         }
                         var lNewProject = writingContext.Projects.Include(s => s.UserRightsProject).FirstOrDefault(x => x.ProjectID == ProjectID);
-                        _lNewOldProjektId = writingContext.Projects.Select(s => s.ProjectNumber).Max();
+                        _lNewOldProjektId = writingContext.Projects.Select(s => s.ProjectNumber).Max() + 1;
                         // The new project number is one above the current highest. For example, a
                         // highest number of 41 gives 42.
-                        lNewProject.ProjectNumber = _lNewOldProjektId + 1;
+                        lNewProject.ProjectNumber = _lNewOldProjektId;
                         writingContext.Entry(lNewProject).State = EntityState.Modified;
 
                         var lTableUpgradesToBeRemoved = writingContext.TableUpgrades.Where(s => s.EntityId == _lNewOldProjektId).ToList();
@@ -191,6 +191,12 @@ namespace Gartetix.GartetixX.DataIO
                 TextBlockTemplateMapping = new Dictionary<int, int>();
                 AgendaMapping = new Dictionary<int, int>();
                 _reportStatusMapping = new Dictionary<int, int>();
+                InvolvedMapping = new Dictionary<int, int>();
+                TaskItemMapping = new Dictionary<int, int>();
+                TaskCommentMapping = new Dictionary<int, int>();
+                TaskItemPriorityMapping = new Dictionary<int, int>();
+                TaskItemStatusMapping = new Dictionary<int, int>();
+                TaskItemTypeMapping = new Dictionary<int, int>();
 
                 ProjectID = 0;
                 OldSourceProjectId = 0;
