@@ -1,0 +1,174 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Gartetix.GartetixX.Data;
+using Xunit;
+
+namespace Gartetix.GartetixX.DataIO.Tests
+{
+    public class ProjectImportTests
+    {
+        /// <summary>
+        /// An export file holding one project P (number 5) with a folder F, a report collection RC
+        /// with a report and an item, an option attribute with values on the project and the item,
+        /// a company with an employee, an image collection with an image, a plan collection with a
+        /// plan, a deleted text block template T, a task priority and an upgrade entry.
+        /// </summary>
+        private static string CreateExport(TestDatabase aDb, out int aProjectId, out List<int> aFolderIds, out List<int> aCollectionIds, out List<int> aImageCollectionIds)
+        {
+            string lPath = aDb.CreateDatabase("export.sdf", SqlConstants.ExportPassword);
+            using (Entities lContext = XDatabaseGenerator.Get_Entities(lPath, SqlConstants.ExportPassword))
+            {
+                Project lProject = Add(lContext, new Project { ProjectShort = "P", ProjectNumber = 5 });
+                Folder lFolder = Add(lContext, new Folder { ProjectID = lProject.ProjectID, FolderShort = "F" });
+                ReportCollection lCollection = Add(lContext, new ReportCollection { FolderID = lFolder.FolderID, CollectionShort = "RC" });
+                Report lReport = Add(lContext, new Report { ReportCollectionID = lCollection.ReportCollectionID });
+                ReportItem lItem = Add(lContext, new ReportItem { ReportID = lReport.ReportID, ReportItemShort = "I" });
+                Attribute lAttribute = Add(lContext, new Attribute { ProjectID = lProject.ProjectID, AttributeShort = "A", AttributeDataType = AttributeDataType.DROPDOWN });
+                AttributeOption lOption1 = Add(lContext, new AttributeOption { AttributeID = lAttribute.AttributeID, AttributeOptionShort = "o1" });
+                AttributeOption lOption2 = Add(lContext, new AttributeOption { AttributeID = lAttribute.AttributeID, AttributeOptionShort = "o2" });
+                Add(lContext, new ProjectAttributeValue { ProjectID = lProject.ProjectID, AttributeID = lAttribute.AttributeID, AttributeOptionID = lOption2.AttributeOptionID, Value = lOption2.AttributeOptionID.ToString() });
+                Add(lContext, new ReportItemAttributeValue { ReportItemID = lItem.ReportItemID, AttributeID = lAttribute.AttributeID, AttributeOptionID = lOption1.AttributeOptionID, Value = lOption1.AttributeOptionID.ToString() });
+                Department lDefault = Add(lContext, new Department { DepartmentShort = "", DepartmentLong = "" });
+                CompanyProjectData lCompany = Add(lContext, new CompanyProjectData { ProjectID = lProject.ProjectID, CompanyShort = "C" });
+                Add(lContext, new EmployeeProjectData { ProjectID = lProject.ProjectID, CompanyProjectDataID = lCompany.CompanyProjectDataID, DepartmentID = lDefault.DepartmentID, EmployeeShort = "E" });
+                ImageCollection lImageCollection = Add(lContext, new ImageCollection { FolderID = lFolder.FolderID, CollectionShort = "IC" });
+                Add(lContext, new Image { ImageCollectionID = lImageCollection.ImageCollectionID, BinaryImageID = Add(lContext, new BinaryImage()).BinaryImageID });
+                PlanCollection lPlanCollection = Add(lContext, new PlanCollection { FolderID = lFolder.FolderID, CollectionShort = "PC" });
+                Add(lContext, new PlanVersion { PlanID = Add(lContext, new Plan { PlanCollectionID = lPlanCollection.PlanCollectionID }).PlanID });
+                Add(lContext, new TextBlockTemplate { ProjectID = lProject.ProjectID, TextBlockTemplateName = "T", IsDeleted = true, DeletedByID = 99 });
+                Add(lContext, new TaskItemPriority { Name = "high" });
+                Add(lContext, new TableUpgrade { TableUpgradeKey = "SourceFix", EntityId = 5, IsGartetixXUpgrade = true });
+
+                aProjectId = lProject.ProjectID;
+                aFolderIds = new List<int> { lFolder.FolderID };
+                aCollectionIds = new List<int> { lCollection.ReportCollectionID };
+                aImageCollectionIds = new List<int> { lImageCollection.ImageCollectionID };
+            }
+            return lPath;
+        }
+
+        private static T Add<T>(Entities aContext, T aEntity) where T : class
+        {
+            aContext.Set<T>().Add(aEntity);
+            aContext.SaveChanges();
+            return aEntity;
+        }
+
+        [Fact]
+        public void ImportAsNewProjectCopiesTheProjectUnderTheNextNumber()
+        {
+            using (TestDatabase lDb = new TestDatabase())
+            {
+                string lPath = CreateExport(lDb, out int lSourceId, out List<int> lFolderIds, out List<int> lCollectionIds, out List<int> lImageCollectionIds);
+                using (Entities lMain = lDb.Stationary())
+                {
+                    // Another project, number 41, with options that take the first option IDs and
+                    // upgrade entries of its own.
+                    Project lOther = Add(lMain, new Project { ProjectShort = "Other", ProjectNumber = 41 });
+                    Attribute lAttribute = Add(lMain, new Attribute { ProjectID = lOther.ProjectID, AttributeShort = "X" });
+                    for (int i = 0; i < 5; i++)
+                        Add(lMain, new AttributeOption { AttributeID = lAttribute.AttributeID, AttributeOptionShort = "x" + i });
+                    Add(lMain, new TableUpgrade { TableUpgradeKey = "OtherFix", EntityId = 41, IsGartetixXUpgrade = true });
+                    Add(lMain, new TableUpgrade { TableUpgradeKey = XControllerFixes.ProjectNormalizationCompleted, EntityId = 41, IsGartetixXUpgrade = true });
+                }
+
+                Assert.True(XControllerProjectImport.Import_Project_Start(lDb.Environment, lSourceId, lFolderIds, lCollectionIds, lImageCollectionIds, lPath, ProjectImport_Type.Project_AsNew, out int[] lHandled));
+
+                using (Entities lMain = lDb.Stationary())
+                {
+                    Project lProject = lMain.Projects.Single(s => s.ProjectShort == "P");
+                    Assert.Equal(new[] { lProject.ProjectID }, lHandled);
+                    Assert.Equal(42, lProject.ProjectNumber);
+                    Folder lFolder = lMain.Folders.Single(s => s.ProjectID == lProject.ProjectID && s.FolderShort == "F");
+                    ReportCollection lCollection = lMain.ReportCollections.Single(s => s.FolderID == lFolder.FolderID && s.CollectionShort == "RC");
+                    Report lReport = lMain.Reports.Single(s => s.ReportCollectionID == lCollection.ReportCollectionID);
+                    ReportItem lItem = lMain.ReportItems.Single(s => s.ReportID == lReport.ReportID && s.ReportItemShort == "I");
+
+                    Attribute lAttribute = lMain.Attributes.Single(s => s.ProjectID == lProject.ProjectID && s.AttributeShort == "A");
+                    AttributeOption lOption1 = lMain.AttributeOptions.Single(s => s.AttributeID == lAttribute.AttributeID && s.AttributeOptionShort == "o1");
+                    AttributeOption lOption2 = lMain.AttributeOptions.Single(s => s.AttributeID == lAttribute.AttributeID && s.AttributeOptionShort == "o2");
+                    ProjectAttributeValue lProjectValue = lMain.ProjectAttributeValues.Single(s => s.ProjectID == lProject.ProjectID);
+                    Assert.Equal(lOption2.AttributeOptionID, lProjectValue.AttributeOptionID);
+                    Assert.Equal(lOption2.AttributeOptionID.ToString(), lProjectValue.Value);
+                    ReportItemAttributeValue lItemValue = lMain.ReportItemAttributeValues.Single(s => s.ReportItemID == lItem.ReportItemID);
+                    Assert.Equal(lAttribute.AttributeID, lItemValue.AttributeID);
+                    Assert.Equal(lOption1.AttributeOptionID, lItemValue.AttributeOptionID);
+
+                    CompanyProjectData lCompany = lMain.CompanyProjectData.Single(s => s.ProjectID == lProject.ProjectID && s.CompanyShort == "C");
+                    Assert.True(lMain.EmployeeProjectData.Any(s => s.ProjectID == lProject.ProjectID && s.CompanyProjectDataID == lCompany.CompanyProjectDataID && s.EmployeeShort == "E"));
+                    ImageCollection lImageCollection = lMain.ImageCollections.Single(s => s.FolderID == lFolder.FolderID);
+                    Assert.NotNull(lMain.Images.Single(s => s.ImageCollectionID == lImageCollection.ImageCollectionID).BinaryImageID);
+                    PlanCollection lPlanCollection = lMain.PlanCollections.Single(s => s.FolderID == lFolder.FolderID);
+                    Assert.True(lMain.Plans.Any(s => s.PlanCollectionID == lPlanCollection.PlanCollectionID));
+
+                    UserRightsSet lRights = lMain.UserRightsSets.Single(s => s.ProjectID == lProject.ProjectID && s.UserID == lDb.User.UserID);
+                    Assert.Equal((int)BasicProjectRight.Edit_Project, lRights.Rights & (int)BasicProjectRight.Edit_Project);
+
+                    // The source's upgrade entries belong to the new number; those of project 41
+                    // stay as they were.
+                    Assert.Equal(new[] { XControllerFixes.ProjectNormalizationCompleted, "SourceFix" }, lMain.TableUpgrades.Where(s => s.EntityId == 42).Select(s => s.TableUpgradeKey).OrderBy(s => s).ToArray());
+                    Assert.Equal(new[] { "OtherFix", XControllerFixes.ProjectNormalizationCompleted }, lMain.TableUpgrades.Where(s => s.EntityId == 41).Select(s => s.TableUpgradeKey).OrderBy(s => s).ToArray());
+                }
+
+                // A second import in the same process starts from empty mappings.
+                Assert.True(XControllerProjectImport.Import_Project_Start(lDb.Environment, lSourceId, lFolderIds, lCollectionIds, lImageCollectionIds, lPath, ProjectImport_Type.Project_AsNew, out lHandled));
+                using (Entities lMain = lDb.Stationary())
+                    Assert.Equal(43, lMain.Projects.Single(s => s.ProjectShort == "P_(1)").ProjectNumber);
+            }
+        }
+
+        [Fact]
+        public void ImportWithReplaceAllDataSoftDeletesTheSameNamedCollection()
+        {
+            using (TestDatabase lDb = new TestDatabase())
+            {
+                string lPath = CreateExport(lDb, out int lSourceId, out List<int> lFolderIds, out List<int> lCollectionIds, out List<int> lImageCollectionIds);
+                int lTargetId, lOldCollectionId, lTemplateId;
+                using (Entities lMain = lDb.Stationary())
+                {
+                    Project lTarget = Add(lMain, new Project { ProjectShort = "Target", ProjectNumber = 3 });
+                    Folder lFolder = Add(lMain, new Folder { ProjectID = lTarget.ProjectID, FolderShort = "F" });
+                    lOldCollectionId = Add(lMain, new ReportCollection { FolderID = lFolder.FolderID, CollectionShort = "RC" }).ReportCollectionID;
+                    lTemplateId = Add(lMain, new TextBlockTemplate { ProjectID = lTarget.ProjectID, TextBlockTemplateName = "T" }).TextBlockTemplateID;
+                    lTargetId = lTarget.ProjectID;
+                }
+
+                Assert.True(XControllerProjectImport.Import_Project_Start(lDb.Environment, lSourceId, lFolderIds, lCollectionIds, lImageCollectionIds, lPath, ProjectImport_Type.ReplaceAllData, out int[] lHandled, lTargetId));
+
+                using (Entities lMain = lDb.Stationary())
+                {
+                    Assert.Equal(new[] { lTargetId }, lHandled);
+                    ReportCollection lOld = lMain.ReportCollections.Single(s => s.ReportCollectionID == lOldCollectionId);
+                    Assert.True(lOld.IsDeleted);
+                    Assert.Equal(lDb.User.UserID, lOld.DeletedByID);
+                    ReportCollection lNew = lMain.ReportCollections.Single(s => s.FolderID == lOld.FolderID && !s.IsDeleted);
+                    Assert.True(lMain.Reports.Any(s => s.ReportCollectionID == lNew.ReportCollectionID));
+
+                    // The existing template of the same name takes over the source's deletion,
+                    // credited to the importing user.
+                    TextBlockTemplate lTemplate = lMain.TextBlockTemplates.Single(s => s.TextBlockTemplateID == lTemplateId);
+                    Assert.True(lTemplate.IsDeleted);
+                    Assert.Equal(lDb.User.UserID, lTemplate.DeletedByID);
+                }
+            }
+        }
+
+        [Fact]
+        public void ImportWithoutSourceFileOrTargetProjectGivesFalse()
+        {
+            using (TestDatabase lDb = new TestDatabase())
+            {
+                string lPath = CreateExport(lDb, out int lSourceId, out List<int> lFolderIds, out List<int> lCollectionIds, out List<int> lImageCollectionIds);
+
+                Assert.False(XControllerProjectImport.Import_Project_Start(lDb.Environment, lSourceId, lFolderIds, lCollectionIds, lImageCollectionIds, Path.Combine(lDb.Folder, "missing.sdf"), ProjectImport_Type.Project_AsNew, out int[] lHandled));
+                Assert.Null(lHandled);
+                Assert.False(XControllerProjectImport.Import_Project_Start(lDb.Environment, lSourceId, lFolderIds, lCollectionIds, lImageCollectionIds, lPath, ProjectImport_Type.ReplaceAllData, out lHandled));
+                Assert.Null(lHandled);
+
+                using (Entities lMain = lDb.Stationary())
+                    Assert.False(lMain.Projects.Any() || lMain.Folders.Any() || lMain.TableUpgrades.Any());
+            }
+        }
+    }
+}
