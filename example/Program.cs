@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Gartetix.GartetixX.Data;
 using Gartetix.GartetixX.DataIO;
@@ -18,13 +19,16 @@ namespace Gartetix.GartetixX.Example
             {
                 Console.WriteLine("usage: Example.exe <settings.json> <user name> <command> [arguments]");
                 Console.WriteLine("  offline-import <laptop.sdf>");
+                Console.WriteLine("  project-import <export.sdf> <source project ID> <import type> [<target project ID>]");
                 return 2;
             }
 
             SettingsManager.SettingsFilePath = args[0];
             using (Entities lContext = CurrentState.GetDefaultEntities(true))
             {
-                User lUser = lContext.Users.FirstOrDefault(s => s.UserName == args[1]);
+                // EF cannot translate an array index, so the name is read into a local first.
+                string lUserName = args[1];
+                User lUser = lContext.Users.FirstOrDefault(s => s.UserName == lUserName);
                 if (lUser == null)
                 {
                     lUser = new User { UserName = args[1] };
@@ -40,6 +44,21 @@ namespace Gartetix.GartetixX.Example
                 case "offline-import":
                     Tuple<OfflineModeImportReturnValue, int[]> lResult = XControllerOfflineModeImport.Import_OfflineMode_Start(lEnvironment, args[3]);
                     Console.WriteLine($"{lResult.Item1}: {string.Join(", ", lResult.Item2 ?? new int[0])}");
+                    return 0;
+                case "project-import":
+                    // Imports every folder, report collection and image collection of the source project.
+                    int lSourceProjectId = int.Parse(args[4]);
+                    List<int> lFolderIds = new List<int>(), lCollectionIds = new List<int>(), lImageCollectionIds = new List<int>();
+                    using (Entities lExport = XControllerProjectImport.Get_Import_Enitites(args[3]))
+                        if (lExport != null)
+                        {
+                            lFolderIds = lExport.Folders.Where(s => s.ProjectID == lSourceProjectId).Select(s => s.FolderID).ToList();
+                            lCollectionIds = lExport.ReportCollections.Where(s => lFolderIds.Contains(s.FolderID)).Select(s => s.ReportCollectionID).ToList();
+                            lImageCollectionIds = lExport.ImageCollections.Where(s => lFolderIds.Contains(s.FolderID)).Select(s => s.ImageCollectionID).ToList();
+                        }
+                    bool lImported = XControllerProjectImport.Import_Project_Start(lEnvironment, lSourceProjectId, lFolderIds, lCollectionIds, lImageCollectionIds, args[3],
+                        (ProjectImport_Type)Enum.Parse(typeof(ProjectImport_Type), args[5]), out int[] lProjectIds, args.Length > 6 ? int.Parse(args[6]) : (int?)null);
+                    Console.WriteLine($"{lImported}: {string.Join(", ", lProjectIds ?? new int[0])}");
                     return 0;
                 default:
                     Console.WriteLine("unknown command " + args[2]);
