@@ -189,9 +189,9 @@ namespace Gartetix.GartetixX.DataIO
                             if (lSearchList is not null && lSearchList.Any())
                             {
                                 var itemRowIndex = Array.IndexOf(lSearchList, lRow[_column_id].ToString().Trim());
-                                // IndexOf returns -1 when the ID is missing, and index 0 is also
-                                // excluded here. Both cases leave the row at 999999.
-                                if (itemRowIndex > 0)
+                                // IndexOf returns -1 when the ID is missing, which leaves the
+                                // row at 999999.
+                                if (itemRowIndex >= 0)
                                 {
                                     // Pads to six digits so that text order matches numeric order.
                                     // For example, 7 becomes "000007" and sorts before "000012".
