@@ -613,6 +613,7 @@ namespace Gartetix.GartetixX.DataIO
                                                                                }
                                                                            }
                                             };
+                                _context.TaskItems.Add(lTaskItem);
                             }
 
                             foreach (var lReportItem in lReportItems.ToList())
@@ -626,7 +627,6 @@ namespace Gartetix.GartetixX.DataIO
                             }
 
                             _taskItems.Add(lTaskItem);
-                            _context.TaskItems.Add(lTaskItem);
                             _context.SaveChanges();
                         }
                     }

@@ -45,7 +45,7 @@ namespace Gartetix.GartetixX.DataIO.Tests
         }
 
         [Fact]
-        public void ImportCreatesReportsStatusesChaptersItemsInIdListOrderAndATaskForASharedId()
+        public void ImportCreatesReportsStatusesChaptersItemsInIdListOrderAndATaskForASharedIdAndReusesThemWhenRunAgain()
         {
             using (TestDatabase lDb = new TestDatabase())
             {
@@ -110,6 +110,18 @@ namespace Gartetix.GartetixX.DataIO.Tests
 
                     TaskItem lTask = lContext.TaskItems.Include(s => s.ReportItems).Single();
                     Assert.Equal(new[] { "Erstes", "Gleiche ID" }, lTask.ReportItems.Select(s => s.ReportItemShort).OrderBy(s => s));
+                }
+
+                // A second run reuses the statuses, the chapters and the task of ID 10, which now
+                // holds four items; ID 20, now shared too, gets a task of its own.
+                lImport = new CustomReportItemImportFromExcel();
+                Assert.True(lImport.PerformReportItemImport(lDb.Environment, lProjectId, lItems, "Protokoll_temp", lIdList, "Tabelle1"));
+                lImport.Dispose();
+                using (Entities lContext = lDb.Stationary())
+                {
+                    Assert.Equal(16, lContext.ReportItemStatus.Count());
+                    Assert.Equal(4, lContext.Chapters.Count());
+                    Assert.Equal(new[] { 4, 2 }, lContext.TaskItems.OrderBy(s => s.TaskItemID).Select(s => s.ReportItems.Count).ToArray());
                 }
             }
         }
