@@ -21,6 +21,7 @@ namespace Gartetix.GartetixX.Example
                 Console.WriteLine("usage: Example.exe <settings.json> <user name> <command> [arguments]");
                 Console.WriteLine("  offline-import <laptop.sdf>");
                 Console.WriteLine("  project-import <export.sdf> <source project ID> <import type> [<target project ID>]");
+                Console.WriteLine("  report-items <project ID> <items.xlsx> <sheet> <id-list.xlsx> <sheet>");
                 return 2;
             }
 
@@ -59,6 +60,12 @@ namespace Gartetix.GartetixX.Example
                     bool lImported = XControllerProjectImport.Import_Project_Start(lEnvironment, lSourceProjectId, lFolderIds, lCollectionIds, lImageCollectionIds, args[3],
                         (ProjectImport_Type)Enum.Parse(typeof(ProjectImport_Type), args[5]), out int[] lProjectIds, args.Length > 6 ? int.Parse(args[6]) : (int?)null);
                     Console.WriteLine($"{lImported}: {string.Join(", ", lProjectIds ?? new int[0])}");
+                    return 0;
+                case "report-items":
+                    CustomReportItemImportFromExcel lImport = new CustomReportItemImportFromExcel();
+                    bool lItemsImported = lImport.PerformReportItemImport(lEnvironment, int.Parse(args[3]), args[4], args[5], args[6], args[7]);
+                    lImport.Dispose();
+                    Console.WriteLine(lItemsImported ? "Imported" : "Not imported");
                     return 0;
                 default:
                     Console.WriteLine("unknown command " + args[2]);
