@@ -28,6 +28,8 @@ namespace DevExpress.XtraRichEdit
     {
         private Document _document = new Document();
         private byte[] _sourcePackage;
+        // The loaded body: the characters' sources point into it, so it is refilled and saved.
+        private W.Body _sourceBody;
 
         public Document Document
         {
@@ -47,12 +49,13 @@ namespace DevExpress.XtraRichEdit
                 {
                     DocxReader.Read(body, document);
                 }
+                _sourceBody = body;
             }
             _document = document;
             _sourcePackage = bytes;
         }
 
-        /// <summary>Saves the document as .docx. A loaded package is kept (styles, headers, settings); its body is rewritten from the document.</summary>
+        /// <summary>Saves the document as .docx. A loaded package is kept (styles, headers, settings), and so are its body's tables and formatting: its paragraphs are refilled from the document.</summary>
         public void SaveDocument(string fileName, DocumentFormat format)
         {
             if (format != DocumentFormat.OpenXml)
@@ -76,7 +79,15 @@ namespace DevExpress.XtraRichEdit
                         {
                             main.Document.AppendChild(new W.Body());
                         }
-                        DocxWriter.Write(_document, main.Document.Body);
+                        if (_sourceBody != null)
+                        {
+                            DocxWriter.Write(_document, _sourceBody);
+                            main.Document.ReplaceChild(_sourceBody.CloneNode(true), main.Document.Body);
+                        }
+                        else
+                        {
+                            DocxWriter.Write(_document, main.Document.Body);
+                        }
                         main.Document.Save();
                     }
                 }
@@ -156,7 +167,7 @@ namespace DevExpress.XtraRichEdit
                 {
                     if (!state.FirstParagraph)
                     {
-                        state.Document.AppendChar('\n', null, null);
+                        state.Document.AppendChar('\n', null, null, child);
                     }
                     state.FirstParagraph = false;
                     ReadInline(child, state);
@@ -190,7 +201,7 @@ namespace DevExpress.XtraRichEdit
                     ReadFont(firstRun?.RunProperties, out fontName, out fontSize);
                     foreach (char c in code)
                     {
-                        state.Document.AppendChar(c, fontName, fontSize);
+                        state.Document.AppendChar(c, fontName, fontSize, firstRun);
                     }
                     int codeEnd = state.Document.Length;
                     ReadInline(simple, state);
@@ -218,23 +229,23 @@ namespace DevExpress.XtraRichEdit
                 {
                     foreach (char c in text.Text)
                     {
-                        state.Document.AppendChar(c, fontName, fontSize);
+                        state.Document.AppendChar(c, fontName, fontSize, run);
                     }
                 }
                 else if (child is W.FieldCode code)
                 {
                     foreach (char c in code.Text)
                     {
-                        state.Document.AppendChar(c, fontName, fontSize);
+                        state.Document.AppendChar(c, fontName, fontSize, run);
                     }
                 }
                 else if (child is W.TabChar)
                 {
-                    state.Document.AppendChar('\t', fontName, fontSize);
+                    state.Document.AppendChar('\t', fontName, fontSize, run);
                 }
                 else if (child is W.Break || child is W.CarriageReturn)
                 {
-                    state.Document.AppendChar('\v', fontName, fontSize);
+                    state.Document.AppendChar('\v', fontName, fontSize, run);
                 }
                 else if (child is W.FieldChar fieldChar && fieldChar.FieldCharType != null)
                 {
@@ -290,16 +301,22 @@ namespace DevExpress.XtraRichEdit
         }
     }
 
-    /// <summary>Writes a Document into a .docx body, with every field as a complex field.</summary>
+    /// <summary>
+    /// Writes a Document into a .docx body, with every field as a complex field. The body's own paragraphs
+    /// are refilled in reading order, so tables and paragraph and run formatting stay; a paragraph whose
+    /// mark was deleted is removed, an inserted paragraph mark adds one like the paragraph before it.
+    /// </summary>
     internal static class DocxWriter
     {
         public static void Write(Document document, W.Body body)
         {
-            W.SectionProperties section = body.Elements<W.SectionProperties>().LastOrDefault();
-            body.RemoveAllChildren();
-
-            W.Paragraph paragraph = new W.Paragraph();
-            body.AppendChild(paragraph);
+            List<W.Paragraph> unused = body.Descendants<W.Paragraph>().ToList();
+            W.Paragraph paragraph = unused.FirstOrDefault();
+            if (paragraph == null)
+            {
+                paragraph = body.PrependChild(new W.Paragraph());
+            }
+            Refill(paragraph, unused);
             foreach (Piece piece in document.Pieces())
             {
                 switch (piece.Kind)
@@ -314,17 +331,40 @@ namespace DevExpress.XtraRichEdit
                         paragraph.AppendChild(FieldCharRun(W.FieldCharValues.End));
                         break;
                     case PieceKind.ParagraphEnd:
-                        paragraph = new W.Paragraph();
-                        body.AppendChild(paragraph);
+                        W.Paragraph next = piece.Source as W.Paragraph;
+                        if (next != null && unused.Contains(next))
+                        {
+                            Refill(next, unused);
+                        }
+                        else
+                        {
+                            next = paragraph.InsertAfterSelf(new W.Paragraph());
+                            if (paragraph.ParagraphProperties != null)
+                            {
+                                next.AppendChild(paragraph.ParagraphProperties.CloneNode(true));
+                            }
+                        }
+                        paragraph = next;
                         break;
                     case PieceKind.Text:
                         paragraph.AppendChild(TextRun(piece));
                         break;
                 }
             }
-            if (section != null)
+            foreach (W.Paragraph merged in unused.Where(p => p.Parent != null))
             {
-                body.AppendChild(section);
+                merged.Remove();
+            }
+        }
+
+        private static void Refill(W.Paragraph paragraph, List<W.Paragraph> unused)
+        {
+            unused.Remove(paragraph);
+            W.ParagraphProperties properties = paragraph.ParagraphProperties;
+            paragraph.RemoveAllChildren();
+            if (properties != null)
+            {
+                paragraph.AppendChild(properties);
             }
         }
 
@@ -336,7 +376,12 @@ namespace DevExpress.XtraRichEdit
         private static W.Run TextRun(Piece piece)
         {
             W.Run run = new W.Run();
-            if (piece.FontName != null || piece.FontSize != null)
+            W.RunProperties source = (piece.Source as W.Run)?.RunProperties;
+            if (source != null)
+            {
+                run.AppendChild(source.CloneNode(true));
+            }
+            else if (piece.FontName != null || piece.FontSize != null)
             {
                 W.RunProperties properties = new W.RunProperties();
                 if (piece.FontName != null)
@@ -495,6 +540,7 @@ namespace DevExpress.XtraRichEdit
         public float? FontSize;
         public bool InCode;
         public bool HadSeparate;
+        public object Source;
     }
 }
 
@@ -636,6 +682,8 @@ namespace DevExpress.XtraRichEdit.API.Native
             public char Ch;
             public string FontName;
             public float? FontSize;
+            // The run a loaded character came from (its formatting is kept on save); for a paragraph mark, the paragraph it starts.
+            public object Source;
         }
 
         private readonly List<CharInfo> _chars = new List<CharInfo>();
@@ -718,7 +766,7 @@ namespace DevExpress.XtraRichEdit.API.Native
             }
         }
 
-        /// <summary>Inserts plain characters; they take the font of the character before (or after) them.</summary>
+        /// <summary>Inserts plain characters; they take the font (and source run) of the character before (or after) them.</summary>
         public DocumentRange InsertText(DocumentPosition position, string text)
         {
             int at = position.Offset;
@@ -728,7 +776,7 @@ namespace DevExpress.XtraRichEdit.API.Native
             List<CharInfo> inserted = new List<CharInfo>(text.Length);
             foreach (char c in text)
             {
-                inserted.Add(new CharInfo { Ch = c, FontName = neighbour?.FontName, FontSize = neighbour?.FontSize });
+                inserted.Add(new CharInfo { Ch = c, FontName = neighbour?.FontName, FontSize = neighbour?.FontSize, Source = neighbour != null && neighbour.Ch != '\n' ? neighbour.Source : null });
             }
             _chars.InsertRange(at, inserted);
             int n = text.Length;
@@ -774,9 +822,9 @@ namespace DevExpress.XtraRichEdit.API.Native
             }
         }
 
-        internal void AppendChar(char c, string fontName, float? fontSize)
+        internal void AppendChar(char c, string fontName, float? fontSize, object source = null)
         {
-            _chars.Add(new CharInfo { Ch = c, FontName = fontName, FontSize = fontSize });
+            _chars.Add(new CharInfo { Ch = c, FontName = fontName, FontSize = fontSize, Source = source });
         }
 
         internal void AddField(int start, int codeLength, int resultLength)
@@ -826,10 +874,10 @@ namespace DevExpress.XtraRichEdit.API.Native
                 bool paragraphEnd = current != null && (current.Ch == '\n' || (current.Ch == '\r' && (pos + 1 >= _chars.Count || _chars[pos + 1].Ch != '\n')));
                 bool skip = current != null && current.Ch == '\r' && !paragraphEnd;
                 bool fontChange = first != null && current != null && !paragraphEnd && !skip
-                    && (current.FontName != first.FontName || current.FontSize != first.FontSize);
+                    && (current.FontName != first.FontName || current.FontSize != first.FontSize || current.Source != first.Source);
                 if (text.Length > 0 && (hasMark || paragraphEnd || fontChange || current == null))
                 {
-                    yield return new Piece { Kind = PieceKind.Text, Text = text.ToString(), FontName = first.FontName, FontSize = first.FontSize, InCode = depthInCode > 0 };
+                    yield return new Piece { Kind = PieceKind.Text, Text = text.ToString(), FontName = first.FontName, FontSize = first.FontSize, InCode = depthInCode > 0, Source = first.Source };
                     text.Clear();
                     first = null;
                 }
@@ -853,7 +901,7 @@ namespace DevExpress.XtraRichEdit.API.Native
                 }
                 if (paragraphEnd)
                 {
-                    yield return new Piece { Kind = PieceKind.ParagraphEnd };
+                    yield return new Piece { Kind = PieceKind.ParagraphEnd, Source = current.Source };
                     continue;
                 }
                 if (first == null)
