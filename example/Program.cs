@@ -18,13 +18,15 @@ namespace Gartetix.GartetixX.Example
             {
                 Console.WriteLine("usage: Example.exe <settings.json> <user name> <command> [arguments]");
                 Console.WriteLine("  offline-import <laptop.sdf>");
+                Console.WriteLine("  site-inspection <report collection ID> <template.docx> <report.docx>");
                 return 2;
             }
 
             SettingsManager.SettingsFilePath = args[0];
             using (Entities lContext = CurrentState.GetDefaultEntities(true))
             {
-                User lUser = lContext.Users.FirstOrDefault(s => s.UserName == args[1]);
+                string lUserName = args[1];
+                User lUser = lContext.Users.FirstOrDefault(s => s.UserName == lUserName);
                 if (lUser == null)
                 {
                     lUser = new User { UserName = args[1] };
@@ -40,6 +42,13 @@ namespace Gartetix.GartetixX.Example
                 case "offline-import":
                     Tuple<OfflineModeImportReturnValue, int[]> lResult = XControllerOfflineModeImport.Import_OfflineMode_Start(lEnvironment, args[3]);
                     Console.WriteLine($"{lResult.Item1}: {string.Join(", ", lResult.Item2 ?? new int[0])}");
+                    return 0;
+                case "site-inspection":
+                    using (Entities lContext = CurrentState.GetDefaultEntities(false))
+                    {
+                        bool lWritten = XControllerOfficeExport.FillWordFields(args[4], SELRAZO_Reporting.GetSELRAZOSiteInspectionData(lEnvironment, lContext, int.Parse(args[3])).MakroList, args[5]);
+                        Console.WriteLine(lWritten ? "written " + args[5] : "not written");
+                    }
                     return 0;
                 default:
                     Console.WriteLine("unknown command " + args[2]);
