@@ -22,6 +22,7 @@ namespace Gartetix.GartetixX.Example
                 Console.WriteLine("  offline-import <laptop.sdf>");
                 Console.WriteLine("  project-import <export.sdf> <source project ID> <import type> [<target project ID>]");
                 Console.WriteLine("  report-items <project ID> <items.xlsx> <sheet> <id-list.xlsx> <sheet>");
+                Console.WriteLine("  site-inspection <report collection ID> <template.docx> <report.docx>");
                 return 2;
             }
 
@@ -66,6 +67,13 @@ namespace Gartetix.GartetixX.Example
                     bool lItemsImported = lImport.PerformReportItemImport(lEnvironment, int.Parse(args[3]), args[4], args[5], args[6], args[7]);
                     lImport.Dispose();
                     Console.WriteLine(lItemsImported ? "Imported" : "Not imported");
+                    return 0;
+                case "site-inspection":
+                    using (Entities lContext = CurrentState.GetDefaultEntities(false))
+                    {
+                        bool lWritten = XControllerOfficeExport.FillWordFields(args[4], SELRAZO_Reporting.GetSELRAZOSiteInspectionData(lEnvironment, lContext, int.Parse(args[3])).MakroList, args[5]);
+                        Console.WriteLine(lWritten ? "written " + args[5] : "not written");
+                    }
                     return 0;
                 default:
                     Console.WriteLine("unknown command " + args[2]);
