@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Gartetix.GartetixX.Data;
 using Gartetix.GartetixX.Log;
-using Newtonsoft.Json;
 
 namespace Gartetix.GartetixX.DataIO
 {
@@ -23,9 +22,9 @@ namespace Gartetix.GartetixX.DataIO
 
                 Import_LaptopMode_Settings(aEnvironment, aReadingContext, aWritingContext);
 
-                int[] lProjectIds = LockIds(Lock.GetProjectLocks(aReadingContext, false));
-                int[] lFolderIds = LockIds(Lock.GetFolderLocks(aReadingContext, false));
-                int[] lReportCollectionIds = LockIds(Lock.GetReportCollectionLocks(aReadingContext));
+                int[] lProjectIds = Lock.ReadIds(Lock.GetProjectLocks(aReadingContext, false));
+                int[] lFolderIds = Lock.ReadIds(Lock.GetFolderLocks(aReadingContext, false));
+                int[] lReportCollectionIds = Lock.ReadIds(Lock.GetReportCollectionLocks(aReadingContext));
                 int[] lFolderIdsOfCollections = aReadingContext.ReportCollections.Where(s => lReportCollectionIds.Contains(s.ReportCollectionID)).Select(s => s.FolderID).ToArray();
 
                 int lProjectId = lProjectIds.FirstOrDefault();
@@ -41,11 +40,6 @@ namespace Gartetix.GartetixX.DataIO
                 aEnvironment.Log(ErrorLogLevel.Error, "XControllerLaptopImport.RemoveLocks_FromStationaryDB", "Error while removing the locks.");
                 throw;
             }
-        }
-
-        private static int[] LockIds(Setting aSetting)
-        {
-            return aSetting == null ? new int[0] : JsonConvert.DeserializeObject<int[]>(aSetting.Value);
         }
     }
 }

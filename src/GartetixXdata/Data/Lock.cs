@@ -101,7 +101,10 @@ namespace Gartetix.GartetixX.Data
             return lSetting;
         }
 
-        private static int[] ReadIds(Setting aSetting)
+        /// <summary>
+        /// The IDs a lock list setting holds; none for a missing setting.
+        /// </summary>
+        internal static int[] ReadIds(Setting aSetting)
         {
             return aSetting == null ? new int[0] : JsonConvert.DeserializeObject<int[]>(aSetting.Value);
         }
