@@ -41,43 +41,52 @@ namespace Gartetix.GartetixX.Example
             }
             CurrentUserEnvironment lEnvironment = RightsManager.UserEnvironment;
 
-            switch (args[2])
+            // A job that throws ends the run with its message in one line.
+            try
             {
-                case "offline-import":
-                    Tuple<OfflineModeImportReturnValue, int[]> lResult = XControllerOfflineModeImport.Import_OfflineMode_Start(lEnvironment, Path.GetFullPath(args[3]));
-                    Console.WriteLine($"{lResult.Item1}: {string.Join(", ", lResult.Item2 ?? new int[0])}");
-                    return 0;
-                case "project-import":
-                    // Imports every folder, report collection and image collection of the source project.
-                    int lSourceProjectId = int.Parse(args[4]);
-                    List<int> lFolderIds = new List<int>(), lCollectionIds = new List<int>(), lImageCollectionIds = new List<int>();
-                    using (Entities lExport = XControllerProjectImport.Get_Import_Enitites(args[3]))
-                        if (lExport != null)
+                switch (args[2])
+                {
+                    case "offline-import":
+                        Tuple<OfflineModeImportReturnValue, int[]> lResult = XControllerOfflineModeImport.Import_OfflineMode_Start(lEnvironment, Path.GetFullPath(args[3]));
+                        Console.WriteLine($"{lResult.Item1}: {string.Join(", ", lResult.Item2 ?? new int[0])}");
+                        return 0;
+                    case "project-import":
+                        // Imports every folder, report collection and image collection of the source project.
+                        int lSourceProjectId = int.Parse(args[4]);
+                        List<int> lFolderIds = new List<int>(), lCollectionIds = new List<int>(), lImageCollectionIds = new List<int>();
+                        using (Entities lExport = XControllerProjectImport.Get_Import_Enitites(args[3]))
+                            if (lExport != null)
+                            {
+                                lFolderIds = lExport.Folders.Where(s => s.ProjectID == lSourceProjectId).Select(s => s.FolderID).ToList();
+                                lCollectionIds = lExport.ReportCollections.Where(s => lFolderIds.Contains(s.FolderID)).Select(s => s.ReportCollectionID).ToList();
+                                lImageCollectionIds = lExport.ImageCollections.Where(s => lFolderIds.Contains(s.FolderID)).Select(s => s.ImageCollectionID).ToList();
+                            }
+                        bool lImported = XControllerProjectImport.Import_Project_Start(lEnvironment, lSourceProjectId, lFolderIds, lCollectionIds, lImageCollectionIds, args[3],
+                            (ProjectImport_Type)Enum.Parse(typeof(ProjectImport_Type), args[5]), out int[] lProjectIds, args.Length > 6 ? int.Parse(args[6]) : (int?)null);
+                        Console.WriteLine($"{lImported}: {string.Join(", ", lProjectIds ?? new int[0])}");
+                        return 0;
+                    case "report-items":
+                        CustomReportItemImportFromExcel lImport = new CustomReportItemImportFromExcel();
+                        bool lItemsImported = lImport.PerformReportItemImport(lEnvironment, int.Parse(args[3]), args[4], args[5], args[6], args[7]);
+                        lImport.Dispose();
+                        Console.WriteLine(lItemsImported ? "Imported" : "Not imported");
+                        return 0;
+                    case "site-inspection":
+                        using (Entities lContext = CurrentState.GetDefaultEntities(false))
                         {
-                            lFolderIds = lExport.Folders.Where(s => s.ProjectID == lSourceProjectId).Select(s => s.FolderID).ToList();
-                            lCollectionIds = lExport.ReportCollections.Where(s => lFolderIds.Contains(s.FolderID)).Select(s => s.ReportCollectionID).ToList();
-                            lImageCollectionIds = lExport.ImageCollections.Where(s => lFolderIds.Contains(s.FolderID)).Select(s => s.ImageCollectionID).ToList();
+                            bool lWritten = XControllerOfficeExport.FillWordFields(args[4], SELRAZO_Reporting.GetSELRAZOSiteInspectionData(lEnvironment, lContext, int.Parse(args[3])).MakroList, args[5]);
+                            Console.WriteLine(lWritten ? "written " + args[5] : "not written");
                         }
-                    bool lImported = XControllerProjectImport.Import_Project_Start(lEnvironment, lSourceProjectId, lFolderIds, lCollectionIds, lImageCollectionIds, args[3],
-                        (ProjectImport_Type)Enum.Parse(typeof(ProjectImport_Type), args[5]), out int[] lProjectIds, args.Length > 6 ? int.Parse(args[6]) : (int?)null);
-                    Console.WriteLine($"{lImported}: {string.Join(", ", lProjectIds ?? new int[0])}");
-                    return 0;
-                case "report-items":
-                    CustomReportItemImportFromExcel lImport = new CustomReportItemImportFromExcel();
-                    bool lItemsImported = lImport.PerformReportItemImport(lEnvironment, int.Parse(args[3]), args[4], args[5], args[6], args[7]);
-                    lImport.Dispose();
-                    Console.WriteLine(lItemsImported ? "Imported" : "Not imported");
-                    return 0;
-                case "site-inspection":
-                    using (Entities lContext = CurrentState.GetDefaultEntities(false))
-                    {
-                        bool lWritten = XControllerOfficeExport.FillWordFields(args[4], SELRAZO_Reporting.GetSELRAZOSiteInspectionData(lEnvironment, lContext, int.Parse(args[3])).MakroList, args[5]);
-                        Console.WriteLine(lWritten ? "written " + args[5] : "not written");
-                    }
-                    return 0;
-                default:
-                    Console.WriteLine("unknown command " + args[2]);
-                    return 2;
+                        return 0;
+                    default:
+                        Console.WriteLine("unknown command " + args[2]);
+                        return 2;
+                }
+            }
+            catch (Exception lEx)
+            {
+                Console.WriteLine(lEx.Message);
+                return 1;
             }
         }
     }

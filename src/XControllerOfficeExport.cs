@@ -37,8 +37,8 @@ namespace Gartetix.GartetixX.DataIO {
                         // earlier in the document, where they were.
                         foreach (DevExpress.XtraRichEdit.API.Native.Field lWordField in lWord.Document.Fields.Reverse()) {
                             // specified source field codes must be identical
-                            string lFieldCode = lWord.Document.GetText(lWordField.Range);
-                            // Matching is exact and case-sensitive on the whole field text; with
+                            string lFieldCode = lWord.Document.GetText(lWordField.CodeRange);
+                            // Matching is exact and case-sensitive on the field code; with
                             // duplicate codes in the list only the first entry is used, and
                             // unmatched fields stay as they are.
                             Tuple<string, string> lTechRow = aMakroList.FirstOrDefault(s => s.Item1 == lFieldCode);

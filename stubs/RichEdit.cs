@@ -636,6 +636,12 @@ namespace DevExpress.XtraRichEdit.API.Native
             get { return new DocumentRange(Start, CodeLength + ResultLength); }
         }
 
+        /// <summary>The field's code, without its result.</summary>
+        public DocumentRange CodeRange
+        {
+            get { return new DocumentRange(Start, CodeLength); }
+        }
+
         internal int CodeEnd
         {
             get { return Start + CodeLength; }

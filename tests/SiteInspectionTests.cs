@@ -16,7 +16,8 @@ namespace Gartetix.GartetixX.DataIO.Tests
     {
         private static Run Mark(FieldCharValues aType) => new Run(new FieldChar { FieldCharType = aType });
 
-        private static Paragraph Field(string aLabel, string aCode) => new Paragraph(new Run(new RunProperties(new Bold()), new Text(aLabel) { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }), Mark(FieldCharValues.Begin), new Run(new FieldCode(aCode)), Mark(FieldCharValues.End), new Run(new Text(".")));
+        // A complex field; with a result, as Word writes it: code, separator, result.
+        private static Paragraph Field(string aLabel, string aCode, string aResult = null) => new Paragraph(new[] { new Run(new RunProperties(new Bold()), new Text(aLabel) { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }), Mark(FieldCharValues.Begin), new Run(new FieldCode(aCode)), Mark(FieldCharValues.Separate), new Run(new Text(aResult ?? "")), Mark(FieldCharValues.End), new Run(new Text(".")) }.Where((r, i) => aResult != null || i < 3 || i > 4));
 
         [Fact]
         public void FillWordFieldsReplacesListedFieldsOnlyAndNeedsTheTemplate()
@@ -27,16 +28,16 @@ namespace Gartetix.GartetixX.DataIO.Tests
                 string lNew = Path.Combine(lDb.Folder, "report.docx");
                 using (WordprocessingDocument lWord = WordprocessingDocument.Create(lTemplate, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
                 {
-                    lWord.AddMainDocumentPart().Document = new Document(new Body(Field("Standort ", "$MEV_Name$"), new Table(new TableRow(new TableCell(Field("in ", "$Gemeinde$")))), Field("Frei ", "$Other$")));
+                    lWord.AddMainDocumentPart().Document = new Document(new Body(Field("Standort ", "$MEV_Name$", "alt"), new Paragraph(new SimpleField(new Run(new Text("alt"))) { Instruction = "$Bundesland$" }), new Table(new TableRow(new TableCell(Field("in ", "$Gemeinde$")))), Field("Frei ", "$Other$")));
                 }
-                List<Tuple<string, string>> lMakros = new List<Tuple<string, string>> { Tuple.Create("$MEV_Name$", "MEG-7"), Tuple.Create("$Gemeinde$", "Adorf") };
+                List<Tuple<string, string>> lMakros = new List<Tuple<string, string>> { Tuple.Create("$MEV_Name$", "MEG-7"), Tuple.Create("$Gemeinde$", "Adorf"), Tuple.Create("$Bundesland$", "Bayern") };
 
                 Assert.True(XControllerOfficeExport.FillWordFields(lTemplate, lMakros, lNew));
 
                 using (WordprocessingDocument lWord = WordprocessingDocument.Open(lNew, false))
                 {
                     Body lBody = lWord.MainDocumentPart.Document.Body;
-                    Assert.Equal(new[] { "Standort MEG-7.", "in Adorf.", "Frei $Other$." }, lBody.Descendants<Paragraph>().Select(p => p.InnerText));
+                    Assert.Equal(new[] { "Standort MEG-7.", "Bayern", "in Adorf.", "Frei $Other$." }, lBody.Descendants<Paragraph>().Select(p => p.InnerText));
                     Assert.Equal("$Other$", lBody.Descendants<FieldCode>().Single().Text);
                     // The template's table and run formatting stay.
                     Assert.Equal("in Adorf.", lBody.Descendants<TableCell>().Single().InnerText);

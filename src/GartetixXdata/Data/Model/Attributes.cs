@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Gartetix.GartetixX.Data
@@ -166,6 +167,8 @@ namespace Gartetix.GartetixX.Data
     public class ReportItemAttributeValue : AttributeValue
     {
         public int ReportItemAttributeValueID { get; set; }
+
+        public DateTime? LastModifiedDatePublic { get; set; }
 
         public int ReportItemID { get; set; }
     }

@@ -18,6 +18,8 @@ namespace Gartetix.GartetixX.Data
 
         public int? ProjectAuthorID { get; set; }
 
+        public string ProjectLong { get; set; }
+
         public int ProjectNumber { get; set; }
 
         public string ProjectShort { get; set; }

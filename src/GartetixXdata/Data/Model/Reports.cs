@@ -14,6 +14,8 @@ namespace Gartetix.GartetixX.Data
 
         public int CollectionID => ReportCollectionID;
 
+        public string CollectionLong { get; set; }
+
         public string CollectionShort { get; set; }
 
         public int FolderID { get; set; }
@@ -347,6 +349,8 @@ namespace Gartetix.GartetixX.Data
         public int InvolvedEntityID { get; set; }
 
         public int? CompanyProjectDataID { get; set; }
+
+        public DateTime? DueDateIsToBe { get; set; }
 
         public int? EmployeeProjectDataGroupID { get; set; }
 
