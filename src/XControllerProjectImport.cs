@@ -108,10 +108,10 @@ namespace Gartetix.GartetixX.DataIO
 
                                 handledProjectIdsList.Add(lNewProjectId);
 
-                                // Only upgrade entries tied to an entity are carried over.
+                                // Only the source project's upgrade entries are carried over.
                                 // AsNoTracking lets the same objects be added to the writing
                                 // context below.
-                                lTableUpgradesToCheck = readingContext.TableUpgrades.AsNoTracking().Where(s => s.EntityId != null).ToList();
+                                lTableUpgradesToCheck = readingContext.TableUpgrades.AsNoTracking().Where(s => s.EntityId == lSourceProject.ProjectNumber).ToList();
                             }
                             else
                             {
@@ -348,7 +348,7 @@ namespace Gartetix.GartetixX.DataIO
                     else
                     {
                         var lExistingDepartment = aWritingContext.Departments.Include(s => s.CompanyProjectData)
-                            .FirstOrDefault(s => s.CompanyProjectData.FirstOrDefault().CompanyProjectDataID == newCompanyIdForDepartment && s.DepartmentShort == createdDepartment.DepartmentShort);
+                            .FirstOrDefault(s => s.CompanyProjectData.Take(1).Any(c => c.CompanyProjectDataID == newCompanyIdForDepartment) && s.DepartmentShort == createdDepartment.DepartmentShort);
 
                         lExistingDepartment.DepartmentLong = createdDepartment.DepartmentLong;
                         lExistingDepartment.LastModifiedByID = aEnvironment.CurrentUser.UserID;
