@@ -196,6 +196,8 @@ namespace Gartetix.GartetixX.DataIO
                         // throws and the whole import fails.
                         _Report.PredecessorID = ReportMapping[(int)tempPredecessorId];
                     }
+                    if (_Report.RootID != null && _Report.RootID > 0)
+                        _Report.RootID = ReportMapping[(int)_Report.RootID];
                 }
 
                 aWritingContext.ChangeTracker.DetectChanges();

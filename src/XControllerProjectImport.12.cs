@@ -158,6 +158,10 @@ namespace Gartetix.GartetixX.DataIO
                 {
                     if (lPreds[xItem] != null && lPreds[xItem] > 0)
                         xItem.PredecessorID = ReportItemMapping[lPreds[xItem].Value];
+                    if (xItem.RootID != null && xItem.RootID > 0)
+                        xItem.RootID = ReportItemMapping[xItem.RootID.Value];
+                    if (xItem.ParentReportItemID != null && xItem.ParentReportItemID > 0)
+                        xItem.ParentReportItemID = ReportItemMapping[xItem.ParentReportItemID.Value];
                     // Items whose IDs are not in ReportItemMapping are dropped from the
                     // not-to-be-printed list, so the list can get shorter. When the mapping is
                     // empty the list is left as it is.
