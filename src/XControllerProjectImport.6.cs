@@ -365,7 +365,7 @@ namespace Gartetix.GartetixX.DataIO
 					foreach (int idGrp in employeeProjectDataGroups)
 					{
 						String deleteSql = "DELETE FROM EmployeeProjectDataEmployeeProjectDataGroups WHERE EmployeeProjectData_EmployeeProjectDataID={0} OR EmployeeProjectDataGroup_EmployeeProjectDataGroupID={1}";
-						aWritingContext.Database.ExecuteSqlCommand(deleteSql, 0, idGrp);
+						aWritingContext.Database.ExecuteSqlCommand(deleteSql, 0, EmployeeProjectDataGroupMapping[idGrp]);
 					}
 
 					foreach (DataRow dr in resultsTable.AsEnumerable())
