@@ -81,10 +81,10 @@ namespace Gartetix.GartetixX.DataIO {
     public static void Import_Project_ProjectHeaderFooterImages(Gartetix.GartetixX.Data.CurrentUserEnvironment aEnvironment, string aImportSourcePath, int aSourceProjectID, int aTargetProjectID, Gartetix.GartetixX.Data.Entities aReadingContext, Gartetix.GartetixX.Data.Entities aWritingContext) {
       try {
         aEnvironment.Log((ErrorLogLevel)ErrorLogLevel.INFORMATION, (string)"GartetixXProjectImport", (string)string.Format("Importing {0}.", "ProjectHeaderFooterImages"), (Exception) null);
-        // All header and footer images are read with no project filter; every one is added to the
+        // The source project's header and footer images are read; every one is added to the
         // target project as a new row, so nothing is updated and repeated imports create
         // duplicates.
-        List<Gartetix.GartetixX.Data.ProjectHeaderFooterImage> list = ((IEnumerable<Gartetix.GartetixX.Data.ProjectHeaderFooterImage>)((DbQuery<Gartetix.GartetixX.Data.ProjectHeaderFooterImage>) aReadingContext.ProjectHeaderFooterImages).AsNoTracking()).ToList<Gartetix.GartetixX.Data.ProjectHeaderFooterImage>();
+        List<Gartetix.GartetixX.Data.ProjectHeaderFooterImage> list = ((IEnumerable<Gartetix.GartetixX.Data.ProjectHeaderFooterImage>)((DbQuery<Gartetix.GartetixX.Data.ProjectHeaderFooterImage>) aReadingContext.ProjectHeaderFooterImages).AsNoTracking().Where(x => x.ProjectID == aSourceProjectID)).ToList<Gartetix.GartetixX.Data.ProjectHeaderFooterImage>();
         IEnumerable<int> aSourceBinaryImageIDs = list.Where<Gartetix.GartetixX.Data.ProjectHeaderFooterImage>((Func<Gartetix.GartetixX.Data.ProjectHeaderFooterImage, bool>) (c => c.BinaryImageID.HasValue)).Select<Gartetix.GartetixX.Data.ProjectHeaderFooterImage, int>((Func<Gartetix.GartetixX.Data.ProjectHeaderFooterImage, int>) (c => c.BinaryImageID.Value));
         // The images must be imported first so that BinaryImageMapping holds the target IDs used
         // below.
