@@ -10,9 +10,11 @@ namespace Gartetix.GartetixX.DataIO.Tests
     {
         /// <summary>
         /// An export file holding one project P (number 5) with a folder F, a report collection RC
-        /// with a report and an item, an option attribute with values on the project and the item,
-        /// a company with an employee, an image collection with an image, a plan collection with a
-        /// plan, a deleted text block template T, a task priority and an upgrade entry.
+        /// with a report and an item and a second report whose item is chained to the first, an
+        /// option attribute with values on the project and the item, a company with a department
+        /// and an employee in a group, an image collection with an image, a plan collection with a
+        /// plan, a deleted text block template T, a task priority, a header/footer image and an
+        /// upgrade entry; and a project Q (number 6) with a header/footer image and an upgrade entry.
         /// </summary>
         private static string CreateExport(TestDatabase aDb, out int aProjectId, out List<int> aFolderIds, out List<int> aCollectionIds, out List<int> aImageCollectionIds)
         {
@@ -24,6 +26,8 @@ namespace Gartetix.GartetixX.DataIO.Tests
                 ReportCollection lCollection = Add(lContext, new ReportCollection { FolderID = lFolder.FolderID, CollectionShort = "RC" });
                 Report lReport = Add(lContext, new Report { ReportCollectionID = lCollection.ReportCollectionID });
                 ReportItem lItem = Add(lContext, new ReportItem { ReportID = lReport.ReportID, ReportItemShort = "I" });
+                Report lNext = Add(lContext, new Report { ReportCollectionID = lCollection.ReportCollectionID, PredecessorID = lReport.ReportID, RootID = lReport.ReportID });
+                Add(lContext, new ReportItem { ReportID = lNext.ReportID, ReportItemShort = "J", PredecessorID = lItem.ReportItemID, RootID = lItem.ReportItemID, ParentReportItemID = lItem.ReportItemID });
                 Attribute lAttribute = Add(lContext, new Attribute { ProjectID = lProject.ProjectID, AttributeShort = "A", AttributeDataType = AttributeDataType.DROPDOWN });
                 AttributeOption lOption1 = Add(lContext, new AttributeOption { AttributeID = lAttribute.AttributeID, AttributeOptionShort = "o1" });
                 AttributeOption lOption2 = Add(lContext, new AttributeOption { AttributeID = lAttribute.AttributeID, AttributeOptionShort = "o2" });
@@ -31,7 +35,9 @@ namespace Gartetix.GartetixX.DataIO.Tests
                 Add(lContext, new ReportItemAttributeValue { ReportItemID = lItem.ReportItemID, AttributeID = lAttribute.AttributeID, AttributeOptionID = lOption1.AttributeOptionID, Value = lOption1.AttributeOptionID.ToString() });
                 Department lDefault = Add(lContext, new Department { DepartmentShort = "", DepartmentLong = "" });
                 CompanyProjectData lCompany = Add(lContext, new CompanyProjectData { ProjectID = lProject.ProjectID, CompanyShort = "C" });
-                Add(lContext, new EmployeeProjectData { ProjectID = lProject.ProjectID, CompanyProjectDataID = lCompany.CompanyProjectDataID, DepartmentID = lDefault.DepartmentID, EmployeeShort = "E" });
+                Add(lContext, new Department { DepartmentShort = "D", CompanyProjectData = { lCompany } });
+                EmployeeProjectDataGroup lGroup = Add(lContext, new EmployeeProjectDataGroup { ProjectID = lProject.ProjectID });
+                Add(lContext, new EmployeeProjectData { ProjectID = lProject.ProjectID, CompanyProjectDataID = lCompany.CompanyProjectDataID, DepartmentID = lDefault.DepartmentID, EmployeeShort = "E", EmployeeProjectDataGroups = { lGroup } });
                 ImageCollection lImageCollection = Add(lContext, new ImageCollection { FolderID = lFolder.FolderID, CollectionShort = "IC" });
                 Add(lContext, new Image { ImageCollectionID = lImageCollection.ImageCollectionID, BinaryImageID = Add(lContext, new BinaryImage()).BinaryImageID });
                 PlanCollection lPlanCollection = Add(lContext, new PlanCollection { FolderID = lFolder.FolderID, CollectionShort = "PC" });
@@ -39,6 +45,10 @@ namespace Gartetix.GartetixX.DataIO.Tests
                 Add(lContext, new TextBlockTemplate { ProjectID = lProject.ProjectID, TextBlockTemplateName = "T", IsDeleted = true, DeletedByID = 99 });
                 Add(lContext, new TaskItemPriority { Name = "high" });
                 Add(lContext, new TableUpgrade { TableUpgradeKey = "SourceFix", EntityId = 5, IsGartetixXUpgrade = true });
+                Project lQ = Add(lContext, new Project { ProjectShort = "Q", ProjectNumber = 6 });
+                foreach (int lId in new[] { lProject.ProjectID, lQ.ProjectID })
+                    Add(lContext, new ProjectHeaderFooterImage { ProjectID = lId, BinaryImageID = Add(lContext, new BinaryImage()).BinaryImageID });
+                Add(lContext, new TableUpgrade { TableUpgradeKey = "QFix", EntityId = 6, IsGartetixXUpgrade = true });
 
                 aProjectId = lProject.ProjectID;
                 aFolderIds = new List<int> { lFolder.FolderID };
@@ -61,11 +71,16 @@ namespace Gartetix.GartetixX.DataIO.Tests
             using (TestDatabase lDb = new TestDatabase())
             {
                 string lPath = CreateExport(lDb, out int lSourceId, out List<int> lFolderIds, out List<int> lCollectionIds, out List<int> lImageCollectionIds);
+                int lOtherMemberId;
                 using (Entities lMain = lDb.Stationary())
                 {
-                    // Another project, number 41, with options that take the first option IDs and
-                    // upgrade entries of its own.
+                    // Another project, number 41, with options that take the first option IDs,
+                    // upgrade entries of its own and a member of a group that has the export
+                    // group's ID.
                     Project lOther = Add(lMain, new Project { ProjectShort = "Other", ProjectNumber = 41 });
+                    CompanyProjectData lOtherCompany = Add(lMain, new CompanyProjectData { ProjectID = lOther.ProjectID, CompanyShort = "OC" });
+                    lOtherMemberId = Add(lMain, new EmployeeProjectData { ProjectID = lOther.ProjectID, CompanyProjectDataID = lOtherCompany.CompanyProjectDataID, DepartmentID = Department.GetDefaultDepartment(lMain).DepartmentID,
+                        EmployeeProjectDataGroups = { Add(lMain, new EmployeeProjectDataGroup { ProjectID = lOther.ProjectID }) } }).EmployeeProjectDataID;
                     Attribute lAttribute = Add(lMain, new Attribute { ProjectID = lOther.ProjectID, AttributeShort = "X" });
                     for (int i = 0; i < 5; i++)
                         Add(lMain, new AttributeOption { AttributeID = lAttribute.AttributeID, AttributeOptionShort = "x" + i });
@@ -74,6 +89,7 @@ namespace Gartetix.GartetixX.DataIO.Tests
                 }
 
                 Assert.True(XControllerProjectImport.Import_Project_Start(lDb.Environment, lSourceId, lFolderIds, lCollectionIds, lImageCollectionIds, lPath, ProjectImport_Type.Project_AsNew, out int[] lHandled));
+                int lCopyId = lHandled[0];
 
                 using (Entities lMain = lDb.Stationary())
                 {
@@ -82,7 +98,7 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     Assert.Equal(42, lProject.ProjectNumber);
                     Folder lFolder = lMain.Folders.Single(s => s.ProjectID == lProject.ProjectID && s.FolderShort == "F");
                     ReportCollection lCollection = lMain.ReportCollections.Single(s => s.FolderID == lFolder.FolderID && s.CollectionShort == "RC");
-                    Report lReport = lMain.Reports.Single(s => s.ReportCollectionID == lCollection.ReportCollectionID);
+                    Report lReport = lMain.Reports.Single(s => s.ReportCollectionID == lCollection.ReportCollectionID && s.PredecessorID == null);
                     ReportItem lItem = lMain.ReportItems.Single(s => s.ReportID == lReport.ReportID && s.ReportItemShort == "I");
 
                     Attribute lAttribute = lMain.Attributes.Single(s => s.ProjectID == lProject.ProjectID && s.AttributeShort == "A");
@@ -101,6 +117,7 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     Assert.NotNull(lMain.Images.Single(s => s.ImageCollectionID == lImageCollection.ImageCollectionID).BinaryImageID);
                     PlanCollection lPlanCollection = lMain.PlanCollections.Single(s => s.FolderID == lFolder.FolderID);
                     Assert.True(lMain.Plans.Any(s => s.PlanCollectionID == lPlanCollection.PlanCollectionID));
+                    Assert.Single(lMain.ProjectHeaderFooterImages.Where(s => s.ProjectID == lProject.ProjectID));
 
                     UserRightsSet lRights = lMain.UserRightsSets.Single(s => s.ProjectID == lProject.ProjectID && s.UserID == lDb.User.UserID);
                     Assert.Equal((int)BasicProjectRight.Edit_Project, lRights.Rights & (int)BasicProjectRight.Edit_Project);
@@ -111,10 +128,34 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     Assert.Equal(new[] { "OtherFix", XControllerFixes.ProjectNormalizationCompleted }, lMain.TableUpgrades.Where(s => s.EntityId == 41).Select(s => s.TableUpgradeKey).OrderBy(s => s).ToArray());
                 }
 
-                // A second import in the same process starts from empty mappings.
+                // A second import in the same process starts from empty mappings. Its copies get
+                // other IDs than the export's, and their predecessor, root and parent links point
+                // at the copies.
                 Assert.True(XControllerProjectImport.Import_Project_Start(lDb.Environment, lSourceId, lFolderIds, lCollectionIds, lImageCollectionIds, lPath, ProjectImport_Type.Project_AsNew, out lHandled));
                 using (Entities lMain = lDb.Stationary())
+                {
                     Assert.Equal(43, lMain.Projects.Single(s => s.ProjectShort == "P_(1)").ProjectNumber);
+                    Report lNext = lMain.Reports.OrderByDescending(s => s.ReportID).First();
+                    Report lFirst = lMain.Reports.Single(s => s.ReportID == lNext.PredecessorID && s.ReportCollectionID == lNext.ReportCollectionID);
+                    Assert.Equal(lFirst.ReportID, lNext.RootID);
+                    int lItemId = lMain.ReportItems.Single(s => s.ReportID == lFirst.ReportID).ReportItemID;
+                    ReportItem lNextItem = lMain.ReportItems.Single(s => s.ReportID == lNext.ReportID);
+                    Assert.Equal(new int?[] { lItemId, lItemId, lItemId }, new[] { lNextItem.PredecessorID, lNextItem.RootID, lNextItem.ParentReportItemID });
+                }
+
+                // ReplaceAllData into the project made from the export, whose company already has
+                // the department, replaces its collection.
+                Assert.True(XControllerProjectImport.Import_Project_Start(lDb.Environment, lSourceId, lFolderIds, lCollectionIds, lImageCollectionIds, lPath, ProjectImport_Type.ReplaceAllData, out lHandled, lCopyId));
+                using (Entities lMain = lDb.Stationary())
+                {
+                    Folder lFolder = lMain.Folders.Single(s => s.ProjectID == lCopyId);
+                    Assert.Equal(new[] { true, false }, lMain.ReportCollections.Where(s => s.FolderID == lFolder.FolderID).OrderBy(s => s.ReportCollectionID).Select(s => s.IsDeleted).ToArray());
+                    ReportCollection lNew = lMain.ReportCollections.Single(s => s.FolderID == lFolder.FolderID && !s.IsDeleted);
+                    Assert.Equal(2, lMain.Reports.Count(s => s.ReportCollectionID == lNew.ReportCollectionID));
+
+                    // The other project's group member is still there.
+                    Assert.True(lMain.EmployeeProjectData.Any(s => s.EmployeeProjectDataID == lOtherMemberId && s.EmployeeProjectDataGroups.Any()));
+                }
             }
         }
 
