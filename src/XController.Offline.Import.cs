@@ -41,9 +41,9 @@ namespace Gartetix.GartetixX.DataIO
                     // This is an ordinal string sort, so "(09)" comes before "(10)". That only
                     // holds while the suffix has exactly two digits.
                     ExistingTargetFiles = ExistingTargetFiles.OrderBy<String, String>(s => s).ToArray();
-                    String LastFileName = ExistingTargetFiles.Last();
-                    // Takes the two characters after the first '(' in the full path. If the folder
-                    // path itself holds a '(', those characters are not the index.
+                    String LastFileName = Path.GetFileName(ExistingTargetFiles.Last());
+                    // Takes the two characters after the first '(' in the file name, so a '(' in
+                    // the folder path does not matter.
                     String IndexString = LastFileName.Substring(LastFileName.IndexOf('(') + 1, 2);
                     Int32 Index = 0;
                     // If the two characters do not parse as a number, the default "(01)" name is

@@ -12,8 +12,9 @@ namespace Gartetix.GartetixX.DataIO
 	{
 		#region Private Methods 
 		/// <summary>
-		/// Rebuilds the links between image collections and plans. It reads every link from the
-		/// reading context and writes it into the writing context, with IDs remapped.
+		/// Rebuilds the links between image collections and plans. It reads the links of records
+		/// created or changed offline from the reading context and writes them into the writing
+		/// context, with IDs remapped.
 		/// ImageCollectionMapping and PlanMapping must already be filled, so this runs after those
 		/// records are imported.
 		/// </summary>
@@ -26,7 +27,7 @@ namespace Gartetix.GartetixX.DataIO
 				aEnvironment.Log(ErrorLogLevel.Entry, "GartetixXExport.Import_LaptopMode_ImageCollectionPlans", "Started");
 
 				// These IDs use the reading database's numbering, before any mapping. The delete
-				// step matches them against link rows in the writing database.
+				// step maps those of records created offline before matching the writing database.
 				int[] lImageCollectionIDs = aReadingContext.ImageCollections.AsNoTracking()
 					.Where(p => p.CreatedInLaptopMode || p.ChangedInLaptopMode).Select(p => p.ImageCollectionID)
 					.ToArray();
@@ -41,8 +42,8 @@ namespace Gartetix.GartetixX.DataIO
 
 				var lDataTable = new System.Data.DataTable();
 				lCommand = new SqlCeCommand("", (SqlCeConnection)lConnection);
-				// This reads all links, not only those touching laptop-mode records. Every row
-				// read is inserted again below.
+				// This reads all links, not only those touching laptop-mode records. Only the rows
+				// touching them are inserted again below.
 				lCommand.CommandText = "SELECT ImageCollection_ImageCollectionID, Plan_PlanID FROM ImageCollectionPlans";
 				lDataTable.Load(lCommand.ExecuteReader());
 				// The reader has been fully buffered into the DataTable, so the reading connection
@@ -59,14 +60,14 @@ namespace Gartetix.GartetixX.DataIO
 						// When one ID list is shorter, 0 is passed for that side. The OR then
 						// matches only by the other column, unless a stored row uses ID 0.
 						aWritingContext.Database.ExecuteSqlCommand(lSQL,
-							i < lImageCollectionIDs.Length ? lImageCollectionIDs[i] : 0,
-							i < lPlanIDs.Length ? lPlanIDs[i] : 0);
+							i < lImageCollectionIDs.Length ? (ImageCollectionMapping.ContainsKey(lImageCollectionIDs[i]) ? ImageCollectionMapping[lImageCollectionIDs[i]] : lImageCollectionIDs[i]) : 0,
+							i < lPlanIDs.Length ? (PlanMapping.ContainsKey(lPlanIDs[i]) ? PlanMapping[lPlanIDs[i]] : lPlanIDs[i]) : 0);
 					}
 
 					foreach (System.Data.DataRow lRow in lDataTable.AsEnumerable())
 					{
-						// 2. insert all ImageCollectionPlans anew
-						if (lRow != null)
+						// 2. insert the ImageCollectionPlans of the imported ImageCollections/Plans anew
+						if (lRow != null && (lImageCollectionIDs.Contains((int)lRow[0]) || lPlanIDs.Contains((int)lRow[1])))
 						{
 							// Local IDs with no entry in the mapping keep their value. This
 							// assumes such records share the same ID in both databases.

@@ -321,8 +321,8 @@ public static partial class XControllerOfflineModeImport
       while (lNewCompanies.Any())
       {
         // A company is ready when it has no mother company, when its mother company was saved in
-        // an earlier pass, or when its mother company already exists in the writing database.
-        // Offline IDs are compared.
+        // an earlier pass, or when its mother company already exists in the writing database and
+        // was not created offline. Offline IDs are compared.
         List<Company> lCompanies = lNewCompanies.Where(c =>
                                                        {
                                                          if (c.MotherCompanyID.HasValue)
@@ -337,7 +337,10 @@ public static partial class XControllerOfflineModeImport
                                                            return c.MotherCompanyID.HasValue && aWritingContext
                                                             .Companies
                                                             .Any(ec => ec.CompanyID ==
-                                                                       c.MotherCompanyID.Value);
+                                                                       c.MotherCompanyID.Value) && !aReadingContext
+                                                            .Companies
+                                                            .Any(rc => rc.CompanyID == c.MotherCompanyID.Value &&
+                                                                       rc.CreatedInLaptopMode);
                                                          }
 
                                                          return true;

@@ -251,12 +251,12 @@ namespace Gartetix.GartetixX.DataIO
                         }
                     }
                     // A mapped laptop task item wins. Otherwise the target's current TaskItemID
-                    // for this report item is taken.
+                    // for this report item is taken, or the laptop's when the target has none.
                     if (lReportItem.TaskItemID.HasValue && TaskItemMapping.Any() && TaskItemMapping.ContainsKey(lReportItem.TaskItemID.Value))
                     {
                         lReportItem.TaskItemID = TaskItemMapping[lReportItem.TaskItemID.Value];
                     }
-                    else if (lReportItem.TaskItemID.HasValue && lChangedTaskItemMapping.Any())
+                    else if (lReportItem.TaskItemID.HasValue && lChangedTaskItemMapping.Any() && lChangedTaskItemMapping.ContainsKey(lReportItem.ReportItemID))
                     {
                         lReportItem.TaskItemID = lChangedTaskItemMapping[lReportItem.ReportItemID];
                     }

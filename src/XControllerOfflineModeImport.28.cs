@@ -271,7 +271,7 @@ namespace Gartetix.GartetixX.DataIO
                         {
                             lChangedChangedAlreadyExistingReport.TaskItemID = TaskItemMapping[lChangedChangedAlreadyExistingReport.TaskItemID.Value];
                         }
-                        else if (lReportIDTaskItemID.Any())
+                        else if (lReportIDTaskItemID.Any() && lReportIDTaskItemID.ContainsKey(lChangedChangedAlreadyExistingReport.ReportID))
                         {
                             lChangedChangedAlreadyExistingReport.TaskItemID = lReportIDTaskItemID[lChangedChangedAlreadyExistingReport.ReportID];
                         }

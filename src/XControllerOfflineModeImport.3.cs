@@ -212,9 +212,9 @@ namespace Gartetix.GartetixX.DataIO
 						// This runs only when the laptop table has at least one row; if it is
 						// empty, nothing is deleted.
 						string SQLCommand = @"DELETE FROM CompanyDepartments WHERE Company_CompanyID = {0}";
-						// The delete uses the laptop company ID unmapped, so it only hits the
-						// intended rows when that ID equals the main-database ID.
-						tWritingDbContext.Database.ExecuteSqlCommand(SQLCommand, tCompanyID);
+						// The delete uses the main-database ID, the mapped one for a company
+						// created offline, whose laptop ID names another company there.
+						tWritingDbContext.Database.ExecuteSqlCommand(SQLCommand, CompanyMapping.ContainsKey(tCompanyID) ? CompanyMapping[tCompanyID] : tCompanyID);
 					}
 
 					foreach (DataRow tDataRow in tDataTable.AsEnumerable())

@@ -150,8 +150,8 @@ public static partial class XControllerOfflineModeImport
 					string lDeleteSQLStatement = "DELETE FROM CompanyProjectDataDepartments WHERE CompanyProjectData_CompanyProjectDataID = {0}";
 					// All existing central links of each listed record are removed first, so the
 					// inserts below rebuild the full set from the laptop rows rather than adding
-					// to it.
-					aWritingContext.Database.ExecuteSqlCommand(lDeleteSQLStatement, lCompanyProjectDataID);
+					// to it. A record created offline is deleted by its mapped central ID.
+					aWritingContext.Database.ExecuteSqlCommand(lDeleteSQLStatement, CompanyProjectDataMapping.ContainsKey(lCompanyProjectDataID) ? CompanyProjectDataMapping[lCompanyProjectDataID] : lCompanyProjectDataID);
 				}
 
 				// Add the relations again

@@ -303,8 +303,8 @@ namespace Gartetix.GartetixX.DataIO
                 SqlCeCommand command = null;
                 try
                 {
-                    // Holds laptop IDs, not mapped server IDs; the delete below matches these
-                    // values against the server table.
+                    // Holds laptop IDs, not mapped server IDs; the delete below maps those of
+                    // records created offline to their server IDs.
                     int[] createdOrChangedEmployeeProjectDatas = aReadingContext.EmployeeProjectData
                             .AsNoTracking()
                             .Where(x => x.CreatedInLaptopMode || x.ChangedInLaptopMode)
@@ -312,7 +312,7 @@ namespace Gartetix.GartetixX.DataIO
                             .ToArray();
 
                     // The group IDs are the laptop keys of groups created or changed offline; they
-                    // feed only the delete loop.
+                    // feed the delete loop and pick the links to re-insert.
                     int[] createdOrChangedEmployeeProjectDataGroups = aReadingContext.EmployeeProjectDataGroups
                             .AsNoTracking()
                             .Where(x => x.CreatedInLaptopMode || x.ChangedInLaptopMode)
@@ -333,8 +333,8 @@ namespace Gartetix.GartetixX.DataIO
                     command.CommandText = "SELECT EmployeeProjectData_EmployeeProjectDataID," +
                                          " EmployeeProjectDataGroup_EmployeeProjectDataGroupID" +
                                          " FROM EmployeeProjectDataEmployeeProjectDataGroups";
-                    // The whole link table is read into memory before any delete runs, so the rows
-                    // re-inserted below include links of records that were not changed offline.
+                    // The whole link table is read into memory before any delete runs; only the
+                    // links of records or groups created or changed offline are re-inserted below.
                     dataTable.Load(command.ExecuteReader());
                     // The reading connection is closed here even if the context opened it itself;
                     // later queries on aReadingContext must open it again.
@@ -354,16 +354,16 @@ namespace Gartetix.GartetixX.DataIO
                                 "DELETE FROM EmployeeProjectDataEmployeeProjectDataGroups WHERE EmployeeProjectData_EmployeeProjectDataID={0} OR EmployeeProjectDataGroup_EmployeeProjectDataGroupID={1}";
                             aWritingContext.Database.ExecuteSqlCommand(
                                 deleteSql,
-                                i < createdOrChangedEmployeeProjectDatas.Length ? createdOrChangedEmployeeProjectDatas[i] : 0,
-                                i < createdOrChangedEmployeeProjectDataGroups.Length ? createdOrChangedEmployeeProjectDataGroups[i] : 0
+                                i < createdOrChangedEmployeeProjectDatas.Length ? (EmployeeProjectDataMapping.ContainsKey(createdOrChangedEmployeeProjectDatas[i]) ? EmployeeProjectDataMapping[createdOrChangedEmployeeProjectDatas[i]] : createdOrChangedEmployeeProjectDatas[i]) : 0,
+                                i < createdOrChangedEmployeeProjectDataGroups.Length ? (EmployeeProjectDataGroupMapping.ContainsKey(createdOrChangedEmployeeProjectDataGroups[i]) ? EmployeeProjectDataGroupMapping[createdOrChangedEmployeeProjectDataGroups[i]] : createdOrChangedEmployeeProjectDataGroups[i]) : 0
                             );
                         }
 
                         foreach (var row in dataTable.AsEnumerable())
                         {
                             // Rows from DataTable.AsEnumerable are not null in practice; the check
-                            // only guards the indexing that follows.
-                            if (row != null)
+                            // guards the indexing that follows. Links of untouched rows stay as they are.
+                            if (row != null && (createdOrChangedEmployeeProjectDatas.Contains((int)row[0]) || createdOrChangedEmployeeProjectDataGroups.Contains((int)row[1])))
                             {
                                 // Link rows are remapped one column at a time; an ID with no
                                 // mapping entry is inserted as it stands, so it must already be

@@ -7,6 +7,7 @@ using System.Data.Entity.Core.Common;
 using System.Data.Entity.SqlServerCompact;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
@@ -83,6 +84,15 @@ namespace System.Data.SqlServerCe
 
         public SqlCeCommand(string commandText, SqlCeConnection connection) : base(commandText, connection)
         {
+        }
+
+        // SQL Server Compact converts 'TRUE'/'FALSE' compared with a bit column to bit; SQLite compares
+        // them as text, so "= 'TRUE'" and "<> 'FALSE'" (any case) become "= 1" and "<> 0".
+        public override string CommandText
+        {
+            get => base.CommandText;
+            set => base.CommandText = value == null ? null : Regex.Replace(value, @"(=|<>)\s*'(TRUE|FALSE)'",
+                m => m.Groups[1].Value + (string.Equals(m.Groups[2].Value, "TRUE", StringComparison.OrdinalIgnoreCase) ? " 1" : " 0"), RegexOptions.IgnoreCase);
         }
 
         public new DbDataReader ExecuteReader() => ExecuteDbDataReader(CommandBehavior.Default);
