@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -108,12 +107,33 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     ReportItem lChanged = lLaptop.ReportItems.Single(s => s.ReportItemShort == "I");
                     lChanged.ReportItemShort = "I changed";
                     lChanged.ChangedInLaptopMode = true;
+                    // An item and a report without a task centrally are linked to the existing task.
+                    int lTaskID = lLaptop.TaskItems.Single().TaskItemID;
+                    foreach (Report lLinked in lLaptop.Reports.Where(s => !s.CreatedInLaptopMode).ToList())
+                    {
+                        lLinked.TaskItemID = lTaskID;
+                        lLinked.ChangedInLaptopMode = true;
+                    }
+                    ReportItem lLinkedItem = lLaptop.ReportItems.Single(s => s.ReportItemShort == "I3");
+                    lLinkedItem.TaskItemID = lTaskID;
+                    lLinkedItem.ChangedInLaptopMode = true;
                     lLaptop.SaveChanges();
                 }, lContext =>
                 {
                     // Another project whose number is the imported project's ID.
                     lContext.Projects.Add(new Project { ProjectShort = "Q", ProjectNumber = 1 });
                     lContext.TableUpgrades.Add(new TableUpgrade { TableUpgradeKey = XControllerFixes.ProjectNormalizationCompleted, EntityId = 1, IsGartetixXUpgrade = true });
+                    lContext.SaveChanges();
+                }, aCentral: (lContext, lProject) =>
+                {
+                    // The item and the report have a task; another item and report have none.
+                    TaskItem lTask = new TaskItem { ProjectID = lProject.ProjectID, Subject = "T" };
+                    lContext.TaskItems.Add(lTask);
+                    lContext.SaveChanges();
+                    Report lReport = lContext.Reports.Single();
+                    lReport.TaskItemID = lContext.ReportItems.Single().TaskItemID = lTask.TaskItemID;
+                    lContext.Reports.Add(new Report { ReportCollectionID = lReport.ReportCollectionID });
+                    lContext.ReportItems.Add(new ReportItem { ReportID = lReport.ReportID, ReportItemShort = "I3" });
                     lContext.SaveChanges();
                 });
 
@@ -136,6 +156,9 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     Assert.Equal(lItem.ReportItemID, lInvolved.ReportItemID);
                     Assert.Equal(new[] { lInvolved.InvolvedEntityID }, lItem.HistoricInvolvedIdsToBeCrossedThroughDateTime);
                     Assert.Equal(1, lContext.ReportItems.Count(s => s.ReportItemShort == "I changed"));
+                    int lTaskID = lContext.TaskItems.Single().TaskItemID;
+                    Assert.Equal(lTaskID, lContext.ReportItems.Single(s => s.ReportItemShort == "I3").TaskItemID);
+                    Assert.Equal(2, lContext.Reports.Count(s => s.TaskItemID == lTaskID));
 
                     Company lCompany = lContext.Companies.Single(s => s.CompanyShort == "C2");
                     Assert.Equal(lCompany.CompanyID, lContext.CompanyProjectData.Single(s => s.CompanyShort == "C2").CompanyID);
@@ -164,8 +187,14 @@ namespace Gartetix.GartetixX.DataIO.Tests
                 string lLaptopPath = PrepareLaptop(lDb, (lLaptop, lProject) =>
                 {
                     // A child of the central company data, an employee with project data, a new
-                    // option chosen in a central employee value, and a collection linked to two plans.
+                    // option chosen in a central employee value, and a collection linked to two plans;
+                    // a branch and a child company data under new mothers whose laptop IDs name other
+                    // rows centrally, the new company data in a department.
                     CompanyProjectData lMother = lLaptop.CompanyProjectData.Single();
+                    Company lHuber = new Company { CompanyShort = "Huber", CreatedInLaptopMode = true };
+                    lLaptop.Companies.Add(lHuber);
+                    CompanyProjectData lNewMother = new CompanyProjectData { CompanyID = lMother.CompanyID, ProjectID = lProject.ProjectID, CompanyShort = "new mother", CreatedInLaptopMode = true };
+                    lLaptop.Departments.Single().CompanyProjectData.Add(lNewMother);
                     lLaptop.CompanyProjectData.Add(new CompanyProjectData { CompanyID = lMother.CompanyID, ProjectID = lProject.ProjectID, MotherCompanyID = lMother.CompanyProjectDataID, CompanyShort = "child", CreatedInLaptopMode = true });
                     Employee lEmployee = new Employee { CompanyID = lMother.CompanyID.Value, EmployeeShort = "E2", CreatedInLaptopMode = true };
                     lLaptop.Employees.Add(lEmployee);
@@ -174,7 +203,9 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     PlanCollection lPlans = new PlanCollection { FolderID = lLaptop.Folders.Single().FolderID, CollectionShort = "PC", CreatedInLaptopMode = true };
                     lLaptop.PlanCollections.Add(lPlans);
                     lLaptop.SaveChanges();
-                    lLaptop.EmployeeProjectData.Add(new EmployeeProjectData { EmployeeID = lEmployee.EmployeeID, CompanyProjectDataID = lMother.CompanyProjectDataID, ProjectID = lProject.ProjectID, EmployeeShort = "E2", CreatedInLaptopMode = true });
+                    lLaptop.Companies.Add(new Company { CompanyShort = "branch", MotherCompanyID = lHuber.CompanyID, CreatedInLaptopMode = true });
+                    lLaptop.CompanyProjectData.Add(new CompanyProjectData { CompanyID = lMother.CompanyID, ProjectID = lProject.ProjectID, MotherCompanyID = lNewMother.CompanyProjectDataID, CompanyShort = "new child", CreatedInLaptopMode = true });
+                    lLaptop.EmployeeProjectData.Add(new EmployeeProjectData { EmployeeID = lEmployee.EmployeeID, CompanyProjectDataID = lMother.CompanyProjectDataID, ProjectID = lProject.ProjectID, EmployeeShort = "E2", CreatedInLaptopMode = true, EmployeeProjectDataGroups = { lLaptop.EmployeeProjectDataGroups.Single() } });
                     EmployeeAttributeValue lValue = lLaptop.EmployeeAttributeValues.Single();
                     lValue.Value = lOption.AttributeOptionID.ToString();
                     lValue.AttributeOptionID = lOption.AttributeOptionID;
@@ -189,6 +220,11 @@ namespace Gartetix.GartetixX.DataIO.Tests
                 {
                     lContext.Employees.Add(new Employee { EmployeeShort = "central" });
                     lContext.AttributeOptions.Add(new AttributeOption { AttributeID = lContext.Attributes.First().AttributeID, AttributeOptionShort = "central 2" });
+                    lContext.CompanyProjectData.Add(new CompanyProjectData { CompanyShort = "central" });
+                    lContext.CompanyProjectData.Add(new CompanyProjectData { CompanyShort = "central" });
+                    // Linked rows under the laptop IDs of the new employee data and collection.
+                    lContext.EmployeeProjectData.Add(new EmployeeProjectData { CompanyProjectDataID = lContext.CompanyProjectData.First().CompanyProjectDataID, EmployeeShort = "central", EmployeeProjectDataGroups = { lContext.EmployeeProjectDataGroups.Single() } });
+                    lContext.ImageCollections.Add(new ImageCollection { CollectionShort = "central", Plans = { lContext.Plans.Single() } });
                     lContext.SaveChanges();
                 }, aCentral: (lContext, lProject) =>
                 {
@@ -206,21 +242,33 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     lContext.Employees.Add(lEmployee);
                     lContext.SaveChanges();
                     lContext.EmployeeAttributeValues.Add(new EmployeeAttributeValue { EmployeeID = lEmployee.EmployeeID, AttributeID = lAttribute.AttributeID, Value = "" });
+                    // Links the laptop holds untouched.
+                    lContext.EmployeeProjectData.Add(new EmployeeProjectData { EmployeeID = lEmployee.EmployeeID, CompanyProjectDataID = lMother.CompanyProjectDataID, ProjectID = lProject.ProjectID, EmployeeShort = "E", EmployeeProjectDataGroups = { new EmployeeProjectDataGroup { ProjectID = lProject.ProjectID } } });
+                    lContext.ImageCollections.Add(new ImageCollection { FolderID = lContext.Folders.Single().FolderID, CollectionShort = "untouched", Plans = { new Plan() } });
+                    lContext.Departments.Add(new Department { DepartmentShort = "D" });
                     lContext.SaveChanges();
                 });
 
                 // A mother that is never found would keep the import waiting forever.
-                Assert.True(Task.Run(() => XControllerOfflineModeImport.Import_OfflineMode_Start(lDb.Environment, lLaptopPath)).Wait(TimeSpan.FromMinutes(2)));
+                Task<Tuple<OfflineModeImportReturnValue, int[]>> lImport = Task.Run(() => XControllerOfflineModeImport.Import_OfflineMode_Start(lDb.Environment, lLaptopPath));
+                Assert.True(lImport.Wait(TimeSpan.FromMinutes(2)));
+                Assert.Equal(OfflineModeImportReturnValue.Imported, lImport.Result.Item1);
 
                 using (Entities lContext = lDb.Stationary())
                 {
                     Assert.Equal(lContext.CompanyProjectData.Single(s => s.CompanyShort == "C").CompanyProjectDataID, lContext.CompanyProjectData.Single(s => s.CompanyShort == "child").MotherCompanyID);
-                    Assert.Equal(lContext.Employees.Single(s => s.EmployeeShort == "E2").EmployeeID, lContext.EmployeeProjectData.Single().EmployeeID);
+                    Assert.Equal(lContext.Companies.Single(s => s.CompanyShort == "Huber").CompanyID, lContext.Companies.Single(s => s.CompanyShort == "branch").MotherCompanyID);
+                    CompanyProjectData lNewMother = lContext.CompanyProjectData.Single(s => s.CompanyShort == "new mother");
+                    Assert.Equal(lNewMother.CompanyProjectDataID, lContext.CompanyProjectData.Single(s => s.CompanyShort == "new child").MotherCompanyID);
+                    Assert.Equal(new[] { lNewMother.CompanyProjectDataID }, lContext.Departments.SelectMany(s => s.CompanyProjectData).Select(s => s.CompanyProjectDataID).ToArray());
+                    Assert.Equal(lContext.Employees.Single(s => s.EmployeeShort == "E2").EmployeeID, lContext.EmployeeProjectData.Single(s => s.EmployeeShort == "E2").EmployeeID);
                     AttributeOption lOption = lContext.AttributeOptions.Single(s => s.AttributeOptionShort == "O2");
                     EmployeeAttributeValue lValue = lContext.EmployeeAttributeValues.Single();
                     Assert.Equal(lOption.AttributeOptionID.ToString(), lValue.Value);
                     Assert.Equal(lOption.AttributeOptionID, lValue.AttributeOptionID);
-                    Assert.Equal(2, lContext.ImageCollections.Include(s => s.Plans).Single().Plans.Count);
+                    // Each link once, the new ones on the central IDs, the central ones of colliding IDs kept.
+                    Assert.Equal(new[] { "central", "E", "E2" }, lContext.EmployeeProjectData.SelectMany(s => s.EmployeeProjectDataGroups, (d, g) => d.EmployeeShort).OrderBy(s => s).ToArray());
+                    Assert.Equal(new[] { "central", "IC", "IC", "untouched" }, lContext.ImageCollections.SelectMany(s => s.Plans, (c, p) => c.CollectionShort).OrderBy(s => s).ToArray());
                 }
             }
         }
@@ -245,6 +293,15 @@ namespace Gartetix.GartetixX.DataIO.Tests
                 Assert.False(File.Exists(Path.Combine(lDb.Folder, "GartetixX_2020_1_1(01).pmxbak")));
                 Assert.True(File.Exists(Path.Combine(lDb.Folder, "GartetixX_2020_1_3(01).pmxbak")));
                 Assert.True(File.Exists(Path.Combine(lDb.Folder, $"GartetixX_{DateTime.Today.Year}_{DateTime.Today.Month}_{DateTime.Today.Day}(01).pmxbak")));
+
+                // Two imports of the day from a folder whose name holds a '('.
+                Directory.CreateDirectory(Path.Combine(lDb.Folder, "Laptop (Hilde)"));
+                foreach (string lIndex in new[] { "01", "02" })
+                {
+                    lLaptopPath = lDb.CreateDatabase(Path.Combine("Laptop (Hilde)", "GartetixX.sdf"), DataStore.GartetixXDatabasePasswordForSdf);
+                    Assert.Equal(OfflineModeImportReturnValue.Imported, XControllerOfflineModeImport.Import_OfflineMode_Start(lDb.Environment, lLaptopPath).Item1);
+                    Assert.True(File.Exists(Path.Combine(lDb.Folder, "Laptop (Hilde)", $"GartetixX_{DateTime.Today.Year}_{DateTime.Today.Month}_{DateTime.Today.Day}({lIndex}).pmxbak")));
+                }
             }
         }
 
