@@ -2,6 +2,7 @@
 // through Microsoft.Data.Sqlite; keeps no encryption (the password is dropped) and returns Int32 for
 // int columns as SQL Server Compact does.
 using System.Collections;
+using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.Entity.Core.Common;
 using System.Data.Entity.SqlServerCompact;
@@ -86,15 +87,6 @@ namespace System.Data.SqlServerCe
         {
         }
 
-        // SQL Server Compact converts 'TRUE'/'FALSE' compared with a bit column to bit; SQLite compares
-        // them as text, so "= 'TRUE'" and "<> 'FALSE'" (any case) become "= 1" and "<> 0".
-        public override string CommandText
-        {
-            get => base.CommandText;
-            set => base.CommandText = value == null ? null : Regex.Replace(value, @"(=|<>)\s*'(TRUE|FALSE)'",
-                m => m.Groups[1].Value + (string.Equals(m.Groups[2].Value, "TRUE", StringComparison.OrdinalIgnoreCase) ? " 1" : " 0"), RegexOptions.IgnoreCase);
-        }
-
         public new DbDataReader ExecuteReader() => ExecuteDbDataReader(CommandBehavior.Default);
 
         public new DbDataReader ExecuteReader(CommandBehavior behavior) => ExecuteDbDataReader(behavior);
@@ -102,12 +94,14 @@ namespace System.Data.SqlServerCe
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
             BindGuidsAsBlobs();
+            BitLiteralsAsNumbers();
             return new SqlCeDataReader(base.ExecuteReader(behavior), ResultStoreTypes);
         }
 
         public override int ExecuteNonQuery()
         {
             BindGuidsAsBlobs();
+            BitLiteralsAsNumbers();
             return base.ExecuteNonQuery();
         }
 
@@ -117,6 +111,25 @@ namespace System.Data.SqlServerCe
             foreach (SqliteParameter p in Parameters)
                 if (p.Value is Guid)
                     p.SqliteType = SqliteType.Blob;
+        }
+
+        // SQL Server Compact converts 'TRUE'/'FALSE' compared with a bit column to 1/0, SQLite compares
+        // them as text and matches nothing: such comparisons with a bit column of a table the SQL names
+        // become comparisons with 1/0.
+        void BitLiteralsAsNumbers()
+        {
+            if (Connection == null || !Regex.IsMatch(CommandText ?? "", "'(TRUE|FALSE)'", RegexOptions.IgnoreCase))
+                return;
+            var bitColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            using (var query = new SqliteCommand("SELECT m.name, p.name FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table' AND lower(p.type) = 'bit'", Connection, Transaction))
+            using (var reader = query.ExecuteReader())
+                while (reader.Read())
+                    if (Regex.IsMatch(CommandText, @"\b" + Regex.Escape(reader.GetString(0)) + @"\b", RegexOptions.IgnoreCase))
+                        bitColumns.Add(reader.GetString(1));
+            CommandText = Regex.Replace(CommandText, @"([\w\[\]"".]+)(\s*(?:=|<>|!=)\s*)'(TRUE|FALSE)'", m =>
+                bitColumns.Contains(m.Groups[1].Value.Split('.').Last().Trim('[', ']', '"'))
+                    ? m.Groups[1].Value + m.Groups[2].Value + (m.Groups[3].Value.Equals("TRUE", StringComparison.OrdinalIgnoreCase) ? "1" : "0")
+                    : m.Value, RegexOptions.IgnoreCase);
         }
     }
 
