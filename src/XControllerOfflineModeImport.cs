@@ -284,10 +284,6 @@ namespace Gartetix.GartetixX.DataIO
 
                                 lEntitiesLaptop.DetachAll(true);
                                 lEntitiesDefault.DetachAll(true);
-                                Import_LaptopMode_EmployeeProjectDataEmployeeProjectDataGroups(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
-
-                                lEntitiesLaptop.DetachAll(true);
-                                lEntitiesDefault.DetachAll(true);
                                 Import_LaptopMode_Folders(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
 
                                 lEntitiesLaptop.DetachAll(true);
@@ -438,6 +434,11 @@ namespace Gartetix.GartetixX.DataIO
                                 lEntitiesLaptop.DetachAll(true);
                                 lEntitiesDefault.DetachAll(true);
                                 Import_LaptopMode_EmployeeProjectDataGroups(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
+
+                                // The links run after the groups, so those made offline are mapped.
+                                lEntitiesLaptop.DetachAll(true);
+                                lEntitiesDefault.DetachAll(true);
+                                Import_LaptopMode_EmployeeProjectDataEmployeeProjectDataGroups(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
 
                                 lEntitiesLaptop.DetachAll(true);
                                 lEntitiesDefault.DetachAll(true);

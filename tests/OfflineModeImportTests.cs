@@ -205,7 +205,7 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     lLaptop.SaveChanges();
                     lLaptop.Companies.Add(new Company { CompanyShort = "branch", MotherCompanyID = lHuber.CompanyID, CreatedInLaptopMode = true });
                     lLaptop.CompanyProjectData.Add(new CompanyProjectData { CompanyID = lMother.CompanyID, ProjectID = lProject.ProjectID, MotherCompanyID = lNewMother.CompanyProjectDataID, CompanyShort = "new child", CreatedInLaptopMode = true });
-                    lLaptop.EmployeeProjectData.Add(new EmployeeProjectData { EmployeeID = lEmployee.EmployeeID, CompanyProjectDataID = lMother.CompanyProjectDataID, ProjectID = lProject.ProjectID, EmployeeShort = "E2", CreatedInLaptopMode = true, EmployeeProjectDataGroups = { lLaptop.EmployeeProjectDataGroups.Single() } });
+                    lLaptop.EmployeeProjectData.Add(new EmployeeProjectData { EmployeeID = lEmployee.EmployeeID, CompanyProjectDataID = lMother.CompanyProjectDataID, ProjectID = lProject.ProjectID, EmployeeShort = "E2", CreatedInLaptopMode = true, EmployeeProjectDataGroups = { lLaptop.EmployeeProjectDataGroups.Single(), new EmployeeProjectDataGroup { ProjectID = lProject.ProjectID, CreatedInLaptopMode = true } } });
                     EmployeeAttributeValue lValue = lLaptop.EmployeeAttributeValues.Single();
                     lValue.Value = lOption.AttributeOptionID.ToString();
                     lValue.AttributeOptionID = lOption.AttributeOptionID;
@@ -222,9 +222,10 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     lContext.AttributeOptions.Add(new AttributeOption { AttributeID = lContext.Attributes.First().AttributeID, AttributeOptionShort = "central 2" });
                     lContext.CompanyProjectData.Add(new CompanyProjectData { CompanyShort = "central" });
                     lContext.CompanyProjectData.Add(new CompanyProjectData { CompanyShort = "central" });
-                    // Linked rows under the laptop IDs of the new employee data and collection.
+                    // Linked rows under the laptop IDs of the new employee data and collection, a group under the new group's.
                     lContext.EmployeeProjectData.Add(new EmployeeProjectData { CompanyProjectDataID = lContext.CompanyProjectData.First().CompanyProjectDataID, EmployeeShort = "central", EmployeeProjectDataGroups = { lContext.EmployeeProjectDataGroups.Single() } });
                     lContext.ImageCollections.Add(new ImageCollection { CollectionShort = "central", Plans = { lContext.Plans.Single() } });
+                    lContext.EmployeeProjectDataGroups.Add(new EmployeeProjectDataGroup());
                     lContext.SaveChanges();
                 }, aCentral: (lContext, lProject) =>
                 {
@@ -267,7 +268,9 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     Assert.Equal(lOption.AttributeOptionID.ToString(), lValue.Value);
                     Assert.Equal(lOption.AttributeOptionID, lValue.AttributeOptionID);
                     // Each link once, the new ones on the central IDs, the central ones of colliding IDs kept.
-                    Assert.Equal(new[] { "central", "E", "E2" }, lContext.EmployeeProjectData.SelectMany(s => s.EmployeeProjectDataGroups, (d, g) => d.EmployeeShort).OrderBy(s => s).ToArray());
+                    Assert.Equal(new[] { "central", "E", "E2", "E2" }, lContext.EmployeeProjectData.SelectMany(s => s.EmployeeProjectDataGroups, (d, g) => d.EmployeeShort).OrderBy(s => s).ToArray());
+                    // The group made offline (3) gets its member, not the central group 2 of its laptop ID.
+                    Assert.Equal(new[] { 1, 3 }, lContext.EmployeeProjectData.Where(s => s.EmployeeShort == "E2").SelectMany(s => s.EmployeeProjectDataGroups).Select(g => g.EmployeeProjectDataGroupID).OrderBy(i => i).ToArray());
                     Assert.Equal(new[] { "central", "IC", "IC", "untouched" }, lContext.ImageCollections.SelectMany(s => s.Plans, (c, p) => c.CollectionShort).OrderBy(s => s).ToArray());
                 }
             }
