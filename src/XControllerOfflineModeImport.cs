@@ -163,20 +163,20 @@ namespace Gartetix.GartetixX.DataIO
                                 // on keys, so keep this pair before any step added to the list.
                                 lEntitiesLaptop.DetachAll(true);
                                 lEntitiesDefault.DetachAll(true);
-                                // The steps run parents before children: binaries, users and
+                                // The steps run parents before children: users, binaries and
                                 // contacts first, then projects, folders, report collections,
                                 // images and plans, then task tracker and report data. Later steps
                                 // read the ID mappings filled by earlier ones, so a child moved
                                 // above its parent would find no mapped ID.
+                                Import_LaptopMode_Users(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
+
+                                lEntitiesLaptop.DetachAll(true);
+                                lEntitiesDefault.DetachAll(true);
                                 Import_LaptopMode_BinaryDocuments(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
 
                                 lEntitiesLaptop.DetachAll(true);
                                 lEntitiesDefault.DetachAll(true);
                                 Import_LaptopMode_BinaryImages(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
-
-                                lEntitiesLaptop.DetachAll(true);
-                                lEntitiesDefault.DetachAll(true);
-                                Import_LaptopMode_Users(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
 
                                 lEntitiesLaptop.DetachAll(true);
                                 lEntitiesDefault.DetachAll(true);
@@ -404,10 +404,6 @@ namespace Gartetix.GartetixX.DataIO
 
                                 lEntitiesLaptop.DetachAll(true);
                                 lEntitiesDefault.DetachAll(true);
-                                Import_LaptopMode_TaskItemInvolveds(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
-
-                                lEntitiesLaptop.DetachAll(true);
-                                lEntitiesDefault.DetachAll(true);
                                 Import_LaptopMode_TaskItemComments(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
 
                                 lEntitiesLaptop.DetachAll(true);
@@ -435,10 +431,15 @@ namespace Gartetix.GartetixX.DataIO
                                 lEntitiesDefault.DetachAll(true);
                                 Import_LaptopMode_EmployeeProjectDataGroups(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
 
-                                // The links run after the groups, so those made offline are mapped.
+                                // The links and the task involved entries run after the groups,
+                                // so those made offline are mapped.
                                 lEntitiesLaptop.DetachAll(true);
                                 lEntitiesDefault.DetachAll(true);
                                 Import_LaptopMode_EmployeeProjectDataEmployeeProjectDataGroups(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
+
+                                lEntitiesLaptop.DetachAll(true);
+                                lEntitiesDefault.DetachAll(true);
+                                Import_LaptopMode_TaskItemInvolveds(aEnvironment, lEntitiesLaptop, lEntitiesDefault);
 
                                 lEntitiesLaptop.DetachAll(true);
                                 lEntitiesDefault.DetachAll(true);

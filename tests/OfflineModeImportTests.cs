@@ -202,10 +202,16 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     lLaptop.AttributeOptions.Add(lOption);
                     PlanCollection lPlans = new PlanCollection { FolderID = lLaptop.Folders.Single().FolderID, CollectionShort = "PC", CreatedInLaptopMode = true };
                     lLaptop.PlanCollections.Add(lPlans);
+                    EmployeeProjectDataGroup lGroup = new EmployeeProjectDataGroup { ProjectID = lProject.ProjectID, CreatedInLaptopMode = true };
+                    // A user unknown centrally, whose user ID names another user there.
+                    User lLisa = new User { UserName = "lisa" };
+                    lLaptop.Users.Add(lLisa);
                     lLaptop.SaveChanges();
+                    lLaptop.BinaryImages.Add(new BinaryImage { CreatedByID = lLisa.UserID, CreatedInLaptopMode = true });
+                    lLaptop.BinaryDocuments.Add(new BinaryDocument { CreatedByID = lLisa.UserID, CreatedInLaptopMode = true });
                     lLaptop.Companies.Add(new Company { CompanyShort = "branch", MotherCompanyID = lHuber.CompanyID, CreatedInLaptopMode = true });
                     lLaptop.CompanyProjectData.Add(new CompanyProjectData { CompanyID = lMother.CompanyID, ProjectID = lProject.ProjectID, MotherCompanyID = lNewMother.CompanyProjectDataID, CompanyShort = "new child", CreatedInLaptopMode = true });
-                    lLaptop.EmployeeProjectData.Add(new EmployeeProjectData { EmployeeID = lEmployee.EmployeeID, CompanyProjectDataID = lMother.CompanyProjectDataID, ProjectID = lProject.ProjectID, EmployeeShort = "E2", CreatedInLaptopMode = true, EmployeeProjectDataGroups = { lLaptop.EmployeeProjectDataGroups.Single(), new EmployeeProjectDataGroup { ProjectID = lProject.ProjectID, CreatedInLaptopMode = true } } });
+                    lLaptop.EmployeeProjectData.Add(new EmployeeProjectData { EmployeeID = lEmployee.EmployeeID, CompanyProjectDataID = lMother.CompanyProjectDataID, ProjectID = lProject.ProjectID, EmployeeShort = "E2", CreatedInLaptopMode = true, EmployeeProjectDataGroups = { lLaptop.EmployeeProjectDataGroups.Single(), lGroup } });
                     EmployeeAttributeValue lValue = lLaptop.EmployeeAttributeValues.Single();
                     lValue.Value = lOption.AttributeOptionID.ToString();
                     lValue.AttributeOptionID = lOption.AttributeOptionID;
@@ -215,6 +221,8 @@ namespace Gartetix.GartetixX.DataIO.Tests
                         FolderID = lPlans.FolderID, CollectionShort = "IC", CreatedInLaptopMode = true,
                         Plans = { new Plan { PlanCollectionID = lPlans.PlanCollectionID, CreatedInLaptopMode = true }, new Plan { PlanCollectionID = lPlans.PlanCollectionID, CreatedInLaptopMode = true } },
                     });
+                    lLaptop.SaveChanges();
+                    lLaptop.TaskInvolveds.Add(new TaskItemInvolved { TaskItemID = lLaptop.TaskItems.Single().TaskItemID, EmployeeProjectDataGroupID = lGroup.EmployeeProjectDataGroupID, CreatedInLaptopMode = true });
                     lLaptop.SaveChanges();
                 }, lContext =>
                 {
@@ -226,6 +234,7 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     lContext.EmployeeProjectData.Add(new EmployeeProjectData { CompanyProjectDataID = lContext.CompanyProjectData.First().CompanyProjectDataID, EmployeeShort = "central", EmployeeProjectDataGroups = { lContext.EmployeeProjectDataGroups.Single() } });
                     lContext.ImageCollections.Add(new ImageCollection { CollectionShort = "central", Plans = { lContext.Plans.Single() } });
                     lContext.EmployeeProjectDataGroups.Add(new EmployeeProjectDataGroup());
+                    lContext.Users.Add(new User { UserName = "otto" });
                     lContext.SaveChanges();
                 }, aCentral: (lContext, lProject) =>
                 {
@@ -247,6 +256,7 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     lContext.EmployeeProjectData.Add(new EmployeeProjectData { EmployeeID = lEmployee.EmployeeID, CompanyProjectDataID = lMother.CompanyProjectDataID, ProjectID = lProject.ProjectID, EmployeeShort = "E", EmployeeProjectDataGroups = { new EmployeeProjectDataGroup { ProjectID = lProject.ProjectID } } });
                     lContext.ImageCollections.Add(new ImageCollection { FolderID = lContext.Folders.Single().FolderID, CollectionShort = "untouched", Plans = { new Plan() } });
                     lContext.Departments.Add(new Department { DepartmentShort = "D" });
+                    lContext.TaskItems.Add(new TaskItem { ProjectID = lProject.ProjectID, Subject = "T" });
                     lContext.SaveChanges();
                 });
 
@@ -271,6 +281,9 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     Assert.Equal(new[] { "central", "E", "E2", "E2" }, lContext.EmployeeProjectData.SelectMany(s => s.EmployeeProjectDataGroups, (d, g) => d.EmployeeShort).OrderBy(s => s).ToArray());
                     // The group made offline (3) gets its member, not the central group 2 of its laptop ID.
                     Assert.Equal(new[] { 1, 3 }, lContext.EmployeeProjectData.Where(s => s.EmployeeShort == "E2").SelectMany(s => s.EmployeeProjectDataGroups).Select(g => g.EmployeeProjectDataGroupID).OrderBy(i => i).ToArray());
+                    // So does the task's involved entry naming it; what lisa made offline names the importer, not otto.
+                    Assert.Equal(3, lContext.TaskInvolveds.Single().EmployeeProjectDataGroupID);
+                    Assert.Equal(new int?[] { lDb.User.UserID, lDb.User.UserID }, lContext.BinaryImages.Select(s => s.CreatedByID).ToList().Concat(lContext.BinaryDocuments.Select(s => s.CreatedByID)).ToArray());
                     Assert.Equal(new[] { "central", "IC", "IC", "untouched" }, lContext.ImageCollections.SelectMany(s => s.Plans, (c, p) => c.CollectionShort).OrderBy(s => s).ToArray());
                 }
             }
