@@ -57,14 +57,15 @@ namespace Gartetix.GartetixX.DataIO
 						int lOldAttributeOptionID = 0;
 
 						// Example: with a mapping of 17 to 42, a Value of "17" becomes "42" and
-						// AttributeOptionID becomes 42. A Value that is not an integer, or an
-						// option with no mapping, keeps its text but loses its AttributeOptionID.
+						// AttributeOptionID becomes 42. A Value that is not an integer keeps its
+						// text but loses its AttributeOptionID; an option with no mapping already
+						// exists centrally and keeps it.
 						if (int.TryParse(lFolderAttributeValue.Value, out lOldAttributeOptionID) && AttributeOptionMapping.ContainsKey(lOldAttributeOptionID))
 						{
 							lFolderAttributeValue.Value = AttributeOptionMapping[lOldAttributeOptionID].ToString();
 							lFolderAttributeValue.AttributeOptionID = AttributeOptionMapping[lOldAttributeOptionID];
 						}
-						else
+						else if (!int.TryParse(lFolderAttributeValue.Value, out lOldAttributeOptionID))
 						{
 							lFolderAttributeValue.AttributeOptionID = null;
 						}
@@ -120,7 +121,7 @@ namespace Gartetix.GartetixX.DataIO
 							lFolderAttributeValue.Value = AttributeOptionMapping[lOldAttributeOptionID].ToString();
 							lFolderAttributeValue.AttributeOptionID = AttributeOptionMapping[lOldAttributeOptionID];
 						}
-						else
+						else if (!int.TryParse(lFolderAttributeValue.Value, out lOldAttributeOptionID))
 						{
 							lFolderAttributeValue.AttributeOptionID = null;
 						}

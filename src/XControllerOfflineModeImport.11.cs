@@ -44,14 +44,14 @@ namespace Gartetix.GartetixX.DataIO
                     {
                         Int32 result = 0;
                         // For example, Value "12" with a mapping of 12 to 340 becomes Value "340"
-                        // and AttributeOptionID 340. A value that does not parse or has no mapping
-                        // keeps its text, but its option link is cleared.
+                        // and AttributeOptionID 340. A value that does not parse keeps its text,
+                        // but its option link is cleared; an unmapped ID keeps its link.
                         if (Int32.TryParse(b.Value, out result) && AttributeOptionMapping.ContainsKey(result))
                         {
                             b.Value = AttributeOptionMapping[result].ToString();
                             b.AttributeOptionID = AttributeOptionMapping[result];
                         }
-                        else
+                        else if (!Int32.TryParse(b.Value, out result))
                         {
                             b.AttributeOptionID = null;
                         }
@@ -100,7 +100,7 @@ namespace Gartetix.GartetixX.DataIO
                             b.Value = AttributeOptionMapping[result].ToString();
                             b.AttributeOptionID = AttributeOptionMapping[result];
                         }
-                        else
+                        else if (!Int32.TryParse(b.Value, out result))
                         {
                             b.AttributeOptionID = null;
                         }
@@ -176,13 +176,14 @@ namespace Gartetix.GartetixX.DataIO
                     {
                         Int32 result = 0;
                         // The mapped option ID replaces both Value and AttributeOptionID.
-                        // Otherwise only the link is cleared and Value keeps its text.
+                        // Otherwise Value keeps its text, and the link is cleared only when
+                        // Value does not parse.
                         if (Int32.TryParse(b.Value, out result) && AttributeOptionMapping.ContainsKey(result))
                         {
                             b.Value = AttributeOptionMapping[result].ToString();
                             b.AttributeOptionID = AttributeOptionMapping[result];
                         }
-                        else
+                        else if (!Int32.TryParse(b.Value, out result))
                         {
                             b.AttributeOptionID = null;
                         }
@@ -226,7 +227,7 @@ namespace Gartetix.GartetixX.DataIO
                             b.Value = AttributeOptionMapping[result].ToString();
                             b.AttributeOptionID = AttributeOptionMapping[result];
                         }
-                        else
+                        else if (!Int32.TryParse(b.Value, out result))
                         {
                             b.AttributeOptionID = null;
                         }

@@ -249,10 +249,10 @@ namespace Gartetix.GartetixX.DataIO
                             attributeValue.Value = AttributeOptionMapping[value].ToString();
                             attributeValue.AttributeOptionID = AttributeOptionMapping[value];
                         }
-                        else
+                        else if (!int.TryParse(attributeValue.Value, out value))
                         {
-                            // A value that is not a number, or an option id with no mapping, loses
-                            // its option link, but the Value text stays as it was.
+                            // A value that is not a number loses its option link, but the Value
+                            // text stays as it was. An option id with no mapping keeps its link.
                             attributeValue.AttributeOptionID = null;
                         }
                     }
@@ -316,7 +316,7 @@ namespace Gartetix.GartetixX.DataIO
                             attributeValue.Value = AttributeOptionMapping[value].ToString();
                             attributeValue.AttributeOptionID = AttributeOptionMapping[value];
                         }
-                        else
+                        else if (!int.TryParse(attributeValue.Value, out value))
                         {
                             attributeValue.AttributeOptionID = null;
                         }

@@ -52,8 +52,7 @@ namespace Gartetix.GartetixX.DataIO
 
                     // Because && binds tighter than ||, AttributeOptionMapping.Any() only gates
                     // the Boolean case. Integer and SingleSelected values always enter this block,
-                    // and they lose their AttributeOptionID when their text is not a mapped option
-                    // id.
+                    // and they lose their AttributeOptionID when their text is not a number.
                     if (Value.Attribute.AttributeDataType == AttributeDataType.Integer ||
                         Value.Attribute.AttributeDataType == AttributeDataType.SingleSelected ||
                         Value.Attribute.AttributeDataType == AttributeDataType.Boolean && AttributeOptionMapping.Any())
@@ -61,14 +60,14 @@ namespace Gartetix.GartetixX.DataIO
                         int tempInt = 0;
                         // The stored text is taken as a laptop option id. For example, a Value of
                         // "12" with a mapping of 12 to 305 becomes Value "305" and
-                        // AttributeOptionID 305. Text that does not parse, or a number that is not
-                        // in the mapping, keeps its Value text and gets a null AttributeOptionID.
+                        // AttributeOptionID 305. Text that does not parse keeps its Value text and
+                        // gets a null AttributeOptionID; a number not in the mapping keeps both.
                         if (int.TryParse(Value.Value, out tempInt) && AttributeOptionMapping.ContainsKey(tempInt))
                         {
                             Value.Value = AttributeOptionMapping[tempInt].ToString();
                             Value.AttributeOptionID = AttributeOptionMapping[tempInt];
                         }
-                        else
+                        else if (!int.TryParse(Value.Value, out tempInt))
                         {
                             Value.AttributeOptionID = null;
                         }
@@ -137,7 +136,7 @@ namespace Gartetix.GartetixX.DataIO
                             Value.Value = AttributeOptionMapping[tempInt].ToString();
                             Value.AttributeOptionID = AttributeOptionMapping[tempInt];
                         }
-                        else
+                        else if (!int.TryParse(Value.Value, out tempInt))
                         {
                             Value.AttributeOptionID = null;
                         }
@@ -248,7 +247,7 @@ namespace Gartetix.GartetixX.DataIO
                             Value.Value = AttributeOptionMapping[tempInt].ToString();
                             Value.AttributeOptionID = AttributeOptionMapping[tempInt];
                         }
-                        else
+                        else if (!int.TryParse(Value.Value, out tempInt))
                         {
                             Value.AttributeOptionID = null;
                         }
@@ -317,7 +316,7 @@ namespace Gartetix.GartetixX.DataIO
                             Value.Value = AttributeOptionMapping[tempInt].ToString();
                             Value.AttributeOptionID = AttributeOptionMapping[tempInt];
                         }
-                        else
+                        else if (!int.TryParse(Value.Value, out tempInt))
                         {
                             Value.AttributeOptionID = null;
                         }

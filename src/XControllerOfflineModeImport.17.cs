@@ -49,14 +49,14 @@ namespace Gartetix.GartetixX.DataIO
                     // so this check must run before Attribute is set to null further down. For
                     // Date and DecimalSingle, the value is treated as an option ID even when the
                     // mapping is empty. In that case the lookup misses and AttributeOptionID is
-                    // cleared.
+                    // kept, unless the value is not a number.
                     if (lItem.Attribute.AttributeDataType == AttributeDataType.Date ||
                         lItem.Attribute.AttributeDataType == AttributeDataType.DecimalSingle ||
                         (lItem.Attribute.AttributeDataType == AttributeDataType.DropDownList && (AttributeOptionMapping.Any())))
                     {
                         int lAttributeOptionId = 0;
-                        // A Value that does not parse, or an ID with no central counterpart, keeps
-                        // its text unchanged but loses its option reference.
+                        // A Value that does not parse keeps its text unchanged but loses its option
+                        // reference. An ID with no mapping already exists centrally and keeps it.
                         if (Int32.TryParse(lItem.Value, out lAttributeOptionId) &&
                             AttributeOptionMapping.ContainsKey(lAttributeOptionId))
                         {
@@ -67,7 +67,7 @@ namespace Gartetix.GartetixX.DataIO
                             lItem.Value = AttributeOptionMapping[lAttributeOptionId].ToString();
                             lItem.AttributeOptionID = AttributeOptionMapping[lAttributeOptionId];
                         }
-                        else
+                        else if (!Int32.TryParse(lItem.Value, out lAttributeOptionId))
                         {
                             lItem.AttributeOptionID = null;
                         }
@@ -141,7 +141,7 @@ namespace Gartetix.GartetixX.DataIO
                             lItem.Value = AttributeOptionMapping[lAttributeOptionId].ToString();
                             lItem.AttributeOptionID = AttributeOptionMapping[lAttributeOptionId];
                         }
-                        else
+                        else if (!Int32.TryParse(lItem.Value, out lAttributeOptionId))
                         {
                             lItem.AttributeOptionID = null;
                         }

@@ -46,14 +46,14 @@ namespace Gartetix.GartetixX.DataIO
                         int aAttributeOptionIndex = 0;
                         // For these data types Value holds an option id as text. For example, with
                         // an option mapping of 17 to 342, a Value of "17" becomes "342" and
-                        // AttributeOptionID becomes 342. If Value does not parse or is not mapped,
-                        // Value stays as it is and the option link is cleared.
+                        // AttributeOptionID becomes 342. If Value is not mapped, Value stays as it
+                        // is, and the option link is cleared only when Value does not parse.
                         if (int.TryParse(lCreatedInLaptopMode.Value, out aAttributeOptionIndex) && AttributeOptionMapping.ContainsKey(aAttributeOptionIndex))
                         {
                             lCreatedInLaptopMode.Value = AttributeOptionMapping[aAttributeOptionIndex].ToString();
                             lCreatedInLaptopMode.AttributeOptionID = AttributeOptionMapping[aAttributeOptionIndex];
                         }
-                        else
+                        else if (!int.TryParse(lCreatedInLaptopMode.Value, out aAttributeOptionIndex))
                             lCreatedInLaptopMode.AttributeOptionID = null;
                     }
 
@@ -99,7 +99,7 @@ namespace Gartetix.GartetixX.DataIO
                             lChangedInLaptopMode.Value = AttributeOptionMapping[aAttributeOptionIndex].ToString();
                             lChangedInLaptopMode.AttributeOptionID = AttributeOptionMapping[aAttributeOptionIndex];
                         }
-                        else
+                        else if (!int.TryParse(lChangedInLaptopMode.Value, out aAttributeOptionIndex))
                             lChangedInLaptopMode.AttributeOptionID = null;
                     }
 
@@ -176,14 +176,14 @@ namespace Gartetix.GartetixX.DataIO
                     {
                         int aAttributeOptionIndex = 0;
                         // Value is read as an option id. For example, with a mapping of 17 to 342,
-                        // "17" becomes "342" and AttributeOptionID becomes 342. An unparsable or
-                        // unmapped Value keeps its text and clears the option link.
+                        // "17" becomes "342" and AttributeOptionID becomes 342. An unparsable Value
+                        // keeps its text and clears the option link; an unmapped one keeps both.
                         if (int.TryParse(lCreatedInLaptopMode.Value, out aAttributeOptionIndex) && AttributeOptionMapping.ContainsKey(aAttributeOptionIndex))
                         {
                             lCreatedInLaptopMode.Value = AttributeOptionMapping[aAttributeOptionIndex].ToString();
                             lCreatedInLaptopMode.AttributeOptionID = AttributeOptionMapping[aAttributeOptionIndex];
                         }
-                        else
+                        else if (!int.TryParse(lCreatedInLaptopMode.Value, out aAttributeOptionIndex))
                             lCreatedInLaptopMode.AttributeOptionID = null;
                     }
 
@@ -227,7 +227,7 @@ namespace Gartetix.GartetixX.DataIO
                             lChangedInLaptopMode.Value = AttributeOptionMapping[aAttributeOptionIndex].ToString();
                             lChangedInLaptopMode.AttributeOptionID = AttributeOptionMapping[aAttributeOptionIndex];
                         }
-                        else
+                        else if (!int.TryParse(lChangedInLaptopMode.Value, out aAttributeOptionIndex))
                             lChangedInLaptopMode.AttributeOptionID = null;
                     }
 

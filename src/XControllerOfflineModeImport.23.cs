@@ -175,10 +175,10 @@ namespace Gartetix.GartetixX.DataIO
                             // maps to 40, Value becomes "40" and AttributeOptionID becomes 40.
                             _Added.AttributeOptionID = AttributeOptionMapping[_OriginalAttributeOptionId];
                         }
-                        else
+                        else if (!_TryParsingAttributeOptionValue)
                         {
-                            // If Value is not a whole number or has no mapped option, the option
-                            // link is cleared and Value stays as it is.
+                            // If Value is not a whole number, the option link is cleared and Value
+                            // stays as it is. An option with no mapping keeps its link.
                             _Added.AttributeOptionID = null;
                         }
                     }
@@ -231,7 +231,7 @@ namespace Gartetix.GartetixX.DataIO
                             _Changed.Value = AttributeOptionMapping[_OriginalAttributeOptionId].ToString();
                             _Changed.AttributeOptionID = AttributeOptionMapping[_OriginalAttributeOptionId];
                         }
-                        else
+                        else if (!_TryParsingAttributeOptionValue)
                         {
                             _Changed.AttributeOptionID = null;
                         }

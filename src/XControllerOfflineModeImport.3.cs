@@ -64,15 +64,15 @@ namespace Gartetix.GartetixX.DataIO
 						// For drop-down, list box and checkbox-list attributes, Value holds an
 						// option ID as text. When it parses and is mapped, both Value and
 						// AttributeOptionID get the main-database ID, e.g. Value "12" with mapping
-						// 12→57 becomes "57". Otherwise Value is kept and AttributeOptionID is
-						// cleared.
+						// 12→57 becomes "57". Otherwise Value is kept; AttributeOptionID is cleared
+						// only when Value is not an ID, as an unmapped ID already exists centrally.
 						int lAttributeOptionID = 0;
 						if (int.TryParse(item.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
 						{
 							item.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
 							item.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
 						}
-						else
+						else if (!int.TryParse(item.Value, out lAttributeOptionID))
 						{
 							item.AttributeOptionID = null;
 						}
@@ -125,7 +125,7 @@ namespace Gartetix.GartetixX.DataIO
 							mCompanyAttributeValue.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
 							mCompanyAttributeValue.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
 						}
-						else
+						else if (!int.TryParse(mCompanyAttributeValue.Value, out lAttributeOptionID))
 						{
 							mCompanyAttributeValue.AttributeOptionID = null;
 						}

@@ -136,10 +136,10 @@ namespace Gartetix.GartetixX.DataIO
                             item.Value = AttributeOptionMapping[tValue].ToString();
                             item.AttributeOptionID = AttributeOptionMapping[tValue];
                         }
-                        else
+                        else if (!int.TryParse(item.Value, out tValue))
                         {
-                            // When the value is not a mapped option, the option reference is
-                            // dropped, so a new item never keeps a laptop-only option ID.
+                            // When the value is not an option ID, the option reference is
+                            // dropped. An unmapped ID already exists centrally and is kept.
                             item.AttributeOptionID = null;
                         }
                     }

@@ -90,14 +90,14 @@ namespace Gartetix.GartetixX.DataIO
                         var lAttributeOptionIDName = 0;
                         // Value is treated as an option ID only when it parses as an integer with
                         // a known mapping, e.g. "17" mapped to 230 becomes Value "230" and
-                        // AttributeOptionID 230. Any other value keeps its text and loses its
-                        // option link.
+                        // AttributeOptionID 230. Any other value keeps its text; it loses its
+                        // option link only when it does not parse.
                         if (Int32.TryParse(lQRCodeAttributeValue.Value, out lAttributeOptionIDName) && AttributeOptionMapping.ContainsKey(lAttributeOptionIDName))
                         {
                             lQRCodeAttributeValue.Value = AttributeOptionMapping[lAttributeOptionIDName].ToString();
                             lQRCodeAttributeValue.AttributeOptionID = AttributeOptionMapping[lAttributeOptionIDName];
                         }
-                        else
+                        else if (!Int32.TryParse(lQRCodeAttributeValue.Value, out lAttributeOptionIDName))
                         {
                             lQRCodeAttributeValue.AttributeOptionID = null;
                         }
@@ -165,7 +165,7 @@ namespace Gartetix.GartetixX.DataIO
                             lQRCodeAttributeValue.Value = AttributeOptionMapping[lAttributeOptionIDName].ToString();
                             lQRCodeAttributeValue.AttributeOptionID = AttributeOptionMapping[lAttributeOptionIDName];
                         }
-                        else
+                        else if (!Int32.TryParse(lQRCodeAttributeValue.Value, out lAttributeOptionIDName))
                         {
                             lQRCodeAttributeValue.AttributeOptionID = null;
                         }

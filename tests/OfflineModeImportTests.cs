@@ -290,6 +290,48 @@ namespace Gartetix.GartetixX.DataIO.Tests
         }
 
         [Fact]
+        public void ValuesChoosingCentralOptionsKeepTheirOptionLinks()
+        {
+            using (TestDatabase lDb = new TestDatabase())
+            {
+                string lLaptopPath = PrepareLaptop(lDb, (lLaptop, lProject) =>
+                {
+                    // No option is made offline: a new value and a changed one choose options that
+                    // existed centrally before.
+                    AttributeOption lOption = lLaptop.AttributeOptions.Single(s => s.AttributeOptionShort == "S1");
+                    AttributeOption lOther = lLaptop.AttributeOptions.Single(s => s.AttributeOptionShort == "S2");
+                    FolderAttributeValue lChanged = lLaptop.FolderAttributeValues.Single();
+                    lChanged.Value = lOther.AttributeOptionID.ToString();
+                    lChanged.AttributeOptionID = lOther.AttributeOptionID;
+                    lChanged.ChangedInLaptopMode = true;
+                    lLaptop.FolderAttributeValues.Add(new FolderAttributeValue { FolderID = lChanged.FolderID, AttributeID = lOption.AttributeID, Value = lOption.AttributeOptionID.ToString(), AttributeOptionID = lOption.AttributeOptionID, CreatedInLaptopMode = true });
+                    lLaptop.SaveChanges();
+                }, aCentral: (lContext, lProject) =>
+                {
+                    Attribute lAttribute = new Attribute { AttributeShort = "AF", AttributeDataType = AttributeDataType.Single, IsFolder = true };
+                    lContext.Attributes.Add(lAttribute);
+                    lContext.SaveChanges();
+                    AttributeOption lOption = new AttributeOption { AttributeID = lAttribute.AttributeID, AttributeOptionShort = "S1" };
+                    lContext.AttributeOptions.Add(lOption);
+                    lContext.AttributeOptions.Add(new AttributeOption { AttributeID = lAttribute.AttributeID, AttributeOptionShort = "S2" });
+                    lContext.SaveChanges();
+                    lContext.FolderAttributeValues.Add(new FolderAttributeValue { FolderID = lContext.Folders.Single().FolderID, AttributeID = lAttribute.AttributeID, Value = lOption.AttributeOptionID.ToString(), AttributeOptionID = lOption.AttributeOptionID });
+                    lContext.SaveChanges();
+                });
+
+                Assert.Equal(OfflineModeImportReturnValue.Imported, XControllerOfflineModeImport.Import_OfflineMode_Start(lDb.Environment, lLaptopPath).Item1);
+
+                using (Entities lContext = lDb.Stationary())
+                {
+                    int lOption = lContext.AttributeOptions.Single(s => s.AttributeOptionShort == "S1").AttributeOptionID;
+                    int lOther = lContext.AttributeOptions.Single(s => s.AttributeOptionShort == "S2").AttributeOptionID;
+                    Assert.Equal(new int?[] { lOther, lOption }, lContext.FolderAttributeValues.OrderBy(s => s.FolderAttributeValueID).Select(s => s.AttributeOptionID).ToArray());
+                    Assert.Equal(new[] { lOther.ToString(), lOption.ToString() }, lContext.FolderAttributeValues.OrderBy(s => s.FolderAttributeValueID).Select(s => s.Value).ToArray());
+                }
+            }
+        }
+
+        [Fact]
         public void LaptopWithoutLocksIsOnlyBackedUpAndTheOldestOfThreeBackupsGoes()
         {
             using (TestDatabase lDb = new TestDatabase())
