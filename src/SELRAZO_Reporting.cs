@@ -114,7 +114,7 @@ left join ReportCollections on ReportCollections.ReportCollectionID = Reports.Re
 left join Folders on ReportCollections.FolderID = Folders.FolderID 
 left join Projects on Projects.ProjectID = Folders.ProjectID 
 where ReportCollections.ReportCollectionID = {0}
-and AttributeShort = 'Longitude'
+and AttributeShort = 'Latitude'
 union
 select top(1) 9," + "'Kand. Koordinaten Dezimalgrad (E)', reportitemattributevalues.[Value]" + @"
 from reportitemattributevalues 
@@ -127,7 +127,7 @@ left join ReportCollections on ReportCollections.ReportCollectionID = Reports.Re
 left join Folders on ReportCollections.FolderID = Folders.FolderID 
 left join Projects on Projects.ProjectID = Folders.ProjectID 
 where ReportCollections.ReportCollectionID = {0}
-and AttributeShort = 'Latitude'
+and AttributeShort = 'Longitude'
 union
 select top(1) 10," + "'Höhe Funkmast (in m)', reportitemattributevalues.[Value]" + @"
 from reportitemattributevalues 
@@ -282,7 +282,8 @@ left join ReportCollections on ReportCollections.ReportCollectionID = Reports.Re
 left join Folders on ReportCollections.FolderID = Folders.FolderID 
 left join Projects on Projects.ProjectID = Folders.ProjectID 
 where ReportCollections.ReportCollectionID = {0}
---and AttributeShort = 'ET Anschrift'";
+--and AttributeShort = 'ET Anschrift'
+order by 1";
         /// <summary>
         /// Raw-data query for search areas that have a candidate collection. It starts with the
         /// same AttributeOptionID update as KandidatTableSQL. The first select is a header row of
@@ -428,7 +429,7 @@ and ReportCollections.CollectionLong like '%Kandidat%'
 and Projects.ProjectLong not like '%Vorlage%'
 Group by ReportCollections.CollectionLong, ReportCollections.CollectionShort, FolderShort, FolderLong, ProjectShort, ProjectLong, Attributes.AttributeShort, reportitemattributevalues.[Value], AttributeOptions.AttributeOptionShort,
 skri.StatusText, skria.AttributeShort, skriav.[Value], skriao.AttributeOptionShort, InvolvedEntities.DueDateIsToBe, skriie.DueDateIsToBe, (EmployeeProjectDatas.EmployeeFirstName + ' ' + EmployeeProjectDatas.EmployeeLastName), (skriepd.EmployeeFirstName + ' ' + skriepd.EmployeeLastName), reportitemattributevalues.LastModifiedDatePublic, skriav.LastModifiedDatePublic, Reports.ReportCode
-having Reports.ReportCode = max(Reports.ReportCode)
+having Reports.ReportCode = (select max(r.ReportCode) from Reports as r where r.ReportCollectionID = max(Reports.ReportCollectionID))
 ) as Kandidaten 
  PIVOT
 (MAX(AttributeValue) FOR AttributeShort IN ([MEG_status],[Longitude], [Latitude], [Ort], [Priorisierung Sto-P], [Forecast Kandidat], [MEG_ID], [SK Übergabe - Startpunkt], [Vln_zone], [Bundesland], [Kreise / Landkreis], [MEV_status], [Gemeinden])) AS Pivot1
@@ -576,14 +577,13 @@ left join CompanyProjectDatas on EmployeeProjectDatas.CompanyProjectDataID = Com
 where 
 ReportItems.IsDeleted =0
 and ReportCollections.IsDeleted =0
-and Attributes.AttributeShort <> 'Meilenstein'
 and ReportCollections.CollectionLong like 'Suchkreis Übersichtsbericht%' 
 and ReportCollections.CollectionLong not like '%Kandidat%'
 and Projects.ProjectLong not like '%Vorlage%'
 and not exists(select * from ReportCollections as kand where kand.FolderID = ReportCollections.FolderID and kand.CollectionLong like '%Kandidat%' )
 Group by ReportCollections.CollectionLong, ReportCollections.CollectionShort, FolderShort, FolderLong, ProjectShort, ProjectLong, InvolvedEntities.DueDateIsToBe, Attributes.AttributeShort, reportitemattributevalues.[Value], 
 AttributeOptions.AttributeOptionShort, (EmployeeProjectDatas.EmployeeFirstName + ' ' + EmployeeProjectDatas.EmployeeLastName), reportitemattributevalues.LastModifiedDatePublic, Reports.ReportCode
-having Reports.ReportCode = max(Reports.ReportCode)
+having Reports.ReportCode = (select max(r.ReportCode) from Reports as r where r.ReportCollectionID = max(Reports.ReportCollectionID))
 ) as Kandidaten 
 PIVOT
 (MAX(AttributeValue) FOR AttributeShort IN 
@@ -686,9 +686,9 @@ group by CollectionLong, CollectionShort, FolderShort, FolderLong, ProjectShort,
                         dt.Load(rdr);
                     }
                 } // Dispose cmd
-                // Row index 5 is ordinal 6, 'Datum'. Its value is normalised to dd.MM.yyyy. This
-                // depends on all five earlier labels having returned a row.
-                DataRow row     = dt.Rows[5];
+                // The row labelled 'Datum' (ordinal 6) has its value normalised to dd.MM.yyyy. It
+                // is found by its label, so a missing earlier row does not shift it.
+                DataRow row     = dt.Rows.Cast<DataRow>().FirstOrDefault(r => r[1].ToString() == "Datum");
                 if (row != null) {
                     string value = row[2].ToString();
                     DateTime dtDate = DateTime.Now;
@@ -731,7 +731,7 @@ group by CollectionLong, CollectionShort, FolderShort, FolderLong, ProjectShort,
                 DataTable dt = GenerateRohdatenTable(aEntities,true);
                 // Removes the first column, CollectionLong, from the search-area sheet only. The
                 // candidate sheet keeps all columns.
-                dt.Columns.Remove(dt.Columns[0]);
+                dt?.Columns.Remove(dt.Columns[0]);
                 return ExportToExcel(dt,lExportPfade.Item2);
             }
 
@@ -1067,20 +1067,18 @@ group by CollectionLong, CollectionShort, FolderShort, FolderLong, ProjectShort,
                                     if (lMeilenstein_Anfrage_Anbindung_Strom != null) {
                                         if (lReportItem.ReportItemAttributeValues.Any(s => s.AttributeID == lMeilenstein_Anfrage_Anbindung_Strom.Item1
                                                                                         && (s.AttributeOptionID == lMeilenstein_Anfrage_Anbindung_Strom.Item2 || s.Value == lMeilenstein_Anfrage_Anbindung_Strom.Item2.ToString()))) {
-                                            #region Netzbetreiber ("Strom_Netzbetreiber")
+                                            #region Netzbetreiber ("Strom-Netzbetreiber")
                                             if (string.IsNullOrWhiteSpace(lReturn.Netzbetreiber)) {
-                                                // The lookup key uses an underscore:
-                                                // 'strom_netzbetreiber'. An attribute named
-                                                // 'Strom-Netzbetreiber', as in the raw-data SQL,
-                                                // does not match this key.
-                                                AttributeValue  lStromNetzbetreiber = lReportItem.ReportItemAttributeValues.FirstOrDefault(s => s.Attribute != null && s.Attribute.AttributeShort.ToLower() == "strom_netzbetreiber");
+                                                // The attribute is named 'Strom-Netzbetreiber', as in
+                                                // the raw-data SQL.
+                                                AttributeValue  lStromNetzbetreiber = lReportItem.ReportItemAttributeValues.FirstOrDefault(s => s.Attribute != null && s.Attribute.AttributeShort.ToLower() == "strom-netzbetreiber");
                                                 lReturn.Netzbetreiber   = (lStromNetzbetreiber != null ? lStromNetzbetreiber.Value  : string.Empty);
                                             } else {
                                                 aEnvironment.Log(   Log.ErrorLogLevel.Warning, 
                                                                     "SELRAZO_Reporting.GetSELRAZOSiteInspectionData",
                                                                     "Netzbetreiber Item already found, duplicate discovered");
                                             }
-                                            #endregion Netzbetreiber ("Strom_Netzbetreiber")
+                                            #endregion Netzbetreiber ("Strom-Netzbetreiber")
                                         }
                                     }
                                 }

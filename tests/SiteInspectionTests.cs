@@ -66,11 +66,11 @@ namespace Gartetix.GartetixX.DataIO.Tests
                 lContext.ReportCollections.Add(lCollection);
                 lContext.SaveChanges();
 
-                Dictionary<string, Attribute> lAttributes = new[] { "Meilenstein", "MEG_ID", "Bundesland", "Kreise / Landkreis", "Gemeinden", "Flur", "Flurstück", "Latitude", "Longitude" }
+                Dictionary<string, Attribute> lAttributes = new[] { "Meilenstein", "MEG_ID", "Bundesland", "Kreise / Landkreis", "Gemeinden", "Flur", "Flurstück", "Latitude", "Longitude", "Strom-Netzbetreiber" }
                     .ToDictionary(s => s, s => lContext.Attributes.Add(new Attribute { AttributeShort = s, AttributeLong = s }));
                 lContext.SaveChanges();
                 Func<string, string, AttributeOption> lOption = (aAttribute, aShort) => lContext.AttributeOptions.Add(new AttributeOption { AttributeID = lAttributes[aAttribute].AttributeID, AttributeOptionShort = aShort, AttributeOptionLong = aShort + " lang" });
-                AttributeOption lMev = lOption("Meilenstein", "MEV_status"), lGrunddaten = lOption("Meilenstein", "Grunddaten_Kandidat"), lStatus = lOption("Meilenstein", "Kandidat_Status");
+                AttributeOption lMev = lOption("Meilenstein", "MEV_status"), lGrunddaten = lOption("Meilenstein", "Grunddaten_Kandidat"), lStatus = lOption("Meilenstein", "Kandidat_Status"), lStrom = lOption("Meilenstein", "Anfrage_Anbindung_(Strom)");
                 AttributeOption lBayern = lOption("Bundesland", "BY"), lKreis = lOption("Kreise / Landkreis", "LK Hof");
                 lContext.SaveChanges();
 
@@ -102,6 +102,9 @@ namespace Gartetix.GartetixX.DataIO.Tests
                 ReportItem lStatusItem = lItem("002");
                 lValue(lStatusItem, "Meilenstein", lStatus.AttributeOptionID, null);
                 lContext.InvolvedEntities.Add(new InvolvedEntity { ReportItemID = lStatusItem.ReportItemID, InvolvedCompanyLong = "Funk GmbH", InvolvedLongName = "Eva Berg", InvolvedMail = "eva@funk.example" });
+                ReportItem lStromItem = lItem("002");
+                lValue(lStromItem, "Meilenstein", lStrom.AttributeOptionID, null);
+                lValue(lStromItem, "Strom-Netzbetreiber", null, "Netz Hof");
                 lContext.SaveChanges();
 
                 using (Entities lReading = lDb.Stationary())
@@ -116,6 +119,7 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     Assert.Equal("Nord: 50.3 Ost: 11.9", lFields["$IST_Koordinaten_Standortbegehung_Formattted$"]);
                     Assert.Equal("Kandidat K1", lFields["$IST_Koordinaten_Standortbegehung_Title$"]);
                     Assert.Equal("Funk GmbH\nEva Berg\neva@funk.example", lFields["$Ansprechpartner_MIG$"]);
+                    Assert.Equal("Netz Hof", lFields["$Netzbetreiber$"]);
 
                     Action lUnknown = () => SELRAZO_Reporting.GetSELRAZOSiteInspectionData(lDb.Environment, lReading, 999);
                     Assert.Throws<Exception>(lUnknown);
