@@ -220,10 +220,11 @@ namespace Gartetix.GartetixX.DataIO
 
                         Data.Report lReport;
 
-                        // success is overwritten on every pass, so only the result for the last
-                        // collection remains.
-                        success = Data.Report.CreateSuccessor(aEnvironment, lReportCollection.CollectionID, _context, out lReport,
-                                                              out lDocumentPosition);
+                        // A collection whose successor report cannot be created stops the import,
+                        // and the catch below rolls it back.
+                        if (!Data.Report.CreateSuccessor(aEnvironment, lReportCollection.CollectionID, _context, out lReport,
+                                                         out lDocumentPosition))
+                            throw new Exception("No successor report for report collection " + lReportCollection.CollectionID);
                         // Keyed by CollectionID. The item loop looks up the new report with the
                         // same key, so a collection added twice makes this Add throw.
                         _reportCollectionReportMapping.Add(lReportCollection.CollectionID, lReport);
@@ -571,8 +572,10 @@ namespace Gartetix.GartetixX.DataIO
 
                         foreach (var lDistinctValue in lListOfValues)
                         {
-                            var lReportItems = _context.ReportItems.Where(s =>
-                                                                              s.ReportItemAttributeValues.Any(x => x.AttributeID == lID && DbFunctions.Like(x.Value, lDistinctValue)));
+                            // The items are those whose value equals the ID exactly, as in the
+                            // grouping above, so '_' or '%' in an ID matches no other ID.
+                            var lItemIds = _attributeValues.Where(c => c.Value == lDistinctValue).Select(c => c.ReportItemID).ToList();
+                            var lReportItems = _context.ReportItems.Where(s => lItemIds.Contains(s.ReportItemID));
 
                             var lReportItemIds = lReportItems.Select(s => s.ReportItemID);
 
