@@ -157,9 +157,10 @@ namespace Gartetix.GartetixX.DataIO
                     // The central row is found through ProjectMapping. A laptop ID missing from
                     // the map throws KeyNotFoundException. This query is tracked, so the
                     // assignments below are saved.
+                    int lCentralProjectID = ProjectMapping[createdProject.ProjectID];
                     Project change = aWritingContext.Projects
                                                     .Include(s => s.UserRightsProject)
-                                                    .FirstOrDefault(s => s.ProjectID == ProjectMapping[createdProject.ProjectID]);
+                                                    .FirstOrDefault(s => s.ProjectID == lCentralProjectID);
 
                     // A mapped ID is replaced by its central counterpart. An unmapped or null ID
                     // is copied unchanged. The same rule applies to the author and the address.

@@ -321,8 +321,9 @@ public static partial class XControllerOfflineModeImport
       while (lNewCompanies.Any())
       {
         // A company is ready when it has no mother company, when its mother company was saved in
-        // an earlier pass, or when its mother company already exists in the writing database and
-        // was not created offline. Offline IDs are compared.
+        // an earlier pass, or when its mother company was not created offline: such a mother is
+        // kept as it is, whether or not the writing database still holds it. Offline IDs are
+        // compared.
         List<Company> lCompanies = lNewCompanies.Where(c =>
                                                        {
                                                          if (c.MotherCompanyID.HasValue)
@@ -334,10 +335,7 @@ public static partial class XControllerOfflineModeImport
                                                              return true;
                                                            }
 
-                                                           return c.MotherCompanyID.HasValue && aWritingContext
-                                                            .Companies
-                                                            .Any(ec => ec.CompanyID ==
-                                                                       c.MotherCompanyID.Value) && !aReadingContext
+                                                           return c.MotherCompanyID.HasValue && !aReadingContext
                                                             .Companies
                                                             .Any(rc => rc.CompanyID == c.MotherCompanyID.Value &&
                                                                        rc.CreatedInLaptopMode);

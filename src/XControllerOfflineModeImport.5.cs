@@ -40,10 +40,10 @@ namespace Gartetix.GartetixX.DataIO
                 {
                     // Records are inserted in waves so a parent always exists before its children.
                     // A record qualifies when it has no mother, or its mother was inserted in an
-                    // earlier wave, or its mother already exists in the target and was not created
-                    // on the laptop.
+                    // earlier wave, or its mother was not created on the laptop: such a mother is
+                    // kept as it is, whether or not the target still holds it.
                     // Records whose mother is still pending wait for a later wave.
-                    List<CompanyProjectData> lList3 = lCompanyProjectData.Where(c => (c.MotherCompanyID == null || (c.MotherCompanyID != null && lAlreadyAddedCompanyProjectDataIDs.Contains(c.MotherCompanyID.Value)) || (c.MotherCompanyID != null && !aReadingContext.CompanyProjectData.Any(rc => rc.CompanyProjectDataID == c.MotherCompanyID.Value && rc.CreatedInLaptopMode) && aWritingContext.CompanyProjectData.Any(ec => ec.CompanyProjectDataID == c.MotherCompanyID.Value)))).ToList();
+                    List<CompanyProjectData> lList3 = lCompanyProjectData.Where(c => (c.MotherCompanyID == null || (c.MotherCompanyID != null && lAlreadyAddedCompanyProjectDataIDs.Contains(c.MotherCompanyID.Value)) || (c.MotherCompanyID != null && !aReadingContext.CompanyProjectData.Any(rc => rc.CompanyProjectDataID == c.MotherCompanyID.Value && rc.CreatedInLaptopMode)))).ToList();
 
                     // The laptop keys are captured before SaveChanges because inserting overwrites
                     // each entity's key with the one the database assigns. Reading the same list

@@ -19,6 +19,7 @@ namespace Gartetix.GartetixX.DataIO
         /// <returns>OfflineModeImportReturnValue</returns>
         public static Tuple<OfflineModeImportReturnValue, int[]> Import_OfflineMode_Start(CurrentUserEnvironment aEnvironment, string aDatabasePathAndName)
         {
+            Entities lEntitiesLaptop = null;
             try
             {
                 // Set before anything else and reset only in finally, so it stays true for the
@@ -30,7 +31,7 @@ namespace Gartetix.GartetixX.DataIO
 
                 // A null context means no laptop database could be opened at the given path, which
                 // is reported as NoLaptopDatabaseFound without touching the stationary database.
-                Entities lEntitiesLaptop = XDatabaseGenerator.Get_Entities(aDatabasePathAndName, DataStore.GartetixXDatabasePasswordForSdf);
+                lEntitiesLaptop = XDatabaseGenerator.Get_Entities(aDatabasePathAndName, DataStore.GartetixXDatabasePasswordForSdf);
 
                 //Wenn Sdf Datei vorhanden
                 if (lEntitiesLaptop != null)
@@ -605,7 +606,8 @@ namespace Gartetix.GartetixX.DataIO
             {
                 // The exception is rethrown after logging. Since all steps ran inside one
                 // transaction that was not committed, the stationary database keeps its previous
-                // state.
+                // state. The laptop context is disposed so the sdf is not held open.
+                lEntitiesLaptop?.Dispose();
                 aEnvironment.Log(ErrorLogLevel.Error, "XControllerLaptopImport.Import_LaptopMode_Start", "Error Laptopmode.", null);
                 throw;
             }

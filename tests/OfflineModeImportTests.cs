@@ -211,6 +211,13 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     lLaptop.BinaryDocuments.Add(new BinaryDocument { CreatedByID = lLisa.UserID, CreatedInLaptopMode = true });
                     lLaptop.Companies.Add(new Company { CompanyShort = "branch", MotherCompanyID = lHuber.CompanyID, CreatedInLaptopMode = true });
                     lLaptop.CompanyProjectData.Add(new CompanyProjectData { CompanyID = lMother.CompanyID, ProjectID = lProject.ProjectID, MotherCompanyID = lNewMother.CompanyProjectDataID, CompanyShort = "new child", CreatedInLaptopMode = true });
+                    // A company and a company data under a mother found nowhere, a new project whose
+                    // client is the new company data, and a new chapter with a sub chapter.
+                    lLaptop.Companies.Add(new Company { CompanyShort = "orphan", MotherCompanyID = 99, CreatedInLaptopMode = true });
+                    lLaptop.CompanyProjectData.Add(new CompanyProjectData { CompanyID = lMother.CompanyID, ProjectID = lProject.ProjectID, MotherCompanyID = 99, CompanyShort = "orphan", CreatedInLaptopMode = true });
+                    lLaptop.Projects.Add(new Project { ProjectShort = "new", ProjectNumber = 11, ClientID = lNewMother.CompanyProjectDataID, CreatedInLaptopMode = true });
+                    int lCollectionID = lLaptop.ReportCollections.Single().ReportCollectionID;
+                    lLaptop.Chapters.Add(new Chapter { ReportCollectionID = lCollectionID, ChapterShort = "chapter", CreatedInLaptopMode = true, ChildChapters = { new Chapter { ReportCollectionID = lCollectionID, ChapterShort = "sub", CreatedInLaptopMode = true } } });
                     lLaptop.EmployeeProjectData.Add(new EmployeeProjectData { EmployeeID = lEmployee.EmployeeID, CompanyProjectDataID = lMother.CompanyProjectDataID, ProjectID = lProject.ProjectID, EmployeeShort = "E2", CreatedInLaptopMode = true, EmployeeProjectDataGroups = { lLaptop.EmployeeProjectDataGroups.Single(), lGroup } });
                     EmployeeAttributeValue lValue = lLaptop.EmployeeAttributeValues.Single();
                     lValue.Value = lOption.AttributeOptionID.ToString();
@@ -235,6 +242,7 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     lContext.ImageCollections.Add(new ImageCollection { CollectionShort = "central", Plans = { lContext.Plans.Single() } });
                     lContext.EmployeeProjectDataGroups.Add(new EmployeeProjectDataGroup());
                     lContext.Users.Add(new User { UserName = "otto" });
+                    lContext.Chapters.Add(new Chapter { ReportCollectionID = lContext.ReportCollections.First().ReportCollectionID, ChapterShort = "central" });
                     lContext.SaveChanges();
                 }, aCentral: (lContext, lProject) =>
                 {
@@ -285,6 +293,10 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     Assert.Equal(3, lContext.TaskInvolveds.Single().EmployeeProjectDataGroupID);
                     Assert.Equal(new int?[] { lDb.User.UserID, lDb.User.UserID }, lContext.BinaryImages.Select(s => s.CreatedByID).ToList().Concat(lContext.BinaryDocuments.Select(s => s.CreatedByID)).ToArray());
                     Assert.Equal(new[] { "central", "IC", "IC", "untouched" }, lContext.ImageCollections.SelectMany(s => s.Plans, (c, p) => c.CollectionShort).OrderBy(s => s).ToArray());
+                    Assert.Equal(99, lContext.Companies.Single(s => s.CompanyShort == "orphan").MotherCompanyID);
+                    Assert.Equal(99, lContext.CompanyProjectData.Single(s => s.CompanyShort == "orphan").MotherCompanyID);
+                    Assert.Equal(lNewMother.CompanyProjectDataID, lContext.Projects.Single(s => s.ProjectShort == "new").ClientID);
+                    Assert.Equal(lContext.Chapters.Single(s => s.ChapterShort == "chapter").ChapterID, lContext.Chapters.Single(s => s.ChapterShort == "sub").ParentChapterID);
                 }
             }
         }
