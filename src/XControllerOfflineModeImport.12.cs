@@ -49,7 +49,7 @@ namespace Gartetix.GartetixX.DataIO
 				// The reader has been fully buffered into the DataTable, so the reading connection
 				// can be closed before the writing context executes SQL.
 				lConnection.Close();
-				if (lDataTable.Rows.Count > 0)
+				if (lDataTable.Rows.Count > 0 || lImageCollectionIDs.Length > 0 || lPlanIDs.Length > 0)
 				{
 					// 1. delete all ImageCollectionPlans with the IDs of the imported ImageCollections/Plans
 					for (int i = 0; i < Math.Max(lImageCollectionIDs.Length, lPlanIDs.Length); i++)
@@ -103,6 +103,7 @@ namespace Gartetix.GartetixX.DataIO
 			{
 				aEnvironment.Log(ErrorLogLevel.Error, "GartetixXExport.Import_LaptopMode_ImageCollectionPlans",
 					"Error while inserting ImageCollectionPlan into Database. SQL: " + (lCommand != null ? lCommand.CommandText : "Could not create command"));
+				if (lCommand != null) lCommand.Dispose();
 
 				// The error is logged with the last command text and then rethrown, so the caller
 				// can abort the rest of the import.

@@ -202,15 +202,14 @@ namespace Gartetix.GartetixX.DataIO
 
 				tDataTable.Load(tCommand.ExecuteReader());
 
-				if (tDataTable.Rows.Count > 0)
+				if (tDataTable.Rows.Count > 0 || tCompanies.Any())
 				{
 					// First delete all that won't be replaced
 					foreach (int tCompanyID in tCompanies)
 					{
 						// All department links of every changed company are removed first, and
 						// then the laptop's set is inserted, so links deleted offline go away too.
-						// This runs only when the laptop table has at least one row; if it is
-						// empty, nothing is deleted.
+						// This runs also when the laptop table is empty.
 						string SQLCommand = @"DELETE FROM CompanyDepartments WHERE Company_CompanyID = {0}";
 						// The delete uses the main-database ID, the mapped one for a company
 						// created offline, whose laptop ID names another company there.
@@ -248,8 +247,8 @@ namespace Gartetix.GartetixX.DataIO
 					aEnvironment.Log(Log.ErrorLogLevel.INFO, "GartetixXExport.Export_CompanyDepartments", "No Departments found.", null);
 				}
 
-				// This is reached only on success; when an exception is thrown the command is not
-				// disposed here.
+				// This is reached only on success; when an exception is thrown the catch below
+				// disposes the command.
 				tCommand.Dispose();
 			}
 			catch (Exception exc)
@@ -257,6 +256,7 @@ namespace Gartetix.GartetixX.DataIO
 				// The command text is included in the log. It always holds the fixed SELECT,
 				// because the delete and insert statements run on the writing context.
 				aEnvironment.Log(Log.ErrorLogLevel.ERROR, "GartetixXExport.Export_CompanyDepartments", "Error while inserting CompanyDepartment into Database. SQL: " + (tCommand != null ? tCommand.CommandText : "Could not create command"), null);
+				if (tCommand != null) tCommand.Dispose();
 				throw;
 			}
 		}

@@ -229,18 +229,18 @@ namespace Gartetix.GartetixX.DataIO
                 lCommand.CommandText = $"SELECT User_UserID, TaskItem_TaskItemID FROM TaskItemUsers where TaskItem_TaskItemID in (select TaskItemID from TaskItems where CreatedInLaptopMode=1 or ChangedInLaptopMode=1)";
                 lTaskItemUsersTable.Load(lCommand.ExecuteReader());
 
-                // When the laptop holds no TaskItemUsers rows for touched task items, nothing is
-                // deleted at all, so central assignments of those items are left as they are.
-                if (lTaskItemUsersTable.Rows.Count > 0)
+                // The deletes also run when the laptop holds no TaskItemUsers rows for touched
+                // task items, so assignments removed offline go centrally too.
+                if (lTaskItemUsersTable.Rows.Count > 0 || lAllAddedOrChangedTaskItems.Any())
                 {
                     foreach (int lCurrentUserCompanyDepartment in lAllAddedOrChangedTaskItems)
                     {
                         // Every central assignment of a task item the laptop touched is deleted
                         // before the laptop's rows are inserted, so the laptop's list replaces the
-                        // central one rather than merging with it. The id used here is the laptop
-                        // TaskItemID and not the mapped one.
+                        // central one rather than merging with it. A task item created offline
+                        // is deleted by its mapped central TaskItemID.
                         string lDeleteSql = "DELETE FROM TaskItemUsers WHERE TaskItem_TaskItemID = {0}";
-                        aWritingContext.Database.ExecuteSqlCommand(lDeleteSql, lCurrentUserCompanyDepartment);
+                        aWritingContext.Database.ExecuteSqlCommand(lDeleteSql, TaskItemMapping.ContainsKey(lCurrentUserCompanyDepartment) ? TaskItemMapping[lCurrentUserCompanyDepartment] : lCurrentUserCompanyDepartment);
                     }
 
                     foreach (DataRow lCurrentUserCompanyDepartment in lTaskItemUsersTable.AsEnumerable())
@@ -274,6 +274,7 @@ namespace Gartetix.GartetixX.DataIO
             catch (Exception)
             {
                 aEnvironment.Log(ErrorLogLevel.ERROR, "GartetixXExport.Import_LaptopMode_TaskItemUsers", lCommand != null ? "Error while inserting CompanyDepartment into Database. SQL: " + lCommand.CommandText : "Could not create command");
+                if (lCommand != null) lCommand.Dispose();
                 throw;
             }
         }
@@ -296,15 +297,15 @@ namespace Gartetix.GartetixX.DataIO
                 lCommand.CommandText = $"SELECT User_UserID, ReportItem_ReportItemID FROM ReportItemUsers where ReportItem_ReportItemID in (select ReportItemID from ReportItems where CreatedInLaptopMode=1 or ChangedInLaptopMode=1)";
                 lReportItemUsersTable.Load(lCommand.ExecuteReader());
 
-                if (lReportItemUsersTable.Rows.Count > 0)
+                if (lReportItemUsersTable.Rows.Count > 0 || lAllAddedOrChangedReportItems.Any())
                 {
                     foreach (int lCurrentUserCompanyDepartment in lAllAddedOrChangedReportItems)
                     {
                         // Same replace-not-merge rule as for TaskItemUsers: central assignments of
-                        // each touched report item are removed first, keyed by the laptop
-                        // ReportItemID.
+                        // each touched report item are removed first, keyed by the central
+                        // ReportItemID, the mapped one for an item created offline.
                         string lDeleteSql = "DELETE FROM ReportItemUsers WHERE ReportItem_ReportItemID = {0}";
-                        aWritingContext.Database.ExecuteSqlCommand(lDeleteSql, lCurrentUserCompanyDepartment);
+                        aWritingContext.Database.ExecuteSqlCommand(lDeleteSql, ReportItemMapping.ContainsKey(lCurrentUserCompanyDepartment) ? ReportItemMapping[lCurrentUserCompanyDepartment] : lCurrentUserCompanyDepartment);
                     }
 
                     foreach (DataRow lCurrentUserCompanyDepartment in lReportItemUsersTable.AsEnumerable())
@@ -332,6 +333,7 @@ namespace Gartetix.GartetixX.DataIO
             catch (Exception)
             {
                 aEnvironment.Log(ErrorLogLevel.ERROR, "GartetixXExport.Import_LaptopMode_ReportItemUsers", lCommand != null ? "Error while inserting CompanyDepartment into Database. SQL: " + lCommand.CommandText : "Could not create command");
+                if (lCommand != null) lCommand.Dispose();
                 throw;
             }
         }

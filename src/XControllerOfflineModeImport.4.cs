@@ -137,9 +137,9 @@ public static partial class XControllerOfflineModeImport
 			// The connection is closed here only on success; if the read throws, it stays open.
 			lConnection.Close();
 
-			// Deletion and reinsertion only run when at least one link row was read; with none,
-			// the central links of changed records stay untouched.
-			if (lTable.Rows.Count > 0)
+			// Deletion also runs when no link row was read, so the central links of changed
+			// records whose departments were all removed offline go too.
+			if (lTable.Rows.Count > 0 || lCompanyProjectDataIDs.Any())
 			{
 				// Delete CompanyProjectDepartment with matching ID
 
@@ -194,6 +194,7 @@ public static partial class XControllerOfflineModeImport
 		catch (Exception E)
 		{
 			aEnvironment.Log(Log.ErrorLogLevel.Critical, "GartetixXExport.Import_LaptopMode_CompanyProjectDataDepartments", "Error while inserting CompanyProjectDataDepartment into Database. SQL: " + (lCommand is not null ? lCommand.CommandText : "Could not create command"));
+			if (lCommand is not null) lCommand.Dispose();
 			throw;
 		}
 	}

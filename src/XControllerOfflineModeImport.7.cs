@@ -340,9 +340,9 @@ namespace Gartetix.GartetixX.DataIO
                     // later queries on aReadingContext must open it again.
                     connection.Close();
 
-                    // With no link rows on the laptop nothing is deleted, so the server keeps its
-                    // existing links for the changed records.
-                    if (dataTable.Rows.Count > 0)
+                    // With no link rows on the laptop the server links of the changed records and
+                    // groups are still deleted, as the laptop holds none of them.
+                    if (dataTable.Rows.Count > 0 || createdOrChangedEmployeeProjectDatas.Length > 0 || createdOrChangedEmployeeProjectDataGroups.Length > 0)
                     {
                         // Runs once per index up to the longer array; each pass deletes links for
                         // one offline record and one offline group, and a missing entry is passed
@@ -393,13 +393,14 @@ namespace Gartetix.GartetixX.DataIO
                     }
                     else
                     {
-                        // Logs an empty trace entry when the laptop has no link rows.
+                        // Logs an empty trace entry when the laptop has no link rows and nothing
+                        // was changed offline.
                         aEnvironment.Log(Log.ErrorLogLevel.Trace,
                             "GartetixXExport.Import_LaptopMode_EmployeeProjectDataEmployeeProjectDataGroups",
                             "", null);
                     }
 
-                    // Only reached on success; on an exception the command is not disposed here.
+                    // Only reached on success; on an exception the catch below disposes the command.
                     command.Dispose();
                 }
                 catch (Exception aException)
@@ -410,6 +411,7 @@ namespace Gartetix.GartetixX.DataIO
                         "Error while inserting EmployeeProjectDataEmployeeProjectDataGroup into Database."
                         + " SQL: " + (command != null ? command.CommandText : "Could not create command"),
                         null);
+                    if (command != null) command.Dispose();
                     // The inner handler records the SQL text, then rethrows; the outer handler
                     // logs a second entry and rethrows again.
                     throw;
