@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Entity;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -223,6 +224,10 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     });
                     lLaptop.SaveChanges();
                     lLaptop.TaskInvolveds.Add(new TaskItemInvolved { TaskItemID = lLaptop.TaskItems.Single().TaskItemID, EmployeeProjectDataGroupID = lGroup.EmployeeProjectDataGroupID, CreatedInLaptopMode = true });
+                    // A task item and a report item assigned to the user, whose laptop IDs name other items centrally.
+                    User lTester = lLaptop.Users.Single(s => s.UserName == "tester");
+                    lLaptop.TaskItems.Add(new TaskItem { ProjectID = lProject.ProjectID, Subject = "T2", CreatedInLaptopMode = true, Users = { lTester } });
+                    lLaptop.ReportItems.Add(new ReportItem { ReportID = lLaptop.Reports.Single().ReportID, ReportItemShort = "I2", CreatedInLaptopMode = true, Users = { lTester } });
                     lLaptop.SaveChanges();
                 }, lContext =>
                 {
@@ -234,7 +239,11 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     lContext.EmployeeProjectData.Add(new EmployeeProjectData { CompanyProjectDataID = lContext.CompanyProjectData.First().CompanyProjectDataID, EmployeeShort = "central", EmployeeProjectDataGroups = { lContext.EmployeeProjectDataGroups.Single() } });
                     lContext.ImageCollections.Add(new ImageCollection { CollectionShort = "central", Plans = { lContext.Plans.Single() } });
                     lContext.EmployeeProjectDataGroups.Add(new EmployeeProjectDataGroup());
-                    lContext.Users.Add(new User { UserName = "otto" });
+                    User lOtto = new User { UserName = "otto" };
+                    lContext.Users.Add(lOtto);
+                    // A task item and a report item under the laptop IDs of the new ones, assigned to otto.
+                    lContext.TaskItems.Add(new TaskItem { Subject = "central", Users = { lOtto } });
+                    lContext.ReportItems.Add(new ReportItem { ReportID = lContext.Reports.Single().ReportID, ReportItemShort = "central", Users = { lOtto } });
                     lContext.SaveChanges();
                 }, aCentral: (lContext, lProject) =>
                 {
@@ -285,6 +294,67 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     Assert.Equal(3, lContext.TaskInvolveds.Single().EmployeeProjectDataGroupID);
                     Assert.Equal(new int?[] { lDb.User.UserID, lDb.User.UserID }, lContext.BinaryImages.Select(s => s.CreatedByID).ToList().Concat(lContext.BinaryDocuments.Select(s => s.CreatedByID)).ToArray());
                     Assert.Equal(new[] { "central", "IC", "IC", "untouched" }, lContext.ImageCollections.SelectMany(s => s.Plans, (c, p) => c.CollectionShort).OrderBy(s => s).ToArray());
+                    // The new task item and report item get the user, the central ones of their laptop IDs keep otto.
+                    Assert.Equal(new[] { "T2 tester", "central otto" }, lContext.TaskItems.SelectMany(s => s.Users, (t, u) => t.Subject + " " + u.UserName).OrderBy(s => s).ToArray());
+                    Assert.Equal(new[] { "I2 tester", "central otto" }, lContext.ReportItems.SelectMany(s => s.Users, (r, u) => r.ReportItemShort + " " + u.UserName).OrderBy(s => s).ToArray());
+                }
+            }
+        }
+
+        [Fact]
+        public void LinksRemovedOfflineAreRemovedCentrally()
+        {
+            using (TestDatabase lDb = new TestDatabase())
+            {
+                // Changed records whose links were all removed offline, so the laptop holds no link rows.
+                string lLaptopPath = PrepareLaptop(lDb, (lLaptop, lProject) =>
+                {
+                    Company lCompany = lLaptop.Companies.Include(s => s.Departments).Single();
+                    lCompany.Departments.Clear();
+                    lCompany.ChangedInLaptopMode = true;
+                    CompanyProjectData lData = lLaptop.CompanyProjectData.Single();
+                    lLaptop.Departments.Include(s => s.CompanyProjectData).Single().CompanyProjectData.Clear();
+                    lData.ChangedInLaptopMode = true;
+                    TaskItem lTask = lLaptop.TaskItems.Include(s => s.Users).Single();
+                    lTask.Users.Clear();
+                    lTask.ChangedInLaptopMode = true;
+                    ReportItem lItem = lLaptop.ReportItems.Include(s => s.Users).Single();
+                    lItem.Users.Clear();
+                    lItem.ChangedInLaptopMode = true;
+                    EmployeeProjectData lEmployeeData = lLaptop.EmployeeProjectData.Include(s => s.EmployeeProjectDataGroups).Single();
+                    lEmployeeData.EmployeeProjectDataGroups.Clear();
+                    lEmployeeData.ChangedInLaptopMode = true;
+                    ImageCollection lImages = lLaptop.ImageCollections.Include(s => s.Plans).Single();
+                    lImages.Plans.Clear();
+                    lImages.ChangedInLaptopMode = true;
+                    lLaptop.SaveChanges();
+                }, aCentral: (lContext, lProject) =>
+                {
+                    User lUser = lContext.Users.Single();
+                    Department lDepartment = new Department { DepartmentShort = "D", CompanyProjectData = { new CompanyProjectData { ProjectID = lProject.ProjectID, CompanyShort = "C" } } };
+                    lContext.Companies.Add(new Company { CompanyShort = "C", Departments = { lDepartment } });
+                    lContext.TaskItems.Add(new TaskItem { ProjectID = lProject.ProjectID, Subject = "T", Users = { lUser } });
+                    lContext.ReportItems.Single().Users.Add(lUser);
+                    lContext.EmployeeProjectData.Add(new EmployeeProjectData { ProjectID = lProject.ProjectID, EmployeeShort = "E", EmployeeProjectDataGroups = { new EmployeeProjectDataGroup { ProjectID = lProject.ProjectID } } });
+                    lContext.ImageCollections.Add(new ImageCollection { FolderID = lContext.Folders.Single().FolderID, CollectionShort = "IC", Plans = { new Plan() } });
+                    lContext.SaveChanges();
+                });
+
+                Assert.Equal(OfflineModeImportReturnValue.Imported, XControllerOfflineModeImport.Import_OfflineMode_Start(lDb.Environment, lLaptopPath).Item1);
+
+                using (Entities lContext = lDb.Stationary())
+                {
+                    // Department links of the company and of its project data, users of the task
+                    // item and of the report item, groups of the employee data, plans of the collection.
+                    Assert.Equal(new[] { 0, 0, 0, 0, 0, 0 }, new[]
+                    {
+                        lContext.Companies.SelectMany(s => s.Departments).Count(),
+                        lContext.Departments.SelectMany(s => s.CompanyProjectData).Count(),
+                        lContext.TaskItems.SelectMany(s => s.Users).Count(),
+                        lContext.ReportItems.SelectMany(s => s.Users).Count(),
+                        lContext.EmployeeProjectData.SelectMany(s => s.EmployeeProjectDataGroups).Count(),
+                        lContext.ImageCollections.SelectMany(s => s.Plans).Count(),
+                    });
                 }
             }
         }
