@@ -297,6 +297,7 @@ namespace Gartetix.GartetixX.DataIO
                     {
                         FolderAttributeValue updateFolderAttributeValue = aWritingContext.FolderAttributeValues.FirstOrDefault(s => s.AttributeID == createdFolderAttributeValue.AttributeID && s.FolderID == createdFolderAttributeValue.FolderID);
                         updateFolderAttributeValue.Value = createdFolderAttributeValue.Value;
+                        updateFolderAttributeValue.AttributeOptionID = createdFolderAttributeValue.AttributeOptionID;
 
                         updateFolderAttributeValue.LastModifiedByID = aEnvironment.CurrentUser.UserID;
                         // The deleted flag follows the source, so a value can become deleted or be

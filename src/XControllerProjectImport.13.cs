@@ -24,10 +24,9 @@ namespace Gartetix.GartetixX.DataIO
                 // deferred query, it is re-enumerated for every row.
                 _ = lReportItemImages.RemoveAll(x => !aSourceReportItemIDs.Contains(x.ReportItemID));
 
-                // This is a deferred query over the list. The ! only silences the compiler, so a
-                // row with a null BinaryImageID throws InvalidOperationException when the query is
-                // enumerated.
-                IEnumerable<int> lSourceBinaryImageIDs = from c in lReportItemImages select c.BinaryImageID!.Value;
+                // This is a deferred query over the list. Rows without a BinaryImageID have no
+                // binary image to import.
+                IEnumerable<int> lSourceBinaryImageIDs = from c in lReportItemImages where c.BinaryImageID.HasValue select c.BinaryImageID!.Value;
                 // Binary images are imported before the loop below, which reads BinaryImageMapping
                 // to rewrite BinaryImageID.
                 Import_Project_BinaryImages(aEnvironment, aImportSourcePath, lSourceBinaryImageIDs, aReadingContext, aWritingContext);
@@ -49,7 +48,7 @@ namespace Gartetix.GartetixX.DataIO
                         lReportItemImage.ReportItemID = ReportItemMapping[lReportItemImage.ReportItemID];
                     }
 
-                    if (BinaryImageMapping.Any())
+                    if (lReportItemImage.BinaryImageID.HasValue && BinaryImageMapping.Any())
                     {
                         if (BinaryImageMapping.ContainsKey(lReportItemImage.BinaryImageID!.Value))
                         {

@@ -52,6 +52,7 @@ namespace Gartetix.GartetixX.DataIO {
           } else {
             Gartetix.GartetixX.Data.ProjectAttributeValue item = ((IQueryable<Gartetix.GartetixX.Data.ProjectAttributeValue>) aWritingContext.ProjectAttributeValues).FirstOrDefault<Gartetix.GartetixX.Data.ProjectAttributeValue>((Expression<Func<Gartetix.GartetixX.Data.ProjectAttributeValue, bool>>) (s => s.AttributeID == createdProjectAttributeValue.AttributeID && s.ProjectID == aTargetProjectID));
             item.Value = createdProjectAttributeValue.Value;
+            item.AttributeOptionID = createdProjectAttributeValue.AttributeOptionID;
             item.LastModifiedByID = new int?(aEnvironment.CurrentUser.UserID);
             item.LastModifiedDate = DateTime.Now;
             item.IsDeleted = createdProjectAttributeValue.IsDeleted;

@@ -41,11 +41,17 @@ namespace Gartetix.GartetixX.DataIO
                 while (lSourceCompanyProjectDataList.Any())
                 {
                     // Picks the records for this round: top-level companies, or subsidiaries whose
-                    // parent's source ID was saved in an earlier round, skipping any source ID
-                    // already handled. Parents therefore get their target ID before any subsidiary
-                    // needs it. For example, A has no parent and B has parent A: round one takes
-                    // A, round two takes B.
-                    List<CompanyProjectData> lCurrentCompanyProjectDataList = lSourceCompanyProjectDataList.Where(c => (!c.MotherCompanyID.HasValue || c.MotherCompanyID.HasValue && lAlreadyAddedCompanyProjectDataIDs.Contains(c.MotherCompanyID.Value)) && !lAlreadyAddedCompanyProjectDataIDs.Contains(c.CompanyProjectDataID)).ToList();
+                    // parent's source ID was saved in an earlier round or is not among the source
+                    // companies, skipping any source ID already handled. Parents therefore get
+                    // their target ID before any subsidiary needs it. For example, A has no parent
+                    // and B has parent A: round one takes A, round two takes B.
+                    List<CompanyProjectData> lCurrentCompanyProjectDataList = lSourceCompanyProjectDataList.Where(c => (!c.MotherCompanyID.HasValue || c.MotherCompanyID.HasValue && (lAlreadyAddedCompanyProjectDataIDs.Contains(c.MotherCompanyID.Value) || !lSourceCompanyProjectDataIDs.Contains(c.MotherCompanyID.Value))) && !lAlreadyAddedCompanyProjectDataIDs.Contains(c.CompanyProjectDataID)).ToList();
+                    // Companies that name each other as parent never qualify; the first of them is
+                    // then taken alone, which breaks the circle.
+                    if (!lCurrentCompanyProjectDataList.Any())
+                    {
+                        lCurrentCompanyProjectDataList.Add(lSourceCompanyProjectDataList.First());
+                    }
 
                     //save current source id's in local variable, because ef will change the id's after writing the data to the db
                     int[] lOldCompanyProjectDataIDs = lCurrentCompanyProjectDataList.Select(x => x.CompanyProjectDataID).ToArray();
@@ -92,6 +98,12 @@ namespace Gartetix.GartetixX.DataIO
                                 // Subsidiaries are handled after their parent's round, so the
                                 // parent's target ID is already in the mapping here.
                                 createdCompanyProjectData.MotherCompanyID = CompanyProjectDataMapping[createdCompanyProjectData.MotherCompanyID.Value];
+                            }
+                            else
+                            {
+                                // A parent without a copy would leave the source ID pointing at an
+                                // unrelated company of the target.
+                                createdCompanyProjectData.MotherCompanyID = null;
                             }
 
                             if (createdCompanyProjectData.BinaryImageID != null && BinaryImageMapping.Any() && BinaryImageMapping.ContainsKey(createdCompanyProjectData.BinaryImageID.Value))

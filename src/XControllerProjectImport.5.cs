@@ -107,10 +107,11 @@ namespace Gartetix.GartetixX.DataIO
                     else
                     {
                         // Each matching row costs one query for Any and one for FirstOrDefault.
-                        // The existing row keeps its CreatedByID; only the value, deletion state
-                        // and modifier are overwritten.
+                        // The existing row keeps its CreatedByID; only the value, its option link,
+                        // deletion state and modifier are overwritten.
                         CompanyAttributeValue dbCompanyAttributeValue = aWritingContext.CompanyAttributeValues.FirstOrDefault(s => s.AttributeID == createdCompanyAttributeValue.AttributeID && s.CompanyProjectDataID == createdCompanyAttributeValue.CompanyProjectDataID);
                         dbCompanyAttributeValue.Value = createdCompanyAttributeValue.Value;
+                        dbCompanyAttributeValue.AttributeOptionID = createdCompanyAttributeValue.AttributeOptionID;
                         dbCompanyAttributeValue.LastModifiedByID = aEnvironment.CurrentUser.UserID;
                         dbCompanyAttributeValue.IsDeleted = createdCompanyAttributeValue.IsDeleted;
                         if (createdCompanyAttributeValue.DeletedByID.HasValue)

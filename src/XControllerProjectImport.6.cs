@@ -370,10 +370,11 @@ namespace Gartetix.GartetixX.DataIO
 
 					foreach (DataRow dr in resultsTable.AsEnumerable())
 					{
-						if (dr != null)
+						// A link whose employee or group was not imported belongs to another
+						// project or report of the export file and is skipped.
+						if (dr != null && EmployeeProjectDataMapping.ContainsKey((Int32)dr[0]) && EmployeeProjectDataGroupMapping.ContainsKey((Int32)dr[1]))
 						{
-							// Both link ends are remapped in place in the row. An ID with no
-							// mapping is inserted unchanged.
+							// Both link ends are remapped in place in the row.
 							if (EmployeeProjectDataMapping.Any() && EmployeeProjectDataMapping.ContainsKey((Int32)dr[0]))
 							{
 								dr[0] = EmployeeProjectDataMapping[(Int32)dr[0]];
