@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Gartetix.GartetixX.Data;
 using Xunit;
 
@@ -165,7 +166,31 @@ namespace Gartetix.GartetixX.DataIO.Tests
             using (TestDatabase lDb = new TestDatabase())
             {
                 string lPath = CreateExport(lDb, out int lSourceId, out List<int> lFolderIds, out List<int> lCollectionIds, out List<int> lImageCollectionIds);
-                int lTargetId, lOldCollectionId, lTemplateId;
+                using (Entities lContext = XDatabaseGenerator.Get_Entities(lPath, SqlConstants.ExportPassword))
+                {
+                    // In the export: values of A on F and C choosing o2, an item image without a
+                    // binary image beside one with, a company X whose parent belongs to Q and its
+                    // subsidiary W stored before it, companies Y and Z naming each other as parent,
+                    // and a member of a group of Q.
+                    Attribute lAttribute = lContext.Attributes.Single(s => s.AttributeShort == "A");
+                    int lOption2 = lContext.AttributeOptions.Single(s => s.AttributeOptionShort == "o2").AttributeOptionID;
+                    CompanyProjectData lCompany = lContext.CompanyProjectData.Single(s => s.CompanyShort == "C");
+                    Add(lContext, new FolderAttributeValue { FolderID = lFolderIds[0], AttributeID = lAttribute.AttributeID, AttributeOptionID = lOption2, Value = lOption2.ToString() });
+                    Add(lContext, new CompanyAttributeValue { CompanyProjectDataID = lCompany.CompanyProjectDataID, AttributeID = lAttribute.AttributeID, AttributeOptionID = lOption2, Value = lOption2.ToString() });
+                    int lItemId = lContext.ReportItems.Single(s => s.ReportItemShort == "I").ReportItemID;
+                    Add(lContext, new ReportItemImage { ReportItemID = lItemId, BinaryImageID = Add(lContext, new BinaryImage()).BinaryImageID });
+                    Add(lContext, new ReportItemImage { ReportItemID = lItemId });
+                    int lQId = lContext.Projects.Single(s => s.ProjectShort == "Q").ProjectID;
+                    CompanyProjectData lQCompany = Add(lContext, new CompanyProjectData { ProjectID = lQId, CompanyShort = "QC" });
+                    CompanyProjectData lW = Add(lContext, new CompanyProjectData { ProjectID = lSourceId, CompanyShort = "W" });
+                    lW.MotherCompanyID = Add(lContext, new CompanyProjectData { ProjectID = lSourceId, CompanyShort = "X", MotherCompanyID = lQCompany.CompanyProjectDataID }).CompanyProjectDataID;
+                    CompanyProjectData lY = Add(lContext, new CompanyProjectData { ProjectID = lSourceId, CompanyShort = "Y" });
+                    lY.MotherCompanyID = Add(lContext, new CompanyProjectData { ProjectID = lSourceId, CompanyShort = "Z", MotherCompanyID = lY.CompanyProjectDataID }).CompanyProjectDataID;
+                    lContext.SaveChanges();
+                    Add(lContext, new EmployeeProjectData { ProjectID = lQId, CompanyProjectDataID = lQCompany.CompanyProjectDataID, DepartmentID = lContext.Departments.First().DepartmentID, EmployeeShort = "QE",
+                        EmployeeProjectDataGroups = { Add(lContext, new EmployeeProjectDataGroup { ProjectID = lQId }) } });
+                }
+                int lTargetId, lOldCollectionId, lTemplateId, lTargetOption2;
                 using (Entities lMain = lDb.Stationary())
                 {
                     Project lTarget = Add(lMain, new Project { ProjectShort = "Target", ProjectNumber = 3 });
@@ -173,9 +198,22 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     lOldCollectionId = Add(lMain, new ReportCollection { FolderID = lFolder.FolderID, CollectionShort = "RC" }).ReportCollectionID;
                     lTemplateId = Add(lMain, new TextBlockTemplate { ProjectID = lTarget.ProjectID, TextBlockTemplateName = "T" }).TextBlockTemplateID;
                     lTargetId = lTarget.ProjectID;
+
+                    // The target's own A with o1 and o2, chosen as o1 on the project, F and C.
+                    Attribute lAttribute = Add(lMain, new Attribute { ProjectID = lTargetId, AttributeShort = "A", AttributeDataType = AttributeDataType.DROPDOWN });
+                    int lOption1 = Add(lMain, new AttributeOption { AttributeID = lAttribute.AttributeID, AttributeOptionShort = "o1" }).AttributeOptionID;
+                    lTargetOption2 = Add(lMain, new AttributeOption { AttributeID = lAttribute.AttributeID, AttributeOptionShort = "o2" }).AttributeOptionID;
+                    int lCompanyId = Add(lMain, new CompanyProjectData { ProjectID = lTargetId, CompanyShort = "C" }).CompanyProjectDataID;
+                    Add(lMain, new ProjectAttributeValue { ProjectID = lTargetId, AttributeID = lAttribute.AttributeID, AttributeOptionID = lOption1, Value = lOption1.ToString() });
+                    Add(lMain, new FolderAttributeValue { FolderID = lFolder.FolderID, AttributeID = lAttribute.AttributeID, AttributeOptionID = lOption1, Value = lOption1.ToString() });
+                    Add(lMain, new CompanyAttributeValue { CompanyProjectDataID = lCompanyId, AttributeID = lAttribute.AttributeID, AttributeOptionID = lOption1, Value = lOption1.ToString() });
                 }
 
-                Assert.True(XControllerProjectImport.Import_Project_Start(lDb.Environment, lSourceId, lFolderIds, lCollectionIds, lImageCollectionIds, lPath, ProjectImport_Type.ReplaceAllData, out int[] lHandled, lTargetId));
+                // Companies whose parent never comes would keep the import waiting forever.
+                int[] lHandled = null;
+                Task<bool> lImport = Task.Run(() => XControllerProjectImport.Import_Project_Start(lDb.Environment, lSourceId, lFolderIds, lCollectionIds, lImageCollectionIds, lPath, ProjectImport_Type.ReplaceAllData, out lHandled, lTargetId));
+                Assert.True(lImport.Wait(System.TimeSpan.FromMinutes(2)));
+                Assert.True(lImport.Result);
 
                 using (Entities lMain = lDb.Stationary())
                 {
@@ -191,6 +229,22 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     TextBlockTemplate lTemplate = lMain.TextBlockTemplates.Single(s => s.TextBlockTemplateID == lTemplateId);
                     Assert.True(lTemplate.IsDeleted);
                     Assert.Equal(lDb.User.UserID, lTemplate.DeletedByID);
+
+                    // The existing values take o2 as their option link too.
+                    Assert.Equal(new int?[] { lTargetOption2, lTargetOption2, lTargetOption2 }, new[] { lMain.ProjectAttributeValues.Single().AttributeOptionID, lMain.FolderAttributeValues.Single().AttributeOptionID, lMain.CompanyAttributeValues.Single().AttributeOptionID });
+
+                    // Both item images are copied, the one without a binary image as it is.
+                    Assert.Equal(new[] { 1, 1 }, new[] { lMain.ReportItemImages.Count(s => s.BinaryImageID != null), lMain.ReportItemImages.Count(s => s.BinaryImageID == null) });
+
+                    // X loses the parent that was not imported and stays W's parent; of Y and Z,
+                    // Z keeps Y as parent.
+                    CompanyProjectData lX = lMain.CompanyProjectData.Single(s => s.CompanyShort == "X");
+                    Assert.Null(lX.MotherCompanyID);
+                    Assert.Equal(lX.CompanyProjectDataID, lMain.CompanyProjectData.Single(s => s.CompanyShort == "W").MotherCompanyID);
+                    Assert.Equal(lMain.CompanyProjectData.Single(s => s.CompanyShort == "Y").CompanyProjectDataID, lMain.CompanyProjectData.Single(s => s.CompanyShort == "Z").MotherCompanyID);
+
+                    // Only the link of the imported member is inserted, not the one of Q's group.
+                    Assert.Equal(1L, lMain.Database.SqlQuery<long>("SELECT COUNT(*) FROM EmployeeProjectDataEmployeeProjectDataGroups").Single());
                 }
             }
         }
