@@ -379,12 +379,14 @@ namespace Gartetix.GartetixX.DataIO
                     {
 
                         // With ReplaceAllData, a collection with the same short name in the same
-                        // target folder is soft-deleted before the copy is added.
-                        ReportCollection deleteReportCollection = aWritingContext.ReportCollections.FirstOrDefault(f => f.FolderID == createdReportCollection.FolderID && f.CollectionShort == createdReportCollection.CollectionShort);
+                        // target folder is soft-deleted before the copy is added. The deletion is
+                        // saved at once, so the name check below no longer sees it and the copy
+                        // takes the original name.
+                        ReportCollection deleteReportCollection = aWritingContext.ReportCollections.FirstOrDefault(f => f.FolderID == createdReportCollection.FolderID && f.CollectionShort == createdReportCollection.CollectionShort && !f.IsDeleted);
 
                         if (deleteReportCollection != null)
                         {
-                            XControllerDelete.DeleteEntity(aEnvironment, deleteReportCollection, aWritingContext, softdelete: true, ignoreCascadeDeleteBehavior: true, false);
+                            XControllerDelete.DeleteEntity(aEnvironment, deleteReportCollection, aWritingContext, softdelete: true, ignoreCascadeDeleteBehavior: true, true);
                             deleteReportCollection = null;
                         }
                     }
@@ -393,7 +395,7 @@ namespace Gartetix.GartetixX.DataIO
                     String reportShort = createdReportCollection.CollectionShort;
                     // Short names must be unique across the whole target project, not only within
                     // one folder. Renaming follows the same "_(n)" pattern as for folders.
-                    while (aWritingContext.ReportCollections.Any(f => f.Folder.ProjectID == aTargetProjectID && f.CollectionShort == createdReportCollection.CollectionShort))
+                    while (aWritingContext.ReportCollections.Any(f => f.Folder.ProjectID == aTargetProjectID && f.CollectionShort == createdReportCollection.CollectionShort && !f.IsDeleted))
                     {
                         createdReportCollection.CollectionShort = reportShort + "_(" + i + ")";
                         i++;
@@ -406,8 +408,8 @@ namespace Gartetix.GartetixX.DataIO
                 }
 
                 aWritingContext.ChangeTracker.DetectChanges();
-                // Every collection is inserted in one save. A failure saves none of them, and the
-                // exception is rethrown.
+                // The collections are inserted in this save; with ReplaceAllData, each deletion
+                // above has already saved those added before it. The exception is rethrown.
                 aWritingContext.SaveChanges();
                 aWritingContext.DetachAll();
 

@@ -190,14 +190,14 @@ namespace Gartetix.GartetixX.DataIO
                 {
                     var tempPredecessorId = _Restore[_Report];
                     // A null or zero value means the report has no predecessor.
-                    if (tempPredecessorId != null && tempPredecessorId > 0)
+                    if (tempPredecessorId != null && tempPredecessorId > 0 && ReportMapping.ContainsKey((int)tempPredecessorId))
                     {
-                        // The predecessor must be among the imported reports. Otherwise the lookup
-                        // throws and the whole import fails.
+                        // A predecessor outside the imported reports has no copy, so its link
+                        // stays cleared; a root outside them is cleared below.
                         _Report.PredecessorID = ReportMapping[(int)tempPredecessorId];
                     }
                     if (_Report.RootID != null && _Report.RootID > 0)
-                        _Report.RootID = ReportMapping[(int)_Report.RootID];
+                        _Report.RootID = ReportMapping.ContainsKey((int)_Report.RootID) ? ReportMapping[(int)_Report.RootID] : (int?)null;
                 }
 
                 aWritingContext.ChangeTracker.DetectChanges();

@@ -152,16 +152,16 @@ namespace Gartetix.GartetixX.DataIO
 
                 // Predecessors can only be resolved after every item in this batch has its new
                 // key, which is why the links were cleared before the first save and are re-set
-                // here for a second save. If a predecessor lies outside the imported reports, the
-                // indexer throws KeyNotFoundException and the whole import aborts.
+                // here for a second save. A predecessor, root or parent outside the imported
+                // reports has no copy, so that link is left cleared.
                 foreach (ReportItem xItem in lReportItems)
                 {
-                    if (lPreds[xItem] != null && lPreds[xItem] > 0)
+                    if (lPreds[xItem] != null && lPreds[xItem] > 0 && ReportItemMapping.ContainsKey(lPreds[xItem].Value))
                         xItem.PredecessorID = ReportItemMapping[lPreds[xItem].Value];
                     if (xItem.RootID != null && xItem.RootID > 0)
-                        xItem.RootID = ReportItemMapping[xItem.RootID.Value];
+                        xItem.RootID = ReportItemMapping.ContainsKey(xItem.RootID.Value) ? ReportItemMapping[xItem.RootID.Value] : (int?)null;
                     if (xItem.ParentReportItemID != null && xItem.ParentReportItemID > 0)
-                        xItem.ParentReportItemID = ReportItemMapping[xItem.ParentReportItemID.Value];
+                        xItem.ParentReportItemID = ReportItemMapping.ContainsKey(xItem.ParentReportItemID.Value) ? ReportItemMapping[xItem.ParentReportItemID.Value] : (int?)null;
                     // Items whose IDs are not in ReportItemMapping are dropped from the
                     // not-to-be-printed list, so the list can get shorter. When the mapping is
                     // empty the list is left as it is.

@@ -109,6 +109,7 @@ namespace Gartetix.GartetixX.DataIO
 							&& s.EmployeeProjectDataID == createdEmployeeAttributeValue.EmployeeProjectDataID);
 
 						currentAttributeValue.Value = createdEmployeeAttributeValue.Value;
+						currentAttributeValue.AttributeOptionID = createdEmployeeAttributeValue.AttributeOptionID;
 						currentAttributeValue.LastModifiedByID = aEnvironment.CurrentUser.UserID;
 						currentAttributeValue.IsDeleted = createdEmployeeAttributeValue.IsDeleted;
 
@@ -211,6 +212,16 @@ namespace Gartetix.GartetixX.DataIO
 					else
 					{
 						#region New Value, TimeStamp for created by
+
+						// A new default function takes the default from the existing ones.
+						if (createdEmployeeFunction.IsDefault)
+						{
+							foreach (EmployeeFunction fun in aWritingContext.EmployeeFunctions.Where(s => s.EmployeeProjectDataID == createdEmployeeFunction.EmployeeProjectDataID).ToList())
+							{
+								fun.IsDefault = false;
+								aWritingContext.Entry(fun).State = EntityState.Modified;
+							}
+						}
 
 						createdEmployeeFunction.CreatedByID = aEnvironment.CurrentUser.UserID;
 						createdEmployeeFunction.LastModifiedByID = aEnvironment.CurrentUser.UserID;

@@ -301,7 +301,11 @@ namespace Gartetix.GartetixX.DataIO
 
                 List<Department> lDepartments = new List<Department>();
                 var lDefaultDepartment = aReadingContext.Departments.AsNoTracking().FirstOrDefault(x => x.DepartmentLong == "" && x.DepartmentShort == "");
-                lDepartments = aReadingContext.Departments.AsNoTracking().Include(s => s.CompanyProjectData).Where(x => x.DepartmentID != lDefaultDepartment.DepartmentID).ToList();
+                // A source without a default department leaves out none. Only departments of the
+                // imported companies are read; those of other projects in the file have no
+                // company mapping.
+                int lDefaultDepartmentID = lDefaultDepartment?.DepartmentID ?? 0;
+                lDepartments = aReadingContext.Departments.AsNoTracking().Include(s => s.CompanyProjectData).Where(x => x.DepartmentID != lDefaultDepartmentID && x.CompanyProjectData.Any(c => aSourceCompanyProjectDataIDs.Contains(c.CompanyProjectDataID))).ToList();
 
                 // Captured before SaveChanges, because saving an added entity overwrites its
                 // DepartmentID with the identity the target database assigns.

@@ -11,10 +11,11 @@ namespace Gartetix.GartetixX.DataIO.Tests
         /// <summary>
         /// An export file holding one project P (number 5) with a folder F, a report collection RC
         /// with a report and an item and a second report whose item is chained to the first, an
-        /// option attribute with values on the project and the item, a company with a department
-        /// and an employee in a group, an image collection with an image, a plan collection with a
-        /// plan, a deleted text block template T, a task priority, a header/footer image and an
-        /// upgrade entry; and a project Q (number 6) with a header/footer image and an upgrade entry.
+        /// option attribute with values on the project, the item and the employee, a company with a
+        /// department and an employee in a group with a default function F, an image collection
+        /// with an image, a plan collection with a plan, a deleted text block template T, a task
+        /// priority, a header/footer image and an upgrade entry; and a project Q (number 6) with a
+        /// company with a department, a header/footer image and an upgrade entry.
         /// </summary>
         private static string CreateExport(TestDatabase aDb, out int aProjectId, out List<int> aFolderIds, out List<int> aCollectionIds, out List<int> aImageCollectionIds)
         {
@@ -37,7 +38,10 @@ namespace Gartetix.GartetixX.DataIO.Tests
                 CompanyProjectData lCompany = Add(lContext, new CompanyProjectData { ProjectID = lProject.ProjectID, CompanyShort = "C" });
                 Add(lContext, new Department { DepartmentShort = "D", CompanyProjectData = { lCompany } });
                 EmployeeProjectDataGroup lGroup = Add(lContext, new EmployeeProjectDataGroup { ProjectID = lProject.ProjectID });
-                Add(lContext, new EmployeeProjectData { ProjectID = lProject.ProjectID, CompanyProjectDataID = lCompany.CompanyProjectDataID, DepartmentID = lDefault.DepartmentID, EmployeeShort = "E", EmployeeProjectDataGroups = { lGroup } });
+                EmployeeProjectData lEmployee = Add(lContext, new EmployeeProjectData { ProjectID = lProject.ProjectID, CompanyProjectDataID = lCompany.CompanyProjectDataID, DepartmentID = lDefault.DepartmentID, EmployeeShort = "E", EmployeeProjectDataGroups = { lGroup } });
+                Add(lContext, new EmployeeAttributeValue { EmployeeProjectDataID = lEmployee.EmployeeProjectDataID, AttributeID = lAttribute.AttributeID, AttributeOptionID = lOption1.AttributeOptionID, Value = lOption1.AttributeOptionID.ToString() });
+                Function lFunction = Add(lContext, new Function { ProjectID = lProject.ProjectID, FunctionShort = "F" });
+                Add(lContext, new EmployeeFunction { EmployeeProjectDataID = lEmployee.EmployeeProjectDataID, FunctionID = lFunction.FunctionID, IsDefault = true });
                 ImageCollection lImageCollection = Add(lContext, new ImageCollection { FolderID = lFolder.FolderID, CollectionShort = "IC" });
                 Add(lContext, new Image { ImageCollectionID = lImageCollection.ImageCollectionID, BinaryImageID = Add(lContext, new BinaryImage()).BinaryImageID });
                 PlanCollection lPlanCollection = Add(lContext, new PlanCollection { FolderID = lFolder.FolderID, CollectionShort = "PC" });
@@ -46,6 +50,7 @@ namespace Gartetix.GartetixX.DataIO.Tests
                 Add(lContext, new TaskItemPriority { Name = "high" });
                 Add(lContext, new TableUpgrade { TableUpgradeKey = "SourceFix", EntityId = 5, IsGartetixXUpgrade = true });
                 Project lQ = Add(lContext, new Project { ProjectShort = "Q", ProjectNumber = 6 });
+                Add(lContext, new Department { DepartmentShort = "QD", CompanyProjectData = { Add(lContext, new CompanyProjectData { ProjectID = lQ.ProjectID, CompanyShort = "QC" }) } });
                 foreach (int lId in new[] { lProject.ProjectID, lQ.ProjectID })
                     Add(lContext, new ProjectHeaderFooterImage { ProjectID = lId, BinaryImageID = Add(lContext, new BinaryImage()).BinaryImageID });
                 Add(lContext, new TableUpgrade { TableUpgradeKey = "QFix", EntityId = 6, IsGartetixXUpgrade = true });
@@ -144,14 +149,33 @@ namespace Gartetix.GartetixX.DataIO.Tests
                 }
 
                 // ReplaceAllData into the project made from the export, whose company already has
-                // the department, replaces its collection.
+                // the department, replaces its collection. Its employee was meanwhile given option
+                // o2 and another default function G; the import brings back o1 and F.
+                int lEmployeeId;
+                using (Entities lMain = lDb.Stationary())
+                {
+                    lEmployeeId = lMain.EmployeeProjectData.Single(s => s.ProjectID == lCopyId && s.EmployeeShort == "E").EmployeeProjectDataID;
+                    EmployeeAttributeValue lValue = lMain.EmployeeAttributeValues.Single(s => s.EmployeeProjectDataID == lEmployeeId);
+                    lValue.AttributeOptionID = lMain.AttributeOptions.Single(s => s.AttributeID == lValue.AttributeID && s.AttributeOptionShort == "o2").AttributeOptionID;
+                    lValue.Value = lValue.AttributeOptionID.ToString();
+                    lMain.EmployeeFunctions.Single(s => s.EmployeeProjectDataID == lEmployeeId).FunctionID = Add(lMain, new Function { ProjectID = lCopyId, FunctionShort = "G" }).FunctionID;
+                    lMain.SaveChanges();
+                }
                 Assert.True(XControllerProjectImport.Import_Project_Start(lDb.Environment, lSourceId, lFolderIds, lCollectionIds, lImageCollectionIds, lPath, ProjectImport_Type.ReplaceAllData, out lHandled, lCopyId));
                 using (Entities lMain = lDb.Stationary())
                 {
                     Folder lFolder = lMain.Folders.Single(s => s.ProjectID == lCopyId);
                     Assert.Equal(new[] { true, false }, lMain.ReportCollections.Where(s => s.FolderID == lFolder.FolderID).OrderBy(s => s.ReportCollectionID).Select(s => s.IsDeleted).ToArray());
                     ReportCollection lNew = lMain.ReportCollections.Single(s => s.FolderID == lFolder.FolderID && !s.IsDeleted);
+                    Assert.Equal("RC", lNew.CollectionShort);
                     Assert.Equal(2, lMain.Reports.Count(s => s.ReportCollectionID == lNew.ReportCollectionID));
+
+                    EmployeeAttributeValue lValue = lMain.EmployeeAttributeValues.Single(s => s.EmployeeProjectDataID == lEmployeeId);
+                    int lOption1Id = lMain.AttributeOptions.Single(s => s.AttributeID == lValue.AttributeID && s.AttributeOptionShort == "o1").AttributeOptionID;
+                    Assert.Equal(lOption1Id.ToString(), lValue.Value);
+                    Assert.Equal(lOption1Id, lValue.AttributeOptionID);
+                    int lFunctionId = lMain.Functions.Single(s => s.ProjectID == lCopyId && s.FunctionShort == "F").FunctionID;
+                    Assert.Equal(new[] { lFunctionId }, lMain.EmployeeFunctions.Where(s => s.EmployeeProjectDataID == lEmployeeId && s.IsDefault).Select(s => s.FunctionID).ToArray());
 
                     // The other project's group member is still there.
                     Assert.True(lMain.EmployeeProjectData.Any(s => s.EmployeeProjectDataID == lOtherMemberId && s.EmployeeProjectDataGroups.Any()));
@@ -184,6 +208,7 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     Assert.True(lOld.IsDeleted);
                     Assert.Equal(lDb.User.UserID, lOld.DeletedByID);
                     ReportCollection lNew = lMain.ReportCollections.Single(s => s.FolderID == lOld.FolderID && !s.IsDeleted);
+                    Assert.Equal("RC", lNew.CollectionShort);
                     Assert.True(lMain.Reports.Any(s => s.ReportCollectionID == lNew.ReportCollectionID));
 
                     // The existing template of the same name takes over the source's deletion,
@@ -191,6 +216,45 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     TextBlockTemplate lTemplate = lMain.TextBlockTemplates.Single(s => s.TextBlockTemplateID == lTemplateId);
                     Assert.True(lTemplate.IsDeleted);
                     Assert.Equal(lDb.User.UserID, lTemplate.DeletedByID);
+                }
+
+                // A second replace deletes that copy in turn, and its copy again takes the name.
+                Assert.True(XControllerProjectImport.Import_Project_Start(lDb.Environment, lSourceId, lFolderIds, lCollectionIds, lImageCollectionIds, lPath, ProjectImport_Type.ReplaceAllData, out lHandled, lTargetId));
+                using (Entities lMain = lDb.Stationary())
+                    Assert.Equal(new[] { "RC" }, lMain.ReportCollections.Where(s => s.Folder.ProjectID == lTargetId && !s.IsDeleted).Select(s => s.CollectionShort).ToArray());
+            }
+        }
+
+        [Fact]
+        public void ImportAsNewProjectClearsLinksOutsideTheSelectionAndTakesAnExportWithoutDefaultDepartment()
+        {
+            using (TestDatabase lDb = new TestDatabase())
+            {
+                string lPath = CreateExport(lDb, out int lSourceId, out List<int> lFolderIds, out List<int> lCollectionIds, out List<int> lImageCollectionIds);
+                // The first report of RC and its item continue a report of collection RC0, which
+                // is not selected. The employee sits in department D, and the export has no
+                // default department.
+                using (Entities lExport = XControllerProjectImport.Get_Import_Enitites(lPath))
+                {
+                    Report lEarlier = Add(lExport, new Report { ReportCollectionID = Add(lExport, new ReportCollection { FolderID = lFolderIds[0], CollectionShort = "RC0" }).ReportCollectionID });
+                    ReportItem lEarlierItem = Add(lExport, new ReportItem { ReportID = lEarlier.ReportID, ReportItemShort = "I0" });
+                    ReportItem lItem = lExport.ReportItems.Single(s => s.ReportItemShort == "I");
+                    Report lReport = lExport.Reports.Single(s => s.ReportID == lItem.ReportID);
+                    lReport.PredecessorID = lReport.RootID = lEarlier.ReportID;
+                    lItem.PredecessorID = lItem.RootID = lItem.ParentReportItemID = lEarlierItem.ReportItemID;
+                    lExport.EmployeeProjectData.Single().DepartmentID = lExport.Departments.Single(s => s.DepartmentShort == "D").DepartmentID;
+                    lExport.Departments.Remove(lExport.Departments.Single(s => s.DepartmentShort == ""));
+                    lExport.SaveChanges();
+                }
+
+                Assert.True(XControllerProjectImport.Import_Project_Start(lDb.Environment, lSourceId, lFolderIds, lCollectionIds, lImageCollectionIds, lPath, ProjectImport_Type.Project_AsNew, out int[] lHandled));
+
+                using (Entities lMain = lDb.Stationary())
+                {
+                    ReportItem lItem = lMain.ReportItems.Single(s => s.ReportItemShort == "I");
+                    Report lReport = lMain.Reports.Single(s => s.ReportID == lItem.ReportID);
+                    Assert.Equal(new int?[] { null, null, null, null, null }, new[] { lReport.PredecessorID, lReport.RootID, lItem.PredecessorID, lItem.RootID, lItem.ParentReportItemID });
+                    Assert.Equal(lMain.Departments.Single(s => s.DepartmentShort == "D").DepartmentID, lMain.EmployeeProjectData.Single(s => s.EmployeeShort == "E").DepartmentID);
                 }
             }
         }
