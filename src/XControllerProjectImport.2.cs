@@ -332,7 +332,7 @@ namespace Gartetix.GartetixX.DataIO
                     if (aWritingContext.TextBlockTemplates.Any(x => x.ProjectID == aTargetProjectID && x.TextBlockTemplateName == createdTextBlockTemplate.TextBlockTemplateName && (int)x.TextBlockTemplateType == (int)createdTextBlockTemplate.TextBlockTemplateType && x.IsLockedByParentEntity == false))
                     {
                         // template with identical name and type exists in target -> overwrite existing TextBlockTemplate in target and take over its ID
-                        TextBlockTemplate lExistingTextBlockTemplate = aWritingContext.TextBlockTemplates.FirstOrDefault(x => x.ProjectID == aTargetProjectID && x.TextBlockTemplateName == createdTextBlockTemplate.TextBlockTemplateName && (int)x.TextBlockTemplateType == (int)createdTextBlockTemplate.TextBlockTemplateType);
+                        TextBlockTemplate lExistingTextBlockTemplate = aWritingContext.TextBlockTemplates.FirstOrDefault(x => x.ProjectID == aTargetProjectID && x.TextBlockTemplateName == createdTextBlockTemplate.TextBlockTemplateName && (int)x.TextBlockTemplateType == (int)createdTextBlockTemplate.TextBlockTemplateType && x.IsLockedByParentEntity == false);
 
                         lExistingTextBlockTemplate.SortingNumber = createdTextBlockTemplate.SortingNumber;
                         lExistingTextBlockTemplate.ContentText = createdTextBlockTemplate.ContentText;

@@ -360,7 +360,7 @@ namespace Gartetix.GartetixX.DataIO
 				// The link table is read straight from the export file at aImportSourcePath,
 				// opened with the export password. The whole result is buffered into a DataTable
 				// before the connection is closed.
-				SqlCeConnection sqlConnection = new SqlCeConnection(csvConnectionString);
+				using SqlCeConnection sqlConnection = new SqlCeConnection(csvConnectionString);
 				DataTable resultsTable = new DataTable();
 
 				sqlCommand = new SqlCeCommand("", sqlConnection);

@@ -212,7 +212,7 @@ namespace Gartetix.GartetixX.DataIO
                        Password = SqlConstants.ExportPassword,
                        DataSource = aImportSourcePath
                    };
-                   SqlCeConnection SourceConnection = new SqlCeConnection(ImportConnectionString.ConnectionString);
+                   using SqlCeConnection SourceConnection = new SqlCeConnection(ImportConnectionString.ConnectionString);
                    DataTable DataTable = new DataTable();
                    Command = new SqlCeCommand("", SourceConnection);
                    SourceConnection.Open();
