@@ -426,6 +426,7 @@ namespace Gartetix.GartetixX.DataIO
 				aEnvironment.Log(ErrorLogLevel.Error, "GartetixXProjectImport.Import_Project_EmployeeProjectDataEmployeeProjectDataGroups",
 					"Error while inserting EmployeeProjectDataEmployeeProjectDataGroup into Database. SQL: " +
 					(sqlCommand != null ? ((DbCommand)sqlCommand).CommandText : "Could not create command"), (Exception)null);
+				sqlCommand?.Dispose();
 
 				throw;
 			}

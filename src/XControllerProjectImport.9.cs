@@ -258,6 +258,7 @@ namespace Gartetix.GartetixX.DataIO
                 // The log includes the last command text, or a fixed note when the command was
                 // never created.
                 aEnvironment.Log(ErrorLogLevel.Error, "GartetixXProjectImport.Import_Project_ImageCollectionPlans", "Error while inserting ImageCollectionPlan into Database. SQL: " + (Command != null ? Command.CommandText : "Could not create command"));
+                Command?.Dispose();
                 throw;
             }
         }

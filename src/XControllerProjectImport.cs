@@ -301,15 +301,16 @@ namespace Gartetix.GartetixX.DataIO
 
                 List<Department> lDepartments = new List<Department>();
                 var lDefaultDepartment = aReadingContext.Departments.AsNoTracking().FirstOrDefault(x => x.DepartmentLong == "" && x.DepartmentShort == "");
-                // A source without a default department leaves out none. Only departments of the
-                // imported companies are read; those of other projects in the file have no
-                // company mapping.
+                // A source without a default department leaves out none. Departments of other
+                // projects' companies in the file are not read, since they have no company
+                // mapping; those of no company are.
                 int lDefaultDepartmentID = lDefaultDepartment?.DepartmentID ?? 0;
-                lDepartments = aReadingContext.Departments.AsNoTracking().Include(s => s.CompanyProjectData).Where(x => x.DepartmentID != lDefaultDepartmentID && x.CompanyProjectData.Any(c => aSourceCompanyProjectDataIDs.Contains(c.CompanyProjectDataID))).ToList();
+                lDepartments = aReadingContext.Departments.AsNoTracking().Include(s => s.CompanyProjectData).Where(x => x.DepartmentID != lDefaultDepartmentID && (!x.CompanyProjectData.Any() || x.CompanyProjectData.Any(c => aSourceCompanyProjectDataIDs.Contains(c.CompanyProjectDataID)))).ToList();
 
                 // Captured before SaveChanges, because saving an added entity overwrites its
                 // DepartmentID with the identity the target database assigns.
                 var lCreatedDepartmentIDs = lDepartments.Select(x => x.DepartmentID).ToArray();
+                var lDepartmentIDsWithoutCompany = lDepartments.Where(x => !x.CompanyProjectData.Any()).Select(x => x.DepartmentID).ToArray();
                 // The source's default department (empty short and long names) is never copied. It
                 // maps onto the target's own default department instead, and only once across
                 // calls.
@@ -318,7 +319,8 @@ namespace Gartetix.GartetixX.DataIO
                     DepartmentMapping.Add(lDefaultDepartment.DepartmentID, Department.GetDefaultDepartment(aWritingContext).DepartmentID);
                 }
 
-                // Departments without any company data are neither added nor updated here.
+                // Departments without any company data are neither added nor updated here. They
+                // map onto the target's default department below.
                 foreach (var createdDepartment in lDepartments.Where(c => c.CompanyProjectData.Any()))
                 {
                     // Requires the company data to be imported first. A department's first company
@@ -384,7 +386,7 @@ namespace Gartetix.GartetixX.DataIO
                 // 5→31 and 7→12.
                 for (int i = 0; i < lCreatedDepartmentIDs.Length && i < lNewDepartmentIDs.Length; i++)
                 {
-                    DepartmentMapping.Add(lCreatedDepartmentIDs[i], lNewDepartmentIDs[i]);
+                    DepartmentMapping.Add(lCreatedDepartmentIDs[i], lDepartmentIDsWithoutCompany.Contains(lCreatedDepartmentIDs[i]) ? Department.GetDefaultDepartment(aWritingContext).DepartmentID : lNewDepartmentIDs[i]);
                 }
 
                 lDepartments = null;

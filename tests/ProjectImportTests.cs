@@ -287,7 +287,7 @@ namespace Gartetix.GartetixX.DataIO.Tests
                 string lPath = CreateExport(lDb, out int lSourceId, out List<int> lFolderIds, out List<int> lCollectionIds, out List<int> lImageCollectionIds);
                 // The first report of RC and its item continue a report of collection RC0, which
                 // is not selected. The employee sits in department D, and the export has no
-                // default department.
+                // default department: the former one is O, of no company, and holds employee E2.
                 using (Entities lExport = XControllerProjectImport.Get_Import_Enitites(lPath))
                 {
                     Report lEarlier = Add(lExport, new Report { ReportCollectionID = Add(lExport, new ReportCollection { FolderID = lFolderIds[0], CollectionShort = "RC0" }).ReportCollectionID });
@@ -296,8 +296,11 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     Report lReport = lExport.Reports.Single(s => s.ReportID == lItem.ReportID);
                     lReport.PredecessorID = lReport.RootID = lEarlier.ReportID;
                     lItem.PredecessorID = lItem.RootID = lItem.ParentReportItemID = lEarlierItem.ReportItemID;
-                    lExport.EmployeeProjectData.Single().DepartmentID = lExport.Departments.Single(s => s.DepartmentShort == "D").DepartmentID;
-                    lExport.Departments.Remove(lExport.Departments.Single(s => s.DepartmentShort == ""));
+                    EmployeeProjectData lEmployee = lExport.EmployeeProjectData.Single();
+                    Department lFormerDefault = lExport.Departments.Single(s => s.DepartmentShort == "");
+                    Add(lExport, new EmployeeProjectData { ProjectID = lSourceId, CompanyProjectDataID = lEmployee.CompanyProjectDataID, DepartmentID = lFormerDefault.DepartmentID, EmployeeShort = "E2" });
+                    lEmployee.DepartmentID = lExport.Departments.Single(s => s.DepartmentShort == "D").DepartmentID;
+                    lFormerDefault.DepartmentShort = "O";
                     lExport.SaveChanges();
                 }
 
@@ -308,7 +311,10 @@ namespace Gartetix.GartetixX.DataIO.Tests
                     ReportItem lItem = lMain.ReportItems.Single(s => s.ReportItemShort == "I");
                     Report lReport = lMain.Reports.Single(s => s.ReportID == lItem.ReportID);
                     Assert.Equal(new int?[] { null, null, null, null, null }, new[] { lReport.PredecessorID, lReport.RootID, lItem.PredecessorID, lItem.RootID, lItem.ParentReportItemID });
-                    Assert.Equal(lMain.Departments.Single(s => s.DepartmentShort == "D").DepartmentID, lMain.EmployeeProjectData.Single(s => s.EmployeeShort == "E").DepartmentID);
+                    // O is not copied; E2 takes the target's default department.
+                    Assert.Equal(new[] { lMain.Departments.Single(s => s.DepartmentShort == "D").DepartmentID, Department.GetDefaultDepartment(lMain).DepartmentID },
+                        new[] { lMain.EmployeeProjectData.Single(s => s.EmployeeShort == "E").DepartmentID, lMain.EmployeeProjectData.Single(s => s.EmployeeShort == "E2").DepartmentID });
+                    Assert.False(lMain.Departments.Any(s => s.DepartmentShort == "O"));
                 }
             }
         }
