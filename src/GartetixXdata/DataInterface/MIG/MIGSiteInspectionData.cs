@@ -79,22 +79,22 @@ namespace GartetixXdata.DataInterface.MIG {
         public string IST_Koordinaten_Standortbegehung_Formattted
         {
             get {
-                List<string> L = new List<string>();
+                List<string> lParts = new List<string>();
                 if (!string.IsNullOrWhiteSpace(IST_Koordinaten_Standortbegehung_Latitude))
                 {
                     // Latitude is shown as the north component, so with Latitude "52.52" and
                     // Longitude "13.40" the result is "Nord: 52.52 Ost: 13.40". The value is
                     // inserted as entered, without rounding or unit handling.
-                    L.Add(string.Format("Nord: {0}" , IST_Koordinaten_Standortbegehung_Latitude));
+                    lParts.Add(string.Format("Nord: {0}" , IST_Koordinaten_Standortbegehung_Latitude));
                 }
                 if (!string.IsNullOrWhiteSpace(IST_Koordinaten_Standortbegehung_Longitude))
                 {
-                    L.Add(string.Format("Ost: {0}", IST_Koordinaten_Standortbegehung_Longitude));
+                    lParts.Add(string.Format("Ost: {0}", IST_Koordinaten_Standortbegehung_Longitude));
                 }
 
                 // Omits an empty half, so output can be "Nord: x Ost: y", only "Nord: x", only
                 // "Ost: y", or an empty string when both are null or whitespace; never null.
-                return string.Join(' ', L);
+                return string.Join(' ', lParts);
 
             }
         }
@@ -117,17 +117,17 @@ namespace GartetixXdata.DataInterface.MIG {
         public string Geographische_Daten_AP_Strom_Formatted
         {
             get {
-                List<string> L = new List<string>();
+                List<string> lParts = new List<string>();
                 if (!string.IsNullOrWhiteSpace(Geographische_Daten_AP_Strom_N))
                 {
-                    L.Add(string.Format("Nord: {0}", Geographische_Daten_AP_Strom_N));
+                    lParts.Add(string.Format("Nord: {0}", Geographische_Daten_AP_Strom_N));
                 }
                 if (!string.IsNullOrWhiteSpace(Geographische_Daten_AP_Strom_E))
                 {
-                    L.Add(string.Format("Ost: {0}", Geographische_Daten_AP_Strom_E));
+                    lParts.Add(string.Format("Ost: {0}", Geographische_Daten_AP_Strom_E));
                 }
 
-                return string.Join(' ', L);
+                return string.Join(' ', lParts);
 
             }
         }
@@ -140,17 +140,17 @@ namespace GartetixXdata.DataInterface.MIG {
         {
             get
             {
-                List<string> L = new List<string>();
+                List<string> lParts = new List<string>();
                 if (!string.IsNullOrWhiteSpace(Geographische_Daten_AP_Breitband_N))
                 {
-                    L.Add(string.Format("Nord: {0}", Geographische_Daten_AP_Breitband_N));
+                    lParts.Add(string.Format("Nord: {0}", Geographische_Daten_AP_Breitband_N));
                 }
                 if (!string.IsNullOrWhiteSpace(Geographische_Daten_AP_Breitband_E))
                 {
-                    L.Add(string.Format("Ost: {0}", Geographische_Daten_AP_Breitband_E));
+                    lParts.Add(string.Format("Ost: {0}", Geographische_Daten_AP_Breitband_E));
                 }
 
-                return string.Join(' ', L);
+                return string.Join(' ', lParts);
 
             }
         }
