@@ -866,7 +866,7 @@ group by CollectionLong, CollectionShort, FolderShort, FolderLong, ProjectShort,
                                                 if (lBundesland.AttributeOptionID.HasValue) {
                                                     lOptionId                       = lBundesland.AttributeOptionID.Value;
                                                 } else if (!string.IsNullOrWhiteSpace(lBundesland.Value)) {
-                                                    Int32.TryParse(lBundesland.Value.ToString(), out lOptionId);
+                                                    Int32.TryParse(lBundesland.Value, out lOptionId);
                                                 }
                                                 if (lOptionId > 0) {
                                                     lBundesland_Option          = aContext.AttributeOptions.FirstOrDefault(s => s.AttributeOptionID == lOptionId);
@@ -896,7 +896,7 @@ group by CollectionLong, CollectionShort, FolderShort, FolderLong, ProjectShort,
                                                     if (lLandkreis.AttributeOptionID.HasValue) {
                                                         lOptionId                       = lLandkreis.AttributeOptionID.Value;
                                                     } else if (!string.IsNullOrWhiteSpace(lLandkreis.Value)) {
-                                                        Int32.TryParse(lLandkreis.Value.ToString(), out lOptionId);
+                                                        Int32.TryParse(lLandkreis.Value, out lOptionId);
                                                     }
                                                     if (lOptionId > 0) {
                                                         lLandkreis_Option           = aContext.AttributeOptions.FirstOrDefault(s => s.AttributeOptionID == lOptionId);
