@@ -769,7 +769,7 @@ group by CollectionLong, CollectionShort, FolderShort, FolderLong, ProjectShort,
         /// </summary>
         public static GartetixXdata.DataInterface.MIG.MIGSiteInspectionData GetSELRAZOSiteInspectionData(CurrentUserEnvironment aEnvironment, Entities aContext, int aReportCollectionId) {
             // Fields that no matching report item supplies stay at whatever default
-            // SELRAZOSiteInspectionData gives them.
+            // MIGSiteInspectionData gives them.
             GartetixXdata.DataInterface.MIG.MIGSiteInspectionData lReturn = new GartetixXdata.DataInterface.MIG.MIGSiteInspectionData();
             try {
                 // Reports and Folder.Project are loaded eagerly because both are read directly
@@ -1023,7 +1023,7 @@ group by CollectionLong, CollectionShort, FolderShort, FolderLong, ProjectShort,
                                                                     "Eigentuemer Item already found, duplicate discovered");
                                             }
                                             #endregion Eigentuemer ("Eigentümer (ET)", "ET Anschrift")
-                                            #region Ansprechpartner_SELRAZO ("Bearbeiter")
+                                            #region Ansprechpartner_MIG ("Bearbeiter")
                                             if (string.IsNullOrWhiteSpace(lReturn.Ansprechpartner_MIG)) {
                                                 // Only the first involved entity of the item is used
                                                 // for the contact.
@@ -1061,7 +1061,7 @@ group by CollectionLong, CollectionShort, FolderShort, FolderLong, ProjectShort,
                                                                     "SELRAZO_Reporting.GetSELRAZOSiteInspectionData",
                                                                     "Ansprechpartner_SELRAZO Item already found, duplicate discovered");
                                             }
-                                            #endregion Ansprechpartner_SELRAZO ("Bearbeiter")
+                                            #endregion Ansprechpartner_MIG ("Bearbeiter")
                                         }
                                     }
                                     if (lMeilenstein_Anfrage_Anbindung_Strom != null) {
