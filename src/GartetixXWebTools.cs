@@ -45,8 +45,8 @@ namespace Gartetix.GartetixX.DataIO
 					// Closing brackets in the sheet name are doubled so the name stays inside the
 					// bracketed identifier; the "$" suffix addresses the worksheet rather than a
 					// named range.
-					OleDbDataAdapter myCommand = new OleDbDataAdapter("SELECT * FROM [" + aWorksheetName?.Replace("]", "]]") + "$] ", connection);
-					myCommand.Fill(loDataTable);
+					OleDbDataAdapter adapter = new OleDbDataAdapter("SELECT * FROM [" + aWorksheetName?.Replace("]", "]]") + "$] ", connection);
+					adapter.Fill(loDataTable);
 					return loDataTable;
 				}
 				catch (Exception)
@@ -70,7 +70,7 @@ namespace Gartetix.GartetixX.DataIO
 			try
 			{
 				string lMD5OfFileName = PasswordHash.CreateHash(aFileNameAndExtension);
-				string prodTable = "insert into [StoredDocumentsDownload] ([ID], [BinaryDocument], [CreationDate], [FileName], [HashCode]) " +
+				string lInsertSql = "insert into [StoredDocumentsDownload] ([ID], [BinaryDocument], [CreationDate], [FileName], [HashCode]) " +
 				" output inserted.[ID]" +
 				" values (newid(), @originalBinary, getdate(), @fileName, @hashCode);";
 
@@ -81,20 +81,20 @@ namespace Gartetix.GartetixX.DataIO
 
 				using (SqlConnection conn = new SqlConnection(lPath))
 				{
-					using (SqlCommand catalogEntryCommand = new SqlCommand(prodTable, conn))
+					using (SqlCommand insertCommand = new SqlCommand(lInsertSql, conn))
 					{
-						if (catalogEntryCommand.Connection.State != ConnectionState.Open)
-							catalogEntryCommand.Connection.Open();
+						if (insertCommand.Connection.State != ConnectionState.Open)
+							insertCommand.Connection.Open();
 
-						catalogEntryCommand.Parameters.Clear();
-						catalogEntryCommand.Parameters.AddWithValue("@originalBinary", aBinary);
-						catalogEntryCommand.Parameters.AddWithValue("@fileName", aFileNameAndExtension);
-						catalogEntryCommand.Parameters.AddWithValue("@hashCode", lMD5OfFileName);
+						insertCommand.Parameters.Clear();
+						insertCommand.Parameters.AddWithValue("@originalBinary", aBinary);
+						insertCommand.Parameters.AddWithValue("@fileName", aFileNameAndExtension);
+						insertCommand.Parameters.AddWithValue("@hashCode", lMD5OfFileName);
 
 						// The link is the inserted row's new ID, a hyphen, then the file-name
 						// hash; the base URL is prepended unchanged, so it must carry any
 						// separator the link needs.
-						string lInsertedID = catalogEntryCommand.ExecuteScalar().ToString() + "-" + lMD5OfFileName;
+						string lInsertedID = insertCommand.ExecuteScalar().ToString() + "-" + lMD5OfFileName;
 
 						// The clipboard is written only after the insert returns an ID.
 						Clipboard.SetText(lUrl + lInsertedID);
