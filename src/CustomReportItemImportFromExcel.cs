@@ -529,11 +529,11 @@ namespace Gartetix.GartetixX.DataIO
 
                     // a) Generate tasks for all items of those ID's where more than one
 
-                    int lID = _attributes.FirstOrDefault().AttributeID;
+                    int lAttributeID = _attributes.FirstOrDefault().AttributeID;
 
                     // Reloaded from the database, so grouping also covers items that existed
                     // before this import, not only the new ones.
-                    _attributeValues = _context.ReportItemAttributeValues.Where(s => s.AttributeID == lID).ToList();
+                    _attributeValues = _context.ReportItemAttributeValues.Where(s => s.AttributeID == lAttributeID).ToList();
 
                     // Keeps the values held by at least two different report items. Each such
                     // value gets one task.
