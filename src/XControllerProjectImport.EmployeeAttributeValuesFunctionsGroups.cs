@@ -188,10 +188,10 @@ namespace Gartetix.GartetixX.DataIO
 						// Handling the IsDefault issue over here.
 						if (createdEmployeeFunction.IsDefault && !currentEmployeeFunction.IsDefault)
 						{
-							foreach (EmployeeFunction fun in aWritingContext.EmployeeFunctions.Where(s => s.EmployeeProjectDataID == createdEmployeeFunction.EmployeeProjectDataID).ToList())
+							foreach (EmployeeFunction otherEmployeeFunction in aWritingContext.EmployeeFunctions.Where(s => s.EmployeeProjectDataID == createdEmployeeFunction.EmployeeProjectDataID).ToList())
 							{
-								fun.IsDefault = false;
-								aWritingContext.Entry(fun).State = EntityState.Modified;
+								otherEmployeeFunction.IsDefault = false;
+								aWritingContext.Entry(otherEmployeeFunction).State = EntityState.Modified;
 							}
 							currentEmployeeFunction.IsDefault = true;
 						}
@@ -216,10 +216,10 @@ namespace Gartetix.GartetixX.DataIO
 						// A new default function takes the default from the existing ones.
 						if (createdEmployeeFunction.IsDefault)
 						{
-							foreach (EmployeeFunction fun in aWritingContext.EmployeeFunctions.Where(s => s.EmployeeProjectDataID == createdEmployeeFunction.EmployeeProjectDataID).ToList())
+							foreach (EmployeeFunction otherEmployeeFunction in aWritingContext.EmployeeFunctions.Where(s => s.EmployeeProjectDataID == createdEmployeeFunction.EmployeeProjectDataID).ToList())
 							{
-								fun.IsDefault = false;
-								aWritingContext.Entry(fun).State = EntityState.Modified;
+								otherEmployeeFunction.IsDefault = false;
+								aWritingContext.Entry(otherEmployeeFunction).State = EntityState.Modified;
 							}
 						}
 

@@ -44,13 +44,13 @@ namespace Gartetix.GartetixX.DataIO
                     OldSourceProjectId = lCreatedProject.ProjectNumber;
 
                     var i = 1;
-                    var bez = lCreatedProject.ProjectShort;
+                    var projectShort = lCreatedProject.ProjectShort;
                     // ProjectShort must not already be used by any project in the target database.
                     // Each pass queries it again, so "ABC" becomes "ABC_(1)", then "ABC_(2)",
                     // until a free name is found.
                     while (aWritingContext.Projects.Any(p => p.ProjectShort == lCreatedProject.ProjectShort))
                     {
-                        lCreatedProject.ProjectShort = $"{bez}_({i})";
+                        lCreatedProject.ProjectShort = $"{projectShort}_({i})";
                         i += 1;
                     }
 
@@ -229,12 +229,12 @@ namespace Gartetix.GartetixX.DataIO
                         // Assign identical ProjectID to target Project and use it to import rights from Card
                         // Copy Project Values from Project Card
                         var i = 1;
-                        var bez = lExistingProject.ProjectShort;
+                        var projectShort = lExistingProject.ProjectShort;
                         // The project's own row is left out so that it can keep its current short
                         // name without being renamed.
                         while (aWritingContext.Projects.Any(p => p.ProjectShort == lExistingProject.ProjectShort && p.ProjectID != aTargetProjectID))
                         {
-                            lExistingProject.ProjectShort = $"{bez}_({i})";
+                            lExistingProject.ProjectShort = $"{projectShort}_({i})";
                             i += 1;
                         }
                         // The detached source project is given the target's key and marked
@@ -356,12 +356,12 @@ namespace Gartetix.GartetixX.DataIO
                     {
                         // check if target project contains textblock-templates with identical names
                         var i = 1;
-                        String bfd = createdTextBlockTemplate.TextBlockTemplateName;
+                        String templateName = createdTextBlockTemplate.TextBlockTemplateName;
                         // The loop appends _(1), _(2) and so on until no template in the target
                         // project has that name. Each attempt queries the database.
                         while (aWritingContext.TextBlockTemplates.Any(t => t.ProjectID == aTargetProjectID && t.TextBlockTemplateName == createdTextBlockTemplate.TextBlockTemplateName))
                         {
-                            createdTextBlockTemplate.TextBlockTemplateName = $"{bfd}_({i})";
+                            createdTextBlockTemplate.TextBlockTemplateName = $"{templateName}_({i})";
                             i += 1;
                         }
 

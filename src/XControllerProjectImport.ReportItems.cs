@@ -57,13 +57,13 @@ namespace Gartetix.GartetixX.DataIO
                 lReportItems.RemoveAll((ReportItem x) => !aSourceReportIDs.Contains(x.ReportID));
                 int[] lOldIDs = new int[lReportItems.Count];
                 int?[] lPredecessorID = new int?[lReportItems.Count];
-                int z = 0;
+                int i = 0;
                 foreach (ReportItem xItem in lReportItems)
                 {
-                    lOldIDs[z] = xItem.ReportItemID;
-                    lPredecessorID[z] = xItem.PredecessorID;
+                    lOldIDs[i] = xItem.ReportItemID;
+                    lPredecessorID[i] = xItem.PredecessorID;
                     lOldID.Add(xItem.ReportItemID);
-                    z++;
+                    i++;
                     // A report with no entry in the mapping keeps its source ReportID.
                     if (ReportMapping.Any() && ReportMapping.ContainsKey(xItem.ReportID))
                     {
@@ -105,7 +105,7 @@ namespace Gartetix.GartetixX.DataIO
 
 
                     // Clear the predecessor, both key and navigation, so the first insert does not
-                    // carry source-database IDs. The old value is kept in lPredecessorID[z] and is
+                    // carry source-database IDs. The old value is kept in lPredecessorID[i] and is
                     // translated after the save.
                     xItem.PredecessorID = null;
                     xItem.Predecessor = null;
@@ -126,17 +126,17 @@ namespace Gartetix.GartetixX.DataIO
 
 
                 Dictionary<ReportItem, int?> lPreds = new Dictionary<ReportItem, int?>();
-                z = 0;
+                i = 0;
                 foreach (ReportItem xItem in lReportItems)
                 {
                     // Map each source ReportItemID to the key the database assigned on the first
                     // SaveChanges. lOldIDs is filled in list order and the list is not reordered
-                    // between the two loops, so index z pairs each new key with its old one; for
+                    // between the two loops, so index i pairs each new key with its old one; for
                     // example old 57 saved as new 812 gives ReportItemMapping[57] = 812. Adding an
                     // old ID that is already mapped throws.
-                    ReportItemMapping.Add(lOldIDs[z], xItem.ReportItemID);
-                    lPreds.Add(xItem, lPredecessorID[z]);
-                    z++;
+                    ReportItemMapping.Add(lOldIDs[i], xItem.ReportItemID);
+                    lPreds.Add(xItem, lPredecessorID[i]);
+                    i++;
                     // Note which new items hold image or involved-party ID lists. Those lists can
                     // only be translated after the images and involved entities have been
                     // imported, further below.
