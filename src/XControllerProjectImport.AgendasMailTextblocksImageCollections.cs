@@ -28,15 +28,15 @@ namespace Gartetix.GartetixX.DataIO
 				// AsNoTracking keeps these entities out of the reading context, so they can be
 				// added to the writing context as new rows. The whole table is loaded and filtered
 				// in memory.
-				List<ReportCollectionDefaultAgendaTextblock> lTables = aReadingContext.ReportCollectionDefaultAgendaTextblocks.AsNoTracking().ToList();
+				List<ReportCollectionDefaultAgendaTextblock> lAgendaDefaultTextblocks = aReadingContext.ReportCollectionDefaultAgendaTextblocks.AsNoTracking().ToList();
 
 				// Only rows belonging to the requested report collections are kept. With an empty
 				// ID list nothing is added, and the save below writes nothing.
-				lTables.RemoveAll(x => !aSourceReportCollectionIDs.Contains(x.ReportCollectionID));
+				lAgendaDefaultTextblocks.RemoveAll(x => !aSourceReportCollectionIDs.Contains(x.ReportCollectionID));
 
 
 
-				foreach (var lEntity in lTables)
+				foreach (var lEntity in lAgendaDefaultTextblocks)
 				{
 					// IDs without an entry in a mapping are left unchanged.
 					if (TextBlockTemplateMapping.Any() && TextBlockTemplateMapping.ContainsKey(lEntity.TextBlockTemplateID))
@@ -87,18 +87,18 @@ namespace Gartetix.GartetixX.DataIO
 			{
 				aEnvironment.Log(Gartetix.GartetixX.Log.ErrorLogLevel.Information, "GartetixXProjectImport", string.Format("Importing Agendas."));
 
-				List<Agenda> lTables = aReadingContext.Agendas.AsNoTracking().ToList();
+				List<Agenda> lAgendas = aReadingContext.Agendas.AsNoTracking().ToList();
 
-				lTables.RemoveAll(x =>  !aSourceReportCollectionIDs.Contains(x.ReportCollectionID));
+				lAgendas.RemoveAll(x =>  !aSourceReportCollectionIDs.Contains(x.ReportCollectionID));
 
 				// Source agenda IDs are captured before SaveChanges. After the save, the same
 				// objects carry the new IDs, so index i in both arrays pairs an old ID with its
 				// new one.
-				int[] lSourceAgendaIDs = lTables.Select(x => x.AgendaID).ToArray();
+				int[] lSourceAgendaIDs = lAgendas.Select(x => x.AgendaID).ToArray();
 
 			
 
-				foreach (var lEntity in lTables)
+				foreach (var lEntity in lAgendas)
 				{
 					if (ReportMapping.Any()  && lEntity.ReportID.HasValue && ReportMapping.ContainsKey(lEntity.ReportID.Value))
 						lEntity.ReportID = ReportMapping[lEntity.ReportID.Value];
@@ -128,7 +128,7 @@ namespace Gartetix.GartetixX.DataIO
 
 				// Read after SaveChanges from the same list in the same order, so these are the
 				// new IDs matching lSourceAgendaIDs.
-				int[] lNewAgendaIDs = lTables.Select(x => x.AgendaID).ToArray();
+				int[] lNewAgendaIDs = lAgendas.Select(x => x.AgendaID).ToArray();
 
 				//Add to the mapping dictionary
 				for (int i = 0; i < lSourceAgendaIDs.Length && i < lNewAgendaIDs.Length; ++i)
@@ -139,7 +139,7 @@ namespace Gartetix.GartetixX.DataIO
 				}
 
 				// Releases the list. From here on only the ID arrays are needed.
-				lTables = null;
+				lAgendas = null;
 
 				aReadingContext.DetachAll();
 
@@ -169,15 +169,15 @@ namespace Gartetix.GartetixX.DataIO
 			{
 				aEnvironment.Log(Gartetix.GartetixX.Log.ErrorLogLevel.Information, "GartetixXProjectImport", string.Format("Importing AgendaProjectDatas."));
 
-				List<AgendaProjectData> lTables = aReadingContext.AgendaProjectDatas.AsNoTracking().ToList();
+				List<AgendaProjectData> lAgendaProjectDatas = aReadingContext.AgendaProjectDatas.AsNoTracking().ToList();
 
 				// Filtered by source agenda IDs, because this runs before AgendaID is remapped
 				// below.
-				lTables.RemoveAll(x => !aSourceAgendaIDs.Contains(x.AgendaID));
+				lAgendaProjectDatas.RemoveAll(x => !aSourceAgendaIDs.Contains(x.AgendaID));
 
 
 
-				foreach (var lEntity in lTables)
+				foreach (var lEntity in lAgendaProjectDatas)
 				{
 					// An EmployeeProjectDataID without a mapping keeps its source value.
 					if (EmployeeProjectDataMapping.Any() && EmployeeProjectDataMapping.ContainsKey(lEntity.EmployeeProjectDataID))
@@ -219,15 +219,15 @@ namespace Gartetix.GartetixX.DataIO
 			{
 				aEnvironment.Log(Gartetix.GartetixX.Log.ErrorLogLevel.Information, "GartetixXProjectImport", string.Format("Importing AgendaTextBlocks."));
 
-				List<AgendaTextBlock> lTables = aReadingContext.AgendaTextBlocks.AsNoTracking().ToList();
+				List<AgendaTextBlock> lAgendaTextBlocks = aReadingContext.AgendaTextBlocks.AsNoTracking().ToList();
 
 				// Filtered by source agenda IDs, because AgendaID is still the source value at
 				// this point.
-				lTables.RemoveAll(x => !aSourceAgendaIDs.Contains(x.AgendaID));
+				lAgendaTextBlocks.RemoveAll(x => !aSourceAgendaIDs.Contains(x.AgendaID));
 
 
 
-				foreach (var lEntity in lTables)
+				foreach (var lEntity in lAgendaTextBlocks)
 				{
 					if (TextBlockTemplateMapping.Any() && TextBlockTemplateMapping.ContainsKey(lEntity.TextBlockTemplateID))
 						lEntity.TextBlockTemplateID = TextBlockTemplateMapping[lEntity.TextBlockTemplateID];
@@ -268,14 +268,14 @@ namespace Gartetix.GartetixX.DataIO
 			{
 				aEnvironment.Log(Gartetix.GartetixX.Log.ErrorLogLevel.Information, "GartetixXProjectImport", string.Format("Importing ReportCollectionDefaultMailTextblocks."));
 
-				List<ReportCollectionDefaultMailTextblock> lTables = aReadingContext.ReportCollectionDefaultMailTextblocks.AsNoTracking().ToList();
+				List<ReportCollectionDefaultMailTextblock> lMailTextblocks = aReadingContext.ReportCollectionDefaultMailTextblocks.AsNoTracking().ToList();
 
 				// Only mail text blocks of the requested source report collections are copied.
-				lTables.RemoveAll(x => !aSourceReportCollectionIDs.Contains(x.ReportCollectionID));
+				lMailTextblocks.RemoveAll(x => !aSourceReportCollectionIDs.Contains(x.ReportCollectionID));
 
 
 
-				foreach (var lEntity in lTables)
+				foreach (var lEntity in lMailTextblocks)
 				{
 					if (TextBlockTemplateMapping.Any() && TextBlockTemplateMapping.ContainsKey(lEntity.TextBlockTemplateID))
 						lEntity.TextBlockTemplateID = TextBlockTemplateMapping[lEntity.TextBlockTemplateID];
@@ -317,21 +317,21 @@ namespace Gartetix.GartetixX.DataIO
 			{
 				aEnvironment.Log(Gartetix.GartetixX.Log.ErrorLogLevel.Information, "GartetixXProjectImport", string.Format("Creating new ImageCollection for Import."));
 
-				List<ImageCollection> lTables = aReadingContext.ImageCollections.AsNoTracking().ToList();
+				List<ImageCollection> lImageCollections = aReadingContext.ImageCollections.AsNoTracking().ToList();
 
 				// Only collections in the requested source folders are copied. The FolderID is
 				// remapped to the target folder below.
-				lTables.RemoveAll(x => !aSourceFolderIDs.Contains(x.FolderID));
+				lImageCollections.RemoveAll(x => !aSourceFolderIDs.Contains(x.FolderID));
 
 				// Source IDs are captured before SaveChanges. The same entity objects then receive
 				// the store-generated IDs, so position i in both arrays pairs an old ID with its
 				// new one.
-				int[] lSourceImageCollectionIDs = lTables.Select(x => x.ImageCollectionID).ToArray();
+				int[] lSourceImageCollectionIDs = lImageCollections.Select(x => x.ImageCollectionID).ToArray();
 
 			
 
 
-				foreach (var lCreatedImageCollection in lTables)
+				foreach (var lCreatedImageCollection in lImageCollections)
 				{
 					
 					
@@ -392,7 +392,7 @@ namespace Gartetix.GartetixX.DataIO
 
 				// Reads the IDs assigned by SaveChanges from the same objects, in the same list
 				// order as lSourceImageCollectionIDs.
-				int[] lNewImageCollectionIDs = lTables.Select(x => x.ImageCollectionID).ToArray();
+				int[] lNewImageCollectionIDs = lImageCollections.Select(x => x.ImageCollectionID).ToArray();
 
 				//Add to the mapping dictionary
 				for (int i = 0; i < lSourceImageCollectionIDs.Length && i < lNewImageCollectionIDs.Length; ++i)
@@ -402,7 +402,7 @@ namespace Gartetix.GartetixX.DataIO
 					ImageCollectionMapping.Add(lSourceImageCollectionIDs[i], lNewImageCollectionIDs[i]);
 				}
 
-				lTables = null;
+				lImageCollections = null;
 
 				aReadingContext.DetachAll();
 

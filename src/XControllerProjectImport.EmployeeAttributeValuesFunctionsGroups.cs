@@ -355,12 +355,12 @@ namespace Gartetix.GartetixX.DataIO
 						.AsNoTracking().Select(c => c.EmployeeProjectDataGroupID);
 
 				// Create Database Connection to fill DataTable
-				String csvConnectionString = new SqlCeConnectionStringBuilder { Password = SqlConstants.ExportPassword, DataSource = aImportSourcePath }.ConnectionString;
+				String connectionString = new SqlCeConnectionStringBuilder { Password = SqlConstants.ExportPassword, DataSource = aImportSourcePath }.ConnectionString;
 
 				// The link table is read straight from the export file at aImportSourcePath,
 				// opened with the export password. The whole result is buffered into a DataTable
 				// before the connection is closed.
-				using SqlCeConnection sqlConnection = new SqlCeConnection(csvConnectionString);
+				using SqlCeConnection sqlConnection = new SqlCeConnection(connectionString);
 				DataTable resultsTable = new DataTable();
 
 				sqlCommand = new SqlCeCommand("", sqlConnection);

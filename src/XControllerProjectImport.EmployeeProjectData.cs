@@ -75,7 +75,7 @@ public static partial class XControllerProjectImport
                         && x.UseStandardEmployeeShort &&
                         x.Employee.EmployeeShort == createdEmployeeProjectData.EmployeeShort)) == false)
                 {
-                    var lExistingAddressCount = 1;
+                    var lSuffixNumber = 1;
 
                     // The original short name is kept so each suffix replaces the previous one
                     // instead of piling up, giving "AB_(2)" rather than "AB_(1)_(2)".
@@ -91,8 +91,8 @@ public static partial class XControllerProjectImport
                                                                         && f.EmployeeShort ==
                                                                         createdEmployeeProjectData.EmployeeShort))
                     {
-                        createdEmployeeProjectData.EmployeeShort = tempShort + "_(" + lExistingAddressCount + ")";
-                        lExistingAddressCount++;
+                        createdEmployeeProjectData.EmployeeShort = tempShort + "_(" + lSuffixNumber + ")";
+                        lSuffixNumber++;
                     }
 
                     if (DepartmentMapping.Any() &&

@@ -47,8 +47,8 @@ namespace Gartetix.GartetixX.DataIO
 
 
                 List<ReportItem> lReportItems = new List<ReportItem>();
-                List<int> lImages = new List<int>();
-                List<int> lInvolved = new List<int>();
+                List<int> lItemIDsWithImageIDs = new List<int>();
+                List<int> lItemIDsWithInvolvedIDs = new List<int>();
                 List<int> lOldID = new List<int>();
                 // The whole table is loaded and then filtered in memory. These entities are
                 // tracked by the reading context, and their keys are changed in place before being
@@ -142,11 +142,11 @@ namespace Gartetix.GartetixX.DataIO
                     // imported, further below.
                     if (!string.IsNullOrWhiteSpace(xItem.HistoricItemIdsToNotPrintImagesAsString))
                     {
-                        lImages.Add(xItem.ReportItemID);
+                        lItemIDsWithImageIDs.Add(xItem.ReportItemID);
                     }
                     if (!string.IsNullOrWhiteSpace(xItem.HistoricInvolvedIdsToBeCrossedThroughDateTimeAsString))
                     {
-                        lInvolved.Add(xItem.ReportItemID);
+                        lItemIDsWithInvolvedIDs.Add(xItem.ReportItemID);
                     }
                 }
 
@@ -201,7 +201,7 @@ namespace Gartetix.GartetixX.DataIO
                 {
                     Guid lGuid = Guid.NewGuid();
 
-                    SearchValue.InsertData(lGuid, lImages, aWritingContext.Database.Connection, aWritingContext.Database.CurrentTransaction);
+                    SearchValue.InsertData(lGuid, lItemIDsWithImageIDs, aWritingContext.Database.Connection, aWritingContext.Database.CurrentTransaction);
                     var searchvalues = aWritingContext.SearchValues.Where(sv => sv.Guid == lGuid).Select(sv => sv.IntValue);
                     lReportItems = aWritingContext.ReportItems.Where(s => searchvalues.Contains(s.ReportItemID)).ToList();
 
@@ -239,7 +239,7 @@ namespace Gartetix.GartetixX.DataIO
                 {
                     Guid lGuid = Guid.NewGuid();
 
-                    SearchValue.InsertData(lGuid, lInvolved, aWritingContext.Database.Connection, aWritingContext.Database.CurrentTransaction);
+                    SearchValue.InsertData(lGuid, lItemIDsWithInvolvedIDs, aWritingContext.Database.Connection, aWritingContext.Database.CurrentTransaction);
                     var searchvalues = aWritingContext.SearchValues.Where(sv => sv.Guid == lGuid).Select(sv => sv.IntValue);
                     lReportItems = aWritingContext.ReportItems.Where(s => searchvalues.Contains(s.ReportItemID)).ToList();
 

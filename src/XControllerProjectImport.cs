@@ -59,7 +59,7 @@ namespace Gartetix.GartetixX.DataIO
                     // With automatic detection off, every SaveChanges in this import must be
                     // preceded by an explicit DetectChanges, or modified entities are not written.
                     writingContext.Configuration.AutoDetectChangesEnabled = false;
-                    var _lNewOldProjektId = -1;
+                    var lNewProjectNumber = -1;
                     using (DbContextTransaction lTransToImport = writingContext.Database.BeginTransaction())
                     {
                         using (Entities readingContext = XDatabaseGenerator.Get_Entities(aImportSourcePath, SqlConstants.ExportPassword))
@@ -119,13 +119,13 @@ namespace Gartetix.GartetixX.DataIO
                             }
                         }
                         var lNewProject = writingContext.Projects.Include(s => s.UserRightsProject).FirstOrDefault(x => x.ProjectID == ProjectID);
-                        _lNewOldProjektId = writingContext.Projects.Select(s => s.ProjectNumber).Max() + 1;
+                        lNewProjectNumber = writingContext.Projects.Select(s => s.ProjectNumber).Max() + 1;
                         // The new project number is one above the current highest. For example, a
                         // highest number of 41 gives 42.
-                        lNewProject.ProjectNumber = _lNewOldProjektId;
+                        lNewProject.ProjectNumber = lNewProjectNumber;
                         writingContext.Entry(lNewProject).State = EntityState.Modified;
 
-                        var lTableUpgradesToBeRemoved = writingContext.TableUpgrades.Where(s => s.EntityId == _lNewOldProjektId).ToList();
+                        var lTableUpgradesToBeRemoved = writingContext.TableUpgrades.Where(s => s.EntityId == lNewProjectNumber).ToList();
                         // Entries that also exist in the source file are kept here. The loop below
                         // then skips them as already present instead of adding them again.
                         lTableUpgradesToBeRemoved.RemoveAll(s => lTableUpgradesToCheck.Any(p => p.TableUpgradeKey == s.TableUpgradeKey));
@@ -139,12 +139,12 @@ namespace Gartetix.GartetixX.DataIO
 
                         foreach (var existingTableUpgrade in lTableUpgradesToCheck)
                         {
-                            var lNewUpgrade = writingContext.TableUpgrades.FirstOrDefault(s => s.TableUpgradeKey == existingTableUpgrade.TableUpgradeKey && s.IsGartetixXUpgrade == existingTableUpgrade.IsGartetixXUpgrade && s.EntityId == _lNewOldProjektId);
+                            var lNewUpgrade = writingContext.TableUpgrades.FirstOrDefault(s => s.TableUpgradeKey == existingTableUpgrade.TableUpgradeKey && s.IsGartetixXUpgrade == existingTableUpgrade.IsGartetixXUpgrade && s.EntityId == lNewProjectNumber);
                             if (lNewUpgrade == null)
                             {
                                 // Source upgrade entries are re-keyed to the project number
                                 // computed above before they are added to the main database.
-                                existingTableUpgrade.EntityId = _lNewOldProjektId;
+                                existingTableUpgrade.EntityId = lNewProjectNumber;
                                 writingContext.TableUpgrades.Add(existingTableUpgrade);
                             }
                         }
@@ -309,7 +309,7 @@ namespace Gartetix.GartetixX.DataIO
 
                 // Captured before SaveChanges, because saving an added entity overwrites its
                 // DepartmentID with the identity the target database assigns.
-                var lCreatedDepartmentIDs = lDepartments.Select(x => x.DepartmentID).ToArray();
+                var lSourceDepartmentIDs = lDepartments.Select(x => x.DepartmentID).ToArray();
                 var lDepartmentIDsWithoutCompany = lDepartments.Where(x => !x.CompanyProjectData.Any()).Select(x => x.DepartmentID).ToArray();
                 // The source's default department (empty short and long names) is never copied. It
                 // maps onto the target's own default department instead, and only once across
@@ -327,7 +327,7 @@ namespace Gartetix.GartetixX.DataIO
                     // must already be in CompanyProjectDataMapping, or the indexer throws and the
                     // import fails.
                     int newCompanyIdForDepartment = CompanyProjectDataMapping[createdDepartment.CompanyProjectData.FirstOrDefault().CompanyProjectDataID];
-                    var lOldDept = aWritingContext.CompanyProjectData.FirstOrDefault(s => s.CompanyProjectDataID == newCompanyIdForDepartment);
+                    var lTargetCompanyProjectData = aWritingContext.CompanyProjectData.FirstOrDefault(s => s.CompanyProjectDataID == newCompanyIdForDepartment);
 
                     // A new department is added unless addresses are being replaced and the target
                     // company already has a department with the same short name. In that case the
@@ -348,7 +348,7 @@ namespace Gartetix.GartetixX.DataIO
                         createdDepartment.CompanyProjectData = new List<CompanyProjectData>();
                         // Links the new department to the target-side company row instead of the
                         // source one, so no copy of the company is inserted.
-                        createdDepartment.CompanyProjectData.Add(lOldDept);
+                        createdDepartment.CompanyProjectData.Add(lTargetCompanyProjectData);
                         aWritingContext.Departments.Add(createdDepartment);
                     }
                     else
@@ -384,9 +384,9 @@ namespace Gartetix.GartetixX.DataIO
                 // lDepartments keeps its order and each entry's DepartmentID was rewritten in
                 // place. For example, source ids [5, 7] that become [31, 12] give the mappings
                 // 5→31 and 7→12.
-                for (int i = 0; i < lCreatedDepartmentIDs.Length && i < lNewDepartmentIDs.Length; i++)
+                for (int i = 0; i < lSourceDepartmentIDs.Length && i < lNewDepartmentIDs.Length; i++)
                 {
-                    DepartmentMapping.Add(lCreatedDepartmentIDs[i], lDepartmentIDsWithoutCompany.Contains(lCreatedDepartmentIDs[i]) ? Department.GetDefaultDepartment(aWritingContext).DepartmentID : lNewDepartmentIDs[i]);
+                    DepartmentMapping.Add(lSourceDepartmentIDs[i], lDepartmentIDsWithoutCompany.Contains(lSourceDepartmentIDs[i]) ? Department.GetDefaultDepartment(aWritingContext).DepartmentID : lNewDepartmentIDs[i]);
                 }
 
                 lDepartments = null;
