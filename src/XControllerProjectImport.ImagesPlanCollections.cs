@@ -122,7 +122,7 @@ namespace Gartetix.GartetixX.DataIO
                 // Captured before the save because saving overwrites ImageID with the new key;
                 // these old IDs are the keys of ImageMapping and the filter for the attribute
                 // value import.
-                int[] tmpIDs = images.Select(x => x.ImageID).ToArray();
+                int[] sourceImageIDs = images.Select(x => x.ImageID).ToArray();
 
                 foreach (Image _entity in images)
                 {
@@ -149,14 +149,14 @@ namespace Gartetix.GartetixX.DataIO
                 aWritingContext.DetachAll();
 
                 // After SaveChanges the same entity objects hold their new database keys, so index
-                // i of retIDs is the new ID of the record whose old ID is tmpIDs[i]. This pairing
-                // holds only because tmpIDs was captured before the save and both arrays read the
-                // same list in the same order.
-                int[] retIDs = images.Select(x => x.ImageID).ToArray();
+                // i of newImageIDs is the new ID of the record whose old ID is sourceImageIDs[i].
+                // This pairing holds only because sourceImageIDs was captured before the save and
+                // both arrays read the same list in the same order.
+                int[] newImageIDs = images.Select(x => x.ImageID).ToArray();
 
-                for (int i = 0; i < tmpIDs.Length && i < retIDs.Length; i++)
+                for (int i = 0; i < sourceImageIDs.Length && i < newImageIDs.Length; i++)
                 {
-                    ImageMapping.Add(tmpIDs[i], retIDs[i]);
+                    ImageMapping.Add(sourceImageIDs[i], newImageIDs[i]);
                 }
 
                 images = null;
@@ -165,7 +165,7 @@ namespace Gartetix.GartetixX.DataIO
 
                 // This runs after ImageMapping is filled, because the attribute values are found
                 // by old image ID and then remapped to the new one.
-                Import_Project_ImageAttributeValues(aEnvironment, aImportSourcePath, tmpIDs, aReadingContext, aWritingContext);
+                Import_Project_ImageAttributeValues(aEnvironment, aImportSourcePath, sourceImageIDs, aReadingContext, aWritingContext);
             }
             catch (Exception)
             {
@@ -257,7 +257,7 @@ namespace Gartetix.GartetixX.DataIO
 
                 // Old IDs must be read before saving, since SaveChanges replaces PlanCollectionID
                 // with the new key.
-                int[] tmpIDs = PlanCollections.Select(x => x.PlanCollectionID).ToArray();
+                int[] sourcePlanCollectionIDs = PlanCollections.Select(x => x.PlanCollectionID).ToArray();
 
                 foreach (PlanCollection createdPlanCollection in PlanCollections)
                 {
@@ -307,14 +307,14 @@ namespace Gartetix.GartetixX.DataIO
                 aWritingContext.SaveChanges();
                 aWritingContext.DetachAll();
 
-                // SaveChanges has written the generated keys back into these objects, so retIDs
-                // lines up with tmpIDs by position. For example, old IDs [7, 9] paired with new
-                // IDs [120, 121] map 7→120 and 9→121.
-                int[] retIDs = PlanCollections.Select(x => x.PlanCollectionID).ToArray();
+                // SaveChanges has written the generated keys back into these objects, so
+                // newPlanCollectionIDs lines up with sourcePlanCollectionIDs by position. For
+                // example, old IDs [7, 9] paired with new IDs [120, 121] map 7→120 and 9→121.
+                int[] newPlanCollectionIDs = PlanCollections.Select(x => x.PlanCollectionID).ToArray();
 
-                for (int i = 0; i < tmpIDs.Length && i < retIDs.Length; i++)
+                for (int i = 0; i < sourcePlanCollectionIDs.Length && i < newPlanCollectionIDs.Length; i++)
                 {
-                    PlanCollectionMapping.Add(tmpIDs[i], retIDs[i]);
+                    PlanCollectionMapping.Add(sourcePlanCollectionIDs[i], newPlanCollectionIDs[i]);
                 }
 
                 PlanCollections = null;
@@ -323,8 +323,8 @@ namespace Gartetix.GartetixX.DataIO
 
                 // Both follow-up imports are given the old collection IDs. They rely on
                 // PlanCollectionMapping, which is filled just above.
-                Import_Project_PlanCollectionAttributeValues(aEnvironment, aImportSourcePath, tmpIDs, aReadingContext, aWritingContext);
-                Import_Project_Plans(aEnvironment, aImportSourcePath, tmpIDs, aSourceImageCollectionIDs, aReadingContext, aWritingContext);
+                Import_Project_PlanCollectionAttributeValues(aEnvironment, aImportSourcePath, sourcePlanCollectionIDs, aReadingContext, aWritingContext);
+                Import_Project_Plans(aEnvironment, aImportSourcePath, sourcePlanCollectionIDs, aSourceImageCollectionIDs, aReadingContext, aWritingContext);
             }
             catch (Exception)
             {

@@ -236,12 +236,12 @@ namespace Gartetix.GartetixX.DataIO
 
                 // Read after SaveChanges, so these are the generated keys. They pair with
                 // vSourceChapterIDs by list position.
-                int[] vReturnChapterIDs = (from x in vChapters
+                int[] vTargetChapterIDs = (from x in vChapters
                                            select x.ChapterID).ToArray();
 
-                for (int i = 0; i < vSourceChapterIDs.Length && i < vReturnChapterIDs.Length; i++)
+                for (int i = 0; i < vSourceChapterIDs.Length && i < vTargetChapterIDs.Length; i++)
                 {
-                    ChapterMapping.Add(vSourceChapterIDs[i], vReturnChapterIDs[i]);
+                    ChapterMapping.Add(vSourceChapterIDs[i], vTargetChapterIDs[i]);
                 }
 
                 // Here DetachAll runs after the keys are read, while the other methods detach

@@ -166,12 +166,12 @@ namespace Gartetix.GartetixX.DataIO {
         // SaveChanges has now given the newly added attributes their generated IDs and the updated
         // ones already carry the target ID, so this array lines up index by index with
         // sourceAttributeIDs: element 3 of both belongs to the same attribute.
-        int[] array = ((IEnumerable<int>) list.Select<Gartetix.GartetixX.Data.Attribute, int>((Func<Gartetix.GartetixX.Data.Attribute, int>) (x => x.AttributeID)).ToArray<int>()).ToArray<int>();
+        int[] targetAttributeIDs = ((IEnumerable<int>) list.Select<Gartetix.GartetixX.Data.Attribute, int>((Func<Gartetix.GartetixX.Data.Attribute, int>) (x => x.AttributeID)).ToArray<int>()).ToArray<int>();
         // The mapping relies on that positional match, so the list must not be reordered or
         // filtered between the two ID snapshots. Dictionary.Add throws on a source ID that is
         // already mapped, so a second run in the same session fails here.
-        for (int index = 0; index < sourceAttributeIDs.Length && index < array.Length; ++index)
-          XControllerProjectImport.AttributeMapping.Add(sourceAttributeIDs[index], array[index]);
+        for (int index = 0; index < sourceAttributeIDs.Length && index < targetAttributeIDs.Length; ++index)
+          XControllerProjectImport.AttributeMapping.Add(sourceAttributeIDs[index], targetAttributeIDs[index]);
         list = (List<Gartetix.GartetixX.Data.Attribute>) null;
         aReadingContext.DetachAll(true);
         // Options are imported only after AttributeMapping is filled, because each option's

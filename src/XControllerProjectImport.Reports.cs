@@ -44,7 +44,7 @@ namespace Gartetix.GartetixX.DataIO
                 aEnvironment.Log(GartetixX.Log.ErrorLogLevel.DEBUG, "GartetixXProjectImport",
                                 String.Format("Importing Reports."));
                 var _Reports = new List<Report>();
-                List<int> _ReportRestore = new List<int>();
+                List<int> _SourceReportIDs = new List<int>();
                 _Reports = aReadingContext.Reports.ToList();
                 //Restrict targets to be imported
                 _Reports.RemoveAll(x => !aSourceReportCollectionIDs.Contains(x.ReportCollectionID));
@@ -61,7 +61,7 @@ namespace Gartetix.GartetixX.DataIO
                     // The reports will only get new IDs when they are saved. We store a backup of all the predecessor ids so we can restore them when creating them
                     predecessorKeys[i] = _Report.ReportID;
                     predecessorValues[i] = _Report.PredecessorID;
-                    _ReportRestore.Add(_Report.ReportID);
+                    _SourceReportIDs.Add(_Report.ReportID);
                     i++;
 
                     // If the map is empty or has no entry for the employee, the source employee ID
@@ -171,7 +171,7 @@ namespace Gartetix.GartetixX.DataIO
                 aWritingContext.SaveChanges();
 
                 // Match old report IDs to imported Ids
-                var _Restore = new Dictionary<Report, int?>();
+                var _SourcePredecessorIDs = new Dictionary<Report, int?>();
                 i = 0;
                 foreach (var _Report in _Reports)
                 {
@@ -181,14 +181,14 @@ namespace Gartetix.GartetixX.DataIO
                         (int)predecessorKeys.GetValue(i),
                         _Report.ReportID);
 
-                    _Restore.Add(_Report, (int?)predecessorValues.GetValue(i));
+                    _SourcePredecessorIDs.Add(_Report, (int?)predecessorValues.GetValue(i));
 
                     i++;
                 }
 
                 foreach (var _Report in _Reports)
                 {
-                    var tempPredecessorId = _Restore[_Report];
+                    var tempPredecessorId = _SourcePredecessorIDs[_Report];
                     // A null or zero value means the report has no predecessor.
                     if (tempPredecessorId != null && tempPredecessorId > 0 && ReportMapping.ContainsKey((int)tempPredecessorId))
                     {
@@ -208,19 +208,19 @@ namespace Gartetix.GartetixX.DataIO
                 _Reports = null;
                 aReadingContext.DetachAll(true);
 
-                // _ReportRestore holds the source report IDs. Each child step filters by those IDs
+                // _SourceReportIDs holds the source report IDs. Each child step filters by those IDs
                 // and then maps them through ReportMapping.
                 Import_Project_ReportAttributeValues(
                     aEnvironment,
                     aImportSourcePath,
-                    _ReportRestore,
+                    _SourceReportIDs,
                     aReadingContext,
                     aWritingContext);
 
                 Import_Project_ReportTextBlocks(
                     aEnvironment,
                     aImportSourcePath,
-                    _ReportRestore,
+                    _SourceReportIDs,
                     aReadingContext,
                     aWritingContext);
 
@@ -229,7 +229,7 @@ namespace Gartetix.GartetixX.DataIO
                     aImportSourcePath,
                     aSourceProjectID,
                     aTargetProjectID,
-                    _ReportRestore,
+                    _SourceReportIDs,
                     aReadingContext,
                     aWritingContext);
 
@@ -238,21 +238,21 @@ namespace Gartetix.GartetixX.DataIO
                     aImportSourcePath,
                     aSourceProjectID,
                     aTargetProjectID,
-                    _ReportRestore,
+                    _SourceReportIDs,
                     aReadingContext,
                     aWritingContext);
 
                 Import_Project_ParticipantMailingItems(
                     aEnvironment,
                     aImportSourcePath,
-                    _ReportRestore,
+                    _SourceReportIDs,
                     aReadingContext,
                     aWritingContext);
 
                 Import_Project_ReportItems(
                     aEnvironment,
                     aImportSourcePath,
-                    _ReportRestore,
+                    _SourceReportIDs,
                     aReadingContext,
                     aWritingContext);
             }
