@@ -18,7 +18,7 @@ namespace Gartetix.GartetixX.DataIO
 			try
 			{
 				aEnvironment.Log(ErrorLogLevel.Info, "GartetixXProjectImport",
-					String.Format("Importing EmployeeAttributeValues."), (Exception)null);
+					String.Format("Importing EmployeeAttributeValues."), null);
 
 				// Retrieve EmployeeAttributeValues
 				List<EmployeeAttributeValue> createdEmployeeAttributeValues = aReadingContext.EmployeeAttributeValues
@@ -137,7 +137,7 @@ namespace Gartetix.GartetixX.DataIO
 			catch (Exception)
 			{
 				aEnvironment.Log(ErrorLogLevel.Error, "GartetixXProjectImport.Import_Project_EmployeeAttributeValues",
-					"Error while importing EmployeeAttributeValues.", (Exception)null);
+					"Error while importing EmployeeAttributeValues.", null);
 
 				throw;
 			}
@@ -149,7 +149,7 @@ namespace Gartetix.GartetixX.DataIO
 			try
 			{
 				aEnvironment.Log(ErrorLogLevel.Info, "GartetixXProjectImport",
-					String.Format("Importing EmployeeFunctions."), (Exception)null);
+					String.Format("Importing EmployeeFunctions."), null);
 
 				List<EmployeeFunction> createdEmployeeFunctions = aReadingContext.EmployeeFunctions.AsNoTracking()
 					.Where(x => x.EmployeeProjectDataID != null).ToList();
@@ -249,7 +249,7 @@ namespace Gartetix.GartetixX.DataIO
 			catch (Exception)
 			{
 				aEnvironment.Log(ErrorLogLevel.Error, "GartetixXProjectImport.Import_Project_EmployeeFunctions",
-					"Error while importing EmployeeFunctions.", (Exception)null);
+					"Error while importing EmployeeFunctions.", null);
 
 				throw;
 			}
@@ -261,7 +261,7 @@ namespace Gartetix.GartetixX.DataIO
 			try
 			{
 				aEnvironment.Log(ErrorLogLevel.Info, "GartetixXProjectImport",
-					String.Format("Importing EmployeeProjectData-Groups."), (Exception)null);
+					String.Format("Importing EmployeeProjectData-Groups."), null);
 
 				// Retrieve EmployeeProjectDataGroups
 				List<EmployeeProjectDataGroup> employeeProjectDataGroups = aReadingContext.EmployeeProjectDataGroups
@@ -331,7 +331,7 @@ namespace Gartetix.GartetixX.DataIO
 			catch (Exception)
 			{
 				aEnvironment.Log(ErrorLogLevel.Error, "GartetixXProjectImport.Import_Project_EmployeeProjectDataGroups",
-					"Error while importing EmployeeProjectData-Groups.", (Exception)null);
+					"Error while importing EmployeeProjectData-Groups.", null);
 
 				throw;
 			}
@@ -345,7 +345,7 @@ namespace Gartetix.GartetixX.DataIO
 			try
 			{
 				aEnvironment.Log(ErrorLogLevel.Info, "GartetixXProjectImport",
-					String.Format("Importing EmployeeProjectData-EmployeeProjectDataGroups."), (Exception)null);
+					String.Format("Importing EmployeeProjectData-EmployeeProjectDataGroups."), null);
 
 				// This query is deferred. It runs against the reading context when the foreach
 				// below enumerates it, and only IDs are fetched.
@@ -411,7 +411,7 @@ namespace Gartetix.GartetixX.DataIO
 				}
 				else
 				{
-					aEnvironment.Log(ErrorLogLevel.Info, "GartetixXProjectImport.Import_Project_EmployeeProjectDataEmployeeProjectDataGroups", "", (Exception)null);
+					aEnvironment.Log(ErrorLogLevel.Info, "GartetixXProjectImport.Import_Project_EmployeeProjectDataEmployeeProjectDataGroups", "", null);
 				}
 
 				aReadingContext.DetachAll(true);
@@ -425,7 +425,7 @@ namespace Gartetix.GartetixX.DataIO
 				// the command was created, the message says so instead.
 				aEnvironment.Log(ErrorLogLevel.Error, "GartetixXProjectImport.Import_Project_EmployeeProjectDataEmployeeProjectDataGroups",
 					"Error while inserting EmployeeProjectDataEmployeeProjectDataGroup into Database. SQL: " +
-					(sqlCommand != null ? ((DbCommand)sqlCommand).CommandText : "Could not create command"), (Exception)null);
+					(sqlCommand != null ? sqlCommand.CommandText : "Could not create command"), null);
 				sqlCommand?.Dispose();
 
 				throw;

@@ -11,10 +11,10 @@ namespace Gartetix.GartetixX.DataIO {
   public static partial class XControllerProjectImport {
     public static void Import_Project_ProjectAttributeValues(Gartetix.GartetixX.Data.CurrentUserEnvironment aEnvironment, string aImportSourcePath, int aSourceProjectID, int aTargetProjectID, Gartetix.GartetixX.Data.Entities aReadingContext, Gartetix.GartetixX.Data.Entities aWritingContext) {
       try {
-        aEnvironment.Log((ErrorLogLevel)ErrorLogLevel.INFORMATION, (string)"GartetixXProjectImport", (string)string.Format("Importing {0}.", "ProjectAttributeValues"), (Exception)null);
+        aEnvironment.Log(ErrorLogLevel.INFORMATION, "GartetixXProjectImport", string.Format("Importing {0}.", "ProjectAttributeValues"), null);
         // File attributes are left out here and in Import_Project_Attributes, so their values
         // never reach the target.
-        List<Gartetix.GartetixX.Data.ProjectAttributeValue> list = ((IEnumerable<Gartetix.GartetixX.Data.ProjectAttributeValue>)((IQueryable<Gartetix.GartetixX.Data.ProjectAttributeValue>)aReadingContext.ProjectAttributeValues.AsNoTracking()).Include<Gartetix.GartetixX.Data.ProjectAttributeValue, Gartetix.GartetixX.Data.Attribute>((Expression<Func<Gartetix.GartetixX.Data.ProjectAttributeValue, Gartetix.GartetixX.Data.Attribute>>)((Gartetix.GartetixX.Data.ProjectAttributeValue s) => s.Attribute)).Where<Gartetix.GartetixX.Data.ProjectAttributeValue>((Expression<Func<Gartetix.GartetixX.Data.ProjectAttributeValue, bool>>)((Gartetix.GartetixX.Data.ProjectAttributeValue x) => x.ProjectID == aSourceProjectID && x.Attribute.AttributeDataType != AttributeDataType.FILE))).ToList<Gartetix.GartetixX.Data.ProjectAttributeValue>();
+        List<Gartetix.GartetixX.Data.ProjectAttributeValue> list = aReadingContext.ProjectAttributeValues.AsNoTracking().Include<Gartetix.GartetixX.Data.ProjectAttributeValue, Gartetix.GartetixX.Data.Attribute>((Gartetix.GartetixX.Data.ProjectAttributeValue s) => s.Attribute).Where<Gartetix.GartetixX.Data.ProjectAttributeValue>((Gartetix.GartetixX.Data.ProjectAttributeValue x) => x.ProjectID == aSourceProjectID && x.Attribute.AttributeDataType != AttributeDataType.FILE).ToList<Gartetix.GartetixX.Data.ProjectAttributeValue>();
         foreach (Gartetix.GartetixX.Data.ProjectAttributeValue createdProjectAttributeValue in list) {
           int result;
           // Dropdown and checkbox values hold an option ID as text, so they are remapped through
@@ -34,12 +34,12 @@ namespace Gartetix.GartetixX.DataIO {
           // The included Attribute is dropped so that Add does not also insert the source
           // attribute graph into the writing context; from here on only AttributeID links the
           // value.
-          createdProjectAttributeValue.Attribute = (Gartetix.GartetixX.Data.Attribute) null;
+          createdProjectAttributeValue.Attribute = null;
           if (AttributeMapping.Any<KeyValuePair<int, int>>() && AttributeMapping.ContainsKey(createdProjectAttributeValue.AttributeID))
             createdProjectAttributeValue.AttributeID = AttributeMapping[createdProjectAttributeValue.AttributeID];
           // A target project holds at most one value per attribute: an existing one is updated,
           // otherwise the source row is inserted.
-          if (!((IQueryable<Gartetix.GartetixX.Data.ProjectAttributeValue>) aWritingContext.ProjectAttributeValues).Any<Gartetix.GartetixX.Data.ProjectAttributeValue>((Expression<Func<Gartetix.GartetixX.Data.ProjectAttributeValue, bool>>)(x => x.AttributeID == createdProjectAttributeValue.AttributeID && x.ProjectID == aTargetProjectID))) {
+          if (!aWritingContext.ProjectAttributeValues.Any<Gartetix.GartetixX.Data.ProjectAttributeValue>(x => x.AttributeID == createdProjectAttributeValue.AttributeID && x.ProjectID == aTargetProjectID)) {
             createdProjectAttributeValue.ProjectID = aTargetProjectID;
             // Creator, modifier and deleter are always set to the importing user; a deletion keeps
             // its date but not the user who deleted it.
@@ -48,9 +48,9 @@ namespace Gartetix.GartetixX.DataIO {
             int? deletedById = createdProjectAttributeValue.DeletedByID;
             if (deletedById.HasValue)
               createdProjectAttributeValue.DeletedByID = new int?(aEnvironment.CurrentUser.UserID);
-            ((DbSet<Gartetix.GartetixX.Data.ProjectAttributeValue>) aWritingContext.ProjectAttributeValues).Add(createdProjectAttributeValue);
+            aWritingContext.ProjectAttributeValues.Add(createdProjectAttributeValue);
           } else {
-            Gartetix.GartetixX.Data.ProjectAttributeValue item = ((IQueryable<Gartetix.GartetixX.Data.ProjectAttributeValue>) aWritingContext.ProjectAttributeValues).FirstOrDefault<Gartetix.GartetixX.Data.ProjectAttributeValue>((Expression<Func<Gartetix.GartetixX.Data.ProjectAttributeValue, bool>>) (s => s.AttributeID == createdProjectAttributeValue.AttributeID && s.ProjectID == aTargetProjectID));
+            Gartetix.GartetixX.Data.ProjectAttributeValue item = aWritingContext.ProjectAttributeValues.FirstOrDefault<Gartetix.GartetixX.Data.ProjectAttributeValue>(s => s.AttributeID == createdProjectAttributeValue.AttributeID && s.ProjectID == aTargetProjectID);
             item.Value = createdProjectAttributeValue.Value;
             item.AttributeOptionID = createdProjectAttributeValue.AttributeOptionID;
             item.LastModifiedByID = new int?(aEnvironment.CurrentUser.UserID);
@@ -60,13 +60,13 @@ namespace Gartetix.GartetixX.DataIO {
             int? deletedById = createdProjectAttributeValue.DeletedByID;
             if (deletedById.HasValue)
               item.DeletedByID = new int?(aEnvironment.CurrentUser.UserID);
-            ((DbContext) aWritingContext).Entry<Gartetix.GartetixX.Data.ProjectAttributeValue>(item).State = EntityState.Modified;
+            aWritingContext.Entry<Gartetix.GartetixX.Data.ProjectAttributeValue>(item).State = EntityState.Modified;
             // The ID is copied back so the source object points at the row that was updated.
             createdProjectAttributeValue.ProjectAttributeValueID = item.ProjectAttributeValueID;
           }
         }
-        ((DbContext) aWritingContext).ChangeTracker.DetectChanges();
-        ((DbContext) aWritingContext).SaveChanges();
+        aWritingContext.ChangeTracker.DetectChanges();
+        aWritingContext.SaveChanges();
         // Both contexts are cleared so the next import step starts without tracked entities, and
         // the reading context does not keep growing.
         aWritingContext.DetachAll(true);
@@ -74,19 +74,19 @@ namespace Gartetix.GartetixX.DataIO {
       } catch (Exception ex) {
         // The caught exception is not passed to the log; rethrowing keeps the original stack for
         // the caller.
-        aEnvironment.Log((ErrorLogLevel)ErrorLogLevel.ERROR, (string)"GartetixXProjectImport.Import_Project_ProjectAttributeValues", (string)("Error while importing " + "ProjectAttributeValues" + "."), (Exception) null);
+        aEnvironment.Log(ErrorLogLevel.ERROR, "GartetixXProjectImport.Import_Project_ProjectAttributeValues", "Error while importing " + "ProjectAttributeValues" + ".", null);
         throw;
       }
     }
 
     public static void Import_Project_ProjectHeaderFooterImages(Gartetix.GartetixX.Data.CurrentUserEnvironment aEnvironment, string aImportSourcePath, int aSourceProjectID, int aTargetProjectID, Gartetix.GartetixX.Data.Entities aReadingContext, Gartetix.GartetixX.Data.Entities aWritingContext) {
       try {
-        aEnvironment.Log((ErrorLogLevel)ErrorLogLevel.INFORMATION, (string)"GartetixXProjectImport", (string)string.Format("Importing {0}.", "ProjectHeaderFooterImages"), (Exception) null);
+        aEnvironment.Log(ErrorLogLevel.INFORMATION, "GartetixXProjectImport", string.Format("Importing {0}.", "ProjectHeaderFooterImages"), null);
         // The source project's header and footer images are read; every one is added to the
         // target project as a new row, so nothing is updated and repeated imports create
         // duplicates.
-        List<Gartetix.GartetixX.Data.ProjectHeaderFooterImage> list = ((IEnumerable<Gartetix.GartetixX.Data.ProjectHeaderFooterImage>)((DbQuery<Gartetix.GartetixX.Data.ProjectHeaderFooterImage>) aReadingContext.ProjectHeaderFooterImages).AsNoTracking().Where(x => x.ProjectID == aSourceProjectID)).ToList<Gartetix.GartetixX.Data.ProjectHeaderFooterImage>();
-        IEnumerable<int> aSourceBinaryImageIDs = list.Where<Gartetix.GartetixX.Data.ProjectHeaderFooterImage>((Func<Gartetix.GartetixX.Data.ProjectHeaderFooterImage, bool>) (c => c.BinaryImageID.HasValue)).Select<Gartetix.GartetixX.Data.ProjectHeaderFooterImage, int>((Func<Gartetix.GartetixX.Data.ProjectHeaderFooterImage, int>) (c => c.BinaryImageID.Value));
+        List<Gartetix.GartetixX.Data.ProjectHeaderFooterImage> list = aReadingContext.ProjectHeaderFooterImages.AsNoTracking().Where(x => x.ProjectID == aSourceProjectID).ToList<Gartetix.GartetixX.Data.ProjectHeaderFooterImage>();
+        IEnumerable<int> aSourceBinaryImageIDs = list.Where<Gartetix.GartetixX.Data.ProjectHeaderFooterImage>(c => c.BinaryImageID.HasValue).Select<Gartetix.GartetixX.Data.ProjectHeaderFooterImage, int>(c => c.BinaryImageID.Value);
         // The images must be imported first so that BinaryImageMapping holds the target IDs used
         // below.
         XControllerProjectImport.Import_Project_BinaryImages(aEnvironment, aImportSourcePath, aSourceBinaryImageIDs, aReadingContext, aWritingContext);
@@ -99,37 +99,37 @@ namespace Gartetix.GartetixX.DataIO {
           // An image ID with no mapping entry keeps its source value.
           if (projectHeaderFooterImage.BinaryImageID.HasValue && BinaryImageMapping.Any<KeyValuePair<int, int>>() && BinaryImageMapping.ContainsKey(projectHeaderFooterImage.BinaryImageID.Value))
             projectHeaderFooterImage.BinaryImageID = new int?(BinaryImageMapping[projectHeaderFooterImage.BinaryImageID.Value]);
-          ((DbSet<Gartetix.GartetixX.Data.ProjectHeaderFooterImage>) aWritingContext.ProjectHeaderFooterImages).Add(projectHeaderFooterImage);
+          aWritingContext.ProjectHeaderFooterImages.Add(projectHeaderFooterImage);
         }
-        ((DbContext) aWritingContext).ChangeTracker.DetectChanges();
-        ((DbContext) aWritingContext).SaveChanges();
+        aWritingContext.ChangeTracker.DetectChanges();
+        aWritingContext.SaveChanges();
         aWritingContext.DetachAll(true);
         aReadingContext.DetachAll(true);
       } catch (Exception ex) {
-        aEnvironment.Log((ErrorLogLevel)ErrorLogLevel.ERROR, (string)"GartetixXProjectImport.Import_Project_ProjectHeaderFooterImages", (string)("Error while importing " + "ProjectHeaderFooterImages" + "."), (Exception) null);
+        aEnvironment.Log(ErrorLogLevel.ERROR, "GartetixXProjectImport.Import_Project_ProjectHeaderFooterImages", "Error while importing " + "ProjectHeaderFooterImages" + ".", null);
         throw;
       }
     }
 
     public static void Import_Project_Attributes(Gartetix.GartetixX.Data.CurrentUserEnvironment aEnvironment, string aImportSourcePath, int aSourceProjectID, int aTargetProjectID, Gartetix.GartetixX.Data.Entities aReadingContext, Gartetix.GartetixX.Data.Entities aWritingContext) {
       try {
-        aEnvironment.Log((ErrorLogLevel)ErrorLogLevel.INFORMATION, (string)"GartetixXProjectImport", (string)string.Format("Importing {0}.", "Attributes"), (Exception) null);
+        aEnvironment.Log(ErrorLogLevel.INFORMATION, "GartetixXProjectImport", string.Format("Importing {0}.", "Attributes"), null);
         // Attributes are matched in the target by short name, project and data type together; when
         // any of these differ, a new attribute is inserted.
-        List<Gartetix.GartetixX.Data.Attribute> list = ((IEnumerable<Gartetix.GartetixX.Data.Attribute>)((IQueryable<Gartetix.GartetixX.Data.Attribute>)aReadingContext.Attributes.AsNoTracking()).Where<Gartetix.GartetixX.Data.Attribute>((Expression<Func<Gartetix.GartetixX.Data.Attribute, bool>>)(x => x.ProjectID == (int?)aSourceProjectID && x.AttributeDataType != AttributeDataType.FILE))).ToList<Gartetix.GartetixX.Data.Attribute>();
-        int[] sourceAttributeIDs = list.Select<Gartetix.GartetixX.Data.Attribute, int>((Func<Gartetix.GartetixX.Data.Attribute, int>) (x => x.AttributeID)).ToArray<int>();
+        List<Gartetix.GartetixX.Data.Attribute> list = aReadingContext.Attributes.AsNoTracking().Where<Gartetix.GartetixX.Data.Attribute>(x => x.ProjectID == aSourceProjectID && x.AttributeDataType != AttributeDataType.FILE).ToList<Gartetix.GartetixX.Data.Attribute>();
+        int[] sourceAttributeIDs = list.Select<Gartetix.GartetixX.Data.Attribute, int>(x => x.AttributeID).ToArray<int>();
         foreach (Gartetix.GartetixX.Data.Attribute createdAttribute in list) {
           // For a newly added attribute the source AttributeID is still set here; the database key
           // it ends up with is read back after SaveChanges.
-          if (!((IQueryable<Gartetix.GartetixX.Data.Attribute>) aWritingContext.Attributes).Any<Gartetix.GartetixX.Data.Attribute>((Expression<Func<Gartetix.GartetixX.Data.Attribute, bool>>)(x => x.AttributeShort == createdAttribute.AttributeShort && x.ProjectID == (int?) aTargetProjectID && x.AttributeDataType == createdAttribute.AttributeDataType))) {
+          if (!aWritingContext.Attributes.Any<Gartetix.GartetixX.Data.Attribute>(x => x.AttributeShort == createdAttribute.AttributeShort && x.ProjectID == aTargetProjectID && x.AttributeDataType == createdAttribute.AttributeDataType)) {
             createdAttribute.ProjectID = new int?(aTargetProjectID);
             createdAttribute.CreatedByID = new int?(aEnvironment.CurrentUser.UserID);
             createdAttribute.LastModifiedByID = new int?(aEnvironment.CurrentUser.UserID);
             if (createdAttribute.DeletedByID.HasValue)
               createdAttribute.DeletedByID = new int?(aEnvironment.CurrentUser.UserID);
-            ((DbSet<Gartetix.GartetixX.Data.Attribute>) aWritingContext.Attributes).Add(createdAttribute);
+            aWritingContext.Attributes.Add(createdAttribute);
           } else {
-            Gartetix.GartetixX.Data.Attribute item = ((IQueryable<Gartetix.GartetixX.Data.Attribute>) aWritingContext.Attributes).FirstOrDefault<Gartetix.GartetixX.Data.Attribute>((Expression<Func<Gartetix.GartetixX.Data.Attribute, bool>>) (x => x.AttributeShort == createdAttribute.AttributeShort && x.ProjectID == (int?) aTargetProjectID && x.AttributeDataType == createdAttribute.AttributeDataType));
+            Gartetix.GartetixX.Data.Attribute item = aWritingContext.Attributes.FirstOrDefault<Gartetix.GartetixX.Data.Attribute>(x => x.AttributeShort == createdAttribute.AttributeShort && x.ProjectID == aTargetProjectID && x.AttributeDataType == createdAttribute.AttributeDataType);
             item.AttributeLong = createdAttribute.AttributeLong;
             item.IsArchived = createdAttribute.IsArchived;
             item.IsProject = createdAttribute.IsProject;
@@ -154,31 +154,31 @@ namespace Gartetix.GartetixX.DataIO {
             item.DeletionDate = createdAttribute.DeletionDate;
             if (createdAttribute.DeletedByID.HasValue)
               item.DeletedByID = new int?(aEnvironment.CurrentUser.UserID);
-            ((DbContext) aWritingContext).Entry<Gartetix.GartetixX.Data.Attribute>(item).State = EntityState.Modified;
+            aWritingContext.Entry<Gartetix.GartetixX.Data.Attribute>(item).State = EntityState.Modified;
             // The matched target ID is written into the source object, so the ID snapshot after
             // SaveChanges gives the right target for updated rows as well.
             createdAttribute.AttributeID = item.AttributeID;
           }
         }
-        ((DbContext) aWritingContext).ChangeTracker.DetectChanges();
-        ((DbContext) aWritingContext).SaveChanges();
+        aWritingContext.ChangeTracker.DetectChanges();
+        aWritingContext.SaveChanges();
         aWritingContext.DetachAll(true);
         // SaveChanges has now given the newly added attributes their generated IDs and the updated
         // ones already carry the target ID, so this array lines up index by index with
         // sourceAttributeIDs: element 3 of both belongs to the same attribute.
-        int[] targetAttributeIDs = ((IEnumerable<int>) list.Select<Gartetix.GartetixX.Data.Attribute, int>((Func<Gartetix.GartetixX.Data.Attribute, int>) (x => x.AttributeID)).ToArray<int>()).ToArray<int>();
+        int[] targetAttributeIDs = list.Select<Gartetix.GartetixX.Data.Attribute, int>(x => x.AttributeID).ToArray<int>().ToArray<int>();
         // The mapping relies on that positional match, so the list must not be reordered or
         // filtered between the two ID snapshots. Dictionary.Add throws on a source ID that is
         // already mapped, so a second run in the same session fails here.
         for (int index = 0; index < sourceAttributeIDs.Length && index < targetAttributeIDs.Length; ++index)
           XControllerProjectImport.AttributeMapping.Add(sourceAttributeIDs[index], targetAttributeIDs[index]);
-        list = (List<Gartetix.GartetixX.Data.Attribute>) null;
+        list = null;
         aReadingContext.DetachAll(true);
         // Options are imported only after AttributeMapping is filled, because each option's
         // AttributeID is translated through that mapping.
-        XControllerProjectImport.Import_Project_AttributeOptions(aEnvironment, aImportSourcePath, (IEnumerable<int>) sourceAttributeIDs, aReadingContext, aWritingContext);
+        XControllerProjectImport.Import_Project_AttributeOptions(aEnvironment, aImportSourcePath, sourceAttributeIDs, aReadingContext, aWritingContext);
       } catch (Exception ex) {
-        aEnvironment.Log((ErrorLogLevel)ErrorLogLevel.ERROR, (string)"GartetixXProjectImport.Import_Project_Attributes", (string)("Error while importing " + "Attributes" + "."), (Exception) null);
+        aEnvironment.Log(ErrorLogLevel.ERROR, "GartetixXProjectImport.Import_Project_Attributes", "Error while importing " + "Attributes" + ".", null);
         throw;
       }
     }
@@ -241,7 +241,7 @@ namespace Gartetix.GartetixX.DataIO {
         var list = aReadingContext.Functions.AsNoTracking()
           .Where(x => x.ProjectID == aSourceProjectID)
           .ToList();
-        var sourceFunctionIDs = list.Select(x => (int) x.FunctionID).ToArray();
+        var sourceFunctionIDs = list.Select(x => x.FunctionID).ToArray();
         foreach( var createdFunction in list )
         {
           // ProjectID is set before the match so that both branches, insert and update, point at
@@ -279,7 +279,7 @@ namespace Gartetix.GartetixX.DataIO {
         aWritingContext.DetachAll(true);
         // Read after SaveChanges so that added functions carry their new database IDs. The index i
         // refers to the same function in both arrays.
-        var targetFunctionIDs = list.Select( x => ( int ) x.FunctionID ).ToArray();
+        var targetFunctionIDs = list.Select( x => x.FunctionID ).ToArray();
         //add mapping
         for( var i = 0; i < sourceFunctionIDs.Length && i < targetFunctionIDs.Length; i++ )
           FunctionMapping.Add( sourceFunctionIDs[i], targetFunctionIDs[i] );
