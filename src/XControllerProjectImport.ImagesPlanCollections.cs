@@ -32,8 +32,6 @@ namespace Gartetix.GartetixX.DataIO
                 // list is not sent to the database query.
                 ImageCollectionAttributeValues.RemoveAll(x => !aSourceImageCollectionIDs.Contains(x.ImageCollectionID));
 
-                int[] tmpIDs = ImageCollectionAttributeValues.Select(x => x.ImageCollectionAttributeValueID).ToArray();
-
                 foreach (ImageCollectionAttributeValue _entity in ImageCollectionAttributeValues)
                 {
                     // An ID with no mapping entry is left as it is.
@@ -184,8 +182,6 @@ namespace Gartetix.GartetixX.DataIO
                     .Include(s => s.Attribute).Where(x => x.Attribute.AttributeDataType != AttributeDataType.FlagIcon).ToList();
 
                 ImageAttributeValues.RemoveAll(x => !aSourceImageIDs.Contains(x.ImageID));
-
-                int[] tmpIDs = ImageAttributeValues.Select(x => x.ImageAttributeValueID).ToArray();
 
                 foreach (ImageAttributeValue _entity in ImageAttributeValues)
                 {

@@ -45,8 +45,7 @@ namespace Gartetix.GartetixX.DataIO {
             // its date but not the user who deleted it.
             createdProjectAttributeValue.CreatedByID = new int?(aEnvironment.CurrentUser.UserID);
             createdProjectAttributeValue.LastModifiedByID = new int?(aEnvironment.CurrentUser.UserID);
-            int? deletedById = createdProjectAttributeValue.DeletedByID;
-            if (deletedById.HasValue)
+            if (createdProjectAttributeValue.DeletedByID.HasValue)
               createdProjectAttributeValue.DeletedByID = new int?(aEnvironment.CurrentUser.UserID);
             aWritingContext.ProjectAttributeValues.Add(createdProjectAttributeValue);
           } else {
@@ -57,8 +56,7 @@ namespace Gartetix.GartetixX.DataIO {
             item.LastModifiedDate = DateTime.Now;
             item.IsDeleted = createdProjectAttributeValue.IsDeleted;
             item.DeletionDate = createdProjectAttributeValue.DeletionDate;
-            int? deletedById = createdProjectAttributeValue.DeletedByID;
-            if (deletedById.HasValue)
+            if (createdProjectAttributeValue.DeletedByID.HasValue)
               item.DeletedByID = new int?(aEnvironment.CurrentUser.UserID);
             aWritingContext.Entry<Gartetix.GartetixX.Data.ProjectAttributeValue>(item).State = EntityState.Modified;
             // The ID is copied back so the source object points at the row that was updated.
