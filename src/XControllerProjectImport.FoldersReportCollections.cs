@@ -51,7 +51,7 @@ namespace Gartetix.GartetixX.DataIO
                 Int32[] folderIDS = createdFolders.Select(x => x.FolderID).ToArray();
 
                
-                // 1.) Create new Folder.
+                // Create new Folder.
                 foreach (Folder createdFolder in createdFolders)
                 {
                     Int32 i = 1;
@@ -96,16 +96,16 @@ namespace Gartetix.GartetixX.DataIO
                 // anything the reading context holds before the dependent steps query it again.
                 aReadingContext.DetachAll();
 
-                // 2.) Create new Folder Attributes.
+                // Create new Folder Attributes.
                 Import_Project_FolderAttributeValues(aEnvironment, aImportSourcePath, folderIDS, aReadingContext, aWritingContext);
 
-                // 3.) Create new ReportCollections
+                // Create new ReportCollections
                 Import_Project_NewReportCollections(aEnvironment, aImportSourcePath, folderIDS, aProjectImportType, aSourceReportCollectionIds, aSourceProjectID, aTargetProjectID, aReadingContext, aWritingContext);
 
-                // 5.) Create new ImageCollections.
+                // Create new ImageCollections.
                 Import_Project_NewImageCollections(aEnvironment, aImportSourcePath, folderIDS, aProjectImportType, aReadingContext, aWritingContext);
 
-                // 6.) Create new PlanCollections.
+                // Create new PlanCollections.
                 Import_Project_NewPlanCollections(aEnvironment, aImportSourcePath, folderIDS, aProjectImportType, aSourceImageCollectionIDs, aReadingContext, aWritingContext);
             }
             catch (Exception e)
@@ -194,16 +194,16 @@ namespace Gartetix.GartetixX.DataIO
                 createdFolders = null;
                 aReadingContext.DetachAll();
 
-                // 2.) Create new Folder Attributes.
+                // Create new Folder Attributes.
                 Import_Project_FolderAttributeValues(aEnvironment, aImportSourcePath, folderIDS, aReadingContext, aWritingContext);
 
-                // 3.) Create new ReportCollections
+                // Create new ReportCollections
                 Import_Project_NewReportCollections(aEnvironment, aImportSourcePath, folderIDS, aProjectImportType, aSourceReportCollectionIds, aSourceProjectID, aTargetProjectID, aReadingContext, aWritingContext);
 
-                // 5.) Create new ImageCollections.
+                // Create new ImageCollections.
                 Import_Project_NewImageCollections(aEnvironment, aImportSourcePath, folderIDS, aProjectImportType, aReadingContext, aWritingContext);
 
-                // 6.) Create new PlanCollections.
+                // Create new PlanCollections.
                 Import_Project_NewPlanCollections(aEnvironment, aImportSourcePath, folderIDS, aProjectImportType, aSourceImageCollectionIDs, aReadingContext, aWritingContext);
             }
             catch (Exception e)
@@ -266,7 +266,7 @@ namespace Gartetix.GartetixX.DataIO
                     }
                     #endregion AttributeOption Valuation
 
-                    // 1. ) if the attributeID contains(is in the Dictionary) a newly created attributeID ( because of an import of missing/ different attributes )
+                    // if the attributeID contains(is in the Dictionary) a newly created attributeID ( because of an import of missing/ different attributes )
                     createdFolderAttributeValue.Attribute = null;
                     // The Attribute navigation was cleared on the line above, so Add does not
                     // insert the included Attribute as a new entity. Attribute ids that are not in
@@ -276,7 +276,7 @@ namespace Gartetix.GartetixX.DataIO
                         createdFolderAttributeValue.AttributeID = AttributeMapping[createdFolderAttributeValue.AttributeID];
                     }
 
-                    // 2.) if the folderID contains(is in the Dictionary) a newly created folderID ( because of an import of new folders )
+                    // if the folderID contains(is in the Dictionary) a newly created folderID ( because of an import of new folders )
                     if (FolderMapping.Any() && FolderMapping.ContainsKey(createdFolderAttributeValue.FolderID))
                     {
                         createdFolderAttributeValue.FolderID = FolderMapping[createdFolderAttributeValue.FolderID];
@@ -429,40 +429,40 @@ namespace Gartetix.GartetixX.DataIO
                 aReadingContext.DetachAll();
 
 
-                // 2.) Create new ReportCollection Attributes.
+                // Create new ReportCollection Attributes.
                 Import_Project_ReportCollectionAttributeValues(aEnvironment, aImportSourcePath, reportCollectionIDS, aReadingContext, aWritingContext);
 
-                // 2.x) Create ReportCollectionHeaderFooterImages Images
+                // Create ReportCollectionHeaderFooterImages Images
                 Import_Project_ReportCollectionHeaderFooterImages(aEnvironment, aImportSourcePath, reportCollectionIDS, aReadingContext, aWritingContext);
 
-                // 3.) Create new ReportCollection settings.
+                // Create new ReportCollection settings.
                 Import_Project_ReportCollectionSettings(aEnvironment, aImportSourcePath, reportCollectionIDS, aReadingContext, aWritingContext);
 
-                // 4.) Create new ReportCollectionDefaultTextblocks.
+                // Create new ReportCollectionDefaultTextblocks.
                 Import_Project_ReportCollectionDefaultTextblocks(aEnvironment, aImportSourcePath, reportCollectionIDS, aReadingContext, aWritingContext);
 
-                // 4.1) Create new AgendaDefaultTextblocks.
+                // Create new AgendaDefaultTextblocks.
                 Import_Project_AgendaDefaultTextblocks(aEnvironment, aImportSourcePath, reportCollectionIDS, aReadingContext, aWritingContext);
 
-                // 5.) Create new ReportCollectionDefaultMailTextblocks.
+                // Create new ReportCollectionDefaultMailTextblocks.
                 Import_Project_ReportCollectionDefaultMailTextblocks(aEnvironment, aImportSourcePath, reportCollectionIDS, aReadingContext, aWritingContext);
 
-                // 6.) Create new Chapters.
+                // Create new Chapters.
                 Import_Project_Chapters(aEnvironment, aImportSourcePath, reportCollectionIDS, aReadingContext, aWritingContext);
 
-                // 6.1) Create new ReportItemStatus.
+                // Create new ReportItemStatus.
                 Import_Project_ReportItemStatus(aEnvironment, aImportSourcePath, reportCollectionIDS, aReadingContext, aWritingContext);
 
-                // 6.2) Create new ReportStatus.
+                // Create new ReportStatus.
                 Import_Project_ReportStatus(aEnvironment, aImportSourcePath, reportCollectionIDS, aReadingContext, aWritingContext);
 
-                // 7.) Create new Reports.
+                // Create new Reports.
                 Import_Project_Reports(aEnvironment, aImportSourcePath, reportCollectionIDS, aSourceProjectID, aTargetProjectID, aReadingContext, aWritingContext);
 
-                // 8.) Create new Agendas.
+                // Create new Agendas.
                 Import_Project_Agendas(aEnvironment, aImportSourcePath, reportCollectionIDS, aReadingContext, aWritingContext);
 
-                // 9.) Create new Document Tags.
+                // Create new Document Tags.
                 Import_Project_DocumentTags(aEnvironment, aImportSourcePath, reportCollectionIDS, aReadingContext, aWritingContext);
             }
             catch (Exception e)
