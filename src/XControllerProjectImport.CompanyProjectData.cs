@@ -108,7 +108,7 @@ namespace Gartetix.GartetixX.DataIO
 
                             if (createdCompanyProjectData.BinaryImageID != null && BinaryImageMapping.Any() && BinaryImageMapping.ContainsKey(createdCompanyProjectData.BinaryImageID.Value))
                             {
-                                // BinaryImageMapping is filled by the image import at line 34. An
+                                // BinaryImageMapping is filled by the image import above. An
                                 // image ID with no mapping keeps its source value.
                                 createdCompanyProjectData.BinaryImageID = BinaryImageMapping[createdCompanyProjectData.BinaryImageID.Value];
                             }
@@ -123,7 +123,7 @@ namespace Gartetix.GartetixX.DataIO
                         }
                         else
                         {
-                            // This repeats the match from line 55, so a record is always found on
+                            // This repeats the match of the if above, so a record is always found on
                             // this branch.
                             CompanyProjectData lOriginalCompanyProjectData = aWritingContext.CompanyProjectData.FirstOrDefault(x => x.ProjectID == aTargetProjectID && ((x.UseStandardCompanyShort == false && x.CompanyShort == createdCompanyProjectData.CompanyShort) || 
                                                                                                                                                                        (x.UseStandardCompanyShort == true && x.Company.CompanyShort == createdCompanyProjectData.CompanyShort)));
@@ -203,7 +203,7 @@ namespace Gartetix.GartetixX.DataIO
                             lSourceCompanyProjectDataList.Remove(createdCompanyProjectData);
 
                             // The updated record's target ID is copied onto the source object.
-                            // Line 165 then reads it, so the mapping points the source ID to the
+                            // The mapping after the save reads it, so it points the source ID to the
                             // existing target record instead of a new one.
                             createdCompanyProjectData.CompanyProjectDataID = lOriginalCompanyProjectData.CompanyProjectDataID;
                         }
@@ -214,8 +214,8 @@ namespace Gartetix.GartetixX.DataIO
                     // The next round's subsidiaries look up their parents' new IDs through
                     // CompanyProjectDataMapping.
                     aWritingContext.SaveChanges();
-                    // Stores source IDs, not target IDs, because line 40 compares MotherCompanyID
-                    // values that still hold source IDs.
+                    // Stores source IDs, not target IDs, because the round selection compares
+                    // MotherCompanyID values that still hold source IDs.
                     lAlreadyAddedCompanyProjectDataIDs.AddRange(lOldCompanyProjectDataIDs);
 
                     //save into mapping list
@@ -291,7 +291,7 @@ namespace Gartetix.GartetixX.DataIO
                     // soft-deleted before the imported set is added.
                     List<int> lIDList = CompanyProjectDataMapping.Values.ToList();
                     // Sets IsDeleted instead of removing rows, and the change is saved together
-                    // with the additions at line 241.
+                    // with the additions below.
                     aWritingContext.CompanyProjectDataMailAddresses.Where(x => lIDList.Contains(x.CompanyProjectDataID)).ToList().ForEach(x => { x.IsDeleted = true; });
                 }
 

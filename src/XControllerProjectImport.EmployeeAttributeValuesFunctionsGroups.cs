@@ -313,8 +313,8 @@ namespace Gartetix.GartetixX.DataIO
 
 				aWritingContext.DetachAll(true);
 
-				// The list order is unchanged since line 246. For example, source IDs [5, 9] saved
-				// as [101, 102] map 5→101 and 9→102.
+				// The list order is unchanged since the source IDs were taken. For example,
+				// source IDs [5, 9] saved as [101, 102] map 5→101 and 9→102.
 				Int32[] writingContextIDCollection = employeeProjectDataGroups.Select(x => x.EmployeeProjectDataGroupID).ToArray();
 
 				for (Int32 i = 0; i < readingContextIDCollection.Length && i < writingContextIDCollection.Length; i++)
