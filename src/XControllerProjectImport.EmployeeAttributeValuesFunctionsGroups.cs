@@ -18,7 +18,7 @@ namespace Gartetix.GartetixX.DataIO
 			try
 			{
 				aEnvironment.Log(ErrorLogLevel.Info, "GartetixXProjectImport",
-					String.Format("Importing EmployeeAttributeValues."), (Exception)null);
+					String.Format("Importing EmployeeAttributeValues."), null);
 
 				// Retrieve EmployeeAttributeValues
 				List<EmployeeAttributeValue> createdEmployeeAttributeValues = aReadingContext.EmployeeAttributeValues
@@ -137,7 +137,7 @@ namespace Gartetix.GartetixX.DataIO
 			catch (Exception)
 			{
 				aEnvironment.Log(ErrorLogLevel.Error, "GartetixXProjectImport.Import_Project_EmployeeAttributeValues",
-					"Error while importing EmployeeAttributeValues.", (Exception)null);
+					"Error while importing EmployeeAttributeValues.", null);
 
 				throw;
 			}
@@ -149,7 +149,7 @@ namespace Gartetix.GartetixX.DataIO
 			try
 			{
 				aEnvironment.Log(ErrorLogLevel.Info, "GartetixXProjectImport",
-					String.Format("Importing EmployeeFunctions."), (Exception)null);
+					String.Format("Importing EmployeeFunctions."), null);
 
 				List<EmployeeFunction> createdEmployeeFunctions = aReadingContext.EmployeeFunctions.AsNoTracking()
 					.Where(x => x.EmployeeProjectDataID != null).ToList();
@@ -188,10 +188,10 @@ namespace Gartetix.GartetixX.DataIO
 						// Handling the IsDefault issue over here.
 						if (createdEmployeeFunction.IsDefault && !currentEmployeeFunction.IsDefault)
 						{
-							foreach (EmployeeFunction fun in aWritingContext.EmployeeFunctions.Where(s => s.EmployeeProjectDataID == createdEmployeeFunction.EmployeeProjectDataID).ToList())
+							foreach (EmployeeFunction otherEmployeeFunction in aWritingContext.EmployeeFunctions.Where(s => s.EmployeeProjectDataID == createdEmployeeFunction.EmployeeProjectDataID).ToList())
 							{
-								fun.IsDefault = false;
-								aWritingContext.Entry(fun).State = EntityState.Modified;
+								otherEmployeeFunction.IsDefault = false;
+								aWritingContext.Entry(otherEmployeeFunction).State = EntityState.Modified;
 							}
 							currentEmployeeFunction.IsDefault = true;
 						}
@@ -216,10 +216,10 @@ namespace Gartetix.GartetixX.DataIO
 						// A new default function takes the default from the existing ones.
 						if (createdEmployeeFunction.IsDefault)
 						{
-							foreach (EmployeeFunction fun in aWritingContext.EmployeeFunctions.Where(s => s.EmployeeProjectDataID == createdEmployeeFunction.EmployeeProjectDataID).ToList())
+							foreach (EmployeeFunction otherEmployeeFunction in aWritingContext.EmployeeFunctions.Where(s => s.EmployeeProjectDataID == createdEmployeeFunction.EmployeeProjectDataID).ToList())
 							{
-								fun.IsDefault = false;
-								aWritingContext.Entry(fun).State = EntityState.Modified;
+								otherEmployeeFunction.IsDefault = false;
+								aWritingContext.Entry(otherEmployeeFunction).State = EntityState.Modified;
 							}
 						}
 
@@ -249,7 +249,7 @@ namespace Gartetix.GartetixX.DataIO
 			catch (Exception)
 			{
 				aEnvironment.Log(ErrorLogLevel.Error, "GartetixXProjectImport.Import_Project_EmployeeFunctions",
-					"Error while importing EmployeeFunctions.", (Exception)null);
+					"Error while importing EmployeeFunctions.", null);
 
 				throw;
 			}
@@ -261,7 +261,7 @@ namespace Gartetix.GartetixX.DataIO
 			try
 			{
 				aEnvironment.Log(ErrorLogLevel.Info, "GartetixXProjectImport",
-					String.Format("Importing EmployeeProjectData-Groups."), (Exception)null);
+					String.Format("Importing EmployeeProjectData-Groups."), null);
 
 				// Retrieve EmployeeProjectDataGroups
 				List<EmployeeProjectDataGroup> employeeProjectDataGroups = aReadingContext.EmployeeProjectDataGroups
@@ -313,8 +313,8 @@ namespace Gartetix.GartetixX.DataIO
 
 				aWritingContext.DetachAll(true);
 
-				// The list order is unchanged since line 246. For example, source IDs [5, 9] saved
-				// as [101, 102] map 5→101 and 9→102.
+				// The list order is unchanged since the source IDs were taken. For example,
+				// source IDs [5, 9] saved as [101, 102] map 5→101 and 9→102.
 				Int32[] writingContextIDCollection = employeeProjectDataGroups.Select(x => x.EmployeeProjectDataGroupID).ToArray();
 
 				for (Int32 i = 0; i < readingContextIDCollection.Length && i < writingContextIDCollection.Length; i++)
@@ -331,7 +331,7 @@ namespace Gartetix.GartetixX.DataIO
 			catch (Exception)
 			{
 				aEnvironment.Log(ErrorLogLevel.Error, "GartetixXProjectImport.Import_Project_EmployeeProjectDataGroups",
-					"Error while importing EmployeeProjectData-Groups.", (Exception)null);
+					"Error while importing EmployeeProjectData-Groups.", null);
 
 				throw;
 			}
@@ -345,7 +345,7 @@ namespace Gartetix.GartetixX.DataIO
 			try
 			{
 				aEnvironment.Log(ErrorLogLevel.Info, "GartetixXProjectImport",
-					String.Format("Importing EmployeeProjectData-EmployeeProjectDataGroups."), (Exception)null);
+					String.Format("Importing EmployeeProjectData-EmployeeProjectDataGroups."), null);
 
 				// This query is deferred. It runs against the reading context when the foreach
 				// below enumerates it, and only IDs are fetched.
@@ -355,12 +355,12 @@ namespace Gartetix.GartetixX.DataIO
 						.AsNoTracking().Select(c => c.EmployeeProjectDataGroupID);
 
 				// Create Database Connection to fill DataTable
-				String csvConnectionString = new SqlCeConnectionStringBuilder { Password = SqlConstants.ExportPassword, DataSource = aImportSourcePath }.ConnectionString;
+				String connectionString = new SqlCeConnectionStringBuilder { Password = SqlConstants.ExportPassword, DataSource = aImportSourcePath }.ConnectionString;
 
 				// The link table is read straight from the export file at aImportSourcePath,
 				// opened with the export password. The whole result is buffered into a DataTable
 				// before the connection is closed.
-				using SqlCeConnection sqlConnection = new SqlCeConnection(csvConnectionString);
+				using SqlCeConnection sqlConnection = new SqlCeConnection(connectionString);
 				DataTable resultsTable = new DataTable();
 
 				sqlCommand = new SqlCeCommand("", sqlConnection);
@@ -411,7 +411,7 @@ namespace Gartetix.GartetixX.DataIO
 				}
 				else
 				{
-					aEnvironment.Log(ErrorLogLevel.Info, "GartetixXProjectImport.Import_Project_EmployeeProjectDataEmployeeProjectDataGroups", "", (Exception)null);
+					aEnvironment.Log(ErrorLogLevel.Info, "GartetixXProjectImport.Import_Project_EmployeeProjectDataEmployeeProjectDataGroups", "", null);
 				}
 
 				aReadingContext.DetachAll(true);
@@ -425,7 +425,7 @@ namespace Gartetix.GartetixX.DataIO
 				// the command was created, the message says so instead.
 				aEnvironment.Log(ErrorLogLevel.Error, "GartetixXProjectImport.Import_Project_EmployeeProjectDataEmployeeProjectDataGroups",
 					"Error while inserting EmployeeProjectDataEmployeeProjectDataGroup into Database. SQL: " +
-					(sqlCommand != null ? ((DbCommand)sqlCommand).CommandText : "Could not create command"), (Exception)null);
+					(sqlCommand != null ? sqlCommand.CommandText : "Could not create command"), null);
 				sqlCommand?.Dispose();
 
 				throw;
