@@ -130,7 +130,7 @@ namespace Gartetix.GartetixX.DataIO
 
 				// The local keys must be captured before SaveChanges. Saving writes the
 				// store-generated keys back into these same objects.
-				int[] lNewIDs = lNewImageCollections.Select(x => x.ImageCollectionID).ToArray();
+				int[] lOldIDs = lNewImageCollections.Select(x => x.ImageCollectionID).ToArray();
 				foreach (ImageCollection lNew in lNewImageCollections)
 				{
 					if (FolderMapping.Any() && FolderMapping.ContainsKey(lNew.FolderID))
@@ -193,9 +193,9 @@ namespace Gartetix.GartetixX.DataIO
 				// Pairs are matched by list position. Example: local IDs 5 and 6 saved as 120 and
 				// 121 give the mappings 5 to 120 and 6 to 121.
 				int[] lPersistedIDs = lNewImageCollections.Select(x => x.ImageCollectionID).ToArray();
-				for (int i = 0; i < lNewIDs.Length && i < lPersistedIDs.Length; i++)
+				for (int i = 0; i < lOldIDs.Length && i < lPersistedIDs.Length; i++)
 				{
-					ImageCollectionMapping.Add(lNewIDs[i], lPersistedIDs[i]);
+					ImageCollectionMapping.Add(lOldIDs[i], lPersistedIDs[i]);
 				}
 			}
 			catch (Exception)
@@ -220,7 +220,7 @@ namespace Gartetix.GartetixX.DataIO
 
 				// This is taken before saving for the same reason as in the collection import: the
 				// keys are overwritten on insert.
-				int[] lNewIDs = lNewImages.Select(x => x.ImageID).ToArray();
+				int[] lOldIDs = lNewImages.Select(x => x.ImageID).ToArray();
 				foreach (Image lNew in lNewImages)
 				{
 					if (lNew.BinaryImageID != null && BinaryImageMapping.Any() && BinaryImageMapping.ContainsKey(lNew.BinaryImageID.Value))
@@ -290,9 +290,9 @@ namespace Gartetix.GartetixX.DataIO
 				aWritingContext.SaveChanges();
 
 				int[] lPersistedIDs = lNewImages.Select(x => x.ImageID).ToArray();
-				for (int i = 0; i < lNewIDs.Length && i < lPersistedIDs.Length; i++)
+				for (int i = 0; i < lOldIDs.Length && i < lPersistedIDs.Length; i++)
 				{
-					ImageMapping.Add(lNewIDs[i], lPersistedIDs[i]);
+					ImageMapping.Add(lOldIDs[i], lPersistedIDs[i]);
 				}
 			}
 			catch (Exception)

@@ -87,17 +87,17 @@ namespace Gartetix.GartetixX.DataIO
                     if (lQRCodeAttributeValue.Attribute.AttributeDataType == AttributeDataType.TextList || lQRCodeAttributeValue.Attribute.AttributeDataType == AttributeDataType.Formula ||( lQRCodeAttributeValue.Attribute.AttributeDataType == AttributeDataType.NumberList && AttributeOptionMapping.Any()))
                     {
 
-                        var lAttributeOptionIDName = 0;
+                        var lAttributeOptionID = 0;
                         // Value is treated as an option ID only when it parses as an integer with
                         // a known mapping, e.g. "17" mapped to 230 becomes Value "230" and
                         // AttributeOptionID 230. Any other value keeps its text; it loses its
                         // option link only when it does not parse.
-                        if (Int32.TryParse(lQRCodeAttributeValue.Value, out lAttributeOptionIDName) && AttributeOptionMapping.ContainsKey(lAttributeOptionIDName))
+                        if (Int32.TryParse(lQRCodeAttributeValue.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
                         {
-                            lQRCodeAttributeValue.Value = AttributeOptionMapping[lAttributeOptionIDName].ToString();
-                            lQRCodeAttributeValue.AttributeOptionID = AttributeOptionMapping[lAttributeOptionIDName];
+                            lQRCodeAttributeValue.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
+                            lQRCodeAttributeValue.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
                         }
-                        else if (!Int32.TryParse(lQRCodeAttributeValue.Value, out lAttributeOptionIDName))
+                        else if (!Int32.TryParse(lQRCodeAttributeValue.Value, out lAttributeOptionID))
                         {
                             lQRCodeAttributeValue.AttributeOptionID = null;
                         }
@@ -159,13 +159,13 @@ namespace Gartetix.GartetixX.DataIO
                     // Map AttributeOptionID 
                     if (lQRCodeAttributeValue.Attribute.AttributeDataType == AttributeDataType.TextList || lQRCodeAttributeValue.Attribute.AttributeDataType == AttributeDataType.Formula || (lQRCodeAttributeValue.Attribute.AttributeDataType == AttributeDataType.NumberList && AttributeOptionMapping.Any()))
                     {
-                        var lAttributeOptionIDName = 0;
-                        if (Int32.TryParse(lQRCodeAttributeValue.Value, out lAttributeOptionIDName) && AttributeOptionMapping.ContainsKey(lAttributeOptionIDName))
+                        var lAttributeOptionID = 0;
+                        if (Int32.TryParse(lQRCodeAttributeValue.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
                         {
-                            lQRCodeAttributeValue.Value = AttributeOptionMapping[lAttributeOptionIDName].ToString();
-                            lQRCodeAttributeValue.AttributeOptionID = AttributeOptionMapping[lAttributeOptionIDName];
+                            lQRCodeAttributeValue.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
+                            lQRCodeAttributeValue.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
                         }
-                        else if (!Int32.TryParse(lQRCodeAttributeValue.Value, out lAttributeOptionIDName))
+                        else if (!Int32.TryParse(lQRCodeAttributeValue.Value, out lAttributeOptionID))
                         {
                             lQRCodeAttributeValue.AttributeOptionID = null;
                         }

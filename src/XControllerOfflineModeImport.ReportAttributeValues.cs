@@ -43,17 +43,17 @@ namespace Gartetix.GartetixX.DataIO
                     //Replace with remapped AttributeOptionId
                     if (lCreatedInLaptopMode.Attribute.AttributeDataType == AttributeDataType.Decimal || lCreatedInLaptopMode.Attribute.AttributeDataType == AttributeDataType.Int || lCreatedInLaptopMode.Attribute.AttributeDataType == AttributeDataType.AttributeOption && AttributeOptionMapping.Any())
                     {
-                        int aAttributeOptionIndex = 0;
+                        int lAttributeOptionID = 0;
                         // For these data types Value holds an option id as text. For example, with
                         // an option mapping of 17 to 342, a Value of "17" becomes "342" and
                         // AttributeOptionID becomes 342. If Value is not mapped, Value stays as it
                         // is, and the option link is cleared only when Value does not parse.
-                        if (int.TryParse(lCreatedInLaptopMode.Value, out aAttributeOptionIndex) && AttributeOptionMapping.ContainsKey(aAttributeOptionIndex))
+                        if (int.TryParse(lCreatedInLaptopMode.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
                         {
-                            lCreatedInLaptopMode.Value = AttributeOptionMapping[aAttributeOptionIndex].ToString();
-                            lCreatedInLaptopMode.AttributeOptionID = AttributeOptionMapping[aAttributeOptionIndex];
+                            lCreatedInLaptopMode.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
+                            lCreatedInLaptopMode.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
                         }
-                        else if (!int.TryParse(lCreatedInLaptopMode.Value, out aAttributeOptionIndex))
+                        else if (!int.TryParse(lCreatedInLaptopMode.Value, out lAttributeOptionID))
                             lCreatedInLaptopMode.AttributeOptionID = null;
                     }
 
@@ -93,13 +93,13 @@ namespace Gartetix.GartetixX.DataIO
                     //Replace with remapped AttributeOptionId
                     if (lChangedInLaptopMode.Attribute.AttributeDataType == AttributeDataType.Decimal || lChangedInLaptopMode.Attribute.AttributeDataType == AttributeDataType.Int || lChangedInLaptopMode.Attribute.AttributeDataType == AttributeDataType.AttributeOption && AttributeOptionMapping.Any())
                     {
-                        int aAttributeOptionIndex = 0;
-                        if (int.TryParse(lChangedInLaptopMode.Value, out aAttributeOptionIndex) && AttributeOptionMapping.ContainsKey(aAttributeOptionIndex))
+                        int lAttributeOptionID = 0;
+                        if (int.TryParse(lChangedInLaptopMode.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
                         {
-                            lChangedInLaptopMode.Value = AttributeOptionMapping[aAttributeOptionIndex].ToString();
-                            lChangedInLaptopMode.AttributeOptionID = AttributeOptionMapping[aAttributeOptionIndex];
+                            lChangedInLaptopMode.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
+                            lChangedInLaptopMode.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
                         }
-                        else if (!int.TryParse(lChangedInLaptopMode.Value, out aAttributeOptionIndex))
+                        else if (!int.TryParse(lChangedInLaptopMode.Value, out lAttributeOptionID))
                             lChangedInLaptopMode.AttributeOptionID = null;
                     }
 
@@ -174,16 +174,16 @@ namespace Gartetix.GartetixX.DataIO
                     //Replace with remapped AttributeOptionId
                     if (lCreatedInLaptopMode.Attribute.AttributeDataType == AttributeDataType.Decimal || lCreatedInLaptopMode.Attribute.AttributeDataType == AttributeDataType.Int || lCreatedInLaptopMode.Attribute.AttributeDataType == AttributeDataType.AttributeOption && AttributeOptionMapping.Any())
                     {
-                        int aAttributeOptionIndex = 0;
+                        int lAttributeOptionID = 0;
                         // Value is read as an option id. For example, with a mapping of 17 to 342,
                         // "17" becomes "342" and AttributeOptionID becomes 342. An unparsable Value
                         // keeps its text and clears the option link; an unmapped one keeps both.
-                        if (int.TryParse(lCreatedInLaptopMode.Value, out aAttributeOptionIndex) && AttributeOptionMapping.ContainsKey(aAttributeOptionIndex))
+                        if (int.TryParse(lCreatedInLaptopMode.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
                         {
-                            lCreatedInLaptopMode.Value = AttributeOptionMapping[aAttributeOptionIndex].ToString();
-                            lCreatedInLaptopMode.AttributeOptionID = AttributeOptionMapping[aAttributeOptionIndex];
+                            lCreatedInLaptopMode.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
+                            lCreatedInLaptopMode.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
                         }
-                        else if (!int.TryParse(lCreatedInLaptopMode.Value, out aAttributeOptionIndex))
+                        else if (!int.TryParse(lCreatedInLaptopMode.Value, out lAttributeOptionID))
                             lCreatedInLaptopMode.AttributeOptionID = null;
                     }
 
@@ -221,13 +221,13 @@ namespace Gartetix.GartetixX.DataIO
                     //Replace with remapped AttributeOptionId
                     if (lChangedInLaptopMode.Attribute.AttributeDataType == AttributeDataType.Decimal || lChangedInLaptopMode.Attribute.AttributeDataType == AttributeDataType.Int || lChangedInLaptopMode.Attribute.AttributeDataType == AttributeDataType.AttributeOption && AttributeOptionMapping.Any())
                     {
-                        int aAttributeOptionIndex = 0;
-                        if (int.TryParse(lChangedInLaptopMode.Value, out aAttributeOptionIndex) && AttributeOptionMapping.ContainsKey(aAttributeOptionIndex))
+                        int lAttributeOptionID = 0;
+                        if (int.TryParse(lChangedInLaptopMode.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
                         {
-                            lChangedInLaptopMode.Value = AttributeOptionMapping[aAttributeOptionIndex].ToString();
-                            lChangedInLaptopMode.AttributeOptionID = AttributeOptionMapping[aAttributeOptionIndex];
+                            lChangedInLaptopMode.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
+                            lChangedInLaptopMode.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
                         }
-                        else if (!int.TryParse(lChangedInLaptopMode.Value, out aAttributeOptionIndex))
+                        else if (!int.TryParse(lChangedInLaptopMode.Value, out lAttributeOptionID))
                             lChangedInLaptopMode.AttributeOptionID = null;
                     }
 

@@ -72,11 +72,11 @@ public static partial class XControllerOfflineModeImport {
 
         // Documents of report items created offline are looked up under their new central IDs,
         // while changed items keep their IDs.
-        List<int> RecordsToChange = aReadingContext.ReportItems.Where(s => s.CreatedInLaptopMode).Select(ri => ri.ReportItemID).ToList();
-        List<int> RecordsToDelete = aReadingContext.ReportItems.Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).Select(ri => ri.ReportItemID).ToList();
-        foreach (int lReportItemID in RecordsToChange) {
+        List<int> lCreatedReportItemIDs = aReadingContext.ReportItems.Where(s => s.CreatedInLaptopMode).Select(ri => ri.ReportItemID).ToList();
+        List<int> lAffectedReportItemIDs = aReadingContext.ReportItems.Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).Select(ri => ri.ReportItemID).ToList();
+        foreach (int lReportItemID in lCreatedReportItemIDs) {
           if (ReportItemMapping.Any() && ReportItemMapping.ContainsKey(lReportItemID)) {
-            RecordsToDelete.Add(ReportItemMapping[lReportItemID]);
+            lAffectedReportItemIDs.Add(ReportItemMapping[lReportItemID]);
           }
         }
 
@@ -84,7 +84,7 @@ public static partial class XControllerOfflineModeImport {
         // The report item IDs go into SearchValues under a fresh session GUID, so the Contains
         // below becomes a join instead of one query parameter per ID; the rows are removed again
         // once the IDs are read.
-        SearchValue.InsertData(SessionID, RecordsToDelete, ((DbContext)aWritingContext).Database.Connection, ((DbContext)aWritingContext).Database.CurrentTransaction);
+        SearchValue.InsertData(SessionID, lAffectedReportItemIDs, ((DbContext)aWritingContext).Database.Connection, ((DbContext)aWritingContext).Database.CurrentTransaction);
         IQueryable<int> searchvalues = aWritingContext.SearchValues.Where(sv => sv.Guid == SessionID).Select(sv => sv.IntValue);
         List<int> lReportItemDocumentIDs = aWritingContext.ReportItemDocuments.Where(ri => searchvalues.Contains(ri.ReportItemID)).Select(ri => ri.ReportItemDocumentID).ToList();
         SearchValue.DeleteData(SessionID, ((DbContext)aWritingContext).Database.Connection, ((DbContext)aWritingContext).Database.CurrentTransaction);

@@ -21,13 +21,13 @@ namespace Gartetix.GartetixX.DataIO
 
                 var AllTableUpgrades = aReadingContext.TableUpgrades.AsNoTracking().Where(x => x.IsGartetixXUpgrade).ToList();
 
-                // lProjectsOldIds holds ProjectNumber values, and TableUpgrades.EntityId is
+                // lLockedProjectNumbers holds ProjectNumber values, and TableUpgrades.EntityId is
                 // compared against these below.
-                var lProjectsOldIds = aWritingContext.Projects.Include(s => s.UserRightsProject).AsNoTracking().Where(s => lAllProjectsWithLaptopLocks.Contains(s.ProjectID)).Select(p => p.ProjectNumber).ToList();
+                var lLockedProjectNumbers = aWritingContext.Projects.Include(s => s.UserRightsProject).AsNoTracking().Where(s => lAllProjectsWithLaptopLocks.Contains(s.ProjectID)).Select(p => p.ProjectNumber).ToList();
 
                 // Only markers that are global (no EntityId) or belong to one of the projects that
                 // had laptop locks are candidates, so markers of other projects are never removed.
-                foreach (var lCurrentTableUpgrade in aWritingContext.TableUpgrades.Where(x => x.IsGartetixXUpgrade && (!x.EntityId.HasValue || lProjectsOldIds.Contains(x.EntityId.Value))).ToList())
+                foreach (var lCurrentTableUpgrade in aWritingContext.TableUpgrades.Where(x => x.IsGartetixXUpgrade && (!x.EntityId.HasValue || lLockedProjectNumbers.Contains(x.EntityId.Value))).ToList())
                 {
                     // A central marker is removed when the laptop has no marker with the same
                     // EntityId and TableUpgradeKey. Two null EntityIds compare equal here, so
@@ -55,7 +55,7 @@ namespace Gartetix.GartetixX.DataIO
                 // Templates that were both created and changed offline are handled only as new;
                 // the !CreatedInLaptopMode filter keeps them from also being attached as modified.
                 var AllTextBlockTemplatesChangedInLaptopMode = aReadingContext.TextBlockTemplates.AsNoTracking().Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
-                int[] lOldIds1 = AllTextBlockTemplatesCreatedInLaptopMode.Select(x => x.TextBlockTemplateID).ToArray();
+                int[] lOldIds = AllTextBlockTemplatesCreatedInLaptopMode.Select(x => x.TextBlockTemplateID).ToArray();
 
                 foreach (var lCurrentTextBlockTemplate in AllTextBlockTemplatesCreatedInLaptopMode)
                 {
@@ -120,16 +120,16 @@ namespace Gartetix.GartetixX.DataIO
                 aWritingContext.SaveChanges();
                 // Reading the keys back only after SaveChanges is what builds the map: for each
                 // template added in the earlier loop, SaveChanges writes the database-generated
-                // TextBlockTemplateID back into the same object. lOldIds1 was taken before the
+                // TextBlockTemplateID back into the same object. lOldIds was taken before the
                 // save, so index i in both arrays refers to the same template, e.g. laptop ids [3,
                 // 7] paired with central ids [120, 121] gives 3→120 and 7→121.
-                int[] lNewIds1 = AllTextBlockTemplatesCreatedInLaptopMode.Select(x => x.TextBlockTemplateID).ToArray();
-                for (int i = 0; i < lOldIds1.Length && i < lNewIds1.Length; i++)
+                int[] lNewIds = AllTextBlockTemplatesCreatedInLaptopMode.Select(x => x.TextBlockTemplateID).ToArray();
+                for (int i = 0; i < lOldIds.Length && i < lNewIds.Length; i++)
                 {
                     // Dictionary.Add throws on a key that is already present, so this method can
                     // run only once per import unless TextBlockTemplateMapping is emptied first; a
                     // second run would fail after the templates were already saved.
-                    TextBlockTemplateMapping.Add(lOldIds1[i], lNewIds1[i]);
+                    TextBlockTemplateMapping.Add(lOldIds[i], lNewIds[i]);
                 }
 
             }
@@ -233,34 +233,34 @@ namespace Gartetix.GartetixX.DataIO
                 // task items, so assignments removed offline go centrally too.
                 if (lTaskItemUsersTable.Rows.Count > 0 || lAllAddedOrChangedTaskItems.Any())
                 {
-                    foreach (int lCurrentUserCompanyDepartment in lAllAddedOrChangedTaskItems)
+                    foreach (int lTaskItemID in lAllAddedOrChangedTaskItems)
                     {
                         // Every central assignment of a task item the laptop touched is deleted
                         // before the laptop's rows are inserted, so the laptop's list replaces the
                         // central one rather than merging with it. A task item created offline
                         // is deleted by its mapped central TaskItemID.
                         string lDeleteSql = "DELETE FROM TaskItemUsers WHERE TaskItem_TaskItemID = {0}";
-                        aWritingContext.Database.ExecuteSqlCommand(lDeleteSql, TaskItemMapping.ContainsKey(lCurrentUserCompanyDepartment) ? TaskItemMapping[lCurrentUserCompanyDepartment] : lCurrentUserCompanyDepartment);
+                        aWritingContext.Database.ExecuteSqlCommand(lDeleteSql, TaskItemMapping.ContainsKey(lTaskItemID) ? TaskItemMapping[lTaskItemID] : lTaskItemID);
                     }
 
-                    foreach (DataRow lCurrentUserCompanyDepartment in lTaskItemUsersTable.AsEnumerable())
+                    foreach (DataRow lRow in lTaskItemUsersTable.AsEnumerable())
                     {
                         // Column 1 is TaskItem_TaskItemID and column 0 is User_UserID, following
                         // the order of the SELECT above; changing that order would swap the two.
-                        if (lCurrentUserCompanyDepartment != null && lAllAddedOrChangedTaskItems.Contains((int)lCurrentUserCompanyDepartment[1]))
+                        if (lRow != null && lAllAddedOrChangedTaskItems.Contains((int)lRow[1]))
                         {
-                            if (UserMapping.Any() && UserMapping.ContainsKey((int)lCurrentUserCompanyDepartment[0]))
-                                lCurrentUserCompanyDepartment[0] = UserMapping[(int)lCurrentUserCompanyDepartment[0]];
+                            if (UserMapping.Any() && UserMapping.ContainsKey((int)lRow[0]))
+                                lRow[0] = UserMapping[(int)lRow[0]];
 
                             // Both ids are rewritten in the DataRow before the insert. An id with
                             // no entry in its mapping is inserted unchanged, which relies on the
                             // laptop and central ids being the same for records that were not
                             // created offline.
-                            if (TaskItemMapping.Any() && TaskItemMapping.ContainsKey((int)lCurrentUserCompanyDepartment[1]))
-                                lCurrentUserCompanyDepartment[1] = TaskItemMapping[(int)lCurrentUserCompanyDepartment[1]];
+                            if (TaskItemMapping.Any() && TaskItemMapping.ContainsKey((int)lRow[1]))
+                                lRow[1] = TaskItemMapping[(int)lRow[1]];
 
                             string lInsertSql = "INSERT INTO TaskItemUsers (User_UserID, TaskItem_TaskItemID) VALUES ({0}, {1})";
-                            aWritingContext.Database.ExecuteSqlCommand(lInsertSql, lCurrentUserCompanyDepartment[0], lCurrentUserCompanyDepartment[1]);
+                            aWritingContext.Database.ExecuteSqlCommand(lInsertSql, lRow[0], lRow[1]);
                         }
                     }
 
@@ -299,29 +299,29 @@ namespace Gartetix.GartetixX.DataIO
 
                 if (lReportItemUsersTable.Rows.Count > 0 || lAllAddedOrChangedReportItems.Any())
                 {
-                    foreach (int lCurrentUserCompanyDepartment in lAllAddedOrChangedReportItems)
+                    foreach (int lReportItemID in lAllAddedOrChangedReportItems)
                     {
                         // Same replace-not-merge rule as for TaskItemUsers: central assignments of
                         // each touched report item are removed first, keyed by the central
                         // ReportItemID, the mapped one for an item created offline.
                         string lDeleteSql = "DELETE FROM ReportItemUsers WHERE ReportItem_ReportItemID = {0}";
-                        aWritingContext.Database.ExecuteSqlCommand(lDeleteSql, ReportItemMapping.ContainsKey(lCurrentUserCompanyDepartment) ? ReportItemMapping[lCurrentUserCompanyDepartment] : lCurrentUserCompanyDepartment);
+                        aWritingContext.Database.ExecuteSqlCommand(lDeleteSql, ReportItemMapping.ContainsKey(lReportItemID) ? ReportItemMapping[lReportItemID] : lReportItemID);
                     }
 
-                    foreach (DataRow lCurrentUserCompanyDepartment in lReportItemUsersTable.AsEnumerable())
+                    foreach (DataRow lRow in lReportItemUsersTable.AsEnumerable())
                     {
-                        if (lCurrentUserCompanyDepartment != null && lAllAddedOrChangedReportItems.Contains((int)lCurrentUserCompanyDepartment[1]))
+                        if (lRow != null && lAllAddedOrChangedReportItems.Contains((int)lRow[1]))
                         {
-                            if (UserMapping.Any() && UserMapping.ContainsKey((int)lCurrentUserCompanyDepartment[0]))
-                                lCurrentUserCompanyDepartment[0] = UserMapping[(int)lCurrentUserCompanyDepartment[0]];
+                            if (UserMapping.Any() && UserMapping.ContainsKey((int)lRow[0]))
+                                lRow[0] = UserMapping[(int)lRow[0]];
 
                             // Column 1 is ReportItem_ReportItemID; unmapped ids pass through
                             // unchanged, as with the user id above.
-                            if (ReportItemMapping.Any() && ReportItemMapping.ContainsKey((int)lCurrentUserCompanyDepartment[1]))
-                                lCurrentUserCompanyDepartment[1] = ReportItemMapping[(int)lCurrentUserCompanyDepartment[1]];
+                            if (ReportItemMapping.Any() && ReportItemMapping.ContainsKey((int)lRow[1]))
+                                lRow[1] = ReportItemMapping[(int)lRow[1]];
 
                             string lInsertSql = "INSERT INTO ReportItemUsers (User_UserID, ReportItem_ReportItemID) VALUES ({0}, {1})";
-                            aWritingContext.Database.ExecuteSqlCommand(lInsertSql, lCurrentUserCompanyDepartment[0], lCurrentUserCompanyDepartment[1]);
+                            aWritingContext.Database.ExecuteSqlCommand(lInsertSql, lRow[0], lRow[1]);
                         }
                     }
 
