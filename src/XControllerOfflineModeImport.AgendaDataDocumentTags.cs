@@ -28,12 +28,12 @@ namespace Gartetix.GartetixX.DataIO
                 // AsNoTracking keeps these rows detached from the reading context. Entity
                 // Framework 6 will not attach an entity that another context is still tracking, so
                 // without it the Add and Attach calls below on the writing context would throw.
-                List<Data.AgendaProjectData> cCreatedLaptopModeAgendas = aReadingContext.AgendaProjectDatas.AsNoTracking().Where(x => x.CreatedInLaptopMode).ToList();
+                List<Data.AgendaProjectData> cCreatedLaptopModeAgendaProjectDatas = aReadingContext.AgendaProjectDatas.AsNoTracking().Where(x => x.CreatedInLaptopMode).ToList();
                 // A row that was both created and changed offline is left out here. It goes only
                 // through the insert loop, so it is inserted once and never also sent as an
                 // update.
-                List<Data.AgendaProjectData> cChangedLaptopModeAgendas = aReadingContext.AgendaProjectDatas.AsNoTracking().Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
-                foreach (Data.AgendaProjectData cItem in cCreatedLaptopModeAgendas)
+                List<Data.AgendaProjectData> cChangedLaptopModeAgendaProjectDatas = aReadingContext.AgendaProjectDatas.AsNoTracking().Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
+                foreach (Data.AgendaProjectData cItem in cCreatedLaptopModeAgendaProjectDatas)
                 {
                     // The mapping dictionaries must already hold the central IDs of the parent
                     // records before this runs. An ID with no entry is kept unchanged. For
@@ -85,7 +85,7 @@ namespace Gartetix.GartetixX.DataIO
 
                 // Changed rows get the same remapping as new rows. Their foreign keys may point at
                 // records that were created offline and have since been given central IDs.
-                foreach (Data.AgendaProjectData cItem in cChangedLaptopModeAgendas)
+                foreach (Data.AgendaProjectData cItem in cChangedLaptopModeAgendaProjectDatas)
                 {
                     if ((EmployeeProjectDataMapping.Any()) && (EmployeeProjectDataMapping.ContainsKey(cItem.EmployeeProjectDataID)))
                     {
@@ -151,9 +151,9 @@ namespace Gartetix.GartetixX.DataIO
                 // As with the project data, AsNoTracking lets these rows be added to or attached
                 // to the writing context. A row both created and changed offline appears only in
                 // the created list.
-                List<Data.AgendaTextBlock> cCreatedLaptopModeAgendas = aReadingContext.AgendaTextBlocks.AsNoTracking().Where(x => x.CreatedInLaptopMode).ToList();
-                List<Data.AgendaTextBlock> cChangedLaptopModeAgendas = aReadingContext.AgendaTextBlocks.AsNoTracking().Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
-                foreach (Data.AgendaTextBlock cItem in cCreatedLaptopModeAgendas)
+                List<Data.AgendaTextBlock> cCreatedLaptopModeAgendaTextBlocks = aReadingContext.AgendaTextBlocks.AsNoTracking().Where(x => x.CreatedInLaptopMode).ToList();
+                List<Data.AgendaTextBlock> cChangedLaptopModeAgendaTextBlocks = aReadingContext.AgendaTextBlocks.AsNoTracking().Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
+                foreach (Data.AgendaTextBlock cItem in cCreatedLaptopModeAgendaTextBlocks)
                 {
 
                     // TextBlockTemplateMapping must already be filled for the templates used here.
@@ -198,7 +198,7 @@ namespace Gartetix.GartetixX.DataIO
                     aWritingContext.Entry(cItem).State = EntityState.Added;
                 }
 
-                foreach (Data.AgendaTextBlock cItem in cChangedLaptopModeAgendas)
+                foreach (Data.AgendaTextBlock cItem in cChangedLaptopModeAgendaTextBlocks)
                 {
 
                     if ((TextBlockTemplateMapping.Any()) && (TextBlockTemplateMapping.ContainsKey(cItem.TextBlockTemplateID)))
@@ -269,10 +269,10 @@ namespace Gartetix.GartetixX.DataIO
                 // These rows are read without tracking so they can be handed to the writing
                 // context. The changed list leaves out rows created offline, so each row is
                 // written once.
-                List<Data.DocumentTag> cCreatedLaptopModeAgendas = aReadingContext.DocumentTags.AsNoTracking().Where(x => x.CreatedInLaptopMode).ToList();
-                List<Data.DocumentTag> cChangedLaptopModeAgendas = aReadingContext.DocumentTags.AsNoTracking().Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
-                int[] cNewDocTagIDs = cCreatedLaptopModeAgendas.Select(x => x.DocumentTagID).ToArray();
-                foreach (Data.DocumentTag cItem in cCreatedLaptopModeAgendas)
+                List<Data.DocumentTag> cCreatedLaptopModeDocumentTags = aReadingContext.DocumentTags.AsNoTracking().Where(x => x.CreatedInLaptopMode).ToList();
+                List<Data.DocumentTag> cChangedLaptopModeDocumentTags = aReadingContext.DocumentTags.AsNoTracking().Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
+                int[] cNewDocTagIDs = cCreatedLaptopModeDocumentTags.Select(x => x.DocumentTagID).ToArray();
+                foreach (Data.DocumentTag cItem in cCreatedLaptopModeDocumentTags)
                 {
 
 
@@ -329,7 +329,7 @@ namespace Gartetix.GartetixX.DataIO
                     aWritingContext.Entry(cItem).State = EntityState.Added;
                 }
 
-                foreach (Data.DocumentTag cItem in cChangedLaptopModeAgendas)
+                foreach (Data.DocumentTag cItem in cChangedLaptopModeDocumentTags)
                 {
                     // Changed tags follow the same remapping order as new ones, with the report
                     // first, then the collection, then the users.
@@ -385,7 +385,7 @@ namespace Gartetix.GartetixX.DataIO
                 // Fatal log entry is written and the exception is rethrown.
                 aWritingContext.SaveChanges();
 
-                int[] cAddedDocTagIDs = cCreatedLaptopModeAgendas.Select(x => x.DocumentTagID).ToArray();
+                int[] cAddedDocTagIDs = cCreatedLaptopModeDocumentTags.Select(x => x.DocumentTagID).ToArray();
             }
             catch (Exception)
             {

@@ -151,7 +151,7 @@ public static partial class XControllerOfflineModeImport
         // A chapter is ready when it has no parent, when its parent was saved in an earlier pass,
         // or when its parent already exists in the writing database. The parent ID is still the
         // offline ID here, so it is compared against old IDs.
-        List<Chapter> lChapter = lNewChapters.Where(c =>
+        List<Chapter> lChapters = lNewChapters.Where(c =>
                                                     {
                                                       if (c.ParentChapterID.HasValue)
                                                       {
@@ -171,8 +171,8 @@ public static partial class XControllerOfflineModeImport
                                                     }
                                                    ).ToList();
         // Old IDs for this pass, taken before SaveChanges replaces them.
-        int[] lOldIDArray = lChapter.Select(x => x.ChapterID).ToArray();
-        foreach (Chapter c in lChapter)
+        int[] lOldIDArray = lChapters.Select(x => x.ChapterID).ToArray();
+        foreach (Chapter c in lChapters)
         {
           // Report collections must have been imported before this, or the offline ID is kept
           // unchanged.
@@ -228,7 +228,7 @@ public static partial class XControllerOfflineModeImport
         // Old IDs, because the readiness test compares offline parent IDs.
         lAlreadyAddedChapterIDs.AddRange(lOldIDArray);
 
-        int[] lNewIDArray = lChapter.Select(x => x.ChapterID).ToArray();
+        int[] lNewIDArray = lChapters.Select(x => x.ChapterID).ToArray();
         for (int lCounter = 0;
              lCounter < lOldIDArray.Length && lCounter < lNewIDArray.Length;
              lCounter++)

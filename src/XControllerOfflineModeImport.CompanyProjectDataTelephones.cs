@@ -303,7 +303,7 @@ namespace Gartetix.GartetixX.DataIO
 
                 List<CompanyTelephone> lCompanyTelephone = aReadingContext.CompanyTelephones.AsNoTracking().Where(x => x.CreatedInLaptopMode).ToList();
 
-                List<CompanyTelephone> lChangedDataTelephones = aReadingContext.CompanyTelephones.AsNoTracking().Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
+                List<CompanyTelephone> lChangedTelephones = aReadingContext.CompanyTelephones.AsNoTracking().Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
 
                 foreach (CompanyTelephone XCompanyTelephone in lCompanyTelephone)
                 {
@@ -339,7 +339,7 @@ namespace Gartetix.GartetixX.DataIO
                 }
                 // Changed telephones were read without tracking. Attaching them lets SaveChanges
                 // issue an update for each one, using the key it already has.
-                foreach (CompanyTelephone lChangedCompanyTelephone in lChangedDataTelephones)
+                foreach (CompanyTelephone lChangedCompanyTelephone in lChangedTelephones)
                 {
                     if (CompanyMapping.Any() && CompanyMapping.ContainsKey(lChangedCompanyTelephone.CompanyID))
                     {

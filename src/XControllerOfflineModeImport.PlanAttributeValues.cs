@@ -25,7 +25,7 @@ namespace Gartetix.GartetixX.DataIO
                 aEnvironment.Log(Log.ErrorLogLevel.Notice, "GartetixXExport.Import_LaptopMode_PlanAttributeValues", "Started");
 
                 /* Plan attribute values */
-                List<PlanAttributeValue> PlanAttributeValue_CreatedInTabletMode = aReadingContext
+                List<PlanAttributeValue> PlanAttributeValue_CreatedInLaptopMode = aReadingContext
                     .PlanAttributeValues
                     .AsNoTracking()
                     .Include(s => s.Attribute)
@@ -34,14 +34,14 @@ namespace Gartetix.GartetixX.DataIO
 
                 // Values that are both created and changed are left out here. Every laptop row is
                 // therefore either inserted or updated, never both.
-                List<PlanAttributeValue> PlanAttributeValues_ChangedInTabletMode = aReadingContext
+                List<PlanAttributeValue> PlanAttributeValues_ChangedInLaptopMode = aReadingContext
                     .PlanAttributeValues
                     .AsNoTracking()
                     .Include(s => s.Attribute)
                     .Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode)
                     .ToList();
 
-                foreach (PlanAttributeValue Value in PlanAttributeValue_CreatedInTabletMode)
+                foreach (PlanAttributeValue Value in PlanAttributeValue_CreatedInLaptopMode)
                 {
                     // Plan ids that are not in the mapping are kept as they are. The Any() check
                     // does not change the result, because ContainsKey is false on an empty map.
@@ -116,7 +116,7 @@ namespace Gartetix.GartetixX.DataIO
                     aWritingContext.Entry(Value).State = EntityState.Added;
                 }
 
-                foreach (PlanAttributeValue Value in PlanAttributeValues_ChangedInTabletMode)
+                foreach (PlanAttributeValue Value in PlanAttributeValues_ChangedInLaptopMode)
                 {
                     if (PlanMapping.Any() && PlanMapping.ContainsKey(Value.PlanID))
                     {

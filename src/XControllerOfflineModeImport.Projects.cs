@@ -158,7 +158,7 @@ namespace Gartetix.GartetixX.DataIO
                     // the map throws KeyNotFoundException. This query is tracked, so the
                     // assignments below are saved.
                     int lCentralProjectID = ProjectMapping[createdProject.ProjectID];
-                    Project change = aWritingContext.Projects
+                    Project lCentralProject = aWritingContext.Projects
                                                     .Include(s => s.UserRightsProject)
                                                     .FirstOrDefault(s => s.ProjectID == lCentralProjectID);
 
@@ -166,31 +166,31 @@ namespace Gartetix.GartetixX.DataIO
                     // is copied unchanged. The same rule applies to the author and the address.
                     if ((createdProject.ClientID != null) && CompanyProjectDataMapping.Any()) {
                         if (CompanyProjectDataMapping.ContainsKey(createdProject.ClientID.Value))
-                            change.ClientID = CompanyProjectDataMapping[createdProject.ClientID.Value];
+                            lCentralProject.ClientID = CompanyProjectDataMapping[createdProject.ClientID.Value];
                         else
-                            change.ClientID = createdProject.ClientID;
+                            lCentralProject.ClientID = createdProject.ClientID;
                     } else
-                        change.ClientID = createdProject.ClientID;
+                        lCentralProject.ClientID = createdProject.ClientID;
 
                     if ((createdProject.ProjectAuthorID != null) && CompanyProjectDataMapping.Any()) {
                         if (CompanyProjectDataMapping.ContainsKey(createdProject.ProjectAuthorID.Value))
-                            change.ProjectAuthorID = CompanyProjectDataMapping[createdProject.ProjectAuthorID.Value];
+                            lCentralProject.ProjectAuthorID = CompanyProjectDataMapping[createdProject.ProjectAuthorID.Value];
                         else
-                            change.ProjectAuthorID = createdProject.ProjectAuthorID;
+                            lCentralProject.ProjectAuthorID = createdProject.ProjectAuthorID;
                     } else
-                        change.ProjectAuthorID = createdProject.ProjectAuthorID;
+                        lCentralProject.ProjectAuthorID = createdProject.ProjectAuthorID;
 
                     if ((createdProject.ProjectAddressID != null) && CompanyProjectDataMapping.Any()) {
                         if (CompanyProjectDataMapping.ContainsKey(createdProject.ProjectAddressID.Value))
-                            change.ProjectAddressID = CompanyProjectDataMapping[createdProject.ProjectAddressID.Value];
+                            lCentralProject.ProjectAddressID = CompanyProjectDataMapping[createdProject.ProjectAddressID.Value];
                         else
-                            change.ProjectAddressID = createdProject.ProjectAddressID;
+                            lCentralProject.ProjectAddressID = createdProject.ProjectAddressID;
                     } else
-                        change.ProjectAddressID = createdProject.ProjectAddressID;
+                        lCentralProject.ProjectAddressID = createdProject.ProjectAddressID;
 
                     // Marking the entity Modified makes EF write all of its columns, not only the
                     // three references.
-                    aWritingContext.Entry(change).State = EntityState.Modified;
+                    aWritingContext.Entry(lCentralProject).State = EntityState.Modified;
                 }
 
                 foreach (Project changedProject in ChangedProjects) {

@@ -142,7 +142,7 @@ namespace Gartetix.GartetixX.DataIO
 
                 // Attribute is included because the data type check below reads it. Without it,
                 // Attribute would be null on these untracked rows.
-                List<ReportItemAttributeValue> _AddedReportItemAttributeID = aReadingContext.ReportItemAttributeValues
+                List<ReportItemAttributeValue> _AddedReportItemAttributeValues = aReadingContext.ReportItemAttributeValues
                     .AsNoTracking()
                     .Include(s => s.Attribute)
                     .Where(x => x.CreatedInLaptopMode == true)
@@ -150,13 +150,13 @@ namespace Gartetix.GartetixX.DataIO
 
                 // Rows created offline are excluded here, as for comments, so a row created and
                 // then edited offline is only inserted.
-                List<ReportItemAttributeValue> _ChangedReportItemAttributeLogs = aReadingContext.ReportItemAttributeValues
+                List<ReportItemAttributeValue> _ChangedReportItemAttributeValues = aReadingContext.ReportItemAttributeValues
                     .AsNoTracking()
                     .Include(s => s.Attribute)
                     .Where(x => x.ChangedInLaptopMode == true && x.CreatedInLaptopMode == false)
                     .ToList();
 
-                foreach (ReportItemAttributeValue _Added in _AddedReportItemAttributeID)
+                foreach (ReportItemAttributeValue _Added in _AddedReportItemAttributeValues)
                 {
                     if (ReportItemMapping.Any() && ReportItemMapping.ContainsKey(_Added.ReportItemID))
                     {
@@ -216,7 +216,7 @@ namespace Gartetix.GartetixX.DataIO
                     aWritingContext.Entry(_Added).State = EntityState.Added;
                 }
 
-                foreach (ReportItemAttributeValue _Changed in _ChangedReportItemAttributeLogs)
+                foreach (ReportItemAttributeValue _Changed in _ChangedReportItemAttributeValues)
                 {
                     if (ReportItemMapping.Any() && ReportItemMapping.ContainsKey(_Changed.ReportItemID))
                     {
