@@ -31,68 +31,68 @@ public static partial class XControllerOfflineModeImport
       // Must be read before SaveChanges, which overwrites BinaryImageID with the identifier from
       // the main database.
       int[] lOldIDArray = lNewBinaryImages.Select(x => x.BinaryImageID).ToArray();
-      foreach (BinaryImage bfi in lNewBinaryImages)
+      foreach (BinaryImage lBinaryImage in lNewBinaryImages)
       {
         // User IDs with no entry in UserMapping are kept unchanged. The same rule applies to every
         // user reference below.
-        if (bfi.CreatedByID != null && UserMapping.Any())
+        if (lBinaryImage.CreatedByID != null && UserMapping.Any())
         {
-          if (UserMapping.ContainsKey(bfi.CreatedByID.Value))
+          if (UserMapping.ContainsKey(lBinaryImage.CreatedByID.Value))
           {
-            bfi.CreatedByID = UserMapping[bfi.CreatedByID.Value];
+            lBinaryImage.CreatedByID = UserMapping[lBinaryImage.CreatedByID.Value];
           }
         }
 
-        if (bfi.LastModifiedByID != null && UserMapping.Any())
+        if (lBinaryImage.LastModifiedByID != null && UserMapping.Any())
         {
-          if (UserMapping.ContainsKey(bfi.LastModifiedByID.Value))
+          if (UserMapping.ContainsKey(lBinaryImage.LastModifiedByID.Value))
           {
-            bfi.LastModifiedByID = UserMapping[bfi.LastModifiedByID.Value];
+            lBinaryImage.LastModifiedByID = UserMapping[lBinaryImage.LastModifiedByID.Value];
           }
         }
 
-        if (bfi.DeletedByID != null && UserMapping.Any())
+        if (lBinaryImage.DeletedByID != null && UserMapping.Any())
         {
-          if (UserMapping.ContainsKey(bfi.DeletedByID.Value))
+          if (UserMapping.ContainsKey(lBinaryImage.DeletedByID.Value))
           {
-            bfi.DeletedByID = UserMapping[bfi.DeletedByID.Value];
+            lBinaryImage.DeletedByID = UserMapping[lBinaryImage.DeletedByID.Value];
           }
         }
 
-        aWritingContext.BinaryImages.Add(bfi);
-        aWritingContext.Entry(bfi).State = EntityState.Added;
+        aWritingContext.BinaryImages.Add(lBinaryImage);
+        aWritingContext.Entry(lBinaryImage).State = EntityState.Added;
       }
 
-      foreach (BinaryImage bfi in lChangedBinaryImages)
+      foreach (BinaryImage lBinaryImage in lChangedBinaryImages)
       {
-        if (bfi.CreatedByID != null && UserMapping.Any())
+        if (lBinaryImage.CreatedByID != null && UserMapping.Any())
         {
-          if (UserMapping.ContainsKey(bfi.CreatedByID.Value))
+          if (UserMapping.ContainsKey(lBinaryImage.CreatedByID.Value))
           {
-            bfi.CreatedByID = UserMapping[bfi.CreatedByID.Value];
+            lBinaryImage.CreatedByID = UserMapping[lBinaryImage.CreatedByID.Value];
           }
         }
 
-        if (bfi.LastModifiedByID != null && UserMapping.Any())
+        if (lBinaryImage.LastModifiedByID != null && UserMapping.Any())
         {
-          if (UserMapping.ContainsKey(bfi.LastModifiedByID.Value))
+          if (UserMapping.ContainsKey(lBinaryImage.LastModifiedByID.Value))
           {
-            bfi.LastModifiedByID = UserMapping[bfi.LastModifiedByID.Value];
+            lBinaryImage.LastModifiedByID = UserMapping[lBinaryImage.LastModifiedByID.Value];
           }
         }
 
-        if (bfi.DeletedByID != null && UserMapping.Any())
+        if (lBinaryImage.DeletedByID != null && UserMapping.Any())
         {
-          if (UserMapping.ContainsKey(bfi.DeletedByID.Value))
+          if (UserMapping.ContainsKey(lBinaryImage.DeletedByID.Value))
           {
-            bfi.DeletedByID = UserMapping[bfi.DeletedByID.Value];
+            lBinaryImage.DeletedByID = UserMapping[lBinaryImage.DeletedByID.Value];
           }
         }
 
         // Attach with the Modified state writes every column of the offline copy over the stored
         // row. The row is matched by its unchanged key.
-        aWritingContext.BinaryImages.Attach(bfi);
-        aWritingContext.Entry(bfi).State = EntityState.Modified;
+        aWritingContext.BinaryImages.Attach(lBinaryImage);
+        aWritingContext.Entry(lBinaryImage).State = EntityState.Modified;
       }
 
       // One save covers both the inserts and the updates, so the new IDs exist only after this

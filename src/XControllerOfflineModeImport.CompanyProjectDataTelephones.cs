@@ -43,15 +43,15 @@ namespace Gartetix.GartetixX.DataIO
                     // earlier wave, or its mother was not created on the laptop: such a mother is
                     // kept as it is, whether or not the target still holds it.
                     // Records whose mother is still pending wait for a later wave.
-                    List<CompanyProjectData> lList3 = lCompanyProjectData.Where(c => (c.MotherCompanyID == null || (c.MotherCompanyID != null && lAlreadyAddedCompanyProjectDataIDs.Contains(c.MotherCompanyID.Value)) || (c.MotherCompanyID != null && !aReadingContext.CompanyProjectData.Any(rc => rc.CompanyProjectDataID == c.MotherCompanyID.Value && rc.CreatedInLaptopMode)))).ToList();
+                    List<CompanyProjectData> lWave = lCompanyProjectData.Where(c => (c.MotherCompanyID == null || (c.MotherCompanyID != null && lAlreadyAddedCompanyProjectDataIDs.Contains(c.MotherCompanyID.Value)) || (c.MotherCompanyID != null && !aReadingContext.CompanyProjectData.Any(rc => rc.CompanyProjectDataID == c.MotherCompanyID.Value && rc.CreatedInLaptopMode)))).ToList();
 
                     // The laptop keys are captured before SaveChanges because inserting overwrites
                     // each entity's key with the one the database assigns. Reading the same list
                     // again after the save gives the new keys in the same order. For example, old
                     // 17 at position 0 and new 4211 at position 0 pair as 17 -> 4211.
-                    int[] lOldIDs = lList3.Select(x => x.CompanyProjectDataID).ToArray();
+                    int[] lOldIDs = lWave.Select(x => x.CompanyProjectDataID).ToArray();
 
-                    foreach (CompanyProjectData lCompanyProjectItem in lList3)
+                    foreach (CompanyProjectData lCompanyProjectItem in lWave)
                     {
                         // Every id rewrite follows the same rule. An id found in the mapping is
                         // replaced by the new target id. An id not in the mapping, or a null id,
@@ -111,7 +111,7 @@ namespace Gartetix.GartetixX.DataIO
                         aWritingContext.CompanyProjectData.Add(lCompanyProjectItem);
                         aWritingContext.Entry(lCompanyProjectItem).State = System.Data.Entity.EntityState.Added;
                         // Removing the item from the source list is what shrinks the while loop's
-                        // input. Iterating over lList3, a separate list, keeps the removal from
+                        // input. Iterating over lWave, a separate list, keeps the removal from
                         // disturbing this foreach.
                         lCompanyProjectData.Remove(lCompanyProjectItem);
                     }
@@ -124,7 +124,7 @@ namespace Gartetix.GartetixX.DataIO
                     lAlreadyAddedCompanyProjectDataIDs.AddRange(lOldIDs);
 
                     // The new keys become readable only once the SaveChanges above has run.
-                    int[] lNewIDs = lList3.Select(x => x.CompanyProjectDataID).ToArray();
+                    int[] lNewIDs = lWave.Select(x => x.CompanyProjectDataID).ToArray();
 
                     for (int i = 0; i < lOldIDs.Length && i < lNewIDs.Length; i++)
                     {

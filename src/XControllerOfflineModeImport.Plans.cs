@@ -20,14 +20,14 @@ namespace Gartetix.GartetixX.DataIO
                 aEnvironment.Log(ErrorLogLevel.Debug, "GartetixXExport.Import_LaptopMode_PlanCollections", "Started");
                 // AsNoTracking keeps these entities detached from the reading context, so they can
                 // be added to or attached to the writing context.
-                List<PlanCollection> list = aReadingContext.PlanCollections.AsNoTracking().Where((PlanCollection x) => x.CreatedInLaptopMode).ToList();
+                List<PlanCollection> newItems = aReadingContext.PlanCollections.AsNoTracking().Where((PlanCollection x) => x.CreatedInLaptopMode).ToList();
                 // Rows that were both created and changed offline are excluded here, so each row
                 // lands in only one of the two lists and is never both inserted and updated.
-                List<PlanCollection> list2 = aReadingContext.PlanCollections.AsNoTracking().Where((PlanCollection x) => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
+                List<PlanCollection> changedItems = aReadingContext.PlanCollections.AsNoTracking().Where((PlanCollection x) => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
                 // The laptop IDs are copied before SaveChanges, because saving overwrites
                 // PlanCollectionID on these same objects with the new central keys.
-                int[] InsertedIds = list.Select((PlanCollection x) => x.PlanCollectionID).ToArray();
-                foreach (PlanCollection item in list)
+                int[] InsertedIds = newItems.Select((PlanCollection x) => x.PlanCollectionID).ToArray();
+                foreach (PlanCollection item in newItems)
                 {
                     // An ID with no entry in the mapping is kept unchanged, on the assumption that
                     // it already exists centrally.
@@ -58,33 +58,33 @@ namespace Gartetix.GartetixX.DataIO
                     aWritingContext.Entry(item).State = EntityState.Added;
                 }
 
-                foreach (PlanCollection item3 in list2)
+                foreach (PlanCollection item in changedItems)
                 {
-                    if (FolderMapping.Any() && FolderMapping.ContainsKey(item3.FolderID))
+                    if (FolderMapping.Any() && FolderMapping.ContainsKey(item.FolderID))
                     {
-                        item3.FolderID = FolderMapping[item3.FolderID];
+                        item.FolderID = FolderMapping[item.FolderID];
                     }
 
-                    if (item3.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item3.CreatedByID.Value))
+                    if (item.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item.CreatedByID.Value))
                     {
-                        item3.CreatedByID = UserMapping[item3.CreatedByID.Value];
+                        item.CreatedByID = UserMapping[item.CreatedByID.Value];
                     }
 
-                    if (item3.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item3.LastModifiedByID.Value))
+                    if (item.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item.LastModifiedByID.Value))
                     {
-                        item3.LastModifiedByID = UserMapping[item3.LastModifiedByID.Value];
+                        item.LastModifiedByID = UserMapping[item.LastModifiedByID.Value];
                     }
 
-                    if (item3.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item3.DeletedByID.Value))
+                    if (item.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item.DeletedByID.Value))
                     {
-                        item3.DeletedByID = UserMapping[item3.DeletedByID.Value];
+                        item.DeletedByID = UserMapping[item.DeletedByID.Value];
                     }
 
 
                     // The Modified state writes every column, so the laptop values overwrite the
                     // central row with the same key.
-                    aWritingContext.PlanCollections.Attach(item3);
-                    aWritingContext.Entry(item3).State = EntityState.Modified;
+                    aWritingContext.PlanCollections.Attach(item);
+                    aWritingContext.Entry(item).State = EntityState.Modified;
                 }
 
                 // After this call each inserted object holds its store-generated key.
@@ -92,13 +92,13 @@ namespace Gartetix.GartetixX.DataIO
                 // This list has the same order as InsertedIds, so index i pairs a laptop ID with
                 // its central ID. For example, laptop IDs {3, 7} that became {120, 121} map 3 to
                 // 120 and 7 to 121.
-                int[] array = (from x in list
+                int[] newIds = (from x in newItems
                                select x.PlanCollectionID).ToArray();
-                for (int i = 0; i < InsertedIds.Length && i < array.Length; i++)
+                for (int i = 0; i < InsertedIds.Length && i < newIds.Length; i++)
                 {
                     // Dictionary.Add throws if a laptop ID is already mapped, so a second run in
                     // the same session fails here.
-                    PlanCollectionMapping.Add(InsertedIds[i], array[i]);
+                    PlanCollectionMapping.Add(InsertedIds[i], newIds[i]);
                 }
             }
             catch (Exception)
@@ -119,11 +119,11 @@ namespace Gartetix.GartetixX.DataIO
             try
             {
                 aEnvironment.Log(ErrorLogLevel.Debug, "GartetixXExport.Import_LaptopMode_Plans", "Started");
-                List<Plan> list = aReadingContext.Plans.AsNoTracking().Where((Plan x) => x.CreatedInLaptopMode).ToList();
-                List<Plan> list2 = aReadingContext.Plans.AsNoTracking().Where((Plan x) => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
+                List<Plan> newItems = aReadingContext.Plans.AsNoTracking().Where((Plan x) => x.CreatedInLaptopMode).ToList();
+                List<Plan> changedItems = aReadingContext.Plans.AsNoTracking().Where((Plan x) => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
                 // The laptop IDs are captured before SaveChanges replaces them with central keys.
-                int[] InsertedIds = list.Select((Plan x) => x.PlanID).ToArray();
-                foreach (Plan item in list)
+                int[] InsertedIds = newItems.Select((Plan x) => x.PlanID).ToArray();
+                foreach (Plan item in newItems)
                 {
                     if (PlanCollectionMapping.Any() && PlanCollectionMapping.ContainsKey(item.PlanCollectionID))
                     {
@@ -158,44 +158,44 @@ namespace Gartetix.GartetixX.DataIO
                 }
 
 
-                foreach (Plan item3 in list2)
+                foreach (Plan item in changedItems)
                 {
-                    if (PlanCollectionMapping.Any() && PlanCollectionMapping.ContainsKey(item3.PlanCollectionID))
+                    if (PlanCollectionMapping.Any() && PlanCollectionMapping.ContainsKey(item.PlanCollectionID))
                     {
-                        item3.PlanCollectionID = PlanCollectionMapping[item3.PlanCollectionID];
+                        item.PlanCollectionID = PlanCollectionMapping[item.PlanCollectionID];
                     }
-                    if (PlanVersionMapping.Any() && PlanVersionMapping.ContainsKey(item3.DefaultPlanVersionID))
+                    if (PlanVersionMapping.Any() && PlanVersionMapping.ContainsKey(item.DefaultPlanVersionID))
                     {
-                        item3.DefaultPlanVersionID = PlanVersionMapping[item3.DefaultPlanVersionID];
-                    }
-
-                    if (item3.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item3.CreatedByID.Value))
-                    {
-                        item3.CreatedByID = UserMapping[item3.CreatedByID.Value];
+                        item.DefaultPlanVersionID = PlanVersionMapping[item.DefaultPlanVersionID];
                     }
 
-                    if (item3.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item3.LastModifiedByID.Value))
+                    if (item.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item.CreatedByID.Value))
                     {
-                        item3.LastModifiedByID = UserMapping[item3.LastModifiedByID.Value];
+                        item.CreatedByID = UserMapping[item.CreatedByID.Value];
                     }
 
-                    if (item3.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item3.DeletedByID.Value))
+                    if (item.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item.LastModifiedByID.Value))
                     {
-                        item3.DeletedByID = UserMapping[item3.DeletedByID.Value];
+                        item.LastModifiedByID = UserMapping[item.LastModifiedByID.Value];
                     }
 
-                    aWritingContext.Plans.Attach(item3);
-                    aWritingContext.Entry(item3).State = EntityState.Modified;
+                    if (item.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item.DeletedByID.Value))
+                    {
+                        item.DeletedByID = UserMapping[item.DeletedByID.Value];
+                    }
+
+                    aWritingContext.Plans.Attach(item);
+                    aWritingContext.Entry(item).State = EntityState.Modified;
                 }
 
                 aWritingContext.SaveChanges();
                 // These are central IDs now, in the same order as InsertedIds.
-                int[] array = (from x in list
+                int[] newIds = (from x in newItems
                                select x.PlanID).ToArray();
-                for (int i = 0; i < InsertedIds.Length && i < array.Length; i++)
+                for (int i = 0; i < InsertedIds.Length && i < newIds.Length; i++)
                 {
                     // This throws on a duplicate laptop ID, as in the collection import.
-                    PlanMapping.Add(InsertedIds[i], array[i]);
+                    PlanMapping.Add(InsertedIds[i], newIds[i]);
                 }
             }
             catch (Exception)
@@ -216,20 +216,20 @@ namespace Gartetix.GartetixX.DataIO
                 aEnvironment.Log(ErrorLogLevel.Debug, "GartetixXExport.Import_LaptopMode_CorrectDefaultPlanVersionIDs", "Started");
                 // The reading context still holds the laptop IDs, which are the keys of both
                 // mappings.
-                Plan[] array = aReadingContext.Plans.AsNoTracking().Where((Plan x) => x.CreatedInLaptopMode || x.ChangedInLaptopMode).ToList().ToArray();
-                foreach (Plan planXBase in array)
+                Plan[] laptopPlans = aReadingContext.Plans.AsNoTracking().Where((Plan x) => x.CreatedInLaptopMode || x.ChangedInLaptopMode).ToList().ToArray();
+                foreach (Plan laptopPlan in laptopPlans)
                 {
                     // Plans whose default version was not created offline are skipped and keep
                     // their current default.
-                    if (PlanVersionMapping.Any() && PlanVersionMapping.ContainsKey(planXBase.DefaultPlanVersionID))
+                    if (PlanVersionMapping.Any() && PlanVersionMapping.ContainsKey(laptopPlan.DefaultPlanVersionID))
                     {
-                        int num = PlanVersionMapping[planXBase.DefaultPlanVersionID];
+                        int newDefaultPlanVersionId = PlanVersionMapping[laptopPlan.DefaultPlanVersionID];
                         // A plan that was only changed offline already has the same ID centrally,
                         // so only created plans are looked up in PlanMapping.
-                        int newPlanId = planXBase.PlanID;
-                        if (planXBase.CreatedInLaptopMode && PlanMapping.Any() && PlanMapping.ContainsKey(planXBase.PlanID))
+                        int newPlanId = laptopPlan.PlanID;
+                        if (laptopPlan.CreatedInLaptopMode && PlanMapping.Any() && PlanMapping.ContainsKey(laptopPlan.PlanID))
                         {
-                            newPlanId = PlanMapping[planXBase.PlanID];
+                            newPlanId = PlanMapping[laptopPlan.PlanID];
                         }
                         // This query goes to the writing context, so the plan it returns is
                         // tracked and the assignment below is saved.
@@ -237,7 +237,7 @@ namespace Gartetix.GartetixX.DataIO
                         // A plan missing from the central database is skipped without an error.
                         if (plan != null)
                         {
-                            plan.DefaultPlanVersionID = num;
+                            plan.DefaultPlanVersionID = newDefaultPlanVersionId;
                         }
                     }
                 }
@@ -260,11 +260,11 @@ namespace Gartetix.GartetixX.DataIO
             try
             {
                 aEnvironment.Log(ErrorLogLevel.Debug, "GartetixXExport.Import_LaptopMode_PlanVersions", "Started");
-                List<PlanVersion> list = aReadingContext.PlanVersions.AsNoTracking().Where((PlanVersion x) => x.CreatedInLaptopMode).ToList();
-                List<PlanVersion> list2 = aReadingContext.PlanVersions.AsNoTracking().Where((PlanVersion x) => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
+                List<PlanVersion> newItems = aReadingContext.PlanVersions.AsNoTracking().Where((PlanVersion x) => x.CreatedInLaptopMode).ToList();
+                List<PlanVersion> changedItems = aReadingContext.PlanVersions.AsNoTracking().Where((PlanVersion x) => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
                 // The laptop IDs are kept before SaveChanges rewrites PlanVersionID.
-                int[] InsertedIds = list.Select((PlanVersion x) => x.PlanVersionID).ToArray();
-                foreach (PlanVersion item in list)
+                int[] InsertedIds = newItems.Select((PlanVersion x) => x.PlanVersionID).ToArray();
+                foreach (PlanVersion item in newItems)
                 {
                     if (PlanMapping.Any() && PlanMapping.ContainsKey(item.PlanID))
                     {
@@ -296,46 +296,46 @@ namespace Gartetix.GartetixX.DataIO
                     aWritingContext.Entry(item).State = EntityState.Added;
                 }
 
-                foreach (PlanVersion item3 in list2)
+                foreach (PlanVersion item in changedItems)
                 {
-                    if (PlanMapping.Any() && PlanMapping.ContainsKey(item3.PlanID))
+                    if (PlanMapping.Any() && PlanMapping.ContainsKey(item.PlanID))
                     {
-                        item3.PlanID = PlanMapping[item3.PlanID];
+                        item.PlanID = PlanMapping[item.PlanID];
                     }
 
-                    if (item3.BinaryImageID.HasValue && BinaryImageMapping.Any() && BinaryImageMapping.ContainsKey(item3.BinaryImageID.Value))
+                    if (item.BinaryImageID.HasValue && BinaryImageMapping.Any() && BinaryImageMapping.ContainsKey(item.BinaryImageID.Value))
                     {
-                        item3.BinaryImageID = BinaryImageMapping[item3.BinaryImageID.Value];
+                        item.BinaryImageID = BinaryImageMapping[item.BinaryImageID.Value];
                     }
 
-                    if (item3.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item3.CreatedByID.Value))
+                    if (item.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item.CreatedByID.Value))
                     {
-                        item3.CreatedByID = UserMapping[item3.CreatedByID.Value];
+                        item.CreatedByID = UserMapping[item.CreatedByID.Value];
                     }
 
-                    if (item3.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item3.LastModifiedByID.Value))
+                    if (item.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item.LastModifiedByID.Value))
                     {
-                        item3.LastModifiedByID = UserMapping[item3.LastModifiedByID.Value];
+                        item.LastModifiedByID = UserMapping[item.LastModifiedByID.Value];
                     }
 
-                    if (item3.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item3.DeletedByID.Value))
+                    if (item.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(item.DeletedByID.Value))
                     {
-                        item3.DeletedByID = UserMapping[item3.DeletedByID.Value];
+                        item.DeletedByID = UserMapping[item.DeletedByID.Value];
                     }
 
-                    aWritingContext.PlanVersions.Attach(item3);
-                    aWritingContext.Entry(item3).State = EntityState.Modified;
+                    aWritingContext.PlanVersions.Attach(item);
+                    aWritingContext.Entry(item).State = EntityState.Modified;
                 }
 
                 aWritingContext.SaveChanges();
                 // After saving, these are central IDs in the same order as InsertedIds.
-                int[] array = (from x in list
+                int[] newIds = (from x in newItems
                                select x.PlanVersionID).ToArray();
-                for (int i = 0; i < InsertedIds.Length && i < array.Length; i++)
+                for (int i = 0; i < InsertedIds.Length && i < newIds.Length; i++)
                 {
                     // PlanVersionMapping is read later to correct each plan's default version. A
                     // duplicate laptop ID throws here.
-                    PlanVersionMapping.Add(InsertedIds[i], array[i]);
+                    PlanVersionMapping.Add(InsertedIds[i], newIds[i]);
                 }
             }
             catch (Exception)
