@@ -28,109 +28,109 @@ namespace Gartetix.GartetixX.DataIO
                 // changed is only inserted, never also updated.
                 List<ImageAttributeValue> ModifiedImageAttributeValues = aReadingContext.ImageAttributeValues.AsNoTracking().Include(s => s.Attribute).Where(x => x.ChangedInLaptopMode==true && x.CreatedInLaptopMode==false).ToList();
                 var DeletedImageAttributeValuesIDs = CreatedImageAttributeValues.Select(x => x.ImageAttributeValueID).ToArray();
-                foreach (ImageAttributeValue b in CreatedImageAttributeValues)
+                foreach (ImageAttributeValue lImageAttributeValue in CreatedImageAttributeValues)
                 {
                     // An ID with no mapping entry is kept unchanged, on the basis that it already
                     // exists centrally.
-                    if (ImageMapping.Any() && ImageMapping.ContainsKey(b.ImageID))
+                    if (ImageMapping.Any() && ImageMapping.ContainsKey(lImageAttributeValue.ImageID))
                     {
-                        b.ImageID = ImageMapping[b.ImageID];
+                        lImageAttributeValue.ImageID = ImageMapping[lImageAttributeValue.ImageID];
                     }
 
                     // Because && binds tighter than ||, the AttributeOptionMapping.Any() test
                     // applies only to Relationship. ControlledList and Integer values always enter
                     // this block.
-                    if (b.Attribute.AttributeDataType == AttributeDataType.ControlledList || b.Attribute.AttributeDataType == AttributeDataType.Integer || b.Attribute.AttributeDataType == AttributeDataType.Relationship && AttributeOptionMapping.Any())
+                    if (lImageAttributeValue.Attribute.AttributeDataType == AttributeDataType.ControlledList || lImageAttributeValue.Attribute.AttributeDataType == AttributeDataType.Integer || lImageAttributeValue.Attribute.AttributeDataType == AttributeDataType.Relationship && AttributeOptionMapping.Any())
                     {
                         Int32 result = 0;
                         // For example, Value "12" with a mapping of 12 to 340 becomes Value "340"
                         // and AttributeOptionID 340. A value that does not parse keeps its text,
                         // but its option link is cleared; an unmapped ID keeps its link.
-                        if (Int32.TryParse(b.Value, out result) && AttributeOptionMapping.ContainsKey(result))
+                        if (Int32.TryParse(lImageAttributeValue.Value, out result) && AttributeOptionMapping.ContainsKey(result))
                         {
-                            b.Value = AttributeOptionMapping[result].ToString();
-                            b.AttributeOptionID = AttributeOptionMapping[result];
+                            lImageAttributeValue.Value = AttributeOptionMapping[result].ToString();
+                            lImageAttributeValue.AttributeOptionID = AttributeOptionMapping[result];
                         }
-                        else if (!Int32.TryParse(b.Value, out result))
+                        else if (!Int32.TryParse(lImageAttributeValue.Value, out result))
                         {
-                            b.AttributeOptionID = null;
+                            lImageAttributeValue.AttributeOptionID = null;
                         }
                     }
 
                     // Each of the three user references is optional and is remapped only when it
                     // is set and known to the mapping.
-                    if (b.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.CreatedByID.Value))
+                    if (lImageAttributeValue.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(lImageAttributeValue.CreatedByID.Value))
                     {
-                        b.CreatedByID = UserMapping[b.CreatedByID.Value];
+                        lImageAttributeValue.CreatedByID = UserMapping[lImageAttributeValue.CreatedByID.Value];
                     }
-                    if (b.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.LastModifiedByID.Value))
+                    if (lImageAttributeValue.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(lImageAttributeValue.LastModifiedByID.Value))
                     {
-                        b.LastModifiedByID = UserMapping[b.LastModifiedByID.Value];
+                        lImageAttributeValue.LastModifiedByID = UserMapping[lImageAttributeValue.LastModifiedByID.Value];
                     }
-                    if (b.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.DeletedByID.Value))
+                    if (lImageAttributeValue.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(lImageAttributeValue.DeletedByID.Value))
                     {
-                        b.DeletedByID = UserMapping[b.DeletedByID.Value];
+                        lImageAttributeValue.DeletedByID = UserMapping[lImageAttributeValue.DeletedByID.Value];
                     }
                     // This must stay before Add. Otherwise EF6 would also add the laptop's
                     // Attribute row reachable through this navigation, and the navigation could
                     // override the remapped AttributeID.
-                    b.Attribute = null;
-                    if (AttributeMapping.Any() && AttributeMapping.ContainsKey(b.AttributeID))
+                    lImageAttributeValue.Attribute = null;
+                    if (AttributeMapping.Any() && AttributeMapping.ContainsKey(lImageAttributeValue.AttributeID))
                     {
-                        b.AttributeID = AttributeMapping[b.AttributeID];
+                        lImageAttributeValue.AttributeID = AttributeMapping[lImageAttributeValue.AttributeID];
                     }
 
-                    aWritingContext.ImageAttributeValues.Add(b);
+                    aWritingContext.ImageAttributeValues.Add(lImageAttributeValue);
                     // The state is set explicitly so the row is inserted even if EF's graph
                     // handling would have marked it otherwise. Its primary key is the laptop's.
-                    aWritingContext.Entry(b).State = EntityState.Added;
+                    aWritingContext.Entry(lImageAttributeValue).State = EntityState.Added;
                 }
-                foreach (ImageAttributeValue b in ModifiedImageAttributeValues)
+                foreach (ImageAttributeValue lImageAttributeValue in ModifiedImageAttributeValues)
                 {
-                    if (ImageMapping.Any() && ImageMapping.ContainsKey(b.ImageID))
+                    if (ImageMapping.Any() && ImageMapping.ContainsKey(lImageAttributeValue.ImageID))
                     {
-                        b.ImageID = ImageMapping[b.ImageID];
+                        lImageAttributeValue.ImageID = ImageMapping[lImageAttributeValue.ImageID];
                     }
 
-                    if (b.Attribute.AttributeDataType == AttributeDataType.ControlledList || b.Attribute.AttributeDataType == AttributeDataType.Integer || b.Attribute.AttributeDataType == AttributeDataType.Relationship && AttributeOptionMapping.Any())
+                    if (lImageAttributeValue.Attribute.AttributeDataType == AttributeDataType.ControlledList || lImageAttributeValue.Attribute.AttributeDataType == AttributeDataType.Integer || lImageAttributeValue.Attribute.AttributeDataType == AttributeDataType.Relationship && AttributeOptionMapping.Any())
                     {
                         Int32 result = 0;
-                        if (Int32.TryParse(b.Value, out result) && AttributeOptionMapping.ContainsKey(result))
+                        if (Int32.TryParse(lImageAttributeValue.Value, out result) && AttributeOptionMapping.ContainsKey(result))
                         {
-                            b.Value = AttributeOptionMapping[result].ToString();
-                            b.AttributeOptionID = AttributeOptionMapping[result];
+                            lImageAttributeValue.Value = AttributeOptionMapping[result].ToString();
+                            lImageAttributeValue.AttributeOptionID = AttributeOptionMapping[result];
                         }
-                        else if (!Int32.TryParse(b.Value, out result))
+                        else if (!Int32.TryParse(lImageAttributeValue.Value, out result))
                         {
-                            b.AttributeOptionID = null;
+                            lImageAttributeValue.AttributeOptionID = null;
                         }
                     }
 
-                    if (b.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.CreatedByID.Value))
+                    if (lImageAttributeValue.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(lImageAttributeValue.CreatedByID.Value))
                     {
-                        b.CreatedByID = UserMapping[b.CreatedByID.Value];
+                        lImageAttributeValue.CreatedByID = UserMapping[lImageAttributeValue.CreatedByID.Value];
                     }
-                    if (b.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.LastModifiedByID.Value))
+                    if (lImageAttributeValue.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(lImageAttributeValue.LastModifiedByID.Value))
                     {
-                        b.LastModifiedByID = UserMapping[b.LastModifiedByID.Value];
+                        lImageAttributeValue.LastModifiedByID = UserMapping[lImageAttributeValue.LastModifiedByID.Value];
                     }
-                    if (b.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.DeletedByID.Value))
+                    if (lImageAttributeValue.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(lImageAttributeValue.DeletedByID.Value))
                     {
-                        b.DeletedByID = UserMapping[b.DeletedByID.Value];
+                        lImageAttributeValue.DeletedByID = UserMapping[lImageAttributeValue.DeletedByID.Value];
                     }
                     // This must stay before Attach. Otherwise the laptop's Attribute entity would
                     // be attached to the writing context as well.
-                    b.Attribute = null;
-                    if (AttributeMapping.Any() && AttributeMapping.ContainsKey(b.AttributeID))
+                    lImageAttributeValue.Attribute = null;
+                    if (AttributeMapping.Any() && AttributeMapping.ContainsKey(lImageAttributeValue.AttributeID))
                     {
-                        b.AttributeID = AttributeMapping[b.AttributeID];
+                        lImageAttributeValue.AttributeID = AttributeMapping[lImageAttributeValue.AttributeID];
                     }
 
                     // Attach followed by Modified writes every column, matched on the row's
                     // primary key. That key is never translated here, so it must already match the
                     // central row.
-                    aWritingContext.ImageAttributeValues.Attach(b);
-                    aWritingContext.Entry(b).State = EntityState.Modified;
+                    aWritingContext.ImageAttributeValues.Attach(lImageAttributeValue);
+                    aWritingContext.Entry(lImageAttributeValue).State = EntityState.Modified;
                 }
                 // If this fails, none of the inserts or updates from either loop are stored.
                 aWritingContext.SaveChanges();
@@ -162,101 +162,101 @@ namespace Gartetix.GartetixX.DataIO
                 // also updated.
                 List<ImageCollectionAttributeValue> ModifiedImageCollectionAttributeValues = aReadingContext.ImageCollectionAttributeValues.AsNoTracking().Include(s => s.Attribute).Where(x => x.ChangedInLaptopMode==true && x.CreatedInLaptopMode==false).ToList();
                 var DeletedImageCollectionAttributeValuesIDs = CreatedImageCollectionAttributeValues.Select(x => x.ImageCollectionAttributeValueID).ToArray();
-                foreach (ImageCollectionAttributeValue b in CreatedImageCollectionAttributeValues)
+                foreach (ImageCollectionAttributeValue lImageCollectionAttributeValue in CreatedImageCollectionAttributeValues)
                 {
                     // An ID without a mapping entry is kept unchanged.
-                    if (ImageCollectionMapping.Any() && ImageCollectionMapping.ContainsKey(b.ImageCollectionID))
+                    if (ImageCollectionMapping.Any() && ImageCollectionMapping.ContainsKey(lImageCollectionAttributeValue.ImageCollectionID))
                     {
-                        b.ImageCollectionID = ImageCollectionMapping[b.ImageCollectionID];
+                        lImageCollectionAttributeValue.ImageCollectionID = ImageCollectionMapping[lImageCollectionAttributeValue.ImageCollectionID];
                     }
 
                     // Because && binds tighter than ||, the Any() test guards only Relationship.
                     // ControlledList and Integer always enter this block.
-                    if (b.Attribute.AttributeDataType == AttributeDataType.ControlledList || b.Attribute.AttributeDataType == AttributeDataType.Integer || b.Attribute.AttributeDataType == AttributeDataType.Relationship && AttributeOptionMapping.Any())
+                    if (lImageCollectionAttributeValue.Attribute.AttributeDataType == AttributeDataType.ControlledList || lImageCollectionAttributeValue.Attribute.AttributeDataType == AttributeDataType.Integer || lImageCollectionAttributeValue.Attribute.AttributeDataType == AttributeDataType.Relationship && AttributeOptionMapping.Any())
                     {
                         Int32 result = 0;
                         // The mapped option ID replaces both Value and AttributeOptionID.
                         // Otherwise Value keeps its text, and the link is cleared only when
                         // Value does not parse.
-                        if (Int32.TryParse(b.Value, out result) && AttributeOptionMapping.ContainsKey(result))
+                        if (Int32.TryParse(lImageCollectionAttributeValue.Value, out result) && AttributeOptionMapping.ContainsKey(result))
                         {
-                            b.Value = AttributeOptionMapping[result].ToString();
-                            b.AttributeOptionID = AttributeOptionMapping[result];
+                            lImageCollectionAttributeValue.Value = AttributeOptionMapping[result].ToString();
+                            lImageCollectionAttributeValue.AttributeOptionID = AttributeOptionMapping[result];
                         }
-                        else if (!Int32.TryParse(b.Value, out result))
+                        else if (!Int32.TryParse(lImageCollectionAttributeValue.Value, out result))
                         {
-                            b.AttributeOptionID = null;
+                            lImageCollectionAttributeValue.AttributeOptionID = null;
                         }
                     }
 
-                    if (b.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.CreatedByID.Value))
+                    if (lImageCollectionAttributeValue.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(lImageCollectionAttributeValue.CreatedByID.Value))
                     {
-                        b.CreatedByID = UserMapping[b.CreatedByID.Value];
+                        lImageCollectionAttributeValue.CreatedByID = UserMapping[lImageCollectionAttributeValue.CreatedByID.Value];
                     }
-                    if (b.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.LastModifiedByID.Value))
+                    if (lImageCollectionAttributeValue.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(lImageCollectionAttributeValue.LastModifiedByID.Value))
                     {
-                        b.LastModifiedByID = UserMapping[b.LastModifiedByID.Value];
+                        lImageCollectionAttributeValue.LastModifiedByID = UserMapping[lImageCollectionAttributeValue.LastModifiedByID.Value];
                     }
-                    if (b.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.DeletedByID.Value))
+                    if (lImageCollectionAttributeValue.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(lImageCollectionAttributeValue.DeletedByID.Value))
                     {
-                        b.DeletedByID = UserMapping[b.DeletedByID.Value];
+                        lImageCollectionAttributeValue.DeletedByID = UserMapping[lImageCollectionAttributeValue.DeletedByID.Value];
                     }
                     // This must stay before Add, so the laptop's Attribute is not added along with
                     // the value and does not override the remapped AttributeID.
-                    b.Attribute = null;
-                    if (AttributeMapping.Any() && AttributeMapping.ContainsKey(b.AttributeID))
+                    lImageCollectionAttributeValue.Attribute = null;
+                    if (AttributeMapping.Any() && AttributeMapping.ContainsKey(lImageCollectionAttributeValue.AttributeID))
                     {
-                        b.AttributeID = AttributeMapping[b.AttributeID];
+                        lImageCollectionAttributeValue.AttributeID = AttributeMapping[lImageCollectionAttributeValue.AttributeID];
                     }
 
-                    aWritingContext.ImageCollectionAttributeValues.Add(b);
-                    aWritingContext.Entry(b).State = EntityState.Added;
+                    aWritingContext.ImageCollectionAttributeValues.Add(lImageCollectionAttributeValue);
+                    aWritingContext.Entry(lImageCollectionAttributeValue).State = EntityState.Added;
                 }
-                foreach (ImageCollectionAttributeValue b in ModifiedImageCollectionAttributeValues)
+                foreach (ImageCollectionAttributeValue lImageCollectionAttributeValue in ModifiedImageCollectionAttributeValues)
                 {
-                    if (ImageCollectionMapping.Any() && ImageCollectionMapping.ContainsKey(b.ImageCollectionID))
+                    if (ImageCollectionMapping.Any() && ImageCollectionMapping.ContainsKey(lImageCollectionAttributeValue.ImageCollectionID))
                     {
-                        b.ImageCollectionID = ImageCollectionMapping[b.ImageCollectionID];
+                        lImageCollectionAttributeValue.ImageCollectionID = ImageCollectionMapping[lImageCollectionAttributeValue.ImageCollectionID];
                     }
 
-                    if (b.Attribute.AttributeDataType == AttributeDataType.ControlledList || b.Attribute.AttributeDataType == AttributeDataType.Integer || b.Attribute.AttributeDataType == AttributeDataType.Relationship && AttributeOptionMapping.Any())
+                    if (lImageCollectionAttributeValue.Attribute.AttributeDataType == AttributeDataType.ControlledList || lImageCollectionAttributeValue.Attribute.AttributeDataType == AttributeDataType.Integer || lImageCollectionAttributeValue.Attribute.AttributeDataType == AttributeDataType.Relationship && AttributeOptionMapping.Any())
                     {
                         Int32 result = 0;
-                        if (Int32.TryParse(b.Value, out result) && AttributeOptionMapping.ContainsKey(result))
+                        if (Int32.TryParse(lImageCollectionAttributeValue.Value, out result) && AttributeOptionMapping.ContainsKey(result))
                         {
-                            b.Value = AttributeOptionMapping[result].ToString();
-                            b.AttributeOptionID = AttributeOptionMapping[result];
+                            lImageCollectionAttributeValue.Value = AttributeOptionMapping[result].ToString();
+                            lImageCollectionAttributeValue.AttributeOptionID = AttributeOptionMapping[result];
                         }
-                        else if (!Int32.TryParse(b.Value, out result))
+                        else if (!Int32.TryParse(lImageCollectionAttributeValue.Value, out result))
                         {
-                            b.AttributeOptionID = null;
+                            lImageCollectionAttributeValue.AttributeOptionID = null;
                         }
                     }
 
-                    if (b.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.CreatedByID.Value))
+                    if (lImageCollectionAttributeValue.CreatedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(lImageCollectionAttributeValue.CreatedByID.Value))
                     {
-                        b.CreatedByID = UserMapping[b.CreatedByID.Value];
+                        lImageCollectionAttributeValue.CreatedByID = UserMapping[lImageCollectionAttributeValue.CreatedByID.Value];
                     }
-                    if (b.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.LastModifiedByID.Value))
+                    if (lImageCollectionAttributeValue.LastModifiedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(lImageCollectionAttributeValue.LastModifiedByID.Value))
                     {
-                        b.LastModifiedByID = UserMapping[b.LastModifiedByID.Value];
+                        lImageCollectionAttributeValue.LastModifiedByID = UserMapping[lImageCollectionAttributeValue.LastModifiedByID.Value];
                     }
-                    if (b.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(b.DeletedByID.Value))
+                    if (lImageCollectionAttributeValue.DeletedByID.HasValue && UserMapping.Any() && UserMapping.ContainsKey(lImageCollectionAttributeValue.DeletedByID.Value))
                     {
-                        b.DeletedByID = UserMapping[b.DeletedByID.Value];
+                        lImageCollectionAttributeValue.DeletedByID = UserMapping[lImageCollectionAttributeValue.DeletedByID.Value];
                     }
                     // This must stay before Attach, so the Attribute navigation does not pull the
                     // laptop's attribute into the writing context.
-                    b.Attribute = null;
-                    if (AttributeMapping.Any() && AttributeMapping.ContainsKey(b.AttributeID))
+                    lImageCollectionAttributeValue.Attribute = null;
+                    if (AttributeMapping.Any() && AttributeMapping.ContainsKey(lImageCollectionAttributeValue.AttributeID))
                     {
-                        b.AttributeID = AttributeMapping[b.AttributeID];
+                        lImageCollectionAttributeValue.AttributeID = AttributeMapping[lImageCollectionAttributeValue.AttributeID];
                     }
 
                     // The update is matched on the untranslated primary key and overwrites all
                     // columns.
-                    aWritingContext.ImageCollectionAttributeValues.Attach(b);
-                    aWritingContext.Entry(b).State = EntityState.Modified;
+                    aWritingContext.ImageCollectionAttributeValues.Attach(lImageCollectionAttributeValue);
+                    aWritingContext.Entry(lImageCollectionAttributeValue).State = EntityState.Modified;
                 }
                 // A failure here leaves none of this table's inserts or updates stored.
                 aWritingContext.SaveChanges();

@@ -57,17 +57,17 @@ namespace Gartetix.GartetixX.DataIO
                         Value.Attribute.AttributeDataType == AttributeDataType.SingleSelected ||
                         Value.Attribute.AttributeDataType == AttributeDataType.Boolean && AttributeOptionMapping.Any())
                     {
-                        int tempInt = 0;
+                        int lAttributeOptionID = 0;
                         // The stored text is taken as a laptop option id. For example, a Value of
                         // "12" with a mapping of 12 to 305 becomes Value "305" and
                         // AttributeOptionID 305. Text that does not parse keeps its Value text and
                         // gets a null AttributeOptionID; a number not in the mapping keeps both.
-                        if (int.TryParse(Value.Value, out tempInt) && AttributeOptionMapping.ContainsKey(tempInt))
+                        if (int.TryParse(Value.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
                         {
-                            Value.Value = AttributeOptionMapping[tempInt].ToString();
-                            Value.AttributeOptionID = AttributeOptionMapping[tempInt];
+                            Value.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
+                            Value.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
                         }
-                        else if (!int.TryParse(Value.Value, out tempInt))
+                        else if (!int.TryParse(Value.Value, out lAttributeOptionID))
                         {
                             Value.AttributeOptionID = null;
                         }
@@ -130,13 +130,13 @@ namespace Gartetix.GartetixX.DataIO
                         Value.Attribute.AttributeDataType == AttributeDataType.SingleSelected ||
                         Value.Attribute.AttributeDataType == AttributeDataType.Boolean && AttributeOptionMapping.Any())
                     {
-                        int tempInt = 0;
-                        if (int.TryParse(Value.Value, out tempInt) && AttributeOptionMapping.ContainsKey(tempInt))
+                        int lAttributeOptionID = 0;
+                        if (int.TryParse(Value.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
                         {
-                            Value.Value = AttributeOptionMapping[tempInt].ToString();
-                            Value.AttributeOptionID = AttributeOptionMapping[tempInt];
+                            Value.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
+                            Value.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
                         }
-                        else if (!int.TryParse(Value.Value, out tempInt))
+                        else if (!int.TryParse(Value.Value, out lAttributeOptionID))
                         {
                             Value.AttributeOptionID = null;
                         }
@@ -241,13 +241,13 @@ namespace Gartetix.GartetixX.DataIO
                         Value.Attribute.AttributeDataType == AttributeDataType.SingleSelected ||
                         Value.Attribute.AttributeDataType == AttributeDataType.Boolean && AttributeOptionMapping.Any())
                     {
-                        int tempInt = 0;
-                        if (int.TryParse(Value.Value, out tempInt) && AttributeOptionMapping.ContainsKey(tempInt))
+                        int lAttributeOptionID = 0;
+                        if (int.TryParse(Value.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
                         {
-                            Value.Value = AttributeOptionMapping[tempInt].ToString();
-                            Value.AttributeOptionID = AttributeOptionMapping[tempInt];
+                            Value.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
+                            Value.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
                         }
-                        else if (!int.TryParse(Value.Value, out tempInt))
+                        else if (!int.TryParse(Value.Value, out lAttributeOptionID))
                         {
                             Value.AttributeOptionID = null;
                         }
@@ -310,13 +310,13 @@ namespace Gartetix.GartetixX.DataIO
                         Value.Attribute.AttributeDataType == AttributeDataType.SingleSelected ||
                         Value.Attribute.AttributeDataType == AttributeDataType.Boolean && AttributeOptionMapping.Any())
                     {
-                        int tempInt = 0;
-                        if (int.TryParse(Value.Value, out tempInt) && AttributeOptionMapping.ContainsKey(tempInt))
+                        int lAttributeOptionID = 0;
+                        if (int.TryParse(Value.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
                         {
-                            Value.Value = AttributeOptionMapping[tempInt].ToString();
-                            Value.AttributeOptionID = AttributeOptionMapping[tempInt];
+                            Value.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
+                            Value.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
                         }
-                        else if (!int.TryParse(Value.Value, out tempInt))
+                        else if (!int.TryParse(Value.Value, out lAttributeOptionID))
                         {
                             Value.AttributeOptionID = null;
                         }
