@@ -174,7 +174,7 @@ namespace Gartetix.GartetixX.DataIO
 		/// <param name="aWritingContext"></param>
 		private static void Import_LaptopMode_CompanyDepartments(CurrentUserEnvironment aEnvironment, Entities aReadingContext, Entities aWritingContext)
 		{
-			DbContext tWritingDbContext = aWritingContext as DbContext;
+			DbContext tWritingDbContext = aWritingContext;
 			System.Data.SqlServerCe.SqlCeCommand tCommand = null;
 			try
 			{

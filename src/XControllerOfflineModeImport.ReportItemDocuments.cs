@@ -84,10 +84,10 @@ public static partial class XControllerOfflineModeImport {
         // The report item IDs go into SearchValues under a fresh session GUID, so the Contains
         // below becomes a join instead of one query parameter per ID; the rows are removed again
         // once the IDs are read.
-        SearchValue.InsertData(SessionID, lAffectedReportItemIDs, ((DbContext)aWritingContext).Database.Connection, ((DbContext)aWritingContext).Database.CurrentTransaction);
+        SearchValue.InsertData(SessionID, lAffectedReportItemIDs, aWritingContext.Database.Connection, aWritingContext.Database.CurrentTransaction);
         IQueryable<int> searchvalues = aWritingContext.SearchValues.Where(sv => sv.Guid == SessionID).Select(sv => sv.IntValue);
         List<int> lReportItemDocumentIDs = aWritingContext.ReportItemDocuments.Where(ri => searchvalues.Contains(ri.ReportItemID)).Select(ri => ri.ReportItemDocumentID).ToList();
-        SearchValue.DeleteData(SessionID, ((DbContext)aWritingContext).Database.Connection, ((DbContext)aWritingContext).Database.CurrentTransaction);
+        SearchValue.DeleteData(SessionID, aWritingContext.Database.Connection, aWritingContext.Database.CurrentTransaction);
 
         foreach (int lCurrentReportItemDocumentID in lReportItemDocumentIDs) {
           // A central document whose ID no longer exists on the laptop was deleted offline.
@@ -99,11 +99,11 @@ public static partial class XControllerOfflineModeImport {
             // Attachments keep their row but lose the link to the deleted document.
             foreach (EmailDiagnosticDocumentAttachment emailDiagnosticDocumentAttachment in aWritingContext.EmailDiagnosticDocumentAttachments.Where(s => s.ReportItemDocumentID == lCurrentReportItemDocumentID).ToList()) {
               emailDiagnosticDocumentAttachment.ReportItemDocumentID = new int?();
-              ((DbContext)aWritingContext).Entry(emailDiagnosticDocumentAttachment).State = EntityState.Modified;
+              aWritingContext.Entry(emailDiagnosticDocumentAttachment).State = EntityState.Modified;
             }
           }
         }
-        ((DbContext)aWritingContext).SaveChanges();
+        aWritingContext.SaveChanges();
         // After SaveChanges these hold central IDs, and they pair by position with the laptop IDs
         // captured before; for example, laptop IDs [5, 6] saved as [120, 121] map 5→120 and 6→121.
         int[] newIDs = documentstocreate.Select(x => x.ReportItemDocumentID).ToArray();
