@@ -271,7 +271,6 @@ namespace Gartetix.GartetixX.DataIO
                 // written once.
                 List<Data.DocumentTag> cCreatedLaptopModeDocumentTags = aReadingContext.DocumentTags.AsNoTracking().Where(x => x.CreatedInLaptopMode).ToList();
                 List<Data.DocumentTag> cChangedLaptopModeDocumentTags = aReadingContext.DocumentTags.AsNoTracking().Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
-                int[] cNewDocTagIDs = cCreatedLaptopModeDocumentTags.Select(x => x.DocumentTagID).ToArray();
                 foreach (Data.DocumentTag cItem in cCreatedLaptopModeDocumentTags)
                 {
 
@@ -385,7 +384,6 @@ namespace Gartetix.GartetixX.DataIO
                 // Fatal log entry is written and the exception is rethrown.
                 aWritingContext.SaveChanges();
 
-                int[] cAddedDocTagIDs = cCreatedLaptopModeDocumentTags.Select(x => x.DocumentTagID).ToArray();
             }
             catch (Exception)
             {

@@ -203,9 +203,6 @@ namespace Gartetix.GartetixX.DataIO
                                         .Where(x => (x.ChangedInLaptopMode && (!x.CreatedInLaptopMode)))
                                         .ToList();
 
-                // Kept for symmetry with the other imports; this method records no mapping, so
-                // nothing is added for mail addresses.
-                int[] oldIds = newItems.Select(x => x.EmployeeProjectDataMailAddressID).ToArray();
 
                 foreach (EmployeeProjectDataMailAddress item in newItems)
                     {

@@ -27,7 +27,6 @@ namespace Gartetix.GartetixX.DataIO
                 // Rows created on the laptop are excluded here, so a row that is both created and
                 // changed is only inserted, never also updated.
                 List<ImageAttributeValue> ModifiedImageAttributeValues = aReadingContext.ImageAttributeValues.AsNoTracking().Include(s => s.Attribute).Where(x => x.ChangedInLaptopMode==true && x.CreatedInLaptopMode==false).ToList();
-                var DeletedImageAttributeValuesIDs = CreatedImageAttributeValues.Select(x => x.ImageAttributeValueID).ToArray();
                 foreach (ImageAttributeValue lImageAttributeValue in CreatedImageAttributeValues)
                 {
                     // An ID with no mapping entry is kept unchanged, on the basis that it already
@@ -161,7 +160,6 @@ namespace Gartetix.GartetixX.DataIO
                 // Rows created on the laptop are excluded here, so they are only inserted, never
                 // also updated.
                 List<ImageCollectionAttributeValue> ModifiedImageCollectionAttributeValues = aReadingContext.ImageCollectionAttributeValues.AsNoTracking().Include(s => s.Attribute).Where(x => x.ChangedInLaptopMode==true && x.CreatedInLaptopMode==false).ToList();
-                var DeletedImageCollectionAttributeValuesIDs = CreatedImageCollectionAttributeValues.Select(x => x.ImageCollectionAttributeValueID).ToArray();
                 foreach (ImageCollectionAttributeValue lImageCollectionAttributeValue in CreatedImageCollectionAttributeValues)
                 {
                     // An ID without a mapping entry is kept unchanged.

@@ -27,7 +27,6 @@ namespace Gartetix.GartetixX.DataIO
                 // already inserted by the first list, and updating them as well would target a key
                 // that does not exist yet in the main database.
                 List<TaskWatchItem> tUpdatedItems = aReadingContext.TaskWatchItems.AsNoTracking().Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
-                Int32[] tUpdatedItemIds = tInsertedItems.Select(x => x.TaskWatchItemID).ToArray();
 
                 foreach (var transfered in tInsertedItems)
                 {
@@ -240,10 +239,6 @@ namespace Gartetix.GartetixX.DataIO
                 // Framework runs them in one transaction, so either all rows of this table are
                 // stored or none are.
                 aWritingContext.SaveChanges();
-                // After SaveChanges, Entity Framework writes store-generated keys back into the
-                // added entities. IDs read here can therefore differ from those read before the
-                // save.
-                Int32[] tMappedInsertedItemIds = tInsertedItems.Select(x => x.TaskWatchItemID).ToArray();
 
             }
             catch (Exception ex)
@@ -271,7 +266,6 @@ namespace Gartetix.GartetixX.DataIO
                 // Settings created offline are left out here, so each one is inserted once and
                 // never also updated.
                 List<UserSetting> tUpdatedItems = aReadingContext.UserSettings.AsNoTracking().Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).ToList();
-                Int32[] tUpdatedItemIds = tInsertedItems.Select(x => x.SettingID).ToArray();
 
                 foreach (var transfered in tInsertedItems)
                 {
@@ -351,9 +345,6 @@ namespace Gartetix.GartetixX.DataIO
                 // Inserts and updates of user settings are committed together in one SaveChanges
                 // transaction.
                 aWritingContext.SaveChanges();
-                // These IDs are read after the save, so they reflect any keys the database
-                // generated.
-                Int32[] tMappedInsertedItemIds = tInsertedItems.Select(x => x.SettingID).ToArray();
 
             }
             catch (Exception ex)
