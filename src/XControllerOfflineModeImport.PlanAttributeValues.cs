@@ -11,7 +11,6 @@ namespace Gartetix.GartetixX.DataIO
     /// </summary>
     public static partial class XControllerOfflineModeImport
     {
-        // A11688 :ENHANCE Tablet mode - correct database after tablet import
         /// <summary>
         /// Correct Database after tablet import
         /// </summary>
