@@ -31,68 +31,68 @@ public static partial class XControllerOfflineModeImport
       // Must be read before SaveChanges, which overwrites BinaryImageID with the identifier from
       // the main database.
       int[] lOldIDArray = lNewBinaryImages.Select(x => x.BinaryImageID).ToArray();
-      foreach (BinaryImage bfi in lNewBinaryImages)
+      foreach (BinaryImage lBinaryImage in lNewBinaryImages)
       {
         // User IDs with no entry in UserMapping are kept unchanged. The same rule applies to every
         // user reference below.
-        if (bfi.CreatedByID != null && UserMapping.Any())
+        if (lBinaryImage.CreatedByID != null && UserMapping.Any())
         {
-          if (UserMapping.ContainsKey(bfi.CreatedByID.Value))
+          if (UserMapping.ContainsKey(lBinaryImage.CreatedByID.Value))
           {
-            bfi.CreatedByID = UserMapping[bfi.CreatedByID.Value];
+            lBinaryImage.CreatedByID = UserMapping[lBinaryImage.CreatedByID.Value];
           }
         }
 
-        if (bfi.LastModifiedByID != null && UserMapping.Any())
+        if (lBinaryImage.LastModifiedByID != null && UserMapping.Any())
         {
-          if (UserMapping.ContainsKey(bfi.LastModifiedByID.Value))
+          if (UserMapping.ContainsKey(lBinaryImage.LastModifiedByID.Value))
           {
-            bfi.LastModifiedByID = UserMapping[bfi.LastModifiedByID.Value];
+            lBinaryImage.LastModifiedByID = UserMapping[lBinaryImage.LastModifiedByID.Value];
           }
         }
 
-        if (bfi.DeletedByID != null && UserMapping.Any())
+        if (lBinaryImage.DeletedByID != null && UserMapping.Any())
         {
-          if (UserMapping.ContainsKey(bfi.DeletedByID.Value))
+          if (UserMapping.ContainsKey(lBinaryImage.DeletedByID.Value))
           {
-            bfi.DeletedByID = UserMapping[bfi.DeletedByID.Value];
+            lBinaryImage.DeletedByID = UserMapping[lBinaryImage.DeletedByID.Value];
           }
         }
 
-        aWritingContext.BinaryImages.Add(bfi);
-        aWritingContext.Entry(bfi).State = EntityState.Added;
+        aWritingContext.BinaryImages.Add(lBinaryImage);
+        aWritingContext.Entry(lBinaryImage).State = EntityState.Added;
       }
 
-      foreach (BinaryImage bfi in lChangedBinaryImages)
+      foreach (BinaryImage lBinaryImage in lChangedBinaryImages)
       {
-        if (bfi.CreatedByID != null && UserMapping.Any())
+        if (lBinaryImage.CreatedByID != null && UserMapping.Any())
         {
-          if (UserMapping.ContainsKey(bfi.CreatedByID.Value))
+          if (UserMapping.ContainsKey(lBinaryImage.CreatedByID.Value))
           {
-            bfi.CreatedByID = UserMapping[bfi.CreatedByID.Value];
+            lBinaryImage.CreatedByID = UserMapping[lBinaryImage.CreatedByID.Value];
           }
         }
 
-        if (bfi.LastModifiedByID != null && UserMapping.Any())
+        if (lBinaryImage.LastModifiedByID != null && UserMapping.Any())
         {
-          if (UserMapping.ContainsKey(bfi.LastModifiedByID.Value))
+          if (UserMapping.ContainsKey(lBinaryImage.LastModifiedByID.Value))
           {
-            bfi.LastModifiedByID = UserMapping[bfi.LastModifiedByID.Value];
+            lBinaryImage.LastModifiedByID = UserMapping[lBinaryImage.LastModifiedByID.Value];
           }
         }
 
-        if (bfi.DeletedByID != null && UserMapping.Any())
+        if (lBinaryImage.DeletedByID != null && UserMapping.Any())
         {
-          if (UserMapping.ContainsKey(bfi.DeletedByID.Value))
+          if (UserMapping.ContainsKey(lBinaryImage.DeletedByID.Value))
           {
-            bfi.DeletedByID = UserMapping[bfi.DeletedByID.Value];
+            lBinaryImage.DeletedByID = UserMapping[lBinaryImage.DeletedByID.Value];
           }
         }
 
         // Attach with the Modified state writes every column of the offline copy over the stored
         // row. The row is matched by its unchanged key.
-        aWritingContext.BinaryImages.Attach(bfi);
-        aWritingContext.Entry(bfi).State = EntityState.Modified;
+        aWritingContext.BinaryImages.Attach(lBinaryImage);
+        aWritingContext.Entry(lBinaryImage).State = EntityState.Modified;
       }
 
       // One save covers both the inserts and the updates, so the new IDs exist only after this
@@ -151,7 +151,7 @@ public static partial class XControllerOfflineModeImport
         // A chapter is ready when it has no parent, when its parent was saved in an earlier pass,
         // or when its parent already exists in the writing database. The parent ID is still the
         // offline ID here, so it is compared against old IDs.
-        List<Chapter> lChapter = lNewChapters.Where(c =>
+        List<Chapter> lChapters = lNewChapters.Where(c =>
                                                     {
                                                       if (c.ParentChapterID.HasValue)
                                                       {
@@ -171,8 +171,8 @@ public static partial class XControllerOfflineModeImport
                                                     }
                                                    ).ToList();
         // Old IDs for this pass, taken before SaveChanges replaces them.
-        int[] lOldIDArray = lChapter.Select(x => x.ChapterID).ToArray();
-        foreach (Chapter c in lChapter)
+        int[] lOldIDArray = lChapters.Select(x => x.ChapterID).ToArray();
+        foreach (Chapter c in lChapters)
         {
           // Report collections must have been imported before this, or the offline ID is kept
           // unchanged.
@@ -228,7 +228,7 @@ public static partial class XControllerOfflineModeImport
         // Old IDs, because the readiness test compares offline parent IDs.
         lAlreadyAddedChapterIDs.AddRange(lOldIDArray);
 
-        int[] lNewIDArray = lChapter.Select(x => x.ChapterID).ToArray();
+        int[] lNewIDArray = lChapters.Select(x => x.ChapterID).ToArray();
         for (int lCounter = 0;
              lCounter < lOldIDArray.Length && lCounter < lNewIDArray.Length;
              lCounter++)

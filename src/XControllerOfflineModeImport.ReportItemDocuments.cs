@@ -72,11 +72,11 @@ public static partial class XControllerOfflineModeImport {
 
         // Documents of report items created offline are looked up under their new central IDs,
         // while changed items keep their IDs.
-        List<int> RecordsToChange = aReadingContext.ReportItems.Where(s => s.CreatedInLaptopMode).Select(ri => ri.ReportItemID).ToList();
-        List<int> RecordsToDelete = aReadingContext.ReportItems.Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).Select(ri => ri.ReportItemID).ToList();
-        foreach (int lReportItemID in RecordsToChange) {
+        List<int> lCreatedReportItemIDs = aReadingContext.ReportItems.Where(s => s.CreatedInLaptopMode).Select(ri => ri.ReportItemID).ToList();
+        List<int> lAffectedReportItemIDs = aReadingContext.ReportItems.Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode).Select(ri => ri.ReportItemID).ToList();
+        foreach (int lReportItemID in lCreatedReportItemIDs) {
           if (ReportItemMapping.Any() && ReportItemMapping.ContainsKey(lReportItemID)) {
-            RecordsToDelete.Add(ReportItemMapping[lReportItemID]);
+            lAffectedReportItemIDs.Add(ReportItemMapping[lReportItemID]);
           }
         }
 
@@ -84,10 +84,10 @@ public static partial class XControllerOfflineModeImport {
         // The report item IDs go into SearchValues under a fresh session GUID, so the Contains
         // below becomes a join instead of one query parameter per ID; the rows are removed again
         // once the IDs are read.
-        SearchValue.InsertData(SessionID, RecordsToDelete, ((DbContext)aWritingContext).Database.Connection, ((DbContext)aWritingContext).Database.CurrentTransaction);
+        SearchValue.InsertData(SessionID, lAffectedReportItemIDs, aWritingContext.Database.Connection, aWritingContext.Database.CurrentTransaction);
         IQueryable<int> searchvalues = aWritingContext.SearchValues.Where(sv => sv.Guid == SessionID).Select(sv => sv.IntValue);
         List<int> lReportItemDocumentIDs = aWritingContext.ReportItemDocuments.Where(ri => searchvalues.Contains(ri.ReportItemID)).Select(ri => ri.ReportItemDocumentID).ToList();
-        SearchValue.DeleteData(SessionID, ((DbContext)aWritingContext).Database.Connection, ((DbContext)aWritingContext).Database.CurrentTransaction);
+        SearchValue.DeleteData(SessionID, aWritingContext.Database.Connection, aWritingContext.Database.CurrentTransaction);
 
         foreach (int lCurrentReportItemDocumentID in lReportItemDocumentIDs) {
           // A central document whose ID no longer exists on the laptop was deleted offline.
@@ -99,11 +99,11 @@ public static partial class XControllerOfflineModeImport {
             // Attachments keep their row but lose the link to the deleted document.
             foreach (EmailDiagnosticDocumentAttachment emailDiagnosticDocumentAttachment in aWritingContext.EmailDiagnosticDocumentAttachments.Where(s => s.ReportItemDocumentID == lCurrentReportItemDocumentID).ToList()) {
               emailDiagnosticDocumentAttachment.ReportItemDocumentID = new int?();
-              ((DbContext)aWritingContext).Entry(emailDiagnosticDocumentAttachment).State = EntityState.Modified;
+              aWritingContext.Entry(emailDiagnosticDocumentAttachment).State = EntityState.Modified;
             }
           }
         }
-        ((DbContext)aWritingContext).SaveChanges();
+        aWritingContext.SaveChanges();
         // After SaveChanges these hold central IDs, and they pair by position with the laptop IDs
         // captured before; for example, laptop IDs [5, 6] saved as [120, 121] map 5→120 and 6→121.
         int[] newIDs = documentstocreate.Select(x => x.ReportItemDocumentID).ToArray();

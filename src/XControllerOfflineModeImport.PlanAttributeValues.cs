@@ -11,7 +11,6 @@ namespace Gartetix.GartetixX.DataIO
     /// </summary>
     public static partial class XControllerOfflineModeImport
     {
-        // A11688 :ENHANCE Tablet mode - correct database after tablet import
         /// <summary>
         /// Correct Database after tablet import
         /// </summary>
@@ -25,7 +24,7 @@ namespace Gartetix.GartetixX.DataIO
                 aEnvironment.Log(Log.ErrorLogLevel.Notice, "GartetixXExport.Import_LaptopMode_PlanAttributeValues", "Started");
 
                 /* Plan attribute values */
-                List<PlanAttributeValue> PlanAttributeValue_CreatedInTabletMode = aReadingContext
+                List<PlanAttributeValue> PlanAttributeValue_CreatedInLaptopMode = aReadingContext
                     .PlanAttributeValues
                     .AsNoTracking()
                     .Include(s => s.Attribute)
@@ -34,14 +33,14 @@ namespace Gartetix.GartetixX.DataIO
 
                 // Values that are both created and changed are left out here. Every laptop row is
                 // therefore either inserted or updated, never both.
-                List<PlanAttributeValue> PlanAttributeValues_ChangedInTabletMode = aReadingContext
+                List<PlanAttributeValue> PlanAttributeValues_ChangedInLaptopMode = aReadingContext
                     .PlanAttributeValues
                     .AsNoTracking()
                     .Include(s => s.Attribute)
                     .Where(x => x.ChangedInLaptopMode && !x.CreatedInLaptopMode)
                     .ToList();
 
-                foreach (PlanAttributeValue Value in PlanAttributeValue_CreatedInTabletMode)
+                foreach (PlanAttributeValue Value in PlanAttributeValue_CreatedInLaptopMode)
                 {
                     // Plan ids that are not in the mapping are kept as they are. The Any() check
                     // does not change the result, because ContainsKey is false on an empty map.
@@ -57,17 +56,17 @@ namespace Gartetix.GartetixX.DataIO
                         Value.Attribute.AttributeDataType == AttributeDataType.SingleSelected ||
                         Value.Attribute.AttributeDataType == AttributeDataType.Boolean && AttributeOptionMapping.Any())
                     {
-                        int tempInt = 0;
+                        int lAttributeOptionID = 0;
                         // The stored text is taken as a laptop option id. For example, a Value of
                         // "12" with a mapping of 12 to 305 becomes Value "305" and
                         // AttributeOptionID 305. Text that does not parse keeps its Value text and
                         // gets a null AttributeOptionID; a number not in the mapping keeps both.
-                        if (int.TryParse(Value.Value, out tempInt) && AttributeOptionMapping.ContainsKey(tempInt))
+                        if (int.TryParse(Value.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
                         {
-                            Value.Value = AttributeOptionMapping[tempInt].ToString();
-                            Value.AttributeOptionID = AttributeOptionMapping[tempInt];
+                            Value.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
+                            Value.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
                         }
-                        else if (!int.TryParse(Value.Value, out tempInt))
+                        else if (!int.TryParse(Value.Value, out lAttributeOptionID))
                         {
                             Value.AttributeOptionID = null;
                         }
@@ -116,7 +115,7 @@ namespace Gartetix.GartetixX.DataIO
                     aWritingContext.Entry(Value).State = EntityState.Added;
                 }
 
-                foreach (PlanAttributeValue Value in PlanAttributeValues_ChangedInTabletMode)
+                foreach (PlanAttributeValue Value in PlanAttributeValues_ChangedInLaptopMode)
                 {
                     if (PlanMapping.Any() && PlanMapping.ContainsKey(Value.PlanID))
                     {
@@ -130,13 +129,13 @@ namespace Gartetix.GartetixX.DataIO
                         Value.Attribute.AttributeDataType == AttributeDataType.SingleSelected ||
                         Value.Attribute.AttributeDataType == AttributeDataType.Boolean && AttributeOptionMapping.Any())
                     {
-                        int tempInt = 0;
-                        if (int.TryParse(Value.Value, out tempInt) && AttributeOptionMapping.ContainsKey(tempInt))
+                        int lAttributeOptionID = 0;
+                        if (int.TryParse(Value.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
                         {
-                            Value.Value = AttributeOptionMapping[tempInt].ToString();
-                            Value.AttributeOptionID = AttributeOptionMapping[tempInt];
+                            Value.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
+                            Value.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
                         }
-                        else if (!int.TryParse(Value.Value, out tempInt))
+                        else if (!int.TryParse(Value.Value, out lAttributeOptionID))
                         {
                             Value.AttributeOptionID = null;
                         }
@@ -241,13 +240,13 @@ namespace Gartetix.GartetixX.DataIO
                         Value.Attribute.AttributeDataType == AttributeDataType.SingleSelected ||
                         Value.Attribute.AttributeDataType == AttributeDataType.Boolean && AttributeOptionMapping.Any())
                     {
-                        int tempInt = 0;
-                        if (int.TryParse(Value.Value, out tempInt) && AttributeOptionMapping.ContainsKey(tempInt))
+                        int lAttributeOptionID = 0;
+                        if (int.TryParse(Value.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
                         {
-                            Value.Value = AttributeOptionMapping[tempInt].ToString();
-                            Value.AttributeOptionID = AttributeOptionMapping[tempInt];
+                            Value.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
+                            Value.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
                         }
-                        else if (!int.TryParse(Value.Value, out tempInt))
+                        else if (!int.TryParse(Value.Value, out lAttributeOptionID))
                         {
                             Value.AttributeOptionID = null;
                         }
@@ -310,13 +309,13 @@ namespace Gartetix.GartetixX.DataIO
                         Value.Attribute.AttributeDataType == AttributeDataType.SingleSelected ||
                         Value.Attribute.AttributeDataType == AttributeDataType.Boolean && AttributeOptionMapping.Any())
                     {
-                        int tempInt = 0;
-                        if (int.TryParse(Value.Value, out tempInt) && AttributeOptionMapping.ContainsKey(tempInt))
+                        int lAttributeOptionID = 0;
+                        if (int.TryParse(Value.Value, out lAttributeOptionID) && AttributeOptionMapping.ContainsKey(lAttributeOptionID))
                         {
-                            Value.Value = AttributeOptionMapping[tempInt].ToString();
-                            Value.AttributeOptionID = AttributeOptionMapping[tempInt];
+                            Value.Value = AttributeOptionMapping[lAttributeOptionID].ToString();
+                            Value.AttributeOptionID = AttributeOptionMapping[lAttributeOptionID];
                         }
-                        else if (!int.TryParse(Value.Value, out tempInt))
+                        else if (!int.TryParse(Value.Value, out lAttributeOptionID))
                         {
                             Value.AttributeOptionID = null;
                         }
