@@ -98,7 +98,7 @@ namespace Gartetix.GartetixX.DataIO
                         }
                     }
 
-                    //A55589 Inserting new value with an existing AttributeID only (and no navigation property) creates a new attribute
+                    // Inserting new value with an existing AttributeID only (and no navigation property) creates a new attribute
                     Value.Attribute = null;
 
                     // This runs after the navigation property is cleared, so only the foreign key
@@ -167,7 +167,7 @@ namespace Gartetix.GartetixX.DataIO
                         }
                     }
 
-                    //A55589 Inserting new value with an existing AttributeID only (and no navigation property) creates a new attribute
+                    // Inserting new value with an existing AttributeID only (and no navigation property) creates a new attribute
                     Value.Attribute = null;
 
                     // This runs after the navigation property is cleared, so only the foreign key
@@ -278,7 +278,7 @@ namespace Gartetix.GartetixX.DataIO
                         }
                     }
 
-                    //A55589 Inserting new value with an existing AttributeID only (and no navigation property) creates a new attribute
+                    // Inserting new value with an existing AttributeID only (and no navigation property) creates a new attribute
                     Value.Attribute = null;
 
                     // This runs after the navigation property is cleared, so only the foreign key
@@ -347,7 +347,7 @@ namespace Gartetix.GartetixX.DataIO
                         }
                     }
 
-                    //A55589 Inserting new value with an existing AttributeID only (and no navigation property) creates a new attribute
+                    // Inserting new value with an existing AttributeID only (and no navigation property) creates a new attribute
                     Value.Attribute = null;
 
                     // This runs after the navigation property is cleared, so only the foreign key
